@@ -1,0 +1,141 @@
+#define CODE_ANALYSIS
+
+using System;
+using System.Collections.Generic;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Infrastructure;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using Nero.Framework.Common.Debug;
+using Nero.Framework.Common.IO;
+using Nero.Framework.MediaLibrary;
+using Nero.Framework.MediaLibrary.Enum;
+using Nero.Platform.Interop.Utilities.MediaLibrary;
+using Nero.NeroCover.Plugin.Common;
+#if NMP_WIN
+using NMUPNPSERVICESLib;
+#else
+using NMUPnPServicesLib;
+#endif
+using NMMediaServer;
+using System.Collections.Concurrent;
+using ErrorCode = Nero.DLNA.Common.ErrorCode;
+using NDebug = Nero.Framework.Common.Debug.Debug;
+using File = Nero.Framework.MediaLibrary.File;
+using BitRateMode = Nero.DLNA.Common.BitRateMode;
+using ClientInfo = NMMediaServer.ClientInfo;
+using DeviceInfo = Nero.DLNA.Common.DeviceInfo;
+using Nero.DLNA.Common;
+using Elnolin.Plugins.DLNA.Helper;
+using Nero.Framework.MediaLibrary.Enums;
+
+#pragma warning disable CS0168 // Variable is declared but never used
+
+namespace Elnolin.Plugins.DLNA.Data
+{
+    public sealed partial class UPnPDataProvider : IDisposable
+    {
+        [SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source1")]
+        private List<UPnPData> GetTVShowsFoldersByWatchlist(MediaLibrary mediaLibrary,
+            IQueryable<File> source1,
+            string watchlist)
+        {
+            var virtualData = new List<UPnPData>();
+
+            var files = GetTVShows(mediaLibrary, source1);
+
+            if (files != null)
+            {
+                var playlist = mediaLibrary.Entities.Playlist.Where(pl => pl.Name == watchlist)
+                    .Where(pl => pl.TypeAsNumber == 8);
+
+                var playlistfile = mediaLibrary.Entities.PlaylistFile
+                    .SelectMany(plfile => playlist, (plfile, pl) => new { plfile, pl })
+                    .Where(h => h.pl.PKPlaylist == h.plfile.FKPlaylist)
+                    .Select(h => h.plfile);
+
+                var selectedTVShows = files.Where(item => playlistfile.Any(file => file.FKFile == item.PKFile));
+
+                var doc = mediaLibrary.Entities.MovieAndTVShowFile.Select(
+                    item => item);
+                var selectedFile =
+                    doc.Where(item => playlistfile.Any(file => file.FKFile == item.FKFile));
+
+                var directories =
+                    mediaLibrary.Entities.MovieAndTVShow.OrderBy(movieTv => movieTv.Name)
+                        .Where(item => selectedFile.Any(file => file.FKMovieAndTVShow == item.PKMovieAndTVShow))
+                        .ToList();
+
+                foreach (var item in directories)
+                {
+                    var name = item.Name;
+                    var virtualUri = new Uri(UPnPUris.TVShows_AllTVShows,
+                        Uri.EscapeUriString(name + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
+                    var virtualFolderItem = new UPnPVirtualFolderItem(virtualUri, name, null)
+                    {
+                        MovieAndTVShow = item.PKMovieAndTVShow,
+                        ContainerType = DLNAStreamHelper.TVShowType.TVShows
+                    };
+                    virtualData.Add(new UPnPData(virtualFolderItem, virtualUri));
+                    SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
+                    {
+                        return mediaLibrary1.Entities.MovieAndTVShowFile.Where(
+                            movie => movie.FKMovieAndTVShow == item.PKMovieAndTVShow);
+                    });
+                }
+            }
+
+            return virtualData;
+        }
+
+        [SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "resultfile")]
+        [SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source1")]
+        private List<UPnPData> GetTVShowsSeasons(MediaLibrary mediaLibrary, IQueryable<File> source1, Uri parentUri,
+            long movieAndTVShow)
+        {
+            var virtualData = new List<UPnPData>();
+            var sourceList =
+                mediaLibrary.Entities.MovieAndTVShowFile.Where(tvshow => tvshow.FKMovieAndTVShow == movieAndTVShow)
+                    .OrderBy(tvshow => tvshow.Season)
+                    .ToList();
+            var selectedFile = sourceList.Where(item => source1.Any(@file => @file.PKFile == item.FKFile)).ToList();
+            foreach (var item in
+                   mediaLibrary.Entities.TVShowSeason.Where(season => season.FKMovieAndTVShow == movieAndTVShow)
+                       .OrderBy(season => season.Season)
+                       .ToList()
+                       .Where(item => selectedFile.Any(@file => @file.Season.IsNullOrEmpty() && item.Season.IsNullOrEmpty() || @file.Season == item.Season)))
+            {
+                var name = item.Name;
+                if (name.IsNullOrEmpty())
+                {
+                    name = "Unknown " + item.Season;
+                }
+                var virtualUri = new Uri(parentUri, Uri.EscapeUriString(name + "/"));
+                var virtualFolderItem = new UPnPVirtualFolderItem(virtualUri, name, null);
+                virtualFolderItem.MovieAndTVShow = item.FKMovieAndTVShow;
+                virtualFolderItem.Season = item.Season;
+                virtualFolderItem.ContainerType = DLNAStreamHelper.TVShowType.Season;
+                virtualData.Add(new UPnPData(virtualFolderItem, virtualUri));
+                SetFilesFilterQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
+                {
+                    return FilterFilesByEposide(mediaLibrary1, source1, movieAndTVShow, item.Season);
+                });
+            }
+
+            return virtualData;
+        }
+
+        private static string LastFolderSection(string folder)
+        {
+            var split = folder.Split('/', '\\', ':').Where(s => !s.IsNullOrEmpty());
+            return split.Any() ? split.Last() : null;
+        }
+    }
+}

@@ -1,0 +1,194 @@
+namespace Elnolin.Plugins.DLNA.Data
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Configuration;
+    using System.Data.Entity.Core.Objects;
+    using System.Diagnostics.CodeAnalysis;
+    using System.Globalization;
+    using System.Linq;
+    using System.Linq.Expressions;
+    using System.Threading;
+    using Nero.Medialib.Watcher;
+    using Nero.Framework.SmmContracts;
+    using Nero.Framework.MediaLibrary;
+    using MediaKind = Nero.Framework.SmmContracts.MediaLibrary.MediaKind;
+
+    public sealed partial class UPnPDataProvider : IDisposable
+    {
+        public event EventHandler<ContainerChangedEventArgs> ContainerChangedEventHandler;
+
+        [SuppressMessage("Microsoft.Globalization", "CA1305:SpecifyIFormatProvider", MessageId = "System.DateTime.ToString(System.String,System.IFormatProvider)", Justification = "I need the translated UI name of the month, not the culture dependent formatting")]
+        static UPnPDataProvider()
+        {
+            dictMonthToString = new Dictionary<int, string>();
+            dictStringToMonth = new Dictionary<string, int>();
+            for (int i = 1; i <= 12; i++)
+            {
+                // Year 1 only carries the month, and day 1 is valid in every month, so this never
+                // throws for i in 1 to 12.
+                DateTime dti = new DateTime( 1, i, 1 );
+                string M = dti.ToString("MMMM", CultureInfo.CurrentUICulture);
+                dictMonthToString.Add(i, M);
+                // Add throws if two months share a name in the UI culture, and a throw here fails
+                // the whole type initializer.
+                dictStringToMonth.Add(M, i);
+            }
+        }
+
+        /// <summary>
+        /// An unknown month number gives an empty string.
+        /// </summary>
+        private static string MonthToString(int n) { string v; return dictMonthToString.TryGetValue(n, out v) ? v : ""; }
+        /// <summary>
+        /// An unknown name falls back to 1 (January), not to an error.
+        /// </summary>
+        private static int StringToMonth(string s) { int v; return dictStringToMonth.TryGetValue(s, out v) ? v : 1; }
+
+        #region filter by parent folder name
+
+        private IQueryable<File> FilterFilesByParentFolder(MediaLibrary mediaLibrary, IQueryable<File> source, string parentFolderName, MediaSupportType mediaSupportType)
+        {
+            // The cross join plus key equality acts as an inner join. Folders on a drive with a
+            // null or empty name are dropped and can never match.
+            var drivesAndFolder = mediaLibrary.Entities.Folder.SelectMany(fo => mediaLibrary.Entities.Drive, (fo, drive) => new { fo = fo, drive = drive })
+                                                       .Where(h => h.drive.PKDrive == h.fo.FKDrive && h.drive.DriveName != null && h.drive.DriveName.Length > 0)
+                                                       .Select(h => new { PKFolder = h.fo.PKFolder, FolderName = h.fo.FolderName, DriveName = h.drive.DriveName });
+
+            // LastFolderSection cannot run in the database, so AsEnumerable reads every
+            // folder-and-drive row into memory. The path is drive name plus folder name, and the
+            // match is exact and case-sensitive.
+            IEnumerable<long> folderPKsWithMatchingLastSection = drivesAndFolder.AsEnumerable().Where(fo => LastFolderSection(fo.DriveName + fo.FolderName) == parentFolderName).Select(fo => fo.PKFolder);
+
+            // The list of folder keys is lazy. It is enumerated when the returned query is
+            // translated, not here, so the folder scan happens on each execution.
+            return FilterByMediaSupportType(source, mediaSupportType).Where(f => folderPKsWithMatchingLastSection.Contains( f.FKFolder) ).OrderBy(f => f.FileName);
+        }
+
+        /// <summary>
+        /// The passed source is ignored; the movie set always comes from GetMovies.
+        /// </summary>
+        [SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source")]
+        private IQueryable<File> FilterMovieFilesByParentFolder(MediaLibrary mediaLibrary, IQueryable<File> source, string parentFolderName, MediaSupportType mediaSupportType)
+        {
+            var movieFiles = GetMovies(mediaLibrary, null);
+
+            var drivesAndFolder = mediaLibrary.Entities.Folder.SelectMany(fo => mediaLibrary.Entities.Drive, (fo, drive) => new { fo = fo, drive = drive })
+                                                       .Where(h => h.drive.PKDrive == h.fo.FKDrive && h.drive.DriveName != null && h.drive.DriveName.Length > 0)
+                                                       .Select(h => new { PKFolder = h.fo.PKFolder, FolderName = h.fo.FolderName, DriveName = h.drive.DriveName });
+
+            IEnumerable<long> folderPKsWithMatchingLastSection = drivesAndFolder.AsEnumerable().Where(fo => LastFolderSection(fo.DriveName + fo.FolderName) == parentFolderName).Select(fo => fo.PKFolder);
+
+            return FilterByMediaSupportType(movieFiles, mediaSupportType).Where(f => folderPKsWithMatchingLastSection.Contains(f.FKFolder)).OrderBy(f => f.FileName);
+        }
+
+        /// <summary>
+        /// The passed source is ignored; the set always comes from GetTVShows.
+        /// </summary>
+        [SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source")]
+        private IQueryable<File> FilterTVShowsFilesByParentFolder(MediaLibrary mediaLibrary, IQueryable<File> source, string parentFolderName, MediaSupportType mediaSupportType)
+        {
+            var movieFiles = GetTVShows(mediaLibrary, null);
+
+            var drivesAndFolder = mediaLibrary.Entities.Folder.SelectMany(fo => mediaLibrary.Entities.Drive, (fo, drive) => new { fo = fo, drive = drive })
+                                                       .Where(h => h.drive.PKDrive == h.fo.FKDrive && h.drive.DriveName != null && h.drive.DriveName.Length > 0)
+                                                       .Select(h => new { PKFolder = h.fo.PKFolder, FolderName = h.fo.FolderName, DriveName = h.drive.DriveName });
+
+            IEnumerable<long> folderPKsWithMatchingLastSection = drivesAndFolder.AsEnumerable().Where(fo => LastFolderSection(fo.DriveName + fo.FolderName) == parentFolderName).Select(fo => fo.PKFolder);
+
+            return FilterByMediaSupportType(movieFiles, mediaSupportType).Where(f => folderPKsWithMatchingLastSection.Contains(f.FKFolder)).OrderBy(f => f.FileName);
+        }
+#endregion
+
+        #region 整頓
+
+        [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
+        private LibraryAdapter LibraryAdapter {
+            get {
+                var lib = Nero.MediaLibrary.MediaLibraries.LocalLibrary;
+                // This throws when there is no local library, so callers need one to exist.
+                if (lib == null) throw new InvalidOperationException("LibraryAdapter");
+                return lib;
+            }
+        }
+
+
+        private Dictionary<Uri, FuncFilesFilterQuery> folderUriFuncFilterQuery = new Dictionary<Uri, FuncFilesFilterQuery>();
+        private Dictionary<Uri, FuncSearch> folderUriFuncSearchDic = new Dictionary<Uri, FuncSearch>();
+
+        private Dictionary<Uri, FuncGetUris> dictSubFolderSearchUris = new Dictionary<Uri, FuncGetUris>();
+        private Dictionary<Uri, GroupFilesForSubfolder> dictGroupFilesQuery = new Dictionary<Uri,GroupFilesForSubfolder>();
+
+
+        private ConcurrentDictionary<Uri, RememberedFilePKs> dictRememberedFilePKs = new ConcurrentDictionary<Uri, RememberedFilePKs>();
+        private ConcurrentDictionary<Uri, RememberedFolderUris> dictRememberedFolderUris = new ConcurrentDictionary<Uri, RememberedFolderUris>();
+        private TimeSpan MaximumTimeSinceLastBrowsingForUpdateCheck = TimeSpan.MaxValue;
+
+        private Dictionary<Uri, TemporaryItem> dictTemporaryItems = new Dictionary<Uri, TemporaryItem>();
+        private object lockTemporaryItems = new object();
+        private long tempItemsCounter = 1;
+        private TimeSpan timeToWaitBetweenChecks = TimeSpan.FromMilliseconds(50);
+
+        #endregion
+
+        #region "update server content"
+
+        private MediaSupportType MediaSupport { get; set; }
+
+        [SuppressMessage("Microsoft.Globalization", "CA1308:NormalizeStringsToUppercase")]
+        public UPnPDataProvider()
+        {
+            // Starting from None means any later selection with at least one type counts as a
+            // change and triggers a check.
+            MediaSupport = MediaSupportType.None;
+            // A timer built with only a callback has an infinite due time, so it does not fire
+            // until it is changed.
+            timerCheckForUpdates = new Timer((o) => { CheckForFolderUpdates(); });
+            AddLibraryChangedEvents();
+            InitializeStaticFolders();
+            Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsLoaded += new SettingsLoadedEventHandler(MediaServerSettingsLoaded);
+            Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsSaving += new SettingsSavingEventHandler(MediaServerSettingsChanged);
+        }
+
+        /// <summary>
+        /// These hold lower-case kind names, so Music becomes "music".
+        /// </summary>
+        private readonly string MediaKind_Music = MediaKind.Music.ToString().ToLowerInvariant();
+        private readonly string MediaKind_Picture = MediaKind.Picture.ToString().ToLowerInvariant();
+        private readonly string MediaKind_Video = MediaKind.Video.ToString().ToLowerInvariant();
+
+        private object lockCheckForUpdates = new object();
+        private ManualResetEventSlim stopCheckForUpdates = new ManualResetEventSlim(false);
+
+        private void UpdateServerContentSetting()
+        {
+            MediaSupportType oldSupport = MediaSupport;
+
+            // Each selected setting ORs in one flag, so photos and music together give
+            // MediaKind_Picture | MediaKind_Audio.
+            long mediaSupport = 0;
+
+            if (Elnolin.Plugins.DLNA.Properties.Settings.Default.IsPhotoSelected)
+                mediaSupport |= (long)MediaSupportType.MediaKind_Picture;
+            if (Elnolin.Plugins.DLNA.Properties.Settings.Default.IsVideoSelected)
+                mediaSupport |= (long)MediaSupportType.MediaKind_Video;
+            if (Elnolin.Plugins.DLNA.Properties.Settings.Default.IsMoviesSelected)
+                mediaSupport |= (long)MediaSupportType.Media_Subtype_Movie;
+            if (Elnolin.Plugins.DLNA.Properties.Settings.Default.IsTVShowsSelected)
+                mediaSupport |= (long)MediaSupportType.Media_Subtype_TVShow;
+            if (Elnolin.Plugins.DLNA.Properties.Settings.Default.IsMusicSelected)
+                mediaSupport |= (long)MediaSupportType.MediaKind_Audio;
+
+            MediaSupport = (MediaSupportType)mediaSupport;
+
+            // Saving settings with the same selection does not start a recheck.
+            if (oldSupport != MediaSupport)
+                TriggerCheckForUpdates();
+
+
+        }
+
+        #endregion
+    }
+}
