@@ -27,6 +27,14 @@ namespace Elnolin.Plugins.DLNA.Helper
 			TargetState = targetState;
 		}
 
+		/// <summary>
+		/// An action with no player state to reach.
+		/// </summary>
+		public DLNAControllerAction(DLNAControllerActionType type)
+			: this(type, MediaPlayerState.None)
+		{
+		}
+
 
 
 		public DLNAControllerActionType Type { get; private set; }

@@ -41,7 +41,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 		/// Starts as a stopped Update action, so IsExited is false until a real non-update action
 		/// has been enqueued.
 		/// </summary>
-		private IDLNAControllerAction lastNonUpdateAction = new DLNAControllerAction(DLNAControllerActionType.Update, Features.Playback.MediaPlayerState.Stopped);
+		private IDLNAControllerAction lastNonUpdateAction = new DLNAControllerAction(DLNAControllerActionType.Update, Olymp.Features.Playback.MediaPlayerState.Stopped);
 
 		private Stopwatch myAge = Stopwatch.StartNew();
 

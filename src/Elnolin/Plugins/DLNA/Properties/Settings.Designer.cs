@@ -8,7 +8,7 @@ namespace Elnolin.Plugins.DLNA.Properties {
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
         public override void Save() {
-    			Nero.Framework.MediaLibrary.Helper.UserConfigThreadWithDispatcher.Instance.Invoke(() =>
+    			Ellemex.Framework.MediaLibrary.Helper.UserConfigThreadWithDispatcher.Instance.Invoke(() =>
             {
                 try
                 {
@@ -16,7 +16,7 @@ namespace Elnolin.Plugins.DLNA.Properties {
                 }
                 catch (System.Exception ex)
                 {
-                    Nero.Framework.MediaLibrary.Helper.MHStackTrace.Instance.Trace(ex);
+                    Ellemex.Framework.MediaLibrary.Helper.MHStackTrace.Instance.Trace(ex);
                 }
             });
         }
