@@ -7,12 +7,12 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Threading;
-using Nero.Framework.MediaLibrary;
-using Nero.Framework.MediaLibrary.Helper;
-using Nero.Framework.SmmBasics;
-using Nero.Framework.SmmBasics.Helper;
-using Nero.Framework.SmmContracts;
-using Nero.MediaLibrary;
+using Ellemex.Framework.MediaLibrary;
+using Ellemex.Framework.MediaLibrary.Helper;
+using Ellemex.Framework.SmmBasics;
+using Ellemex.Framework.SmmBasics.Helper;
+using Ellemex.Framework.SmmContracts;
+using Ellemex.MediaLibrary;
 using NMMediaServerLib;
 using NMUPnPServicesLib;
 using Elnolin.Plugins.DLNA.Helper;
@@ -305,10 +305,10 @@ namespace MediaController.PlayTo.DLNA {
 
                             MediaPath path = null;
                             path = new MediaPath(item.FileUri, false);
-                            IObjectMetadata metadata = Nero.MediaLibrary.
+                            IObjectMetadata metadata = Ellemex.MediaLibrary.
                                     SmmComponents.GlobalMetadataProvider.
                                     GetMetadata(path, propertiesToReturn, lastModified,
-                                    Nero.Framework.SmmContracts.GmdsUpdate.Preferred);
+                                    Ellemex.Framework.SmmContracts.GmdsUpdate.Preferred);
 
                             if (metadata != null)
                             {
@@ -730,7 +730,7 @@ namespace MediaController.PlayTo.DLNA {
                 IEnumerable<string> filenames = new HashSet<string>( localFileUris.Select(uri  => Path.GetFileNameWithoutExtension(uri.LocalPath)) );                
                 var absoluteUris= new HashSet<string>( localFileUris.Select(uri  => uri.AbsoluteUri) );
 
-                var mediaLib = Nero.MediaLibrary.MediaLibraries.LocalLibrary;
+                var mediaLib = Ellemex.MediaLibrary.MediaLibraries.LocalLibrary;
 				var result = new Dictionary<FileUri, VirtualUri>();
 
 				Stopwatch sw1 = Stopwatch.StartNew();

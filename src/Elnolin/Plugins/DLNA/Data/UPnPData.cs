@@ -1,5 +1,5 @@
-using Nero.Framework.MediaLibrary.Helper;
-using Nero.Framework.SmmContracts;
+using Ellemex.Framework.MediaLibrary.Helper;
+using Ellemex.Framework.SmmContracts;
 using NMCoFoundationLib;
 using NMMediaServerLib;
 using NMUPnPServicesLib;

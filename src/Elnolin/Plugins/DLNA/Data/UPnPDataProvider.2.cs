@@ -6,7 +6,7 @@ namespace Elnolin.Plugins.DLNA.Data
 	using System.Diagnostics.CodeAnalysis;
 	using System.Linq;
 	using System.Linq.Expressions;
-	using Nero.Framework.MediaLibrary;
+	using Ellemex.Framework.MediaLibrary;
 
 	public sealed partial class UPnPDataProvider : IDisposable
 	{
@@ -280,7 +280,7 @@ namespace Elnolin.Plugins.DLNA.Data
 					// or flat, with groups of file ids.
 					if ((groupedSubFolders == null) && (subFolderGrouping != null))
 					{
-						System.Linq.IQueryable<Nero.Framework.MediaLibrary.File> filterLinq = this.ExcludeMoviesAndTVShow(mediaLibrary);
+						System.Linq.IQueryable<Ellemex.Framework.MediaLibrary.File> filterLinq = this.ExcludeMoviesAndTVShow(mediaLibrary);
 						filterLinq = this.FilterFilesDefault(filterLinq);
 						filterLinq = this.FilterByMediaSupportType(filterLinq, this.MediaSupport);
 						object groupFilesObject = subFolderGrouping(mediaLibrary, filterLinq);
@@ -323,7 +323,7 @@ namespace Elnolin.Plugins.DLNA.Data
 					}
 					else
 					{
-						System.Linq.IQueryable<Nero.Framework.MediaLibrary.File> filterLinq = this.ExcludeMoviesAndTVShow(mediaLibrary);
+						System.Linq.IQueryable<Ellemex.Framework.MediaLibrary.File> filterLinq = this.ExcludeMoviesAndTVShow(mediaLibrary);
 						filterLinq = this.FilterFilesDefault(filterLinq);
 						filterLinq = this.FilterByMediaSupportType(filterLinq, this.MediaSupport);
 						List<Uri> searchUris = searchQuery(mediaLibrary, filterLinq).Select(data => data.VirtualUri).ToList();

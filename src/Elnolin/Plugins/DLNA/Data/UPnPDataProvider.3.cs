@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Nero.Framework.MediaLibrary;
+using Ellemex.Framework.MediaLibrary;
 using Elnolin.Plugins.DLNA.Helper;
 
 namespace Elnolin.Plugins.DLNA.Data

@@ -1,7 +1,7 @@
 namespace Elnolin.Plugins.DLNA.Data;
 
 using Helper;
-using Nero.Framework.MediaLibrary;
+using Ellemex.Framework.MediaLibrary;
 using Properties;
 using Settings;
 using System;

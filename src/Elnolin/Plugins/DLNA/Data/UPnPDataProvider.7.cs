@@ -13,28 +13,17 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Nero.Framework.Common.Debug;
-using Nero.Framework.Common.IO;
-using Nero.Framework.MediaLibrary;
-using Nero.Framework.MediaLibrary.Enum;
-using Nero.Platform.Interop.Utilities.MediaLibrary;
-using Nero.NeroCover.Plugin.Common;
+using Ellemex.Framework.MediaLibrary;
+using Ellemex.Framework.MediaLibrary.Enum;
 #if NMP_WIN
 using NMUPNPSERVICESLib;
 #else
 using NMUPnPServicesLib;
 #endif
-using NMMediaServer;
 using System.Collections.Concurrent;
-using ErrorCode = Nero.DLNA.Common.ErrorCode;
-using NDebug = Nero.Framework.Common.Debug.Debug;
-using File = Nero.Framework.MediaLibrary.File;
-using BitRateMode = Nero.DLNA.Common.BitRateMode;
-using ClientInfo = NMMediaServer.ClientInfo;
-using DeviceInfo = Nero.DLNA.Common.DeviceInfo;
-using Nero.DLNA.Common;
+using File = Ellemex.Framework.MediaLibrary.File;
 using Elnolin.Plugins.DLNA.Helper;
-using Nero.Framework.MediaLibrary.Enums;
+using Ellemex.Framework.MediaLibrary.Enums;
 
 #pragma warning disable CS0168 // Variable is declared but never used
 

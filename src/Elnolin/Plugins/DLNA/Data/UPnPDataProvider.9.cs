@@ -11,9 +11,9 @@ namespace Elnolin.Plugins.DLNA.Data
     using System.Linq.Expressions;
     using System.Threading;
     using Nero.Medialib.Watcher;
-    using Nero.Framework.SmmContracts;
-    using Nero.Framework.MediaLibrary;
-    using MediaKind = Nero.Framework.SmmContracts.MediaLibrary.MediaKind;
+    using Ellemex.Framework.SmmContracts;
+    using Ellemex.Framework.MediaLibrary;
+    using MediaKind = Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind;
 
     public sealed partial class UPnPDataProvider : IDisposable
     {
@@ -106,7 +106,7 @@ namespace Elnolin.Plugins.DLNA.Data
         [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
         private LibraryAdapter LibraryAdapter {
             get {
-                var lib = Nero.MediaLibrary.MediaLibraries.LocalLibrary;
+                var lib = Ellemex.MediaLibrary.MediaLibraries.LocalLibrary;
                 // This throws when there is no local library, so callers need one to exist.
                 if (lib == null) throw new InvalidOperationException("LibraryAdapter");
                 return lib;

@@ -95,7 +95,7 @@ namespace Elnolin.Plugins.DLNA.Data
             {
                 uris.Add(UPnPUris.Videos);
             }
-            if (Olymp.Sdk.Helper.LicenseHelper.IsFeatureAvailable(Nero.License.LicenseLimitationId.MultiScreen))
+            if (Olymp.Sdk.Helper.LicenseHelper.IsFeatureAvailable(Ellemex.License.LicenseLimitationId.MultiScreen))
             {
                 uris.Add(UPnPUris.Slideshows);
             }
@@ -157,10 +157,10 @@ namespace Elnolin.Plugins.DLNA.Data
             SetSubFolderQuery(UPnPUris.Music_Playlist, (mediaLibrary1, source1) => GetAlbumFolders(mediaLibrary1, source1, AlbumType.MusicPlaylist, UPnPUris.Music_Playlist, MediaSupportType.Music));
             // The parameter types are spelled out because SetGroupingQuery is overloaded, and
             // without them the lambda's signature could be ambiguous.
-            SetGroupingQuery(UPnPUris.Music_Playlist, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupFilesByAlbum(mediaLibrary1, source1, MediaSupportType.Music));
+            SetGroupingQuery(UPnPUris.Music_Playlist, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupFilesByAlbum(mediaLibrary1, source1, MediaSupportType.Music));
 
             SetSubFolderQuery(UPnPUris.Music_Folder, (mediaLibrary1, source1) => GetParentFolders(mediaLibrary1, source1, UPnPUris.Music_Folder, MediaSupportType.Music));
-            SetGroupingQuery(UPnPUris.Music_Folder, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupFilesByParentFolder(mediaLibrary1, source1, MediaSupportType.Music));
+            SetGroupingQuery(UPnPUris.Music_Folder, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupFilesByParentFolder(mediaLibrary1, source1, MediaSupportType.Music));
         }
 
         private void InitializeSearchFoldersVideos()
@@ -177,11 +177,11 @@ namespace Elnolin.Plugins.DLNA.Data
             // Timeline folders are derived from the files alone. GroupFilesByYearAndMonth has to
             // produce groups that match the folders GetTimelineFolders yields, or files will fall
             // outside every folder.
-            SetSubFolderQuery(UPnPUris.Videos_Timeline, (IQueryable<Nero.Framework.MediaLibrary.File> source1) => GetTimelineFolders(source1, MediaSupportType.Video, UPnPUris.Videos_Timeline));
-            SetGroupingQuery(UPnPUris.Videos_Timeline, (IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupFilesByYearAndMonth(source1, MediaSupportType.Video));
+            SetSubFolderQuery(UPnPUris.Videos_Timeline, (IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GetTimelineFolders(source1, MediaSupportType.Video, UPnPUris.Videos_Timeline));
+            SetGroupingQuery(UPnPUris.Videos_Timeline, (IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupFilesByYearAndMonth(source1, MediaSupportType.Video));
 
-            SetSubFolderQuery(UPnPUris.Videos_Place, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1) => GetPlacesFolders(mediaLibrary1, UPnPUris.Videos_Place, MediaSupportType.Video));
-            SetGroupingQuery(UPnPUris.Videos_Place, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupFilesByPlace(mediaLibrary1, source1, MediaSupportType.Video));
+            SetSubFolderQuery(UPnPUris.Videos_Place, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1) => GetPlacesFolders(mediaLibrary1, UPnPUris.Videos_Place, MediaSupportType.Video));
+            SetGroupingQuery(UPnPUris.Videos_Place, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupFilesByPlace(mediaLibrary1, source1, MediaSupportType.Video));
 
             SetFilesFilterQuery(UPnPUris.Videos_Marked, (mediaLibrary1, source1) => FilterFilesByMarked(mediaLibrary1, source1, MediaSupportType.Video));
 
@@ -194,13 +194,13 @@ namespace Elnolin.Plugins.DLNA.Data
             SetFilesFilterQuery(UPnPUris.Videos_RecentlyAdded, (mediaLibrary1, source1) => FilterFilesByRecently(mediaLibrary1, source1, MediaSupportType.Video, RecentlyType.Added, DefaultRecentlyDays, DefaultRecentlyCount));
             SetFilesFilterQuery(UPnPUris.Videos_RecentlyPlayed, (mediaLibrary1, source1) => FilterFilesByRecently(mediaLibrary1, source1, MediaSupportType.Video, RecentlyType.Played, DefaultRecentlyDays, DefaultRecentlyCount));
 
-            SetSubFolderQuery(UPnPUris.Videos_SmartAlbum, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1) => GetSmartAlbumFolders(mediaLibrary1, MediaSupportType.Video, UPnPUris.Videos_SmartAlbum));
+            SetSubFolderQuery(UPnPUris.Videos_SmartAlbum, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1) => GetSmartAlbumFolders(mediaLibrary1, MediaSupportType.Video, UPnPUris.Videos_SmartAlbum));
 
             SetSubFolderQuery(UPnPUris.Videos_Album, (mediaLibrary1, source1) => GetAlbumFolders(mediaLibrary1, source1, AlbumType.VideoPhotoAlbum, UPnPUris.Videos_Album, MediaSupportType.Video));
-            SetGroupingQuery(UPnPUris.Videos_Album, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupFilesByAlbum(mediaLibrary1, source1, MediaSupportType.Video));
+            SetGroupingQuery(UPnPUris.Videos_Album, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupFilesByAlbum(mediaLibrary1, source1, MediaSupportType.Video));
 
             SetSubFolderQuery(UPnPUris.Videos_Folder, (mediaLibrary1, source1) => GetParentFolders(mediaLibrary1, source1, UPnPUris.Videos_Folder, MediaSupportType.Video));
-            SetGroupingQuery(UPnPUris.Videos_Folder, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupFilesByParentFolder(mediaLibrary1, source1, MediaSupportType.Video));
+            SetGroupingQuery(UPnPUris.Videos_Folder, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupFilesByParentFolder(mediaLibrary1, source1, MediaSupportType.Video));
         }
 
         private void InitializeSearchFoldersMovies()
@@ -221,12 +221,12 @@ namespace Elnolin.Plugins.DLNA.Data
             SetFilesFilterQuery(UPnPUris.Movies_LatelyReleased, (mediaLibrary1, source1) => FilterFilesByLatelyReleased(mediaLibrary1, source1, MediaSupportType.Movies, RecentlyType.LatelyReleased, DefaultRecentlyDays, DefaultRecentlyCount));
 
             SetSubFolderQuery(UPnPUris.Movies_Watchlist, (mediaLibrary1, source1) => GetMovieWatchlistFolders(mediaLibrary1, source1, UPnPUris.Movies_Watchlist));
-            SetGroupingQuery(UPnPUris.Movies_Watchlist, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupMovieFilesByWatchlist(mediaLibrary1, source1));
+            SetGroupingQuery(UPnPUris.Movies_Watchlist, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupMovieFilesByWatchlist(mediaLibrary1, source1));
 
             // Movies use their own parent-folder and grouping methods, not the shared
             // GetParentFolders and GroupFilesByParentFolder that music and video use.
             SetSubFolderQuery(UPnPUris.Movies_Folder, (mediaLibrary1, source1) => GetMovieParentFolders(mediaLibrary1, source1, UPnPUris.Movies_Folder, MediaSupportType.Movies));
-            SetGroupingQuery(UPnPUris.Movies_Folder, (Nero.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Nero.Framework.MediaLibrary.File> source1) => GroupMovieFilesByParentFolder(mediaLibrary1, source1, MediaSupportType.Movies));
+            SetGroupingQuery(UPnPUris.Movies_Folder, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupMovieFilesByParentFolder(mediaLibrary1, source1, MediaSupportType.Movies));
         }
 
         private const int MaxTemporaryItems = 100;

@@ -6,8 +6,8 @@ using MediaController.PlayTo;
 using NMCoFoundationLib;
 using NMMediaServerLib;
 using Elnolin.Plugins.DLNA.Helper;
-using Elnolin.Sdk.Properties;
-using Elnolin.Sdk.ViewModels;
+using Olymp.Sdk.Properties;
+using Olymp.Sdk.ViewModels;
 
 namespace Elnolin.Plugins.DLNA.Data
 {

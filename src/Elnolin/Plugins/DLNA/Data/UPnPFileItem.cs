@@ -14,26 +14,26 @@ namespace Elnolin.Plugins.DLNA.Data
     using System.Windows.Threading;
     using MediaController.PlayTo;
     using MediaController.PlayTo.DLNA;
-    using Nero.Framework.MediaLibrary.Helper;
-    using Nero.Framework.SmmBasics;
-    using Nero.Framework.SmmContracts;
-    using Nero.Library;
-    using Nero.Library.Helper;
-    using Nero.License;
-    using Nero.MediaLibrary;
+    using Ellemex.Framework.MediaLibrary.Helper;
+    using Ellemex.Framework.SmmBasics;
+    using Ellemex.Framework.SmmContracts;
+    using Ellemex.Library;
+    using Ellemex.Library.Helper;
+    using Ellemex.License;
+    using Ellemex.MediaLibrary;
     using NEE;
     using NMTTranscoderLib;
     using Elnolin.Plugins.DLNA.Helper;
     using Elnolin.Plugins.DLNA.Properties;
     using Elnolin.Plugins.DLNA.ViewModels;
-    using Elnolin.Sdk;
-    using Elnolin.Sdk.Dialogs;
-    using Elnolin.Sdk.Helper;
-    using Elnolin.Sdk.Interfaces;
-    using Elnolin.Sdk.Properties;
-    using Elnolin.Sdk.ViewModels;
-    using NeroLibrary = Nero.Framework.MediaLibrary;
-    using NMediaLibrary = Nero.Framework.SmmContracts.MediaLibrary;
+    using Olymp.Sdk;
+    using Olymp.Sdk.Dialogs;
+    using Olymp.Sdk.Helper;
+    using Olymp.Sdk.Interfaces;
+    using Olymp.Sdk.Properties;
+    using Olymp.Sdk.ViewModels;
+    using NeroLibrary = Ellemex.Framework.MediaLibrary;
+    using NMediaLibrary = Ellemex.Framework.SmmContracts.MediaLibrary;
 
     [SuppressMessage("Microsoft.Naming", "CA1709:IdentifiersShouldBeCasedCorrectly", MessageId = "Pn")]
     [SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "Pn")]
@@ -214,7 +214,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 PlaybackStopped(this, new EventArgs());
             }
 
-            IUPnPManager manager = Elnolin.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
+            IUPnPManager manager = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
             IPlayToDeviceItem playtoDeviceItem = PlayToModel.Instance.SelectedItem;
             if (manager != null && playtoDeviceItem != null && !playtoDeviceItem.IsAvailable)
             {
@@ -235,7 +235,7 @@ namespace Elnolin.Plugins.DLNA.Data
         {
             if (DLNAStreamHelper.IsUPnPShutdown)
             {
-                IUPnPManager manager = Elnolin.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
+                IUPnPManager manager = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
                 if (manager != null)
                 {
                     manager.UnregisterDevice(PlayToModel.Instance.UnavailableDeviceId.Trim(new char[] { '{', '}' }));
@@ -287,7 +287,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     }
                     else
                     {
-                        IUPnPManager manager = Elnolin.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
+                        IUPnPManager manager = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
                         IPlayToDeviceItem item = PlayToModel.Instance.SelectedItem;
                         if (manager != null && item != null && item.IsAvailable)
                         {
@@ -386,9 +386,9 @@ namespace Elnolin.Plugins.DLNA.Data
                     return iStream;
                 }
 
-                IMediaPath path = new Nero.Framework.SmmBasics.MediaPath(fileUri, false);
+                IMediaPath path = new Ellemex.Framework.SmmBasics.MediaPath(fileUri, false);
                 IThumbnailQuery query = new ThumbnailQuery(
-                    Nero.MediaLibrary.SmmComponents.PathMapper.GetObjectId(path), this.ModificationTime,
+                    Ellemex.MediaLibrary.SmmComponents.PathMapper.GetObjectId(path), this.ModificationTime,
                     ThumbnailSize.Large, GmdsUpdate.Lazy, ThumbnailExtraction.Exact);
                 System.IO.Stream stream = this.libraryAdapter.GlobalThumbnailProvider.GetThumbnailStream(query);
                 if (stream == null)
@@ -491,7 +491,7 @@ namespace Elnolin.Plugins.DLNA.Data
             {
                 MediaPath mediaPath = null;
                 mediaPath = new MediaPath(fileUri, false);
-                IObjectMetadata metadata = Nero.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, lastWriteTime, GmdsUpdate.Lazy);
+                IObjectMetadata metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, lastWriteTime, GmdsUpdate.Lazy);
 
                 if (metadata != null)
                 {
@@ -562,7 +562,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 currentApp.Dispatcher.BeginInvoke(new Action(
                                 () =>
                                 {
-                                    UXMessageBox.Show(Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Elnolin.Sdk.Resources.Strings.IDS_APP_TITLE);
+                                    UXMessageBox.Show(Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                                 }));
                             }
 
@@ -609,7 +609,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 currentApp.Dispatcher.BeginInvoke(new Action(
                                 () =>
                                 {
-                                    UXMessageBox.Show(Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Elnolin.Sdk.Resources.Strings.IDS_APP_TITLE);
+                                    UXMessageBox.Show(Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                                 }));
                             }
 
@@ -667,7 +667,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 else if (!fileName.IsNullOrEmpty() && fileName.Contains("ShutdownUPnP"))
                 {
                     // Unregist device
-                    IUPnPManager manager = Elnolin.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
+                    IUPnPManager manager = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
                     IPlayToDeviceItem playtoDeviceItem = PlayToModel.Instance.SelectedItem;
                     if (manager != null && playtoDeviceItem != null)
                     {
@@ -1155,7 +1155,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
                                     MediaPath mediaPath = null;
                                     mediaPath = new MediaPath(this.Uri, false);
-                                    IObjectMetadata metadata = Nero.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, lastWriteTime, GmdsUpdate.Lazy);
+                                    IObjectMetadata metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, lastWriteTime, GmdsUpdate.Lazy);
 
                                     if (metadata != null)
                                     {
@@ -1476,7 +1476,7 @@ namespace Elnolin.Plugins.DLNA.Data
         static private INeTimeline GetTimeline(int index, Uri uri)
         {
             INeTimeline timeline = null;
-            var timelineProvider = Elnolin.Sdk.CompositionHelper.Default.Container.GetExportedValueOrDefault<INeTimelineProvider>();
+            var timelineProvider = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValueOrDefault<INeTimelineProvider>();
             if (timelineProvider != null)
             {
                 timeline = timelineProvider.CreateTimelineForSlideshowEntity(uri, encodingProperties[index].Width, encodingProperties[index].Height, encodingProperties[index].Framerate);
@@ -2042,7 +2042,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         {
                             var requestedPropertyKeys = new IPropertyKey[] { PropertyKeyFactory.Create(PredefinedPropertyKey.Duration) };
 
-                            IObjectMetadata mp3Metadata = Nero.Framework.MediaLibrary.MediaLibrary.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, System.IO.File.GetLastWriteTimeUtc(fileUri.LocalPath), GmdsUpdate.None);
+                            IObjectMetadata mp3Metadata = Ellemex.Framework.MediaLibrary.MediaLibrary.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, System.IO.File.GetLastWriteTimeUtc(fileUri.LocalPath), GmdsUpdate.None);
                             if (mp3Metadata != null)
                             {
                                 double duration = mp3Metadata.GeneralMetadata.GetDouble(PropertyKeyFactory.Create(PredefinedPropertyKey.Duration));
@@ -2069,7 +2069,7 @@ namespace Elnolin.Plugins.DLNA.Data
             MediaPath mediaPath = null;
             try
             {
-                mediaPath = new Nero.Framework.SmmBasics.MediaPath(fileUri, false);
+                mediaPath = new Ellemex.Framework.SmmBasics.MediaPath(fileUri, false);
             }
             catch (Exception e)
             {
@@ -2078,7 +2078,7 @@ namespace Elnolin.Plugins.DLNA.Data
             }
 
             // Don't cache it in globalmetadata provider
-            metadata = Nero.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(
+            metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(
                 mediaPath, DLNAStreamHelper.GetMetadataPropertiesToExtract(),
                 System.IO.File.GetLastWriteTimeUtc(fileUri.LocalPath), GmdsUpdate.None);
 
@@ -2210,7 +2210,7 @@ namespace Elnolin.Plugins.DLNA.Data
             IObjectMetadata originalMetadata = this.GetOriginalMetadata(this.Uri);
 
             IObjectMetadata metadata = null;
-            metadata = Nero.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
+            metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
 
             metadata.GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.UpnpClass), this.UPnPMediaClass);
             metadata.GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.TitleSort), this.DisplayName);
@@ -2402,7 +2402,7 @@ namespace Elnolin.Plugins.DLNA.Data
             }
 
             IObjectMetadata metadata = null;
-            metadata = Nero.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
+            metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
 
             metadata.GeneralMetadata.SetDouble(PropertyKeyFactory.Create(PredefinedPropertyKey.Duration), durationSeconds);
             metadata.GeneralMetadata.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSample); // Important: A conforming device *must* support the header signaled bitrate
@@ -2757,7 +2757,7 @@ namespace Elnolin.Plugins.DLNA.Data
             int transcodedBitsPerSecond = (int)(transcodedBytesPerSecond * 8 / durationSeconds);
 
             IObjectMetadata metadata = null;
-            metadata = Nero.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
+            metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
             metadata.GeneralMetadata.SetDouble(PropertyKeyFactory.Create(PredefinedPropertyKey.Duration), durationSeconds);
             metadata.GeneralMetadata.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSecond); // Important: A conforming device *must* support the header signaled bitrate
             metadata.GeneralMetadata.SetInt64(PropertyKeyFactory.Create(PredefinedPropertyKey.FormatSize), transcodedBytesPerSecond);  // We must have a close approximation of the bitrate *for all data (header+payload)* based on the container format and content. +/- 5% is fine.

@@ -1,5 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using Nero.Framework.SmmBasics.Helper;
+using Ellemex.Framework.SmmBasics.Helper;
 
 namespace Elnolin.Plugins.DLNA.Helper
 {

@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Nero.Framework.MediaLibrary.Helper;
+using Ellemex.Framework.MediaLibrary.Helper;
 using NMMediaServerLib;
 
 namespace Elnolin.Plugins.DLNA.Helper

@@ -9,23 +9,20 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using ImageProcessLib;
-using Interop.NMMediaServer;
-using Nero.Framework.MediaLibrary;
-using Nero.Framework.MediaLibrary.Helper;
-using Nero.Framework.SmmBasics;
-using Nero.Framework.SmmContracts;
-using Nero.Library;
-using Nero.MediaLibrary;
-using Nero.MediaLibrary.SmmComponents;
-using Nero.Sdk.ViewModels;
+using NMMediaServerLib;
+using Ellemex.Framework.MediaLibrary;
+using Ellemex.Framework.MediaLibrary.Helper;
+using Ellemex.Framework.SmmBasics;
+using Ellemex.Framework.SmmContracts;
+using Ellemex.Library;
+using Ellemex.MediaLibrary;
+using Ellemex.MediaLibrary.SmmComponents;
 using Elnolin.Plugins.DLNA.Data;
-using Elnolin.Plugins.DLNA.Dialog;
-using Elnolin.Plugins.DLNA.Manager;
 using Elnolin.Plugins.DLNA.Resources;
 using Elnolin.Plugins.DLNA.ViewModels;
-using Elnolin.Sdk.Dialogs;
-using Elnolin.Sdk.Properties;
-using Elnolin.Sdk.ViewModels;
+using Olymp.Sdk.Dialogs;
+using Olymp.Sdk.Properties;
+using Olymp.Sdk.ViewModels;
 
 namespace Elnolin.Plugins.DLNA.Helper
 {
@@ -243,7 +240,7 @@ namespace Elnolin.Plugins.DLNA.Helper
         {
             bool isHLS = false;
 
-            if (Elnolin.Sdk.Properties.CommonSettings.Instance.IsHLS && IsMobileReceiver(deviceType))
+            if (Olymp.Sdk.Properties.CommonSettings.Instance.IsHLS && IsMobileReceiver(deviceType))
             {
                 if (IsIOSReceiver(deviceType))
                 {
@@ -268,7 +265,7 @@ namespace Elnolin.Plugins.DLNA.Helper
         /// Decides transcoding by MIME substring. Only the iOSPlayer device type can ever return
         /// true. An empty or null MIME type always gives false.
         /// </summary>
-        public static bool IsNeedTranscode(DLNADeviceType deviceType, IObjectMetadata metadata, Nero.Framework.SmmContracts.MediaLibrary.MediaKind mediaKindType)
+        public static bool IsNeedTranscode(DLNADeviceType deviceType, IObjectMetadata metadata, Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind mediaKindType)
         {
             bool needTranscode = false;
 
@@ -279,7 +276,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
             switch (mediaKindType)
             {
-                case Nero.Framework.SmmContracts.MediaLibrary.MediaKind.Picture:
+                case Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind.Picture:
                     // Pictures other than JPEG or PNG need converting for this player.
                     if (!strMime.IsNullOrEmpty() && deviceType == DLNADeviceType.iOSPlayer)
                     {
@@ -291,7 +288,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                         }
                     }
                     break;
-                case Nero.Framework.SmmContracts.MediaLibrary.MediaKind.Movie:
+                case Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind.Movie:
                     if (!strMime.IsNullOrEmpty() && deviceType == DLNADeviceType.iOSPlayer)
                     {
                         // Video is accepted as is only for MP4 and QuickTime types.
@@ -303,7 +300,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                         }
                     }
                     break;
-                case Nero.Framework.SmmContracts.MediaLibrary.MediaKind.Music:
+                case Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind.Music:
                     if (!strMime.IsNullOrEmpty() && deviceType == DLNADeviceType.iOSPlayer)
                     {
                         // Audio is accepted as is only for MP3.
@@ -658,7 +655,7 @@ namespace Elnolin.Plugins.DLNA.Helper
         /// </summary>
         private static INMImageOperation Rotation(int rotation)
         {
-            INMImageOperationRotateFlip rotate = (INMImageOperationRotateFlip)Nero.Library.ImageEditOperation.OperationFactory.CreateOperation("Image.Operation.Rotate.Flip.{2A33412F-2989-43e5-BA1A-BE26DD8CB621}");
+            INMImageOperationRotateFlip rotate = (INMImageOperationRotateFlip)Ellemex.Library.ImageEditOperation.OperationFactory.CreateOperation("Image.Operation.Rotate.Flip.{2A33412F-2989-43e5-BA1A-BE26DD8CB621}");
             if (rotation == 90)
                 rotate.RotateDegree = Math.PI * 1.5;
             else if (rotation == 180)
@@ -1044,14 +1041,14 @@ namespace Elnolin.Plugins.DLNA.Helper
         [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "fileKey")]
         public static IStream GetEpisodePoster(Int64 fileKey)
         {
-            Nero.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
+            Ellemex.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
                 mediaLibrary.Entities.MovieAndTVShowFile.Join(
                    mediaLibrary.Entities.MovieAndTVShow, mf => mf.FKMovieAndTVShow, m => m.PKMovieAndTVShow, (mf, m) => new { mf, m })
                        .Where(h => h.mf.FKFile == fileKey).Select(h => h.m).FirstOrDefault(), DispatcherPriority.Normal);
 
             if (tvshow == null) return null;
 
-            Nero.Framework.MediaLibrary.MovieAndTVShowFile tvshowFile = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
+            Ellemex.Framework.MediaLibrary.MovieAndTVShowFile tvshowFile = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
                 mediaLibrary.Entities.MovieAndTVShowFile.Where(file => file.FKFile == fileKey).FirstOrDefault(), DispatcherPriority.Normal);
 
             if (tvshowFile == null) return null;
@@ -1082,7 +1079,7 @@ namespace Elnolin.Plugins.DLNA.Helper
         {
             IStream posterStream = null;
 
-            Nero.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary => (from m in mediaLibrary.Entities.MovieAndTVShow where m.PKMovieAndTVShow == key select m).FirstOrDefault(),
+            Ellemex.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary => (from m in mediaLibrary.Entities.MovieAndTVShow where m.PKMovieAndTVShow == key select m).FirstOrDefault(),
             DispatcherPriority.Normal);
 
             if (tvshow == null) return null;
@@ -1140,13 +1137,13 @@ namespace Elnolin.Plugins.DLNA.Helper
 
         public static IStream GetSeasonPoster(Int64 key, String season)
         {
-            Nero.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary => (from m in mediaLibrary.Entities.MovieAndTVShow where m.PKMovieAndTVShow == key select m).FirstOrDefault(),
+            Ellemex.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary => (from m in mediaLibrary.Entities.MovieAndTVShow where m.PKMovieAndTVShow == key select m).FirstOrDefault(),
             DispatcherPriority.Normal);
 
             if (tvshow == null) return null;
 
             // An empty season name picks the first season row of the show.
-            Nero.Framework.MediaLibrary.TVShowSeason tvshowSeason = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
+            Ellemex.Framework.MediaLibrary.TVShowSeason tvshowSeason = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
                 (season.IsNullOrEmpty()) ?
                     (from item in mediaLibrary.Entities.TVShowSeason where item.FKMovieAndTVShow == key select item).FirstOrDefault() :
                     (from item in mediaLibrary.Entities.TVShowSeason where item.FKMovieAndTVShow == key where item.Season == season select item).FirstOrDefault()
@@ -1266,7 +1263,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
         public static IStream GetMoviePoster(Int64 fileKey)
         {
-            Nero.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
+            Ellemex.Framework.MediaLibrary.MovieAndTVShow tvshow = MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
             mediaLibrary.Entities.MovieAndTVShowFile.Join(
                mediaLibrary.Entities.MovieAndTVShow, mf => mf.FKMovieAndTVShow, m => m.PKMovieAndTVShow, (mf, m) => new { mf, m })
                    .Where(h => h.mf.FKFile == fileKey).Select(h => h.m).FirstOrDefault(),

@@ -6,9 +6,9 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using Elnolin.Plugins.DLNA.Resources;
 using Elnolin.Plugins.DLNA.ViewModels;
-using Elnolin.Sdk.Attributes;
-using Elnolin.Sdk.Dialogs;
-using Elnolin.Sdk.ViewModels;
+using Olymp.Sdk.Attributes;
+using Olymp.Sdk.Dialogs;
+using Olymp.Sdk.ViewModels;
 
 namespace Elnolin.Plugins.DLNA.OptionTabs
 {

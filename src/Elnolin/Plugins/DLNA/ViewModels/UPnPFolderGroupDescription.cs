@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.ComponentModel;
 using System.Globalization;
-using Nero.MediaLibrary;
+using Ellemex.MediaLibrary;
 
 namespace Elnolin.Plugins.DLNA.ViewModels
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using Nero.Library;
+using Ellemex.Library;
 
 namespace Elnolin.Plugins.DLNA.ViewModels
 {
@@ -48,7 +48,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
             try
             {
                 string dirPath = Path.GetDirectoryName(fileUri.AbsoluteUri).Replace(@"upnp:\", @"upnp:\\");
-                var dir = Nero.Framework.SmmBasics.UriAccessFactory.OpenUriAs<NMDataServicesLib.INMDSDirectory>(new Uri((dirPath + Path.AltDirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)));
+                var dir = Ellemex.Framework.SmmBasics.UriAccessFactory.OpenUriAs<NMDataServicesLib.INMDSDirectory>(new Uri((dirPath + Path.AltDirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)));
                 if (dir != null)
                 {
                     path = dir.GetDisplayNameForId(null, 0);

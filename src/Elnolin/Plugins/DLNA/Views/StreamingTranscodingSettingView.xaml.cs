@@ -1,7 +1,7 @@
 using System.ComponentModel.Composition;
 using System.Windows.Controls;
 using System.Windows;
-using Nero.Library.Extensions;
+using Ellemex.Library.Extensions;
 using Elnolin.Plugins.DLNA.ViewModels;
 using Olymp.Sdk.Interfaces;
 
