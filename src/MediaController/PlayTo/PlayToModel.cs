@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+
+namespace MediaController.PlayTo
+{
+    /// <summary>
+    /// The devices of all registered play-to plug-ins, kept in step with the registry, and the one
+    /// the user plays to.
+    /// </summary>
+    public sealed class PlayToModel : INotifyPropertyChanged
+    {
+        private static readonly PlayToModel instance = new PlayToModel();
+
+        private readonly object guard = new object();
+        private IPlayToPluginRegistry registry;
+        private List<PlayToDeviceItem> items = new List<PlayToDeviceItem>();
+
+        private PlayToModel()
+        {
+            SelectedIndex = -1;
+            UnavailableDeviceId = string.Empty;
+            CurrentPlayingDeviceId = string.Empty;
+        }
+
+        public static PlayToModel Instance
+        {
+            get { return instance; }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public IEnumerable<PlayToDeviceItem> Items
+        {
+            get
+            {
+                lock (guard)
+                {
+                    return items.ToList();
+                }
+            }
+        }
+
+        public int SelectedIndex { get; set; }
+
+        public IPlayToDeviceItem SelectedItem
+        {
+            get
+            {
+                lock (guard)
+                {
+                    return SelectedIndex >= 0 && SelectedIndex < items.Count ? items[SelectedIndex] : null;
+                }
+            }
+        }
+
+        public string UnavailableDeviceId { get; set; }
+
+        public string CurrentPlayingDeviceId { get; set; }
+
+        public void SetPluginRegistry(IPlayToPluginRegistry pluginRegistry)
+        {
+            RemoveRegistry();
+            lock (guard)
+            {
+                registry = pluginRegistry;
+                registry.PluginsChanged += RegistryChanged;
+                registry.DevicesChanged += RegistryChanged;
+            }
+            RegistryChanged(pluginRegistry, EventArgs.Empty);
+        }
+
+        public void RemoveRegistry()
+        {
+            lock (guard)
+            {
+                if (registry == null)
+                {
+                    return;
+                }
+                registry.PluginsChanged -= RegistryChanged;
+                registry.DevicesChanged -= RegistryChanged;
+                registry = null;
+                items = new List<PlayToDeviceItem>();
+            }
+            OnPropertyChanged("Items");
+        }
+
+        private void RegistryChanged(object sender, EventArgs e)
+        {
+            lock (guard)
+            {
+                if (registry == null)
+                {
+                    return;
+                }
+                items = registry.EnumPlugins().SelectMany(plugin => plugin.EnumDevices()).Select(device => new PlayToDeviceItem(device)).ToList();
+            }
+            OnPropertyChanged("Items");
+        }
+
+        private void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}
