@@ -112,12 +112,12 @@ namespace MediaController.PlayTo.DLNA
                 catch (Exception)
                 {
                 }
-                Marshal.ReleaseComObject(m_eventSubscription);
+                if (Marshal.IsComObject(m_eventSubscription)) Marshal.ReleaseComObject(m_eventSubscription);
                 m_eventSubscription = null;
             }
             if (m_eventQueue != null)
             {
-                Marshal.ReleaseComObject(m_eventQueue);
+                if (Marshal.IsComObject(m_eventQueue)) Marshal.ReleaseComObject(m_eventQueue);
                 m_eventQueue = null;
             }
             m_mediaServer = null;
@@ -263,7 +263,7 @@ namespace MediaController.PlayTo.DLNA
             // FirstOrDefault has already run the query, so the list can be released here.
             if (deviceList != null)
             {
-                Marshal.ReleaseComObject(deviceList);
+                if (Marshal.IsComObject(deviceList)) Marshal.ReleaseComObject(deviceList);
                 deviceList = null;
             }
             return device;

@@ -78,7 +78,7 @@ namespace MediaController.PlayTo.DLNA
             {
                 // Also runs from the finalizer, so the COM reference is released even when Dispose
                 // is never called.
-                Marshal.ReleaseComObject(m_clientDevice);
+                if (Marshal.IsComObject(m_clientDevice)) Marshal.ReleaseComObject(m_clientDevice);
                 m_clientDevice = null;
             }
             m_dataProvider = null;
@@ -297,7 +297,7 @@ namespace MediaController.PlayTo.DLNA
                         if (mediaController != null)
                         {
                             // Released whether or not parsing succeeded.
-                            Marshal.ReleaseComObject(mediaController);
+                            if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                             mediaController = null;
                         }
                     }

@@ -214,7 +214,7 @@ namespace MediaController.PlayTo.DLNA
             INMUPnPLastChangeParserFactory lastChangeParserFactory = new NMUPnPLastChangeParserFactoryClass() as INMUPnPLastChangeParserFactory;
             m_lastChangeParserAVTransport = lastChangeParserFactory.CreateParser(UPNP_LASTCHANGE_PARSER_TYPE.NMUPNP_AVTRANSPORT_LAST_CHANGE_PARSER);
             m_lastChangeParserRenderingControl = lastChangeParserFactory.CreateParser(UPNP_LASTCHANGE_PARSER_TYPE.NMUPNP_RENDERINGCONTROL_LAST_CHANGE_PARSER);
-            Marshal.ReleaseComObject(lastChangeParserFactory);
+            if (Marshal.IsComObject(lastChangeParserFactory)) Marshal.ReleaseComObject(lastChangeParserFactory);
 
             ErrorHappened += self_ErrorHappened;
 
@@ -302,12 +302,12 @@ namespace MediaController.PlayTo.DLNA
 
             if (m_lastChangeParserAVTransport != null)
             {
-                Marshal.ReleaseComObject(m_lastChangeParserAVTransport);
+                if (Marshal.IsComObject(m_lastChangeParserAVTransport)) Marshal.ReleaseComObject(m_lastChangeParserAVTransport);
                 m_lastChangeParserAVTransport = null;
             }
             if (m_lastChangeParserRenderingControl != null)
             {
-                Marshal.ReleaseComObject(m_lastChangeParserRenderingControl);
+                if (Marshal.IsComObject(m_lastChangeParserRenderingControl)) Marshal.ReleaseComObject(m_lastChangeParserRenderingControl);
                 m_lastChangeParserRenderingControl = null;
             }
             if (m_avTransport != null)
@@ -322,12 +322,12 @@ namespace MediaController.PlayTo.DLNA
                 catch (Exception)
                 {
                 }
-                Marshal.ReleaseComObject(m_avTransport);
+                if (Marshal.IsComObject(m_avTransport)) Marshal.ReleaseComObject(m_avTransport);
                 m_avTransport = null;
             }
             if (m_renderingControl != null)
             {
-                Marshal.ReleaseComObject(m_renderingControl);
+                if (Marshal.IsComObject(m_renderingControl)) Marshal.ReleaseComObject(m_renderingControl);
                 m_renderingControl = null;
             }
             if (m_playlistManager != null)
@@ -344,7 +344,7 @@ namespace MediaController.PlayTo.DLNA
                 catch (Exception)
                 {
                 }
-                Marshal.ReleaseComObject(m_eventSubscriptionAVTransport);
+                if (Marshal.IsComObject(m_eventSubscriptionAVTransport)) Marshal.ReleaseComObject(m_eventSubscriptionAVTransport);
                 m_eventSubscriptionAVTransport = null;
             }
             if (m_eventSubscriptionRenderingControl != null)
@@ -356,7 +356,7 @@ namespace MediaController.PlayTo.DLNA
                 catch (Exception)
                 {
                 }
-                Marshal.ReleaseComObject(m_eventSubscriptionRenderingControl);
+                if (Marshal.IsComObject(m_eventSubscriptionRenderingControl)) Marshal.ReleaseComObject(m_eventSubscriptionRenderingControl);
                 m_eventSubscriptionRenderingControl = null;
             }
             if (patentActivationThread != null)
@@ -425,7 +425,7 @@ namespace MediaController.PlayTo.DLNA
             {
                 if (mediaController != null)
                 {
-                    Marshal.ReleaseComObject(mediaController);
+                    if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                     mediaController = null;
                 }
             }
@@ -961,7 +961,7 @@ namespace MediaController.PlayTo.DLNA
 
             if (configuration != null)
             {
-                Marshal.ReleaseComObject(configuration);
+                if (Marshal.IsComObject(configuration)) Marshal.ReleaseComObject(configuration);
                 configuration = null;
             }
 
@@ -999,7 +999,7 @@ namespace MediaController.PlayTo.DLNA
                 }
                 if (renderingConfiguration != null)
                 {
-                    Marshal.ReleaseComObject(renderingConfiguration);
+                    if (Marshal.IsComObject(renderingConfiguration)) Marshal.ReleaseComObject(renderingConfiguration);
                     renderingConfiguration = null;
                 }
             }
@@ -2519,27 +2519,27 @@ namespace MediaController.PlayTo.DLNA
             {
                 if (mediaController != null)
                 {
-                    Marshal.ReleaseComObject(mediaController);
+                    if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                     mediaController = null;
                 }
                 if (playlistEditor != null)
                 {
-                    Marshal.ReleaseComObject(playlistEditor);
+                    if (Marshal.IsComObject(playlistEditor)) Marshal.ReleaseComObject(playlistEditor);
                     playlistEditor = null;
                 }
                 if (didlObjectFactory != null)
                 {
-                    Marshal.ReleaseComObject(didlObjectFactory);
+                    if (Marshal.IsComObject(didlObjectFactory)) Marshal.ReleaseComObject(didlObjectFactory);
                     didlObjectFactory = null;
                 }
                 if (item != null)
                 {
-                    Marshal.ReleaseComObject(item);
+                    if (Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
                     item = null;
                 }
                 if (didlObjectResource != null)
                 {
-                    Marshal.ReleaseComObject(didlObjectResource);
+                    if (Marshal.IsComObject(didlObjectResource)) Marshal.ReleaseComObject(didlObjectResource);
                     didlObjectResource = null;
                 }
             }

@@ -449,10 +449,10 @@ namespace MediaController.PlayTo.DLNA {
                 // The editor and controller are released on every path, including the early return
                 // and a rethrow.
                 if(null != playlistEditor) { 
-                    Marshal.ReleaseComObject(playlistEditor);
+                    if (Marshal.IsComObject(playlistEditor)) Marshal.ReleaseComObject(playlistEditor);
                 }
                 if(null != mediaController) { 
-                    Marshal.ReleaseComObject(mediaController);
+                    if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                 }
             }
             return retVal;
@@ -575,15 +575,15 @@ namespace MediaController.PlayTo.DLNA {
                 System.Diagnostics.Trace.Fail("DLNAI:" + ex.ToString());
             }finally { 
                 if(null != didlObjFactory) {
-                    Marshal.ReleaseComObject(didlObjFactory);
+                    if (Marshal.IsComObject(didlObjFactory)) Marshal.ReleaseComObject(didlObjFactory);
                     didlObjFactory = null;
                 }
                 if(null != didlObj) {
-                    Marshal.ReleaseComObject(didlObj);
+                    if (Marshal.IsComObject(didlObj)) Marshal.ReleaseComObject(didlObj);
                     didlObj = null;
                 }
                 if(null != bestResource) {
-                    Marshal.ReleaseComObject(bestResource);
+                    if (Marshal.IsComObject(bestResource)) Marshal.ReleaseComObject(bestResource);
                     bestResource = null;
                 }
             }

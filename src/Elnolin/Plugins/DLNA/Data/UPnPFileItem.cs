@@ -1545,13 +1545,13 @@ namespace Elnolin.Plugins.DLNA.Data
 
                     stream = wrapperFactory.CreateStreamFromTranscoderSession(outStream, stats, rttanscoderSession);
 
-                    Marshal.ReleaseComObject(outStream);
-                    Marshal.ReleaseComObject(stats);
-                    Marshal.ReleaseComObject(rttanscoderSession);
-                    Marshal.ReleaseComObject(wrapperFactory);
-                    Marshal.ReleaseComObject(transcodeprocess);
-                    Marshal.ReleaseComObject(timelineobjcetInfo);
-                    Marshal.ReleaseComObject(prepareProcessFactory);
+                    if (Marshal.IsComObject(outStream)) Marshal.ReleaseComObject(outStream);
+                    if (Marshal.IsComObject(stats)) Marshal.ReleaseComObject(stats);
+                    if (Marshal.IsComObject(rttanscoderSession)) Marshal.ReleaseComObject(rttanscoderSession);
+                    if (Marshal.IsComObject(wrapperFactory)) Marshal.ReleaseComObject(wrapperFactory);
+                    if (Marshal.IsComObject(transcodeprocess)) Marshal.ReleaseComObject(transcodeprocess);
+                    if (Marshal.IsComObject(timelineobjcetInfo)) Marshal.ReleaseComObject(timelineobjcetInfo);
+                    if (Marshal.IsComObject(prepareProcessFactory)) Marshal.ReleaseComObject(prepareProcessFactory);
                 }
             }
 
@@ -1664,7 +1664,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 tsMux.SetTTSMode(true);
                             }
 
-                            Marshal.ReleaseComObject(tsMux);
+                            if (Marshal.IsComObject(tsMux)) Marshal.ReleaseComObject(tsMux);
                         }
                     }
 
@@ -1672,10 +1672,10 @@ namespace Elnolin.Plugins.DLNA.Data
                     var objcetInfo = prepareProcessFactory.PrepareTimelineObject(timeline, "Effect\\Effects", realTimeProfile);
                     profile = prepareProcessFactory.CreateValidProfileFromProfile(objcetInfo, realTimeProfile) as NMTTranscoderLib.INMTranscoderProfileRealTime;
 
-                    Marshal.ReleaseComObject(objcetInfo);
-                    Marshal.ReleaseComObject(prepareProcessFactory);
-                    Marshal.ReleaseComObject(realTimeProfile);
-                    Marshal.ReleaseComObject(profileFactory);
+                    if (Marshal.IsComObject(objcetInfo)) Marshal.ReleaseComObject(objcetInfo);
+                    if (Marshal.IsComObject(prepareProcessFactory)) Marshal.ReleaseComObject(prepareProcessFactory);
+                    if (Marshal.IsComObject(realTimeProfile)) Marshal.ReleaseComObject(realTimeProfile);
+                    if (Marshal.IsComObject(profileFactory)) Marshal.ReleaseComObject(profileFactory);
                 }
             }
             catch (Exception e)
@@ -2969,8 +2969,8 @@ namespace Elnolin.Plugins.DLNA.Data
 
                 dlnaAudioStream = GetTranscodedStreamForProfile(profile, sourceUri, metadata);
 
-                Marshal.ReleaseComObject(profile);
-                Marshal.ReleaseComObject(profileFactory);
+                if (Marshal.IsComObject(profile)) Marshal.ReleaseComObject(profile);
+                if (Marshal.IsComObject(profileFactory)) Marshal.ReleaseComObject(profileFactory);
             }
             catch (Exception e)
             {
@@ -3167,15 +3167,15 @@ namespace Elnolin.Plugins.DLNA.Data
                             tsMux.SetTTSMode(true);
                         }
 
-                        Marshal.ReleaseComObject(tsMux);
+                        if (Marshal.IsComObject(tsMux)) Marshal.ReleaseComObject(tsMux);
                     }
                 }
 
                 dlnaVideoStream = GetTranscodedStreamForProfile(profile, sourceUri, metadata);
 
-                Marshal.ReleaseComObject(videoEx);
-                Marshal.ReleaseComObject(profile);
-                Marshal.ReleaseComObject(profileFactory);
+                if (Marshal.IsComObject(videoEx)) Marshal.ReleaseComObject(videoEx);
+                if (Marshal.IsComObject(profile)) Marshal.ReleaseComObject(profile);
+                if (Marshal.IsComObject(profileFactory)) Marshal.ReleaseComObject(profileFactory);
             }
             catch (Exception e)
             {

@@ -117,7 +117,7 @@ namespace Elnolin.Plugins.DLNA.Data
             m_creationDate = DateTime.UtcNow;
             m_modificationDate = DateTime.UtcNow;
 
-            Marshal.ReleaseComObject(tlParser);
+            if (Marshal.IsComObject(tlParser)) Marshal.ReleaseComObject(tlParser);
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                     tsMux.SetTTSMode(true);
                                 }
 
-                                Marshal.ReleaseComObject(tsMux);
+                                if (Marshal.IsComObject(tsMux)) Marshal.ReleaseComObject(tsMux);
                             }
                         }
                         var registry = new NMRTTTranscoderRegistryClass();
@@ -356,10 +356,10 @@ namespace Elnolin.Plugins.DLNA.Data
                         var info = registry.PrepareTimelineObject(timeline, "Effect\\Effects", profile);
                         m_profiles[index] = registry.CreateValidProfileFromProfile(info, profile) as INMTranscoderProfileRealTime;
 
-                        Marshal.ReleaseComObject(info);
-                        Marshal.ReleaseComObject(registry);
-                        Marshal.ReleaseComObject(profile);
-                        Marshal.ReleaseComObject(profileFact);
+                        if (Marshal.IsComObject(info)) Marshal.ReleaseComObject(info);
+                        if (Marshal.IsComObject(registry)) Marshal.ReleaseComObject(registry);
+                        if (Marshal.IsComObject(profile)) Marshal.ReleaseComObject(profile);
+                        if (Marshal.IsComObject(profileFact)) Marshal.ReleaseComObject(profileFact);
                     }
                 }
                 catch (Exception ex)
@@ -442,13 +442,13 @@ namespace Elnolin.Plugins.DLNA.Data
 
                     stream = factory.CreateStreamFromTranscoderSession(outStream, transStats, session);
 
-                    Marshal.ReleaseComObject(outStream);
-                    Marshal.ReleaseComObject(transStats);
-                    Marshal.ReleaseComObject(session);
-                    Marshal.ReleaseComObject(factory);
-                    Marshal.ReleaseComObject(starter);
-                    Marshal.ReleaseComObject(info);
-                    Marshal.ReleaseComObject(registry);
+                    if (Marshal.IsComObject(outStream)) Marshal.ReleaseComObject(outStream);
+                    if (Marshal.IsComObject(transStats)) Marshal.ReleaseComObject(transStats);
+                    if (Marshal.IsComObject(session)) Marshal.ReleaseComObject(session);
+                    if (Marshal.IsComObject(factory)) Marshal.ReleaseComObject(factory);
+                    if (Marshal.IsComObject(starter)) Marshal.ReleaseComObject(starter);
+                    if (Marshal.IsComObject(info)) Marshal.ReleaseComObject(info);
+                    if (Marshal.IsComObject(registry)) Marshal.ReleaseComObject(registry);
                 }
             }
 
@@ -966,7 +966,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     foreach (var timeline in m_timelines)
                     {
                         if (timeline != null)
-                            Marshal.ReleaseComObject(timeline);
+                            if (Marshal.IsComObject(timeline)) Marshal.ReleaseComObject(timeline);
                     }
                 }
                 if (m_profiles != null)
@@ -974,7 +974,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     foreach (var profile in m_profiles)
                     {
                         if (profile != null)
-                            Marshal.ReleaseComObject(profile);
+                            if (Marshal.IsComObject(profile)) Marshal.ReleaseComObject(profile);
                     }
                 }
 

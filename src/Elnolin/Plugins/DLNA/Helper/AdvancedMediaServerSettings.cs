@@ -105,7 +105,7 @@ namespace Elnolin.Plugins.DLNA.Helper
             var accessor = server.GetServerSettingsAccessor();
             LoadFromSettingsAccessor(accessor);
             LoadDeviceSettingsFromServer(server);
-            Marshal.ReleaseComObject(accessor);
+            if (Marshal.IsComObject(accessor)) Marshal.ReleaseComObject(accessor);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace Elnolin.Plugins.DLNA.Helper
             SaveSettingsToSettingsAccessor(accessor);
             SaveDeviceSettingsToServer(server);
             server.ApplySettings();
-            Marshal.ReleaseComObject(accessor);
+            if (Marshal.IsComObject(accessor)) Marshal.ReleaseComObject(accessor);
         }
 
         #endregion Internal Methods
@@ -189,13 +189,13 @@ namespace Elnolin.Plugins.DLNA.Helper
                     settingsList.AddRange(settings);
 
                     if (deviceList != null)
-                        Marshal.ReleaseComObject(deviceList);
+                        if (Marshal.IsComObject(deviceList)) Marshal.ReleaseComObject(deviceList);
                 }
             }
             finally
             {
                 if (accessControlList != null)
-                    Marshal.ReleaseComObject(accessControlList);
+                    if (Marshal.IsComObject(accessControlList)) Marshal.ReleaseComObject(accessControlList);
             }
 
             return settingsList;
@@ -273,7 +273,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                             }
                             finally
                             {
-                                Marshal.ReleaseComObject(accessControlList);
+                                if (Marshal.IsComObject(accessControlList)) Marshal.ReleaseComObject(accessControlList);
                                 accessControlList = null;
                             }
                         }
@@ -288,7 +288,7 @@ namespace Elnolin.Plugins.DLNA.Helper
             {
                 if (clientDeviceList != null)
                 {
-                    Marshal.ReleaseComObject(clientDeviceList);
+                    if (Marshal.IsComObject(clientDeviceList)) Marshal.ReleaseComObject(clientDeviceList);
                     clientDeviceList = null;
                 }
             }

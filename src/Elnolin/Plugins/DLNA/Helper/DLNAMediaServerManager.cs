@@ -239,7 +239,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                         INMMSInitApplication initApplication = new NMMSInitApplicationClass();
                         this.m_mediaServerApplication = initApplication.InitApplication(this, this.m_eventQueue, null);
-                        Marshal.ReleaseComObject(initApplication);
+                        if (Marshal.IsComObject(initApplication)) Marshal.ReleaseComObject(initApplication);
 
                         this.m_upnpDataProvider.ContainerChangedEventHandler += this.upnpDataProvider_ContainerChangedEventHandler;
                         // Connect receives a COM wrapper around the data provider plus this
@@ -327,7 +327,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                 // does nothing for parts already gone.
                 if (this.m_mediaServer != null)
                 {
-                    Marshal.ReleaseComObject(this.m_mediaServer);
+                    if (Marshal.IsComObject(this.m_mediaServer)) Marshal.ReleaseComObject(this.m_mediaServer);
                     this.m_mediaServer = null;
                 }
 
@@ -340,7 +340,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                 if (this.m_mediaServerApplication != null)
                 {
-                    Marshal.ReleaseComObject(this.m_mediaServerApplication);
+                    if (Marshal.IsComObject(this.m_mediaServerApplication)) Marshal.ReleaseComObject(this.m_mediaServerApplication);
                     this.m_mediaServerApplication = null;
                 }
 
@@ -359,7 +359,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                     {
                         MHStackTrace.Instance.Trace(ex);
                     }
-                    Marshal.ReleaseComObject(this.m_eventSubscription);
+                    if (Marshal.IsComObject(this.m_eventSubscription)) Marshal.ReleaseComObject(this.m_eventSubscription);
                     this.m_eventSubscription = null;
                 }
             }
@@ -451,13 +451,13 @@ namespace Elnolin.Plugins.DLNA.Helper
                 // references are dropped even when the lookup throws.
                 if (targetDevice != null)
                 {
-                    Marshal.ReleaseComObject(targetDevice);
+                    if (Marshal.IsComObject(targetDevice)) Marshal.ReleaseComObject(targetDevice);
                     targetDevice = null;
                 }
 
                 if (deviceList != null)
                 {
-                    Marshal.ReleaseComObject(deviceList);
+                    if (Marshal.IsComObject(deviceList)) Marshal.ReleaseComObject(deviceList);
                     deviceList = null;
                 }
             }
@@ -525,19 +525,19 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                 if (mediaController != null)
                 {
-                    Marshal.ReleaseComObject(mediaController);
+                    if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                     mediaController = null;
                 }
 
                 if (targetDevice != null)
                 {
-                    Marshal.ReleaseComObject(targetDevice);
+                    if (Marshal.IsComObject(targetDevice)) Marshal.ReleaseComObject(targetDevice);
                     targetDevice = null;
                 }
 
                 if (deviceList != null)
                 {
-                    Marshal.ReleaseComObject(deviceList);
+                    if (Marshal.IsComObject(deviceList)) Marshal.ReleaseComObject(deviceList);
                     deviceList = null;
                 }
             }
@@ -808,19 +808,19 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                 if (mediaController != null)
                 {
-                    Marshal.ReleaseComObject(mediaController);
+                    if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                     mediaController = null;
                 }
 
                 if (targetDevice != null)
                 {
-                    Marshal.ReleaseComObject(targetDevice);
+                    if (Marshal.IsComObject(targetDevice)) Marshal.ReleaseComObject(targetDevice);
                     targetDevice = null;
                 }
 
                 if (deviceList != null)
                 {
-                    Marshal.ReleaseComObject(deviceList);
+                    if (Marshal.IsComObject(deviceList)) Marshal.ReleaseComObject(deviceList);
                     deviceList = null;
                 }
             }
@@ -950,13 +950,13 @@ namespace Elnolin.Plugins.DLNA.Helper
 
             if (this.m_mediaServer != null)
             {
-                Marshal.ReleaseComObject(this.m_mediaServer);
+                if (Marshal.IsComObject(this.m_mediaServer)) Marshal.ReleaseComObject(this.m_mediaServer);
                 this.m_mediaServer = null;
             }
 
             if (this.m_mediaServerApplication != null)
             {
-                Marshal.ReleaseComObject(this.m_mediaServerApplication);
+                if (Marshal.IsComObject(this.m_mediaServerApplication)) Marshal.ReleaseComObject(this.m_mediaServerApplication);
                 this.m_mediaServerApplication = null;
             }
 
@@ -970,13 +970,13 @@ namespace Elnolin.Plugins.DLNA.Helper
                 {
                     MHStackTrace.Instance.Trace(ex);
                 }
-                Marshal.ReleaseComObject(this.m_eventSubscription);
+                if (Marshal.IsComObject(this.m_eventSubscription)) Marshal.ReleaseComObject(this.m_eventSubscription);
                 this.m_eventSubscription = null;
             }
 
             if (this.m_eventQueue != null)
             {
-                Marshal.ReleaseComObject(this.m_eventQueue);
+                if (Marshal.IsComObject(this.m_eventQueue)) Marshal.ReleaseComObject(this.m_eventQueue);
                 this.m_eventQueue = null;
             }
             
@@ -1037,7 +1037,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                         // created by the former)
                         NMMSInitApplicationInProcClass iApp = new NMMSInitApplicationInProcClass();
                         mediaServerApplication = ((INMMSInitApplication)iApp).InitApplication(null, null, null);
-                        Marshal.ReleaseComObject(iApp);
+                        if (Marshal.IsComObject(iApp)) Marshal.ReleaseComObject(iApp);
 
                         // So, in this case, where the host app is "simulated", this empty init app actually only  
                         // will return the stock in-proc instance of the INMMSApplication, and thus we do the 
@@ -1063,13 +1063,13 @@ namespace Elnolin.Plugins.DLNA.Helper
                     //If in proc media server is created, release it.
                     if (releaseRequired && (mediaServer != null))
                     {
-                        Marshal.ReleaseComObject(mediaServer);
+                        if (Marshal.IsComObject(mediaServer)) Marshal.ReleaseComObject(mediaServer);
                         mediaServer = null;
                     }
 
                     if (mediaServerApplication != null)
                     {
-                        Marshal.ReleaseComObject(mediaServerApplication);
+                        if (Marshal.IsComObject(mediaServerApplication)) Marshal.ReleaseComObject(mediaServerApplication);
                         mediaServerApplication = null;
                     }
                 }

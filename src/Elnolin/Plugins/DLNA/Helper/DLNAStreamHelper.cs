@@ -637,13 +637,13 @@ namespace Elnolin.Plugins.DLNA.Helper
             {
                 // COM objects are released in reverse order of creation, whether or not the export
                 // succeeded.
-                if (option != null) Marshal.ReleaseComObject(option);
-                if (opList != null) Marshal.ReleaseComObject(opList);
-                if (opOrientation != null) Marshal.ReleaseComObject(opOrientation);
-                if (opResize != null) Marshal.ReleaseComObject(opResize);
-                if (opFact != null) Marshal.ReleaseComObject(opFact);
-                if (imageManager != null) Marshal.ReleaseComObject(imageManager);
-                if (imageFact != null) Marshal.ReleaseComObject(imageFact);
+                if (option != null && Marshal.IsComObject(option)) Marshal.ReleaseComObject(option);
+                if (opList != null && Marshal.IsComObject(opList)) Marshal.ReleaseComObject(opList);
+                if (opOrientation != null && Marshal.IsComObject(opOrientation)) Marshal.ReleaseComObject(opOrientation);
+                if (opResize != null && Marshal.IsComObject(opResize)) Marshal.ReleaseComObject(opResize);
+                if (opFact != null && Marshal.IsComObject(opFact)) Marshal.ReleaseComObject(opFact);
+                if (imageManager != null && Marshal.IsComObject(imageManager)) Marshal.ReleaseComObject(imageManager);
+                if (imageFact != null && Marshal.IsComObject(imageFact)) Marshal.ReleaseComObject(imageFact);
             }
 
             return thumb;
@@ -705,9 +705,9 @@ namespace Elnolin.Plugins.DLNA.Helper
             }
             finally
             {
-                if (opList != null) Marshal.ReleaseComObject(opList);
-                if (imageManager != null) Marshal.ReleaseComObject(imageManager);
-                if (imageFact != null) Marshal.ReleaseComObject(imageFact);
+                if (opList != null && Marshal.IsComObject(opList)) Marshal.ReleaseComObject(opList);
+                if (imageManager != null && Marshal.IsComObject(imageManager)) Marshal.ReleaseComObject(imageManager);
+                if (imageFact != null && Marshal.IsComObject(imageFact)) Marshal.ReleaseComObject(imageFact);
             }
 
             return thumb;
