@@ -69,6 +69,14 @@ namespace MediaController.PlayTo.DLNA
             }
         }
 
+        /// <summary>
+        /// A resource URI as a device reports it, with no metadata and no known duration.
+        /// </summary>
+        public ResourceUri(string uri)
+            : this(uri, "", TimeSpan.Zero)
+        {
+        }
+
         public string Metadata { get; private set; }
         public TimeSpan Duration { get; private set; }
         public string AsTrackInfo { get; private set; }

@@ -482,7 +482,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 "Streaming Slideshow"
                             });
                     }
-                    if ((DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, isHomeServer: false, IsFileItem: false, IsSlideshow: true, IsOnlyHLS: true)
+                    if ((DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, false, false, true, true)
                         && !fileName.IsNullOrEmpty()) || DLNAStreamHelper.IsMobilePlayer(CommonSettings.Instance.DLNACurrentDeviceType))
                     {
                         bool isSameName = false;
@@ -830,7 +830,7 @@ namespace Elnolin.Plugins.DLNA.Data
                             // the MIME type changes, choosing the HLS type for HLS devices, a
                             // video HLS type for mobile players, and the DLNA TTS type otherwise.
                             m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Format), "MPEG2_TTS");
-                            if (DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, isHomeServer: false, IsFileItem: false, IsSlideshow: true, IsOnlyHLS: true))
+                            if (DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, false, false, true, true))
                             {
                                 m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.MimeType), "application/vnd.apple.mpegURL");
                             }
