@@ -1,7 +1,9 @@
 // Stand-in for the host's media-library helper assembly (Ellemex.Framework.MediaLibrary.Helper):
-// the stack-trace logger and the thread that user settings are saved on.
+// the stack-trace logger, the thread that user settings are saved on, the removal of a damaged
+// user.config, and the host's folder for application data.
 using System;
 using System.Diagnostics;
+using System.IO;
 
 namespace Ellemex.Framework.MediaLibrary.Helper
 {
@@ -28,6 +30,32 @@ namespace Ellemex.Framework.MediaLibrary.Helper
             lock (guard)
             {
                 action();
+            }
+        }
+    }
+
+    public static class UserConfigValidation
+    {
+        /// <summary>Deletes a damaged user.config so that the defaults load on the next start.</summary>
+        public static void RemoveConfigFile(string fileName)
+        {
+            if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
+            {
+                File.Delete(fileName);
+            }
+        }
+    }
+
+    public static class DefaultSettings
+    {
+        /// <summary>The host's folder under the user's local application data; it is created if missing.</summary>
+        public static string BaseDirectoryForAppData
+        {
+            get
+            {
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ellemex", "MediaHub");
+                Directory.CreateDirectory(path);
+                return path;
             }
         }
     }

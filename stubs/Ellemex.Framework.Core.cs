@@ -1,0 +1,29 @@
+// Stand-in for the host's core framework assembly (Ellemex.Framework.Core): a record of the objects
+// of one kind that were created and are still alive, for finding leaks.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+
+namespace Ellemex.Framework.Core
+{
+    /// <summary>A value type, so that a field nobody assigns is ready to use.</summary>
+    public struct LifetimeSurveyor<T> where T : class
+    {
+        private List<WeakReference> created;
+
+        public void AddCreated(T item)
+        {
+            if (created == null)
+            {
+                Interlocked.CompareExchange(ref created, new List<WeakReference>(), null);
+            }
+            lock (created)
+            {
+                created.RemoveAll(reference => !reference.IsAlive);
+                created.Add(new WeakReference(item));
+                Debug.WriteLine("{0} alive: {1}", typeof(T).Name, created.Count);
+            }
+        }
+    }
+}
