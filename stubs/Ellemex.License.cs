@@ -21,7 +21,7 @@ namespace Ellemex.License
     public enum LimitationId
     {
         UPnPSupported = 1000,
-        DLNAServerUpdateWithoutPlayer = 1001,
+        DLNAServerUpdateWithoutPowerDVD = 1001,
     }
 
     [System.Flags]

@@ -1,9 +1,6 @@
-using Ellemex.Framework.Diagnostics;
-using Ellemex.Framework.MediaHub.Interfaces;
 using Ellemex.MediaLibrary;
 using Elnolin.Plugins.DLNA;
 using Olymp.Sdk.Helper;
-using Olymp.Sdk.Interface;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;

@@ -35,7 +35,6 @@ using Olymp.Sdk.Helper;
 using Olymp.Sdk.Properties;
 using Olymp.Sdk.ViewModels;
 using Olymp.Sdk;
-using Olymp.Sdk.Framework;
 
 namespace MediaController.PlayTo.DLNA
 {
@@ -1770,7 +1769,7 @@ namespace MediaController.PlayTo.DLNA
 						}
 					}
 				}
-				if ((DLNAStreamHelper.AutoDetectPlayingTimes < 2) && (m_currentTransportStatus == NMUPNP_AVTRANSPORT_STATUS.NMUPNPAVTS_STATUS_ERROR_OCCURRED) && DLNAStreamHelper.DLNATranscodeType == TranscodeType.Auto)
+				if ((DLNAStreamHelper.AutoDetectPlayingTimes < 2) && (m_currentTransportStatus == NMUPNP_AVTRANSPORT_STATUS.NMUPNPAVTS_STATUS_ERROR_OCCURRED) && DLNAStreamHelper.DLNATranscodeType == Elnolin.Plugins.DLNA.ViewModels.TranscodeType.Auto)
 				{
 					Trace.TraceInformation("Update Current Playback State By pollsing avts Error, auto detect true autodetect playing times {0}", DLNAStreamHelper.AutoDetectPlayingTimes);
 					DLNAStreamHelper.IsDLNATranscoding = !DLNAStreamHelper.IsDLNATranscoding;

@@ -399,10 +399,10 @@ namespace MediaController.PlayTo.DLNA {
 									catch (COMException ex1) {
 										// When the retry also fails with that code, transcoding is
 										// toggled and auto-detect is re-armed. This happens at
-										// most twice, and only with the Default transcode type.
+										// most twice, and only with the Auto transcode type.
 										// The HTTP cache is reset so the new mode takes effect.
 										if (ex1.ErrorCode == unchecked((int)0x80040DAC) && DLNAStreamHelper.AutoDetectPlayingTimes < 2
-											&& DLNAStreamHelper.DLNATranscodeType == Olymp.Sdk.Properties.TranscodeType.Default) {
+											&& DLNAStreamHelper.DLNATranscodeType == Elnolin.Plugins.DLNA.ViewModels.TranscodeType.Auto) {
 											try {
 												Elnolin.Plugins.DLNA.Helper.DLNAStreamHelper.IsDLNATranscoding = !Elnolin.Plugins.DLNA.Helper.DLNAStreamHelper.IsDLNATranscoding;
 												Elnolin.Plugins.DLNA.Helper.DLNAStreamHelper.IsAutoDetectPlayingAgain = true;

@@ -64,7 +64,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 bool isSupportMp3 = false;
                 string deviceModeDesc = "";
                 IUPnPManager tahoeUPNPManager;
-                tahoeUPNPManager = Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
+                tahoeUPNPManager = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValue<IUPnPManager>();
                 // If the manager is null, the MP3 flag stays false and the description stays
                 // empty. Only the user agent then decides, and the audio fallback is Ac3.
                 if(tahoeUPNPManager != null)

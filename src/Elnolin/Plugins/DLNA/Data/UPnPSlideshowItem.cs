@@ -29,7 +29,6 @@ using Olymp.Sdk.Helper;
 using Olymp.Sdk.Interfaces;
 using Olymp.Sdk.Properties;
 using Olymp.Sdk.ViewModels;
-using MediaFile = Ellemex.Library.File;
 
 namespace Elnolin.Plugins.DLNA.Data
 {
@@ -625,7 +624,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                             {
                                                 current.Dispatcher.BeginInvoke(new Action(delegate
                                                 {
-                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Sdk.Resources.Strings.IDS_APP_TITLE);
+                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                                                 }));
                                             }
                                             DLNAStreamHelper.IsError = true;
@@ -673,7 +672,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                             {
                                                 current.Dispatcher.BeginInvoke(new Action(delegate
                                                 {
-                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Sdk.Resources.Strings.IDS_APP_TITLE);
+                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                                                 }));
                                             }
                                             DLNAStreamHelper.IsError = true;
@@ -803,8 +802,8 @@ namespace Elnolin.Plugins.DLNA.Data
                     m_metadatas[index].GeneralMetadata.SetInt64(PropertyKeyFactory.Create(PredefinedPropertyKey.Size), size);
                     m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Author), DisplayName);
                     m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Title), DisplayName);
-                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Album), Sdk.Resources.Strings.IDS_APP_TITLE);
-                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Genre), Sdk.Resources.Strings.IDS_APP_TITLE);
+                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Album), Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
+                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Genre), Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                     m_metadatas[index].GeneralMetadata.SetTimestamp(PropertyKeyFactory.Create(PredefinedPropertyKey.CreationDateTime), m_creationDate, true);
                     m_metadatas[index].GeneralMetadata.SetTimestamp(PropertyKeyFactory.Create(PredefinedPropertyKey.ModificationDateTime), this.ModificationTime, true);
 

@@ -419,7 +419,7 @@ namespace Elnolin.Plugins.DLNA.Helper
             // receiver with M3U playlists enabled. In that case the failure is silent.
             if (streaming == null)
             {
-                if (!IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType) || !Sdk.Properties.CommonSettings.Instance.IsM3UPlaylist)
+                if (!IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType) || !Olymp.Sdk.Properties.CommonSettings.Instance.IsM3UPlaylist)
                 {
                     ShowErrorMessageBox();
                 }
@@ -468,7 +468,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                             Application app = Application.Current;
                             if (app != null) 
                                 app.Dispatcher.BeginInvoke(new Action(() => 
-                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Sdk.Resources.Strings.IDS_APP_TITLE)));
+                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
                             IsError = true;
                         }
                         return null;
@@ -514,7 +514,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                         if (!IsError)
                         {
                             Application app = Application.Current;
-                            if (app != null) app.Dispatcher.BeginInvoke(new Action(() => UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Sdk.Resources.Strings.IDS_APP_TITLE)));
+                            if (app != null) app.Dispatcher.BeginInvoke(new Action(() => UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
                             IsError = true;
                         }
                         return null;
@@ -770,16 +770,16 @@ namespace Elnolin.Plugins.DLNA.Helper
                     {
                         try
                         {
-                            string msg = Sdk.Resources.Strings.IDS_IOERROR_READ_FILEDAMAGED;
+                            string msg = Olymp.Sdk.Resources.Strings.IDS_IOERROR_READ_FILEDAMAGED;
                             // When the main window is hidden, the extra arguments are passed so
                             // the box can still be shown.
                             if (Application.Current.MainWindow.Visibility == Visibility.Hidden)
                             {
-                                UXMessageBox.Show(msg, Sdk.Resources.Strings.IDS_APP_TITLE, MessageBoxButton.OK, null, true);
+                                UXMessageBox.Show(msg, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE, MessageBoxButton.OK, null, true);
                             }
                             else
                             {
-                                UXMessageBox.Show(msg, Sdk.Resources.Strings.IDS_APP_TITLE);
+                                UXMessageBox.Show(msg, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                             }
                         }
                         catch (Exception ex)
@@ -911,7 +911,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                     // Invoke is synchronous, so the caller blocks until the user dismisses the
                     // message. The drive letter and the MiB figure are filled into the
                     // placeholders of the resource string.
-                    app.Dispatcher.Invoke(new Action(() => UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_NOT_ENOUGH_SPACE.Replace("[DRIVER_NAME]", GetDriveLetter(strTempFolder)).Replace("[NUMBER]", additionalSize.ToString(CultureInfo.CurrentCulture)), Sdk.Resources.Strings.IDS_APP_TITLE)));
+                    app.Dispatcher.Invoke(new Action(() => UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_NOT_ENOUGH_SPACE.Replace("[DRIVER_NAME]", GetDriveLetter(strTempFolder)).Replace("[NUMBER]", additionalSize.ToString(CultureInfo.CurrentCulture)), Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
                 }
                 IsError = true;
                 return false;
@@ -938,7 +938,7 @@ namespace Elnolin.Plugins.DLNA.Helper
         public static void DeleteStreamingTempFolder()
         {
             // if deleteTempfilesOption on, always delete streaming folder
-            if (Sdk.Properties.CommonSettings.Instance.IsDeleteTempFolder)
+            if (Olymp.Sdk.Properties.CommonSettings.Instance.IsDeleteTempFolder)
             {
                 string tempFolder = Elnolin.Plugins.DLNA.Properties.Settings.Default.TempFolder;
                 if (tempFolder.IsNullOrEmpty() || !System.IO.Directory.Exists(tempFolder))
