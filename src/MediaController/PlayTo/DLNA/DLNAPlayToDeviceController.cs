@@ -3,7 +3,6 @@ using Ellemex.Framework.Core;
 using Ellemex.MediaLibrary;
 using Ellemex.Framework.MediaLibrary;
 using Ellemex.Framework.MediaLibrary.Helper;
-using Ellemex.Framework.MediaLibrary.LibraryObjects;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmBasics.Helper;
 using Ellemex.Framework.SmmContracts;
@@ -1948,7 +1947,7 @@ namespace MediaController.PlayTo.DLNA
                 {
                     foreach (var mediaItem in mediaItems)
                     {
-                        if (File.Exists(mediaItem.Uri.LocalPath))
+                        if (System.IO.File.Exists(mediaItem.Uri.LocalPath))
                         {
                             SetFileUri(mediaItem.Uri, 4);
                             dlnaServer = m_playlistManager.GetResourceUri();
@@ -2040,7 +2039,7 @@ namespace MediaController.PlayTo.DLNA
                     {
                         MediaPath mediaPath = null;
 						mediaPath = new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false);
-                        IObjectMetadata file = SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
+                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
                         if (file != null)
                         {
                             object o = file.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.General_DerivedKind));
@@ -2097,7 +2096,7 @@ namespace MediaController.PlayTo.DLNA
                     {
                         MediaPath mediaPath = null;
 						mediaPath = new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false);
-                        IObjectMetadata file = SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
+                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
 
                         if (file != null)
                         {
@@ -3005,7 +3004,7 @@ namespace MediaController.PlayTo.DLNA
 								{
 									MediaPath mediaPath = null;
 									mediaPath = new MediaPath(fileUri, false);
-									IObjectMetadata file = SmmComponents.GlobalMetadataProvider.GetMetadata(
+									IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(
 										mediaPath,
 											   fileProperties,
 											   lastUpdate,

@@ -2042,7 +2042,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         {
                             var requestedPropertyKeys = new IPropertyKey[] { PropertyKeyFactory.Create(PredefinedPropertyKey.Duration) };
 
-                            IObjectMetadata mp3Metadata = Ellemex.Framework.MediaLibrary.MediaLibrary.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, System.IO.File.GetLastWriteTimeUtc(fileUri.LocalPath), GmdsUpdate.None);
+                            IObjectMetadata mp3Metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, System.IO.File.GetLastWriteTimeUtc(fileUri.LocalPath), GmdsUpdate.None);
                             if (mp3Metadata != null)
                             {
                                 double duration = mp3Metadata.GeneralMetadata.GetDouble(PropertyKeyFactory.Create(PredefinedPropertyKey.Duration));

@@ -284,7 +284,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
 								MediaPath mediaPath = null; 
 								mediaPath = new MediaPath(item.Uri, false);
-								IObjectMetadata metadata = GlobalMetadataProvider.GetMetadata(mediaPath, DLNAStreamHelper.GetMetadataPropertiesToExtract(), File.GetLastWriteTimeUtc(item.Uri.LocalPath));
+								IObjectMetadata metadata = GlobalMetadataProvider.GetMetadata(mediaPath, DLNAStreamHelper.GetMetadataPropertiesToExtract(), System.IO.File.GetLastWriteTimeUtc(item.Uri.LocalPath));
 								
 								string itemExtension = GetFileName(item.Uri.LocalPath, metadata, mediaKind);
 								string playlistItem = itemName + itemExtension;

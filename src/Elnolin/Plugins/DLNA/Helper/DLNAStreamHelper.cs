@@ -347,7 +347,7 @@ namespace Elnolin.Plugins.DLNA.Helper
             // The metadata is fetched without updating the global store. The MIME type changes
             // below only affect this copy as passed to the transcoder.
             IObjectMetadata metadata =
-                GlobalMetadataProvider.GetMetadata(mediapath, GetMetadataPropertiesToExtract(), File.GetLastWriteTimeUtc(sourceUri.LocalPath), GmdsUpdate.DoNotUpdate);
+                GlobalMetadataProvider.GetMetadata(mediapath, GetMetadataPropertiesToExtract(), System.IO.File.GetLastWriteTimeUtc(sourceUri.LocalPath), GmdsUpdate.DoNotUpdate);
 
             if (IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType))
             {
@@ -368,7 +368,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                             IPropertyKey[] properyToExtract = {
                                 PropertyKeyFactory.Create(PredefinedPropertyKey.Property_Duration)};
                             IObjectMetadata objectMetadata =
-                                GlobalMetadataProvider.GetMetadata(mediapath, properyToExtract, File.GetLastWriteTimeUtc(sourceUri.LocalPath), GmdsUpdate.DoNotUpdate);
+                                GlobalMetadataProvider.GetMetadata(mediapath, properyToExtract, System.IO.File.GetLastWriteTimeUtc(sourceUri.LocalPath), GmdsUpdate.DoNotUpdate);
 
                             if (objectMetadata != null)
                             {
@@ -1251,7 +1251,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                 mediapath = new MediaPath(DLNAfileUri, false);
 
                 DLNAoriginalMetadata =
-                    GlobalMetadataProvider.GetMetadata(mediapath, GetMetadataPropertiesToExtract(), File.GetLastWriteTimeUtc(DLNAfileUri.LocalPath), GmdsUpdate.DoNotUpdate);
+                    GlobalMetadataProvider.GetMetadata(mediapath, GetMetadataPropertiesToExtract(), System.IO.File.GetLastWriteTimeUtc(DLNAfileUri.LocalPath), GmdsUpdate.DoNotUpdate);
             }
             catch (Exception ex)
             {
