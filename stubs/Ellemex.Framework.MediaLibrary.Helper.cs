@@ -39,9 +39,9 @@ namespace Ellemex.Framework.MediaLibrary.Helper
         /// <summary>Deletes a damaged user.config so that the defaults load on the next start.</summary>
         public static void RemoveConfigFile(string fileName)
         {
-            if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
+            if (!string.IsNullOrEmpty(fileName) && System.IO.File.Exists(fileName))
             {
-                File.Delete(fileName);
+                System.IO.File.Delete(fileName);
             }
         }
     }
