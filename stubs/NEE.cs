@@ -1,0 +1,140 @@
+// Stand-in for the host's timeline engine library (NEE): timelines with their groups and output
+// formats, their XML form, and the contract of the host's timeline provider.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace NEE
+{
+    public enum TLGroupType
+    {
+        TL_GROUP_TYPE_VISUAL,
+        TL_GROUP_TYPE_AUDIO,
+        Video = TL_GROUP_TYPE_VISUAL,
+        Audio = TL_GROUP_TYPE_AUDIO,
+    }
+
+    public enum TLAspectRatio
+    {
+        TLAR_4_3,
+        TLAR_16_9,
+    }
+
+    public struct TLVideoFormat
+    {
+        public int Width;
+        public int Height;
+
+        /// <summary>In 100-ns ticks.</summary>
+        public long FrameDuration;
+
+        public TLAspectRatio AspectRatio;
+    }
+
+    public struct TLAudioFormat
+    {
+        public int SamplesPerSecond;
+    }
+
+    public struct TLOutputFormat
+    {
+        public TLVideoFormat VideoFormat;
+        public TLAudioFormat AudioFormat;
+    }
+
+    public interface INeTimelineGroup
+    {
+        TLGroupType Type { get; }
+        TLOutputFormat OutputFormat { get; set; }
+    }
+
+    public interface INeTimeline
+    {
+        int GroupsCount { get; }
+
+        /// <summary>In 100-ns ticks.</summary>
+        long Duration { get; }
+
+        INeTimelineGroup GetGroup(int index);
+    }
+
+    /// <summary>The host's maker of slideshow timelines (a MEF export of the host).</summary>
+    public interface INeTimelineProvider
+    {
+        INeTimeline CreateTimelineForSlideshowEntity(Uri slideshowUri, int width, int height, double framerate);
+
+        /// <summary>For a slideshow entity of the host's media library.</summary>
+        INeTimeline CreateTimelineForSlideshowEntity(object slideshow, int width, int height, double framerate);
+    }
+
+    public class NeTimelineGroup : INeTimelineGroup
+    {
+        public NeTimelineGroup(TLGroupType type)
+        {
+            Type = type;
+        }
+
+        public TLGroupType Type { get; }
+
+        public TLOutputFormat OutputFormat { get; set; }
+    }
+
+    public class NeTimeline : INeTimeline
+    {
+        public List<NeTimelineGroup> Groups { get; } = new List<NeTimelineGroup>();
+
+        public long Duration { get; set; }
+
+        public int GroupsCount
+        {
+            get { return Groups.Count; }
+        }
+
+        public INeTimelineGroup GetGroup(int index)
+        {
+            return Groups[index];
+        }
+    }
+
+    /// <summary>Writes a timeline as XML and reads it back.</summary>
+    public class NeTLParser
+    {
+        public string Timeline2XMLString(NeTimeline timeline)
+        {
+            return new XElement("Timeline",
+                new XAttribute("Duration", timeline.Duration),
+                timeline.Groups.Select(g => new XElement("Group",
+                    new XAttribute("Type", g.Type),
+                    new XElement("VideoFormat",
+                        new XAttribute("Width", g.OutputFormat.VideoFormat.Width),
+                        new XAttribute("Height", g.OutputFormat.VideoFormat.Height),
+                        new XAttribute("FrameDuration", g.OutputFormat.VideoFormat.FrameDuration),
+                        new XAttribute("AspectRatio", g.OutputFormat.VideoFormat.AspectRatio)),
+                    new XElement("AudioFormat",
+                        new XAttribute("SamplesPerSecond", g.OutputFormat.AudioFormat.SamplesPerSecond))))).ToString();
+        }
+
+        /// <summary>Replaces the timeline's content with the one in the XML.</summary>
+        public void XMLString2Timeline(NeTimeline timeline, string xml)
+        {
+            var root = XElement.Parse(xml);
+            timeline.Duration = long.Parse((string)root.Attribute("Duration"), CultureInfo.InvariantCulture);
+            timeline.Groups.Clear();
+            foreach (var element in root.Elements("Group"))
+            {
+                var video = element.Element("VideoFormat");
+                var audio = element.Element("AudioFormat");
+                var format = new TLOutputFormat();
+                format.VideoFormat.Width = (int)video.Attribute("Width");
+                format.VideoFormat.Height = (int)video.Attribute("Height");
+                format.VideoFormat.FrameDuration = (long)video.Attribute("FrameDuration");
+                format.VideoFormat.AspectRatio = (TLAspectRatio)Enum.Parse(typeof(TLAspectRatio), (string)video.Attribute("AspectRatio"));
+                format.AudioFormat.SamplesPerSecond = (int)audio.Attribute("SamplesPerSecond");
+                var type = (TLGroupType)Enum.Parse(typeof(TLGroupType), (string)element.Attribute("Type"));
+                timeline.Groups.Add(new NeTimelineGroup(type) { OutputFormat = format });
+            }
+        }
+    }
+}
