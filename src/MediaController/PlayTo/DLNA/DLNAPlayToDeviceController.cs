@@ -26,8 +26,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using Medialib;
-using Medialib.Dlna;
 using NEE;
 using Elnolin.Plugins.DLNA.Helper;
 using Olymp.Sdk.Helper;

@@ -29,7 +29,6 @@ namespace Elnolin.Plugins.DLNA.Data
     using Olymp.Sdk;
     using Olymp.Sdk.Dialogs;
     using Olymp.Sdk.Helper;
-    using Olymp.Sdk.Interfaces;
     using Olymp.Sdk.Properties;
     using Olymp.Sdk.ViewModels;
     using NeroLibrary = Ellemex.Framework.MediaLibrary;

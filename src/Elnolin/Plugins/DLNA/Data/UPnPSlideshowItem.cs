@@ -26,7 +26,6 @@ using Elnolin.Plugins.DLNA.ViewModels;
 using Olymp.Sdk;
 using Olymp.Sdk.Dialogs;
 using Olymp.Sdk.Helper;
-using Olymp.Sdk.Interfaces;
 using Olymp.Sdk.Properties;
 using Olymp.Sdk.ViewModels;
 

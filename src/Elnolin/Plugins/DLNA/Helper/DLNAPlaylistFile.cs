@@ -14,7 +14,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using MediaControllerResources = Elnolin.Plugins.DLNA.Properties.Resources;
 using MediaController.PlayTo;
 using System.ComponentModel.Composition;
 using Ellemex.Framework.SmmBasics.Helper;
