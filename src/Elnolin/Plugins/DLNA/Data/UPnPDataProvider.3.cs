@@ -2,15 +2,50 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Linq;
 using Ellemex.Framework.MediaLibrary;
 using Elnolin.Plugins.DLNA.Helper;
+using MediaController.PlayTo.DLNA;
 
 namespace Elnolin.Plugins.DLNA.Data
 {
     public sealed partial class UPnPDataProvider : IDisposable
     {
         #region methods
+        public Uri GetRootUri()
+        {
+            return UPnPUris.Root;
+        }
+
+        /// <summary>
+        /// A folder URI gives the folder itself, named by its display name or else by its last
+        /// segment. Any other URI gives the file or item it points to, or null when there is none.
+        /// </summary>
+        public UPnPData GetObjectByUri(Uri uri)
+        {
+            if (GetIsFolderByUri(uri))
+            {
+                var name = UPnPUris.GetDisplayNameForUri(uri) ?? Uri.UnescapeDataString(uri.Segments.Last().TrimEnd('/'));
+                return new UPnPData(new UPnPVirtualFolderItem(uri, name, UPnPUris.GetUPnPMediaClassForUri(uri)), uri);
+            }
+            return GetFileByUri(uri);
+        }
+
+        /// <summary>
+        /// The subfolders a search under this folder runs over, as registered when the folder was
+        /// set up or last browsed. A folder with none registered gives an empty list.
+        /// </summary>
+        public IEnumerable<Uri> GetSearchDirectoryUrisForUri(Uri uri)
+        {
+            FuncGetUris funcGetUris;
+            if (dictSubFolderSearchUris.TryGetValue(uri, out funcGetUris))
+            {
+                return funcGetUris();
+            }
+            return new List<Uri>();
+        }
+
         /// <summary>
         /// Returns the items of a virtual folder, or the single file a non-folder URI points to.
         /// Folder browses also record what the folder held, and containerChanged reports whether
@@ -269,7 +304,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     {
                         if (DateTime.UtcNow - rememberedFilePKs.AddedTime > MaximumTimeSinceLastBrowsingForUpdateCheck) { return; }
                         if (stopCheckForUpdates.Wait((groupedObjects == null) ? timeToWaitBetweenChecks : TimeSpan.FromMilliseconds(0))) { return; }
-                        var resultingGroup = groupedObjects as IGrouping<GroupKey, long>;
+                        var resultingGroup = groupedObjects as IEnumerable<long>;
                         if (resultingGroup != null)
                         {
                             var recursiveFilePksInFolder = resultingGroup.AsEnumerable();
@@ -284,9 +319,9 @@ namespace Elnolin.Plugins.DLNA.Data
                         {
                             LibraryAdapter.Invoke(mediaLibrary =>
                             {
-                                IQueryable<File> filesQuery = null;
+                                IQueryable<File> filesQuery = (UPnPUris.Movies.IsBaseOf(baseUri) || UPnPUris.TVShows.IsBaseOf(baseUri)) ? null : FilterFilesDefault(ExcludeMoviesAndTVShow(mediaLibrary));
                                 filesQuery = folderQuery(mediaLibrary, filesQuery);
-                                CheckForFolderUpdates(baseUri, filesQuery.Select(f => f.PKFile).GroupBy(f => new GroupKey(""), f => f), DateTime.UtcNow, updatedUris);
+                                CheckForFolderUpdates(baseUri, filesQuery.Select(f => f.PKFile).ToList(), DateTime.UtcNow, updatedUris);
                             }, System.Windows.Threading.DispatcherPriority.Background);
                         }
                     }
@@ -307,8 +342,8 @@ namespace Elnolin.Plugins.DLNA.Data
                                 dictRememberedFolderUris.AddOrUpdate(baseUri, newRememberedFolderUris, (keyUri, oldVal) => { return (newRememberedFolderUris.AddedTime > oldVal.AddedTime) ? newRememberedFolderUris : oldVal; });
                                 updatedUris.Add(baseUri);
                             }
-                            // Each child receives its inner IGrouping<GroupKey, long>, the type
-                            // the file-filter branch casts groupedObjects to.
+                            // Each child receives its inner IGrouping<GroupKey, long>, an
+                            // IEnumerable<long> as the file-filter branch casts groupedObjects to.
                             foreach (var item in resultingGroup.Select(grp => new { Uri = new Uri(baseUri, Uri.EscapeDataString(grp.Key.Key) + "/"), Group = grp })) { CheckForFolderUpdates(item.Uri, item.Group, timeOfGroupedObjectsQuery, updatedUris); }
                         }
                         else
@@ -343,6 +378,66 @@ namespace Elnolin.Plugins.DLNA.Data
                 }
             }
         }
+        /// <summary>
+        /// A URI is a folder when a file filter or a subfolder query is registered for it. Files,
+        /// slideshows, temporary items and URIs not known (yet) are not.
+        /// </summary>
+        private bool GetIsFolderByUri(Uri uri)
+        {
+            return folderUriFuncFilterQuery.ContainsKey(uri) || folderUriFuncSearchDic.ContainsKey(uri);
+        }
+
+        /// <summary>
+        /// Reads a URI made by AddTemporaryItem, GetVirtualUriForSlideShowId or
+        /// GetVirtualUriForFileId back: the last segment is the number of the item and the rest is
+        /// its folder. A slideshow is looked up among those the slideshow folder lists, and a
+        /// number not found gives null.
+        /// </summary>
+        private UPnPData GetFileByUri(Uri uri)
+        {
+            var folderUri = new Uri(uri, "./");
+            long itemId;
+            if (!long.TryParse(uri.Segments.Last(), NumberStyles.None, CultureInfo.InvariantCulture, out itemId)) { return null; }
+
+            if (folderUri == UPnPUris.TemporaryItems)
+            {
+                lock (lockTemporaryItems)
+                {
+                    TemporaryItem temporaryItem;
+                    return dictTemporaryItems.TryGetValue(uri, out temporaryItem) ? temporaryItem.data : null;
+                }
+            }
+
+            if (folderUri == UPnPUris.Slideshows)
+            {
+                return LibraryAdapter.Invoke(mediaLibrary => GetSlideshows(mediaLibrary, UPnPUris.Slideshows).FirstOrDefault(data => data.VirtualUri == uri), System.Windows.Threading.DispatcherPriority.Normal);
+            }
+
+            // The same video type as a browse of the folder would give the file.
+            var videoType = DLNAStreamHelper.VideoType.Video;
+            if (UPnPUris.Movies.IsBaseOf(uri)) { videoType = DLNAStreamHelper.VideoType.Movies; }
+            else if (UPnPUris.TVShows.IsBaseOf(uri)) { videoType = DLNAStreamHelper.VideoType.TVShows; }
+
+            return LibraryAdapter.Invoke(mediaLibrary =>
+            {
+                return mediaLibrary.Entities.File.Where(f => f.PKFile == itemId).AsEnumerable().Select(f => new UPnPData(new UPnPFileItem(f, LibraryAdapter, videoType), uri)).FirstOrDefault();
+            }, System.Windows.Threading.DispatcherPriority.Normal);
+        }
+
+        /// <summary>
+        /// The URI of a file inside a folder is the folder URI, which ends in "/", plus the key of
+        /// the file, e.g. "nmh:///Photos/Marked/42".
+        /// </summary>
+        private VirtualUri GetVirtualUriForFileId(Uri folderUri, long fileId)
+        {
+            return new VirtualUri(folderUri, fileId.ToString(CultureInfo.InvariantCulture));
+        }
+
+        private VirtualUri GetVirtualUriForSlideShowId(Uri slideShowsUri, long slideShowId)
+        {
+            return new VirtualUri(slideShowsUri, slideShowId.ToString(CultureInfo.InvariantCulture));
+        }
+
         /// <summary>
         /// The adapter drops the MediaLibrary argument and passes only the file query on.
         /// </summary>

@@ -3,7 +3,6 @@ namespace Elnolin.Plugins.DLNA.Data;
 using Helper;
 using Ellemex.Framework.MediaLibrary;
 using Properties;
-using Settings;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -159,6 +158,114 @@ public sealed partial class UPnPDataProvider : IDisposable
             FilterFilesByPerson);
     }
 
+    private IQueryable<File> FilterFilesByPerson(MediaLibrary mediaLibrary, IQueryable<File> source, string personName)
+    {
+        // A file belongs to a person when one of its faces is that person's.
+        return source.Where(f => mediaLibrary.Entities.Face.Any(face => face.FKFile == f.PKFile && mediaLibrary.Entities.Person2.Any(p => p.PKPerson2 == face.FKPerson2 && p.PersonName == personName)));
+    }
+
+    private IEnumerable<IGrouping<GroupKey, long>> GroupFilesByFace(MediaLibrary mediaLibrary, IQueryable<File> source)
+    {
+        // A file with several faces of one person counts once for that person, as in
+        // FilterFilesByPerson, and names that GetFacesFolders skips get no group.
+        return source
+                .SelectMany(f => mediaLibrary.Entities.Face, (f, face) => new { f.PKFile, FileFace = face.FKFile, face.FKPerson2 })
+                .Where(h => h.PKFile == h.FileFace)
+                .SelectMany(h => mediaLibrary.Entities.Person2, (h, p) => new { h.PKFile, h.FKPerson2, p.PKPerson2, p.PersonName })
+                .Where(h => h.PKPerson2 == h.FKPerson2)
+                .Select(h => new { h.PKFile, h.PersonName })
+                .ToList()
+                .Where(item => !string.IsNullOrEmpty(item.PersonName))
+                .Distinct()
+                .GroupBy(item => new GroupKey { SuperKey = null, Key = item.PersonName }, item => item.PKFile);
+    }
+
+    private List<UPnPData> GetPersonGroupFolders(MediaLibrary mediaLibrary, IQueryable<File> source, Uri parentFolderUri)
+    {
+        // One subfolder for each named group that has a person with a face in one of the files,
+        // in alphabetical order.
+        var subfolderNames = GroupFilesByPersonGroup(mediaLibrary, source).Select(g => g.Key.Key).OrderBy(name => name).ToList();
+
+        SetSearchQuerySubFolderUris(parentFolderUri, GetSubFolderSearchUris(parentFolderUri, subfolderNames));
+
+        return SetFilesFilterQueriesForFolders(
+            parentFolderUri,
+            subfolderNames,
+            UPnPUris.GetUPnPMediaClassForUri(parentFolderUri),
+            (mediaLibrary1, source1, groupName1) => source1.Where(f => mediaLibrary1.Entities.Face.Any(face => face.FKFile == f.PKFile && mediaLibrary1.Entities.Person2.Any(p => p.PKPerson2 == face.FKPerson2 && mediaLibrary1.Entities.PersonGroup.Any(pg => pg.PKPersonGroup == p.FKPersonGroup && pg.Name == groupName1)))));
+    }
+
+    private IEnumerable<IGrouping<GroupKey, long>> GroupFilesByPersonGroup(MediaLibrary mediaLibrary, IQueryable<File> source)
+    {
+        return source
+                .SelectMany(f => mediaLibrary.Entities.Face, (f, face) => new { f.PKFile, FileFace = face.FKFile, face.FKPerson2 })
+                .Where(h => h.PKFile == h.FileFace)
+                .SelectMany(h => mediaLibrary.Entities.Person2, (h, p) => new { h.PKFile, h.FKPerson2, p.PKPerson2, p.FKPersonGroup })
+                .Where(h => h.PKPerson2 == h.FKPerson2)
+                .SelectMany(h => mediaLibrary.Entities.PersonGroup, (h, pg) => new { h.PKFile, h.FKPersonGroup, pg.PKPersonGroup, pg.Name })
+                .Where(h => h.PKPersonGroup == h.FKPersonGroup)
+                .Select(h => new { h.PKFile, h.Name })
+                .ToList()
+                .Where(item => !string.IsNullOrEmpty(item.Name))
+                .Distinct()
+                .GroupBy(item => new GroupKey { SuperKey = null, Key = item.Name }, item => item.PKFile);
+    }
+
+    private List<UPnPData> GetAITagsFolders(MediaLibrary mediaLibrary, Uri parentFolderUri, MediaSupportType mediaSupportType)
+    {
+        // The folders come from the same files a browse passes on, so they match the groups of
+        // GroupFilesByAITags.
+        var subfolderNames = GroupFilesByAITags(mediaLibrary, FilterFilesDefault(ExcludeMoviesAndTVShow(mediaLibrary)), mediaSupportType).Select(g => g.Key.Key).OrderBy(name => name).ToList();
+
+        SetSearchQuerySubFolderUris(parentFolderUri, GetSubFolderSearchUris(parentFolderUri, subfolderNames));
+
+        return SetFilesFilterQueriesForFolders(
+            parentFolderUri,
+            subfolderNames,
+            UPnPUris.GetUPnPMediaClassForUri(parentFolderUri),
+            (mediaLibrary1, source1, tagName1) => FilterByMediaSupportType(source1, mediaSupportType).Where(f => mediaLibrary1.Entities.FileTag.Any(ft => ft.FKFile == f.PKFile && mediaLibrary1.Entities.Tag.Any(t => t.PKTag == ft.FKTag && t.IsAITag && t.Name == tagName1))));
+    }
+
+    private IEnumerable<IGrouping<GroupKey, long>> GroupFilesByAITags(MediaLibrary mediaLibrary, IQueryable<File> source, MediaSupportType mediaSupportType)
+    {
+        // A file is in the group of each tag the recognition gave it.
+        return FilterByMediaSupportType(source, mediaSupportType)
+                .SelectMany(f => mediaLibrary.Entities.FileTag, (f, ft) => new { f.PKFile, ft.FKFile, ft.FKTag })
+                .Where(h => h.PKFile == h.FKFile)
+                .SelectMany(h => mediaLibrary.Entities.Tag, (h, t) => new { h.PKFile, h.FKTag, t.PKTag, t.IsAITag, t.Name })
+                .Where(h => h.PKTag == h.FKTag && h.IsAITag)
+                .Select(h => new { h.PKFile, h.Name })
+                .ToList()
+                .Where(item => !string.IsNullOrEmpty(item.Name))
+                .Distinct()
+                .GroupBy(item => new GroupKey { SuperKey = null, Key = item.Name }, item => item.PKFile);
+    }
+
+    private List<UPnPData> GetPlacesFolders(MediaLibrary mediaLibrary, Uri parentFolderUri, MediaSupportType mediaSupportType)
+    {
+        // As for the AI tags, the folders come from the files a browse passes on.
+        var subfolderNames = GroupFilesByPlace(mediaLibrary, FilterFilesDefault(ExcludeMoviesAndTVShow(mediaLibrary)), mediaSupportType).Select(g => g.Key.Key).OrderBy(name => name).ToList();
+
+        SetSearchQuerySubFolderUris(parentFolderUri, GetSubFolderSearchUris(parentFolderUri, subfolderNames));
+
+        return SetFilesFilterQueriesForFolders(
+            parentFolderUri,
+            subfolderNames,
+            UPnPUris.GetUPnPMediaClassForUri(parentFolderUri),
+            (source1, place1) => FilterByMediaSupportType(source1, mediaSupportType).Where(f => f.Location == place1));
+    }
+
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "mediaLibrary")]
+    private IEnumerable<IGrouping<GroupKey, long>> GroupFilesByPlace(MediaLibrary mediaLibrary, IQueryable<File> source, MediaSupportType mediaSupportType)
+    {
+        // Files without a place get no group.
+        return FilterByMediaSupportType(source, mediaSupportType)
+                .Where(f => f.Location != null && f.Location.Length > 0)
+                .Select(f => new { f.PKFile, f.Location })
+                .ToList()
+                .GroupBy(item => new GroupKey { SuperKey = null, Key = item.Location }, item => item.PKFile);
+    }
+
     private IQueryable<File> FilterFilesByMarked(MediaLibrary mediaLibrary1, IQueryable<File> source1, MediaSupportType supportType)
     {
         var filteredBySupportType = supportType switch
@@ -193,6 +300,44 @@ public sealed partial class UPnPDataProvider : IDisposable
         // Take applies after the descending sort, so only the nMaxCount most recent files are
         // kept.
         return filteredItems.Take(nMaxCount);
+    }
+
+    private IQueryable<File> FilterTVShowsByRecently(MediaLibrary mediaLibrary1, IQueryable<File> source1, RecentlyType recentlyType, int nDays, int nMaxCount)
+    {
+        return recentlyType == RecentlyType.LatelyReleased
+            ? FilterFilesByLatelyReleased(mediaLibrary1, source1, MediaSupportType.TVShows, recentlyType, nDays, nMaxCount)
+            : FilterFilesByRecently(mediaLibrary1, source1, MediaSupportType.TVShows, recentlyType, nDays, nMaxCount);
+    }
+
+    /// <summary>
+    /// Keeps the files whose movie or show was released within the last nDays days, newest
+    /// first and at most nMaxCount of them. The release date is stored as text, so it is read in
+    /// memory; a date that does not parse never counts as recent.
+    /// </summary>
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "recentlyType")]
+    private IQueryable<File> FilterFilesByLatelyReleased(MediaLibrary mediaLibrary1, IQueryable<File> source1, MediaSupportType supportType, RecentlyType recentlyType, int nDays, int nMaxCount)
+    {
+        var dateFrom = DateTime.UtcNow.AddDays(-nDays);
+        var filteredBySupportType = supportType switch
+        {
+            MediaSupportType.Photo or MediaSupportType.Video or MediaSupportType.Music => FilterByMediaSupportType(source1, supportType),
+            MediaSupportType.Movies => GetMovies(mediaLibrary1, source1),
+            MediaSupportType.TVShows => GetTVShows(mediaLibrary1, source1),
+            _ => null,
+        };
+        return filteredBySupportType
+                .SelectMany(f => mediaLibrary1.Entities.MovieAndTVShowFile, (f, mf) => new { f, mf.FKFile, mf.FKMovieAndTVShow })
+                .Where(h => h.f.PKFile == h.FKFile)
+                .SelectMany(h => mediaLibrary1.Entities.MovieAndTVShow, (h, m) => new { h.f, h.FKMovieAndTVShow, m.PKMovieAndTVShow, m.DateReleased })
+                .Where(h => h.PKMovieAndTVShow == h.FKMovieAndTVShow)
+                .Select(h => new { h.f, h.DateReleased })
+                .AsEnumerable()
+                .Select(h => new { h.f, Released = DateTime.TryParse(h.DateReleased, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var released) ? released : DateTime.MinValue })
+                .Where(h => h.Released >= dateFrom)
+                .OrderByDescending(h => h.Released)
+                .Select(h => h.f)
+                .Take(nMaxCount)
+                .AsQueryable();
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "result")]

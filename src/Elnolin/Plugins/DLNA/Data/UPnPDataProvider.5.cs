@@ -6,12 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Collections;
 using Ellemex.Framework.MediaLibrary;
 using Elnolin.Plugins.DLNA.Resources;
-using Ellemex.Framework.MediaHub.Sdk;
 using System.Data.Entity;
-
-using Elnolin.Plugins.DLNA.CD;
-using Elnolin.Plugins.DLNA.DeviceConnection;
-using Ellemex.Framework.MediaLibrary.PresetTags;
 
 namespace Elnolin.Plugins.DLNA.Data
 {
@@ -196,6 +191,64 @@ namespace Elnolin.Plugins.DLNA.Data
             }
 
             return results;
+        }
+
+        private IQueryable<File> FilterSmartAlbumFilesByPersonTag(MediaLibrary mediaLibrary, IQueryable<File> source, string albumName, MediaSupportType supportType)
+        {
+            // A file matches when one of its faces is a person the album names.
+            IQueryable<string> personNames = GetSmartAlbumTagValues(mediaLibrary, albumName, SmartAlbumTagType.Person, supportType);
+            return FilterByMediaSupportType(source, supportType).Where(f => mediaLibrary.Entities.Face.Any(face => face.FKFile == f.PKFile && mediaLibrary.Entities.Person2.Any(p => p.PKPerson2 == face.FKPerson2 && personNames.Contains(p.PersonName))));
+        }
+
+        private IQueryable<File> FilterSmartAlbumFilesByGeoTag(MediaLibrary mediaLibrary, IQueryable<File> source, string albumName, MediaSupportType supportType)
+        {
+            // A file matches when its place is one the album names.
+            IQueryable<string> places = GetSmartAlbumTagValues(mediaLibrary, albumName, SmartAlbumTagType.Location, supportType);
+            return FilterByMediaSupportType(source, supportType).Where(f => places.Contains(f.Location));
+        }
+
+        private IQueryable<File> FilterSmartAlbumFilesByNormalTag(MediaLibrary mediaLibrary, IQueryable<File> source, string albumName, MediaSupportType supportType)
+        {
+            // A file matches when it carries one of the album's tags. Tags the recognition gave
+            // (AI tags) do not count.
+            IQueryable<string> tagNames = GetSmartAlbumTagValues(mediaLibrary, albumName, SmartAlbumTagType.Normal, supportType);
+            return FilterByMediaSupportType(source, supportType).Where(f => mediaLibrary.Entities.FileTag.Any(ft => ft.FKFile == f.PKFile && mediaLibrary.Entities.Tag.Any(t => t.PKTag == ft.FKTag && !t.IsAITag && tagNames.Contains(t.Name))));
+        }
+
+        /// <summary>
+        /// The values of the tags of one type that the smart album of this name and media type
+        /// carries, found as GetSmartAlbumFolders finds the album.
+        /// </summary>
+        private IQueryable<string> GetSmartAlbumTagValues(MediaLibrary mediaLibrary, string albumName, SmartAlbumTagType tagType, MediaSupportType supportType)
+        {
+            SmartAlbumMediaKindType smartAlbumType;
+            switch (supportType)
+            {
+                case MediaSupportType.Video:
+                    smartAlbumType = SmartAlbumMediaKindType.Video;
+                    break;
+                case MediaSupportType.Movies:
+                    smartAlbumType = SmartAlbumMediaKindType.Movie;
+                    break;
+                case MediaSupportType.TVShows:
+                    smartAlbumType = SmartAlbumMediaKindType.TVShow;
+                    break;
+                default:
+                    smartAlbumType = SmartAlbumMediaKindType.Picture;
+                    break;
+            }
+            int nMediaKindType = (int)smartAlbumType;
+            int nTagType = (int)tagType;
+
+            return from sa in mediaLibrary.Entities.SmartAlbum
+                   from sat in mediaLibrary.Entities.SmartAlbumTag
+                   where
+                     sa.PKSmartAlbum == sat.FKSmartAlbum &&
+                     sa.AlbumType == 8 &&
+                     sa.MediaKindType == nMediaKindType &&
+                     sa.Name == albumName &&
+                     sat.TagType == nTagType
+                   select sat.Value;
         }
         #endregion
 

@@ -5,14 +5,10 @@ using System.Globalization;
 using System.Linq;
 
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.Framework.MediaLibrary.Data;
 using Ellemex.License;
 
-using Elnolin.Plugins.DLNA.DataModel;
 using Elnolin.Plugins.DLNA.Helper;
-using Olymp.Sdk.Library.Helper;
 using Olymp.Sdk.Helper;
-using OLYMPLib;
 
 namespace Elnolin.Plugins.DLNA.Data
 {

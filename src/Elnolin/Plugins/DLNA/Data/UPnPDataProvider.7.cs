@@ -14,16 +14,9 @@ using System.Linq.Expressions;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.Framework.MediaLibrary.Enum;
-#if NMP_WIN
-using NMUPNPSERVICESLib;
-#else
-using NMUPnPServicesLib;
-#endif
 using System.Collections.Concurrent;
 using File = Ellemex.Framework.MediaLibrary.File;
 using Elnolin.Plugins.DLNA.Helper;
-using Ellemex.Framework.MediaLibrary.Enums;
 
 #pragma warning disable CS0168 // Variable is declared but never used
 
@@ -75,13 +68,82 @@ namespace Elnolin.Plugins.DLNA.Data
                     virtualData.Add(new UPnPData(virtualFolderItem, virtualUri));
                     SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
                     {
-                        return mediaLibrary1.Entities.MovieAndTVShowFile.Where(
-                            movie => movie.FKMovieAndTVShow == item.PKMovieAndTVShow);
+                        return GetTVShowsSeasons(mediaLibrary1, selectedTVShows, virtualUri, item.PKMovieAndTVShow);
                     });
                 }
             }
 
             return virtualData;
+        }
+
+        /// <summary>
+        /// One folder for each watchlist that holds a movie, in alphabetical order.
+        /// </summary>
+        private List<UPnPData> GetMovieWatchlistFolders(MediaLibrary mediaLibrary, IQueryable<File> source1, Uri parentFolderUri)
+        {
+            var watchlists = GroupMovieFilesByWatchlist(mediaLibrary, source1).Select(g => g.Key.Key).OrderBy(name => name).ToList();
+
+            SetSearchQuerySubFolderUris(parentFolderUri, GetSubFolderSearchUris(parentFolderUri, watchlists));
+
+            return SetFilesFilterQueriesForFolders(parentFolderUri, watchlists, UPnPUris.GetUPnPMediaClassForUri(parentFolderUri), (mediaLibrary1, source2, watchlist1) =>
+            {
+                return GetMovies(mediaLibrary1, source2).Where(f => mediaLibrary1.Entities.PlaylistFile.Any(plfile => plfile.FKFile == f.PKFile && mediaLibrary1.Entities.Playlist.Any(pl => pl.PKPlaylist == plfile.FKPlaylist && pl.TypeAsNumber == 8 && pl.Name == watchlist1)));
+            });
+        }
+
+        private IEnumerable<IGrouping<GroupKey, long>> GroupMovieFilesByWatchlist(MediaLibrary mediaLibrary, IQueryable<File> source1)
+        {
+            // A movie on several watchlists is in the group of each.
+            return GetMovies(mediaLibrary, source1)
+                .SelectMany(f => mediaLibrary.Entities.PlaylistFile, (f, plfile) => new { f.PKFile, plfile.FKFile, plfile.FKPlaylist })
+                .Where(h => h.PKFile == h.FKFile)
+                .SelectMany(h => mediaLibrary.Entities.Playlist, (h, pl) => new { h.PKFile, h.FKPlaylist, pl.PKPlaylist, pl.TypeAsNumber, pl.Name })
+                .Where(h => h.PKPlaylist == h.FKPlaylist && h.TypeAsNumber == 8)
+                .Select(h => new { h.PKFile, h.Name })
+                .ToList()
+                .Where(item => !item.Name.IsNullOrEmpty())
+                .Distinct()
+                .GroupBy(item => new GroupKey { SuperKey = null, Key = item.Name }, item => item.PKFile);
+        }
+
+        /// <summary>
+        /// One folder for each playlist of the album type that holds a file of the media type, in
+        /// alphabetical order.
+        /// </summary>
+        private List<UPnPData> GetAlbumFolders(MediaLibrary mediaLibrary, IQueryable<File> source1, AlbumType albumType, Uri parentFolderUri, MediaSupportType mediaSupportType)
+        {
+            var albums = GroupFilesByAlbum(mediaLibrary, source1, albumType, mediaSupportType).Select(g => g.Key.Key).OrderBy(name => name).ToList();
+            var playlistType = (int)albumType;
+
+            SetSearchQuerySubFolderUris(parentFolderUri, GetSubFolderSearchUris(parentFolderUri, albums));
+
+            return SetFilesFilterQueriesForFolders(parentFolderUri, albums, UPnPUris.GetUPnPMediaClassForUri(parentFolderUri), (mediaLibrary1, source2, album1) =>
+            {
+                return FilterByMediaSupportType(source2, mediaSupportType).Where(f => mediaLibrary1.Entities.PlaylistFile.Any(plfile => plfile.FKFile == f.PKFile && mediaLibrary1.Entities.Playlist.Any(pl => pl.PKPlaylist == plfile.FKPlaylist && pl.TypeAsNumber == playlistType && pl.Name == album1)));
+            });
+        }
+
+        /// <summary>
+        /// Music goes by its playlists, photos and videos by their albums.
+        /// </summary>
+        private IEnumerable<IGrouping<GroupKey, long>> GroupFilesByAlbum(MediaLibrary mediaLibrary, IQueryable<File> source1, MediaSupportType mediaSupportType)
+        {
+            return GroupFilesByAlbum(mediaLibrary, source1, (mediaSupportType == MediaSupportType.Music) ? AlbumType.MusicPlaylist : AlbumType.VideoPhotoAlbum, mediaSupportType);
+        }
+
+        private IEnumerable<IGrouping<GroupKey, long>> GroupFilesByAlbum(MediaLibrary mediaLibrary, IQueryable<File> source1, AlbumType albumType, MediaSupportType mediaSupportType)
+        {
+            var playlistType = (int)albumType;
+            return FilterByMediaSupportType(source1, mediaSupportType)
+                .SelectMany(f => mediaLibrary.Entities.PlaylistFile, (f, plfile) => new { f.PKFile, plfile.FKFile, plfile.FKPlaylist })
+                .Where(h => h.PKFile == h.FKFile)
+                .SelectMany(h => mediaLibrary.Entities.Playlist, (h, pl) => new { h.PKFile, h.FKPlaylist, pl.PKPlaylist, pl.TypeAsNumber, pl.Name })
+                .Where(h => h.PKPlaylist == h.FKPlaylist && h.TypeAsNumber == playlistType)
+                .Select(h => new { h.PKFile, h.Name })
+                .ToList()
+                .Where(item => !item.Name.IsNullOrEmpty())
+                .Distinct()
+                .GroupBy(item => new GroupKey { SuperKey = null, Key = item.Name }, item => item.PKFile);
         }
 
         [SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "resultfile")]

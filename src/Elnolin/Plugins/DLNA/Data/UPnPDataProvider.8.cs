@@ -86,6 +86,30 @@ namespace Elnolin.Plugins.DLNA.Data
 			});
 		}
 
+		/// <summary>
+		/// Groups the files of the given media support type by the last folder name, as
+		/// FilterFilesByParentFolder matches them. Files on a drive without a name get no group.
+		/// </summary>
+		IEnumerable<IGrouping<GroupKey, long>> GroupFilesByParentFolder(MediaLibrary mediaLibrary, IQueryable<File> source, MediaSupportType mediaSupportType)
+		{
+			var filesAndFolders = from f in FilterByMediaSupportType(source, mediaSupportType) from folder in mediaLibrary.Entities.Folder where folder.PKFolder == f.FKFolder from drive in mediaLibrary.Entities.Drive where drive.PKDrive == folder.FKDrive && drive.DriveName != null && drive.DriveName.Length > 0 select new { f.PKFile, drive.DriveName, folder.FolderName };
+			return filesAndFolders.ToList().GroupBy(item => new GroupKey { SuperKey = null, Key = LastFolderSection(item.DriveName + item.FolderName) }, item => item.PKFile);
+		}
+
+		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source")]
+		IEnumerable<IGrouping<GroupKey, long>> GroupMovieFilesByParentFolder(MediaLibrary mediaLibrary, IQueryable<File> source, MediaSupportType mediaSupportType)
+		{
+			// The source argument is not used; as in GetMovieParentFolders the files are all movies.
+			return GroupFilesByParentFolder(mediaLibrary, GetMovies(mediaLibrary, null), mediaSupportType);
+		}
+
+		[System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source")]
+		IEnumerable<IGrouping<GroupKey, long>> GroupTVShowFilesByParentFolder(MediaLibrary mediaLibrary, IQueryable<File> source, MediaSupportType mediaSupportType)
+		{
+			// The source argument is not used; as in GetTVShowParentFolders the files are all TV shows.
+			return GroupFilesByParentFolder(mediaLibrary, GetTVShows(mediaLibrary, null), mediaSupportType);
+		}
+
 		#endregion
 	}
 

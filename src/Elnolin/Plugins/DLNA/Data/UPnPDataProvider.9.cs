@@ -3,6 +3,7 @@ namespace Elnolin.Plugins.DLNA.Data
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.Configuration;
     using System.Data.Entity.Core.Objects;
     using System.Diagnostics.CodeAnalysis;
@@ -10,8 +11,6 @@ namespace Elnolin.Plugins.DLNA.Data
     using System.Linq;
     using System.Linq.Expressions;
     using System.Threading;
-    using Nero.Medialib.Watcher;
-    using Ellemex.Framework.SmmContracts;
     using Ellemex.Framework.MediaLibrary;
     using MediaKind = Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind;
 
@@ -45,6 +44,66 @@ namespace Elnolin.Plugins.DLNA.Data
         /// An unknown name falls back to 1 (January), not to an error.
         /// </summary>
         private static int StringToMonth(string s) { int v; return dictStringToMonth.TryGetValue(s, out v) ? v : 1; }
+
+        #region filter by media type
+
+        /// <summary>
+        /// Keeps the files of the kinds set in mediaSupportType. Movies and TV shows are videos, so
+        /// either flag keeps video files as Video does. None keeps no file.
+        /// </summary>
+        private IQueryable<File> FilterByMediaSupportType(IQueryable<File> source, MediaSupportType mediaSupportType)
+        {
+            bool isPicture = (mediaSupportType & MediaSupportType.Photo) != 0;
+            bool isVideo = (mediaSupportType & (MediaSupportType.Video | MediaSupportType.Movies | MediaSupportType.TVShows)) != 0;
+            bool isMusic = (mediaSupportType & MediaSupportType.Music) != 0;
+            return source.Where(f => (isPicture && f.MediaKind == MediaKind.Picture) || (isVideo && f.MediaKind == MediaKind.Video) || (isMusic && f.MediaKind == MediaKind.Music));
+        }
+
+        /// <summary>
+        /// The data types a client asks for use the bits of MediaKind_Picture, MediaKind_Video and
+        /// MediaKind_Audio (higher bits such as 256 say other things and are not kinds). With no
+        /// kind bit set every file is kept.
+        /// </summary>
+        private IQueryable<File> FilterByDlnaDataType(IQueryable<File> source, int dlnaDataType)
+        {
+            var mediaSupportType = (MediaSupportType)dlnaDataType & (MediaSupportType.MediaKind_Picture | MediaSupportType.MediaKind_Video | MediaSupportType.MediaKind_Audio);
+            return (mediaSupportType == MediaSupportType.None) ? source : FilterByMediaSupportType(source, mediaSupportType);
+        }
+
+        private IEnumerable<File> FilterByDlnaDataType(IEnumerable<File> files, int dlnaDataType)
+        {
+            return FilterByDlnaDataType(files.AsQueryable(), dlnaDataType);
+        }
+
+        /// <summary>
+        /// All files of the library that are neither a movie nor an episode of a TV show.
+        /// </summary>
+        private IQueryable<File> ExcludeMoviesAndTVShow(MediaLibrary mediaLibrary)
+        {
+            return mediaLibrary.Entities.File.Where(f => !mediaLibrary.Entities.MovieAndTVShowFile.Any(mf => mf.FKFile == f.PKFile));
+        }
+
+        /// <summary>
+        /// The movies of the library that pass the default filter: files linked to a movie or show
+        /// with neither a season nor an episode. The passed source is ignored, because the file
+        /// set of the other folders has movies and TV shows taken out.
+        /// </summary>
+        [SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source")]
+        private IQueryable<File> GetMovies(MediaLibrary mediaLibrary, IQueryable<File> source)
+        {
+            return FilterFilesDefault(mediaLibrary.Entities.File).Where(f => mediaLibrary.Entities.MovieAndTVShowFile.Any(mf => mf.FKFile == f.PKFile && (mf.Season == null || mf.Season == "") && (mf.Episode == null || mf.Episode == "")));
+        }
+
+        /// <summary>
+        /// The TV show episodes of the library that pass the default filter: files linked to a show
+        /// with a season or an episode. The passed source is ignored, as for GetMovies.
+        /// </summary>
+        [SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "source")]
+        private IQueryable<File> GetTVShows(MediaLibrary mediaLibrary, IQueryable<File> source)
+        {
+            return FilterFilesDefault(mediaLibrary.Entities.File).Where(f => mediaLibrary.Entities.MovieAndTVShowFile.Any(mf => mf.FKFile == f.PKFile && ((mf.Season != null && mf.Season != "") || (mf.Episode != null && mf.Episode != ""))));
+        }
+        #endregion
 
         #region filter by parent folder name
 
@@ -144,9 +203,9 @@ namespace Elnolin.Plugins.DLNA.Data
             MediaSupport = MediaSupportType.None;
             // A timer built with only a callback has an infinite due time, so it does not fire
             // until it is changed.
-            timerCheckForUpdates = new Timer((o) => { CheckForFolderUpdates(); });
+            timerCheckForUpdates = new Timer((o) => { CheckForFolderUpdates(UPnPUris.Root, null, DateTime.UtcNow, new HashSet<Uri>()); });
             AddLibraryChangedEvents();
-            InitializeStaticFolders();
+            InitializeSearchFolders();
             Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsLoaded += new SettingsLoadedEventHandler(MediaServerSettingsLoaded);
             Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsSaving += new SettingsSavingEventHandler(MediaServerSettingsChanged);
         }
@@ -187,6 +246,59 @@ namespace Elnolin.Plugins.DLNA.Data
                 TriggerCheckForUpdates();
 
 
+        }
+
+        /// <summary>
+        /// A change in the library starts a check of the browsed folders.
+        /// </summary>
+        private void AddLibraryChangedEvents()
+        {
+            LibraryAdapter.LibraryChanged += (sender, e) => TriggerCheckForUpdates();
+        }
+
+        private void MediaServerSettingsLoaded(object sender, SettingsLoadedEventArgs e)
+        {
+            UpdateServerContentSetting();
+        }
+
+        private void MediaServerSettingsChanged(object sender, CancelEventArgs e)
+        {
+            UpdateServerContentSetting();
+        }
+
+        /// <summary>
+        /// Runs one check of the browsed folders now, on the timer's thread. After Dispose it does
+        /// nothing.
+        /// </summary>
+        private void TriggerCheckForUpdates()
+        {
+            lock (lockCheckForUpdates)
+            {
+                if (!isDisposed)
+                {
+                    timerCheckForUpdates.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stops a running check at its next step, stops the timer and the settings events. Later
+        /// browses get empty lists.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (lockCheckForUpdates)
+            {
+                if (isDisposed)
+                {
+                    return;
+                }
+                isDisposed = true;
+                stopCheckForUpdates.Set();
+                timerCheckForUpdates.Dispose();
+            }
+            Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsLoaded -= new SettingsLoadedEventHandler(MediaServerSettingsLoaded);
+            Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsSaving -= new SettingsSavingEventHandler(MediaServerSettingsChanged);
         }
 
         #endregion

@@ -1,10 +1,9 @@
-using Nero.Data.Protocol.Security;
-using Olymp.PlugIns.Helpers;
-using Olymp.PlugIns.UPnP;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
+using MediaController.PlayTo.DLNA;
 
 namespace Elnolin.Plugins.DLNA.Data
 {
@@ -227,6 +226,37 @@ namespace Elnolin.Plugins.DLNA.Data
             // GetParentFolders and GroupFilesByParentFolder that music and video use.
             SetSubFolderQuery(UPnPUris.Movies_Folder, (mediaLibrary1, source1) => GetMovieParentFolders(mediaLibrary1, source1, UPnPUris.Movies_Folder, MediaSupportType.Movies));
             SetGroupingQuery(UPnPUris.Movies_Folder, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupMovieFilesByParentFolder(mediaLibrary1, source1, MediaSupportType.Movies));
+        }
+
+        /// <summary>
+        /// Publishes an item that is not reached through the folders, such as a file outside the
+        /// library or a slideshow, under the temporary folder. Each item gets the next number, and
+        /// only the last MaxTemporaryItems items are kept.
+        /// </summary>
+        public VirtualUri AddTemporaryItem(IUPnPMediaItem item)
+        {
+            lock (lockTemporaryItems)
+            {
+                var virtualUri = new VirtualUri(UPnPUris.TemporaryItems, tempItemsCounter.ToString(CultureInfo.InvariantCulture));
+                dictTemporaryItems[virtualUri] = new TemporaryItem { data = new UPnPData(item, virtualUri) };
+                dictTemporaryItems.Remove(new Uri(UPnPUris.TemporaryItems, (tempItemsCounter - MaxTemporaryItems).ToString(CultureInfo.InvariantCulture)));
+                tempItemsCounter++;
+                return virtualUri;
+            }
+        }
+
+        /// <summary>
+        /// Each library file (key, absolute file URI) gets the virtual URI of that file in the All
+        /// Files folder, which holds every file. The result is keyed by the absolute file URI.
+        /// </summary>
+        public Dictionary<string, VirtualUri> FindVirtualUrisForFileIds(IEnumerable<Tuple<long, string>> fileIds)
+        {
+            var virtualUris = new Dictionary<string, VirtualUri>();
+            foreach (var fileId in fileIds)
+            {
+                virtualUris[fileId.Item2] = GetVirtualUriForFileId(UPnPUris.AllFiles, fileId.Item1);
+            }
+            return virtualUris;
         }
 
         private const int MaxTemporaryItems = 100;
