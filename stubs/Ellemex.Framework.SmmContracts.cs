@@ -28,6 +28,27 @@ namespace Ellemex.Framework.SmmContracts.MediaLibrary
         video = Video,
         all = Image | Audio | Video,
     }
+
+    /// <summary>The kind of media a UPnP class names, as "object.item.imageItem.photo" names a picture.</summary>
+    public static class UPnPMediaClassToMediaKindConverter
+    {
+        public static MediaKind Convert(string upnpClass)
+        {
+            if (upnpClass == null)
+            {
+                return MediaKind.None;
+            }
+            if (upnpClass.StartsWith("object.item.imageItem", System.StringComparison.OrdinalIgnoreCase))
+            {
+                return MediaKind.Image;
+            }
+            if (upnpClass.StartsWith("object.item.audioItem", System.StringComparison.OrdinalIgnoreCase))
+            {
+                return MediaKind.Audio;
+            }
+            return upnpClass.StartsWith("object.item.videoItem", System.StringComparison.OrdinalIgnoreCase) ? MediaKind.Video : MediaKind.None;
+        }
+    }
 }
 
 namespace Ellemex.Framework.SmmContracts

@@ -133,3 +133,14 @@ namespace Ellemex.Library
         }
     }
 }
+
+namespace Ellemex.Library.ImageEditOperation
+{
+    public static class OperationFactory
+    {
+        public static object CreateOperation(string id)
+        {
+            return ((ImageProcessLib.INMImageOperationFactory)new ImageProcessLib.ImageOperationFactoryClass()).CreateOperation(id);
+        }
+    }
+}

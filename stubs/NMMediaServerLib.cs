@@ -14,6 +14,8 @@ using System.Runtime.InteropServices.ComTypes;
 using NMCoFoundationLib;
 using NMUPnPServicesLib;
 
+using Ellemex.Framework.SmmContracts;
+
 namespace NMMediaServerLib
 {
     public interface INMMSKeepAliveCallback
@@ -351,20 +353,20 @@ namespace NMMediaServerLib
             for (int index = 0; index < info.ResourceCount; index++)
             {
                 var metadata = info.get_MediaObjectMetaData(index) as NMCFMediaObjectMetaDataClass;
-                string mimeType = FindValue(metadata, "mime") as string ?? "*";
+                string mimeType = FindValue(metadata, PredefinedPropertyKey.MimeType) as string ?? "*";
                 string flags = info.get_IsTranscoded(index) ? "DLNA.ORG_CI=1" : "*";
                 foreach (var address in addresses)
                 {
                     var resource = new NMUPnPDidlObjectResourceClass(string.Format(
                         CultureInfo.InvariantCulture, "http://{0}:{1}/MediaServer/{2}/{3}", address, port, index, Uri.EscapeDataString(uri)));
                     resource.SetAttribute("res@protocolInfo", "http-get:*:" + mimeType + ":" + flags);
-                    if (FindValue(metadata, "duration") is double seconds)
+                    if (FindValue(metadata, PredefinedPropertyKey.Duration) is double seconds)
                     {
                         var duration = TimeSpan.FromSeconds(seconds);
                         resource.SetAttribute("res@duration", string.Format(
                             CultureInfo.InvariantCulture, "{0}:{1:00}:{2:00}.{3:000}", (int)duration.TotalHours, duration.Minutes, duration.Seconds, duration.Milliseconds));
                     }
-                    if (FindValue(metadata, "resolution") is string resolution)
+                    if (FindValue(metadata, PredefinedPropertyKey.Resolution) is string resolution)
                     {
                         resource.SetAttribute("res@resolution", resolution);
                     }
@@ -397,12 +399,12 @@ namespace NMMediaServerLib
             subscribers.Post(context => new NMCFNamedEventClass(ClientDeviceListChangedEventName, context));
         }
 
-        /// <summary>The first value, general before stream metadata, whose id contains the word.</summary>
-        private static object FindValue(NMCFMediaObjectMetaDataClass metadata, string word)
+        /// <summary>The first value, general before stream metadata, stored under the key's id.</summary>
+        private static object FindValue(NMCFMediaObjectMetaDataClass metadata, PredefinedPropertyKey key)
         {
             return metadata?.AllContainers()
                 .SelectMany(c => c.Values)
-                .Where(v => v.Key.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(v => v.Key == (int)key)
                 .Select(v => v.Value)
                 .FirstOrDefault();
         }

@@ -197,6 +197,9 @@ namespace NMTTranscoderLib
 
         public object Timeline { get; }
 
+        /// <summary>The media file the session reads, when the source is a file rather than a timeline.</summary>
+        public string SourcePath { get; set; }
+
         public object Profile { get; }
     }
 
@@ -205,6 +208,11 @@ namespace NMTTranscoderLib
         public INMRTTTimelineObjectInfo PrepareTimelineObject(object timeline, string effectsPath, object profile)
         {
             return new NMRTTTimelineObjectInfoClass(timeline, profile);
+        }
+
+        public INMRTTTimelineObjectInfo PrepareMediaFileObject(string sourcePath, object profile)
+        {
+            return new NMRTTTimelineObjectInfoClass(null, profile) { SourcePath = sourcePath };
         }
 
         /// <summary>Every profile is valid here: a copy of it is handed back.</summary>
@@ -231,8 +239,10 @@ namespace NMTTranscoderLib
 
         public void StartTranscoderRealtime(int startTime, double speed, out ISequentialStream outputStream, out INMRTTTranscoderSessionStats stats, out INMRTTTranscoderSessionRealtime session)
         {
-            var timeline = (info as NMRTTTimelineObjectInfoClass)?.Timeline as NeTimeline;
-            byte[] source = timeline == null ? new byte[0] : Encoding.UTF8.GetBytes(new NeTLParser().Timeline2XMLString(timeline));
+            var objectInfo = info as NMRTTTimelineObjectInfoClass;
+            var timeline = objectInfo?.Timeline as NeTimeline;
+            byte[] source = objectInfo?.SourcePath != null ? File.ReadAllBytes(objectInfo.SourcePath)
+                : timeline == null ? new byte[0] : Encoding.UTF8.GetBytes(new NeTLParser().Timeline2XMLString(timeline));
             outputStream = new ComStream(new MemoryStream(source));
             stats = new NMRTTTranscoderSessionStatsClass();
             session = new NMRTTTranscoderSessionRealtimeClass();

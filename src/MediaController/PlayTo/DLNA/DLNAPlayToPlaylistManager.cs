@@ -646,8 +646,8 @@ namespace MediaController.PlayTo.DLNA {
 
             public bool TryGetValue(VirtualUri vu, out FileUri fu) {
                 bool retVal = this.fileUrisByVirtualUris.TryGetValue(vu, out fu);
-                if(!retVal) { 
-                    this.ReadValuesIntoCache(vu);
+                while(!retVal && this.uncachedFileUris.Any()) { 
+                    this.ReadValuesIntoCache(this.uncachedFileUris[0], out bool hasTemporaryItems);
                     retVal = this.fileUrisByVirtualUris.TryGetValue(vu, out fu);
                 }
                 return retVal;

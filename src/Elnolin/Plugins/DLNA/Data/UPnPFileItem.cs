@@ -1154,13 +1154,13 @@ namespace Elnolin.Plugins.DLNA.Data
 
                                     MediaPath mediaPath = null;
                                     mediaPath = new MediaPath(this.Uri, false);
-                                    IObjectMetadata metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, lastWriteTime, GmdsUpdate.Lazy);
+                                    IObjectMetadata videoMetadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, requestedPropertyKeys, lastWriteTime, GmdsUpdate.Lazy);
 
-                                    if (metadata != null)
+                                    if (videoMetadata != null)
                                     {
-                                        for (int i = 0; i < metadata.StreamCount; i++)
+                                        for (int i = 0; i < videoMetadata.StreamCount; i++)
                                         {
-                                            IPropertyContainer pc = metadata.GetStreamMetadata(i);
+                                            IPropertyContainer pc = videoMetadata.GetStreamMetadata(i);
 
                                             if ((pc.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.StreamType)) as string).Equals("VIDEO", StringComparison.OrdinalIgnoreCase))
                                             {
@@ -1554,6 +1554,31 @@ namespace Elnolin.Plugins.DLNA.Data
                 }
             }
 
+            return stream;
+        }
+
+        /// <summary>
+        /// Starts a real-time transcoding session of the file with the profile, as GetTimelineStream
+        /// does for a timeline, and hands back its output stream.
+        /// </summary>
+        static private IStream GetTranscodedStreamForProfile(NMTTranscoderLib.INMTranscoderProfileRealTime profile, Uri sourceUri, IObjectMetadata metadata)
+        {
+            var registry = new NMTTranscoderLib.NMRTTTranscoderRegistryClass();
+            var objectInfo = registry.PrepareMediaFileObject(sourceUri.LocalPath, profile);
+            var starter = registry.CreateTranscoderSessionStarterRealtime(objectInfo, profile);
+
+            NMCoFoundationLib.ISequentialStream outStream = null;
+            NMTTranscoderLib.INMRTTTranscoderSessionStats stats = null;
+            NMTTranscoderLib.INMRTTTranscoderSessionRealtime session = null;
+            starter.StartTranscoderRealtime(0, 1.0, out outStream, out stats, out session);
+
+            var wrapperFactory = starter as NMTTranscoderLib.INMRTTStreamWrapperFactory ?? new NMTTranscoderLib.NMRTTStreamWrapperFactoryClass();
+            IStream stream = wrapperFactory.CreateStreamFromTranscoderSession(outStream, stats, session);
+
+            if (Marshal.IsComObject(outStream)) Marshal.ReleaseComObject(outStream);
+            if (Marshal.IsComObject(starter)) Marshal.ReleaseComObject(starter);
+            if (Marshal.IsComObject(objectInfo)) Marshal.ReleaseComObject(objectInfo);
+            if (Marshal.IsComObject(registry)) Marshal.ReleaseComObject(registry);
             return stream;
         }
 
