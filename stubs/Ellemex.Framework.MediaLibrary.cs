@@ -59,6 +59,8 @@ namespace Ellemex.Framework.MediaLibrary
         public float AspectRatio { get; set; }
         public long FileSize { get; set; }
         public int Rating { get; set; }
+        /// <summary>The place the picture or video was taken.</summary>
+        public string Location { get; set; }
         public bool? IsFavorite { get; set; }
         public bool? IsHidden { get; set; }
         public int? StateInternal { get; set; }
@@ -84,7 +86,35 @@ namespace Ellemex.Framework.MediaLibrary
 
     public class Person2
     {
+        public long PKPerson2 { get; set; }
+        public long? FKPersonGroup { get; set; }
         public string PersonName { get; set; }
+    }
+
+    public class PersonGroup
+    {
+        public long PKPersonGroup { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>A face found in a file, and the person it is.</summary>
+    public class Face
+    {
+        public long FKFile { get; set; }
+        public long FKPerson2 { get; set; }
+    }
+
+    public class Tag
+    {
+        public long PKTag { get; set; }
+        public string Name { get; set; }
+        public bool IsAITag { get; set; }
+    }
+
+    public class FileTag
+    {
+        public long FKFile { get; set; }
+        public long FKTag { get; set; }
     }
 
     public class MovieAndTVShow
@@ -93,6 +123,7 @@ namespace Ellemex.Framework.MediaLibrary
         public string Name { get; set; }
         public string TMDBId { get; set; }
         public string Posters { get; set; }
+        public string DateReleased { get; set; }
     }
 
     public class MovieAndTVShowFile
@@ -134,6 +165,7 @@ namespace Ellemex.Framework.MediaLibrary
     {
         public long FKSmartAlbum { get; set; }
         public int TagType { get; set; }
+        public string Value { get; set; }
     }
 
     /// <summary>A slideshow. Id is the key of the library file that stands for it (its thumbnail);
@@ -162,15 +194,18 @@ namespace Ellemex.Framework.MediaLibrary
         public long FKFile { get; set; }
     }
 
-    /// <summary>An entity set in memory: a list that LINQ queries run against.</summary>
+    /// <summary>An entity set in memory: a list that LINQ queries run against. A change is told to
+    /// the library.</summary>
     public sealed class EntitySet<T> : IQueryable<T>
     {
         private readonly List<T> items = new List<T>();
         private readonly IQueryable<T> query;
+        private readonly Action changed;
 
-        public EntitySet()
+        public EntitySet(Action changed)
         {
             query = items.AsQueryable();
+            this.changed = changed;
         }
 
         public Type ElementType => typeof(T);
@@ -179,11 +214,24 @@ namespace Ellemex.Framework.MediaLibrary
 
         public IQueryProvider Provider => query.Provider;
 
-        public void Add(T item) => items.Add(item);
+        public void Add(T item)
+        {
+            items.Add(item);
+            changed();
+        }
 
-        public bool Remove(T item) => items.Remove(item);
+        public bool Remove(T item)
+        {
+            bool removed = items.Remove(item);
+            changed();
+            return removed;
+        }
 
-        public void Clear() => items.Clear();
+        public void Clear()
+        {
+            items.Clear();
+            changed();
+        }
 
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
 
@@ -192,19 +240,49 @@ namespace Ellemex.Framework.MediaLibrary
 
     public sealed class MediaLibraryEntities
     {
-        public EntitySet<File> File { get; } = new EntitySet<File>();
-        public EntitySet<Folder> Folder { get; } = new EntitySet<Folder>();
-        public EntitySet<Drive> Drive { get; } = new EntitySet<Drive>();
-        public EntitySet<Person2> Person2 { get; } = new EntitySet<Person2>();
-        public EntitySet<MovieAndTVShow> MovieAndTVShow { get; } = new EntitySet<MovieAndTVShow>();
-        public EntitySet<MovieAndTVShowFile> MovieAndTVShowFile { get; } = new EntitySet<MovieAndTVShowFile>();
-        public EntitySet<TVShowSeason> TVShowSeason { get; } = new EntitySet<TVShowSeason>();
-        public EntitySet<TVShowEpisode> TVShowEpisode { get; } = new EntitySet<TVShowEpisode>();
-        public EntitySet<SmartAlbum> SmartAlbum { get; } = new EntitySet<SmartAlbum>();
-        public EntitySet<SmartAlbumTag> SmartAlbumTag { get; } = new EntitySet<SmartAlbumTag>();
-        public EntitySet<Slideshow> Slideshow { get; } = new EntitySet<Slideshow>();
-        public EntitySet<Playlist> Playlist { get; } = new EntitySet<Playlist>();
-        public EntitySet<PlaylistFile> PlaylistFile { get; } = new EntitySet<PlaylistFile>();
+        /// <summary>Raised after an entity was added or removed.</summary>
+        public event EventHandler Changed;
+
+        public MediaLibraryEntities()
+        {
+            File = NewSet<File>();
+            Folder = NewSet<Folder>();
+            Drive = NewSet<Drive>();
+            Person2 = NewSet<Person2>();
+            MovieAndTVShow = NewSet<MovieAndTVShow>();
+            MovieAndTVShowFile = NewSet<MovieAndTVShowFile>();
+            TVShowSeason = NewSet<TVShowSeason>();
+            TVShowEpisode = NewSet<TVShowEpisode>();
+            SmartAlbum = NewSet<SmartAlbum>();
+            SmartAlbumTag = NewSet<SmartAlbumTag>();
+            Slideshow = NewSet<Slideshow>();
+            Playlist = NewSet<Playlist>();
+            PlaylistFile = NewSet<PlaylistFile>();
+            PersonGroup = NewSet<PersonGroup>();
+            Face = NewSet<Face>();
+            Tag = NewSet<Tag>();
+            FileTag = NewSet<FileTag>();
+        }
+
+        public EntitySet<File> File { get; }
+        public EntitySet<Folder> Folder { get; }
+        public EntitySet<Drive> Drive { get; }
+        public EntitySet<Person2> Person2 { get; }
+        public EntitySet<MovieAndTVShow> MovieAndTVShow { get; }
+        public EntitySet<MovieAndTVShowFile> MovieAndTVShowFile { get; }
+        public EntitySet<TVShowSeason> TVShowSeason { get; }
+        public EntitySet<TVShowEpisode> TVShowEpisode { get; }
+        public EntitySet<SmartAlbum> SmartAlbum { get; }
+        public EntitySet<SmartAlbumTag> SmartAlbumTag { get; }
+        public EntitySet<Slideshow> Slideshow { get; }
+        public EntitySet<Playlist> Playlist { get; }
+        public EntitySet<PlaylistFile> PlaylistFile { get; }
+        public EntitySet<PersonGroup> PersonGroup { get; }
+        public EntitySet<Face> Face { get; }
+        public EntitySet<Tag> Tag { get; }
+        public EntitySet<FileTag> FileTag { get; }
+
+        private EntitySet<T> NewSet<T>() => new EntitySet<T>(() => Changed?.Invoke(this, EventArgs.Empty));
     }
 
     public class MediaLibrary
@@ -233,10 +311,14 @@ namespace Ellemex.Framework.MediaLibrary
         public LibraryAdapter(MediaLibrary library)
         {
             this.library = library ?? throw new ArgumentNullException(nameof(library));
+            library.Entities.Changed += (sender, e) => LibraryChanged?.Invoke(this, EventArgs.Empty);
             GlobalThumbnailProvider = new ThumbnailProvider(this);
         }
 
         public ThumbnailProvider GlobalThumbnailProvider { get; }
+
+        /// <summary>Raised after the library's content changed.</summary>
+        public event EventHandler LibraryChanged;
 
         public T Invoke<T>(Func<MediaLibrary, T> func, DispatcherPriority priority)
         {
