@@ -324,7 +324,8 @@ namespace NMMediaServerLib
 
         /// <summary>
         /// Makes the DIDL-Lite item for the data provider's object at the URI: its title and class,
-        /// and per resource one res on each local IPv4 address at the "WebServerPort" setting.
+        /// and per resource one res on each IPv4 address of the local interfaces that are not down, at the
+        /// "WebServerPort" setting. The mime type, duration and resolution come from metadata ids with those words.
         /// </summary>
         public void BindMediaToServer(string uri, INMMSClientDeviceCustomizer customizer, out INMUPnPDidlObject didlObject)
         {
@@ -343,7 +344,7 @@ namespace NMMediaServerLib
 
             object port = settings.GetSetting("WebServerPort");
             var addresses = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up)
+                .Where(n => n.OperationalStatus != OperationalStatus.Down)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Select(a => a.Address)
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
