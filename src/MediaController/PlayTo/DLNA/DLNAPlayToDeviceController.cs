@@ -3,7 +3,6 @@ using Ellemex.Framework.Core;
 using Ellemex.MediaLibrary;
 using Ellemex.Framework.MediaLibrary;
 using Ellemex.Framework.MediaLibrary.Helper;
-using Ellemex.Framework.MediaLibrary.LibraryObjects;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmBasics.Helper;
 using Ellemex.Framework.SmmContracts;
@@ -27,15 +26,12 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using Medialib;
-using Medialib.Dlna;
 using NEE;
 using Elnolin.Plugins.DLNA.Helper;
 using Olymp.Sdk.Helper;
 using Olymp.Sdk.Properties;
 using Olymp.Sdk.ViewModels;
 using Olymp.Sdk;
-using Olymp.Sdk.Framework;
 
 namespace MediaController.PlayTo.DLNA
 {
@@ -214,7 +210,7 @@ namespace MediaController.PlayTo.DLNA
             INMUPnPLastChangeParserFactory lastChangeParserFactory = new NMUPnPLastChangeParserFactoryClass() as INMUPnPLastChangeParserFactory;
             m_lastChangeParserAVTransport = lastChangeParserFactory.CreateParser(UPNP_LASTCHANGE_PARSER_TYPE.NMUPNP_AVTRANSPORT_LAST_CHANGE_PARSER);
             m_lastChangeParserRenderingControl = lastChangeParserFactory.CreateParser(UPNP_LASTCHANGE_PARSER_TYPE.NMUPNP_RENDERINGCONTROL_LAST_CHANGE_PARSER);
-            Marshal.ReleaseComObject(lastChangeParserFactory);
+            if (Marshal.IsComObject(lastChangeParserFactory)) Marshal.ReleaseComObject(lastChangeParserFactory);
 
             ErrorHappened += self_ErrorHappened;
 
@@ -302,12 +298,12 @@ namespace MediaController.PlayTo.DLNA
 
             if (m_lastChangeParserAVTransport != null)
             {
-                Marshal.ReleaseComObject(m_lastChangeParserAVTransport);
+                if (Marshal.IsComObject(m_lastChangeParserAVTransport)) Marshal.ReleaseComObject(m_lastChangeParserAVTransport);
                 m_lastChangeParserAVTransport = null;
             }
             if (m_lastChangeParserRenderingControl != null)
             {
-                Marshal.ReleaseComObject(m_lastChangeParserRenderingControl);
+                if (Marshal.IsComObject(m_lastChangeParserRenderingControl)) Marshal.ReleaseComObject(m_lastChangeParserRenderingControl);
                 m_lastChangeParserRenderingControl = null;
             }
             if (m_avTransport != null)
@@ -322,12 +318,12 @@ namespace MediaController.PlayTo.DLNA
                 catch (Exception)
                 {
                 }
-                Marshal.ReleaseComObject(m_avTransport);
+                if (Marshal.IsComObject(m_avTransport)) Marshal.ReleaseComObject(m_avTransport);
                 m_avTransport = null;
             }
             if (m_renderingControl != null)
             {
-                Marshal.ReleaseComObject(m_renderingControl);
+                if (Marshal.IsComObject(m_renderingControl)) Marshal.ReleaseComObject(m_renderingControl);
                 m_renderingControl = null;
             }
             if (m_playlistManager != null)
@@ -344,7 +340,7 @@ namespace MediaController.PlayTo.DLNA
                 catch (Exception)
                 {
                 }
-                Marshal.ReleaseComObject(m_eventSubscriptionAVTransport);
+                if (Marshal.IsComObject(m_eventSubscriptionAVTransport)) Marshal.ReleaseComObject(m_eventSubscriptionAVTransport);
                 m_eventSubscriptionAVTransport = null;
             }
             if (m_eventSubscriptionRenderingControl != null)
@@ -356,7 +352,7 @@ namespace MediaController.PlayTo.DLNA
                 catch (Exception)
                 {
                 }
-                Marshal.ReleaseComObject(m_eventSubscriptionRenderingControl);
+                if (Marshal.IsComObject(m_eventSubscriptionRenderingControl)) Marshal.ReleaseComObject(m_eventSubscriptionRenderingControl);
                 m_eventSubscriptionRenderingControl = null;
             }
             if (patentActivationThread != null)
@@ -425,7 +421,7 @@ namespace MediaController.PlayTo.DLNA
             {
                 if (mediaController != null)
                 {
-                    Marshal.ReleaseComObject(mediaController);
+                    if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                     mediaController = null;
                 }
             }
@@ -961,7 +957,7 @@ namespace MediaController.PlayTo.DLNA
 
             if (configuration != null)
             {
-                Marshal.ReleaseComObject(configuration);
+                if (Marshal.IsComObject(configuration)) Marshal.ReleaseComObject(configuration);
                 configuration = null;
             }
 
@@ -999,7 +995,7 @@ namespace MediaController.PlayTo.DLNA
                 }
                 if (renderingConfiguration != null)
                 {
-                    Marshal.ReleaseComObject(renderingConfiguration);
+                    if (Marshal.IsComObject(renderingConfiguration)) Marshal.ReleaseComObject(renderingConfiguration);
                     renderingConfiguration = null;
                 }
             }
@@ -1770,7 +1766,7 @@ namespace MediaController.PlayTo.DLNA
 						}
 					}
 				}
-				if ((DLNAStreamHelper.AutoDetectPlayingTimes < 2) && (m_currentTransportStatus == NMUPNP_AVTRANSPORT_STATUS.NMUPNPAVTS_STATUS_ERROR_OCCURRED) && DLNAStreamHelper.DLNATranscodeType == TranscodeType.Auto)
+				if ((DLNAStreamHelper.AutoDetectPlayingTimes < 2) && (m_currentTransportStatus == NMUPNP_AVTRANSPORT_STATUS.NMUPNPAVTS_STATUS_ERROR_OCCURRED) && DLNAStreamHelper.DLNATranscodeType == Elnolin.Plugins.DLNA.ViewModels.TranscodeType.Auto)
 				{
 					Trace.TraceInformation("Update Current Playback State By pollsing avts Error, auto detect true autodetect playing times {0}", DLNAStreamHelper.AutoDetectPlayingTimes);
 					DLNAStreamHelper.IsDLNATranscoding = !DLNAStreamHelper.IsDLNATranscoding;
@@ -1949,7 +1945,7 @@ namespace MediaController.PlayTo.DLNA
                 {
                     foreach (var mediaItem in mediaItems)
                     {
-                        if (File.Exists(mediaItem.Uri.LocalPath))
+                        if (System.IO.File.Exists(mediaItem.Uri.LocalPath))
                         {
                             SetFileUri(mediaItem.Uri, 4);
                             dlnaServer = m_playlistManager.GetResourceUri();
@@ -2041,7 +2037,7 @@ namespace MediaController.PlayTo.DLNA
                     {
                         MediaPath mediaPath = null;
 						mediaPath = new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false);
-                        IObjectMetadata file = SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
+                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
                         if (file != null)
                         {
                             object o = file.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.General_DerivedKind));
@@ -2098,7 +2094,7 @@ namespace MediaController.PlayTo.DLNA
                     {
                         MediaPath mediaPath = null;
 						mediaPath = new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false);
-                        IObjectMetadata file = SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
+                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
 
                         if (file != null)
                         {
@@ -2519,27 +2515,27 @@ namespace MediaController.PlayTo.DLNA
             {
                 if (mediaController != null)
                 {
-                    Marshal.ReleaseComObject(mediaController);
+                    if (Marshal.IsComObject(mediaController)) Marshal.ReleaseComObject(mediaController);
                     mediaController = null;
                 }
                 if (playlistEditor != null)
                 {
-                    Marshal.ReleaseComObject(playlistEditor);
+                    if (Marshal.IsComObject(playlistEditor)) Marshal.ReleaseComObject(playlistEditor);
                     playlistEditor = null;
                 }
                 if (didlObjectFactory != null)
                 {
-                    Marshal.ReleaseComObject(didlObjectFactory);
+                    if (Marshal.IsComObject(didlObjectFactory)) Marshal.ReleaseComObject(didlObjectFactory);
                     didlObjectFactory = null;
                 }
                 if (item != null)
                 {
-                    Marshal.ReleaseComObject(item);
+                    if (Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
                     item = null;
                 }
                 if (didlObjectResource != null)
                 {
-                    Marshal.ReleaseComObject(didlObjectResource);
+                    if (Marshal.IsComObject(didlObjectResource)) Marshal.ReleaseComObject(didlObjectResource);
                     didlObjectResource = null;
                 }
             }
@@ -3006,7 +3002,7 @@ namespace MediaController.PlayTo.DLNA
 								{
 									MediaPath mediaPath = null;
 									mediaPath = new MediaPath(fileUri, false);
-									IObjectMetadata file = SmmComponents.GlobalMetadataProvider.GetMetadata(
+									IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(
 										mediaPath,
 											   fileProperties,
 											   lastUpdate,

@@ -26,10 +26,8 @@ using Elnolin.Plugins.DLNA.ViewModels;
 using Olymp.Sdk;
 using Olymp.Sdk.Dialogs;
 using Olymp.Sdk.Helper;
-using Olymp.Sdk.Interfaces;
 using Olymp.Sdk.Properties;
 using Olymp.Sdk.ViewModels;
-using MediaFile = Ellemex.Library.File;
 
 namespace Elnolin.Plugins.DLNA.Data
 {
@@ -117,7 +115,7 @@ namespace Elnolin.Plugins.DLNA.Data
             m_creationDate = DateTime.UtcNow;
             m_modificationDate = DateTime.UtcNow;
 
-            Marshal.ReleaseComObject(tlParser);
+            if (Marshal.IsComObject(tlParser)) Marshal.ReleaseComObject(tlParser);
         }
 
         /// <summary>
@@ -345,7 +343,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                     tsMux.SetTTSMode(true);
                                 }
 
-                                Marshal.ReleaseComObject(tsMux);
+                                if (Marshal.IsComObject(tsMux)) Marshal.ReleaseComObject(tsMux);
                             }
                         }
                         var registry = new NMRTTTranscoderRegistryClass();
@@ -356,10 +354,10 @@ namespace Elnolin.Plugins.DLNA.Data
                         var info = registry.PrepareTimelineObject(timeline, "Effect\\Effects", profile);
                         m_profiles[index] = registry.CreateValidProfileFromProfile(info, profile) as INMTranscoderProfileRealTime;
 
-                        Marshal.ReleaseComObject(info);
-                        Marshal.ReleaseComObject(registry);
-                        Marshal.ReleaseComObject(profile);
-                        Marshal.ReleaseComObject(profileFact);
+                        if (Marshal.IsComObject(info)) Marshal.ReleaseComObject(info);
+                        if (Marshal.IsComObject(registry)) Marshal.ReleaseComObject(registry);
+                        if (Marshal.IsComObject(profile)) Marshal.ReleaseComObject(profile);
+                        if (Marshal.IsComObject(profileFact)) Marshal.ReleaseComObject(profileFact);
                     }
                 }
                 catch (Exception ex)
@@ -442,13 +440,13 @@ namespace Elnolin.Plugins.DLNA.Data
 
                     stream = factory.CreateStreamFromTranscoderSession(outStream, transStats, session);
 
-                    Marshal.ReleaseComObject(outStream);
-                    Marshal.ReleaseComObject(transStats);
-                    Marshal.ReleaseComObject(session);
-                    Marshal.ReleaseComObject(factory);
-                    Marshal.ReleaseComObject(starter);
-                    Marshal.ReleaseComObject(info);
-                    Marshal.ReleaseComObject(registry);
+                    if (Marshal.IsComObject(outStream)) Marshal.ReleaseComObject(outStream);
+                    if (Marshal.IsComObject(transStats)) Marshal.ReleaseComObject(transStats);
+                    if (Marshal.IsComObject(session)) Marshal.ReleaseComObject(session);
+                    if (Marshal.IsComObject(factory)) Marshal.ReleaseComObject(factory);
+                    if (Marshal.IsComObject(starter)) Marshal.ReleaseComObject(starter);
+                    if (Marshal.IsComObject(info)) Marshal.ReleaseComObject(info);
+                    if (Marshal.IsComObject(registry)) Marshal.ReleaseComObject(registry);
                 }
             }
 
@@ -482,7 +480,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 "Streaming Slideshow"
                             });
                     }
-                    if ((DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, isHomeServer: false, IsFileItem: false, IsSlideshow: true, IsOnlyHLS: true)
+                    if ((DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, false, false, true, true)
                         && !fileName.IsNullOrEmpty()) || DLNAStreamHelper.IsMobilePlayer(CommonSettings.Instance.DLNACurrentDeviceType))
                     {
                         bool isSameName = false;
@@ -625,7 +623,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                             {
                                                 current.Dispatcher.BeginInvoke(new Action(delegate
                                                 {
-                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Sdk.Resources.Strings.IDS_APP_TITLE);
+                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                                                 }));
                                             }
                                             DLNAStreamHelper.IsError = true;
@@ -673,7 +671,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                             {
                                                 current.Dispatcher.BeginInvoke(new Action(delegate
                                                 {
-                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Sdk.Resources.Strings.IDS_APP_TITLE);
+                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                                                 }));
                                             }
                                             DLNAStreamHelper.IsError = true;
@@ -803,8 +801,8 @@ namespace Elnolin.Plugins.DLNA.Data
                     m_metadatas[index].GeneralMetadata.SetInt64(PropertyKeyFactory.Create(PredefinedPropertyKey.Size), size);
                     m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Author), DisplayName);
                     m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Title), DisplayName);
-                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Album), Sdk.Resources.Strings.IDS_APP_TITLE);
-                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Genre), Sdk.Resources.Strings.IDS_APP_TITLE);
+                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Album), Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
+                    m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Genre), Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
                     m_metadatas[index].GeneralMetadata.SetTimestamp(PropertyKeyFactory.Create(PredefinedPropertyKey.CreationDateTime), m_creationDate, true);
                     m_metadatas[index].GeneralMetadata.SetTimestamp(PropertyKeyFactory.Create(PredefinedPropertyKey.ModificationDateTime), this.ModificationTime, true);
 
@@ -830,7 +828,7 @@ namespace Elnolin.Plugins.DLNA.Data
                             // the MIME type changes, choosing the HLS type for HLS devices, a
                             // video HLS type for mobile players, and the DLNA TTS type otherwise.
                             m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.Format), "MPEG2_TTS");
-                            if (DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, isHomeServer: false, IsFileItem: false, IsSlideshow: true, IsOnlyHLS: true))
+                            if (DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, false, false, true, true))
                             {
                                 m_metadatas[index].GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.MimeType), "application/vnd.apple.mpegURL");
                             }
@@ -966,7 +964,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     foreach (var timeline in m_timelines)
                     {
                         if (timeline != null)
-                            Marshal.ReleaseComObject(timeline);
+                            if (Marshal.IsComObject(timeline)) Marshal.ReleaseComObject(timeline);
                     }
                 }
                 if (m_profiles != null)
@@ -974,7 +972,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     foreach (var profile in m_profiles)
                     {
                         if (profile != null)
-                            Marshal.ReleaseComObject(profile);
+                            if (Marshal.IsComObject(profile)) Marshal.ReleaseComObject(profile);
                     }
                 }
 

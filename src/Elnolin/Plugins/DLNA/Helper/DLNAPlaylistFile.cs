@@ -14,7 +14,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using MediaControllerResources = Elnolin.Plugins.DLNA.Properties.Resources;
 using MediaController.PlayTo;
 using System.ComponentModel.Composition;
 using Ellemex.Framework.SmmBasics.Helper;
@@ -284,7 +283,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
 								MediaPath mediaPath = null; 
 								mediaPath = new MediaPath(item.Uri, false);
-								IObjectMetadata metadata = GlobalMetadataProvider.GetMetadata(mediaPath, DLNAStreamHelper.GetMetadataPropertiesToExtract(), File.GetLastWriteTimeUtc(item.Uri.LocalPath));
+								IObjectMetadata metadata = GlobalMetadataProvider.GetMetadata(mediaPath, DLNAStreamHelper.GetMetadataPropertiesToExtract(), System.IO.File.GetLastWriteTimeUtc(item.Uri.LocalPath));
 								
 								string itemExtension = GetFileName(item.Uri.LocalPath, metadata, mediaKind);
 								string playlistItem = itemName + itemExtension;
