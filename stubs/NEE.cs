@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
+using Ellemex.Framework.MediaLibrary;
 
 namespace NEE
 {
@@ -65,8 +66,7 @@ namespace NEE
     {
         INeTimeline CreateTimelineForSlideshowEntity(Uri slideshowUri, int width, int height, double framerate);
 
-        /// <summary>For a slideshow entity of the host's media library.</summary>
-        INeTimeline CreateTimelineForSlideshowEntity(object slideshow, int width, int height, double framerate);
+        INeTimeline CreateTimelineForSlideshowEntity(Slideshow slideshow, int width, int height, double framerate);
     }
 
     public class NeTimelineGroup : INeTimelineGroup

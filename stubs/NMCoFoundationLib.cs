@@ -69,19 +69,19 @@ namespace NMCoFoundationLib
 
     public interface INMCFPropertyContainer
     {
-        /// <summary>The value stored under the id, or null.</summary>
-        object GetValue(string id);
+        /// <summary>The value stored under the property id, or null.</summary>
+        object GetValue(int id);
     }
 
     public interface INMCFPropertyContainer2 : INMCFPropertyContainer
     {
-        void SetString(string id, string value);
-        void SetDimension(string id, int width, int height);
-        void SetDouble(string id, double value);
-        void SetInt64(string id, long value);
-        void SetLong(string id, int value);
-        void SetTimeStamp(string id, _FILETIME value);
-        void SetBoolean(string id, bool value);
+        void SetString(int id, string value);
+        void SetDimension(int id, int width, int height);
+        void SetDouble(int id, double value);
+        void SetInt64(int id, long value);
+        void SetLong(int id, int value);
+        void SetTimeStamp(int id, _FILETIME value);
+        void SetBoolean(int id, bool value);
     }
 
     public interface INMCFMediaObjectMetaData
@@ -174,33 +174,28 @@ namespace NMCoFoundationLib
 
     public class NMCFPropertyContainerClass : INMCFPropertyContainer2
     {
-        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        internal IEnumerable<KeyValuePair<string, object>> Values
-        {
-            get { return values; }
-        }
-
-        public object GetValue(string id)
+        public object GetValue(int id)
         {
             values.TryGetValue(id, out object value);
             return value;
         }
 
-        public void SetString(string id, string value) { values[id] = value; }
+        public void SetString(int id, string value) { values[id] = value; }
 
         /// <summary>Kept as "WIDTHxHEIGHT", the form of a DIDL-Lite resolution.</summary>
-        public void SetDimension(string id, int width, int height) { values[id] = width + "x" + height; }
+        public void SetDimension(int id, int width, int height) { values[id] = width + "x" + height; }
 
-        public void SetDouble(string id, double value) { values[id] = value; }
+        public void SetDouble(int id, double value) { values[id] = value; }
 
-        public void SetInt64(string id, long value) { values[id] = value; }
+        public void SetInt64(int id, long value) { values[id] = value; }
 
-        public void SetLong(string id, int value) { values[id] = value; }
+        public void SetLong(int id, int value) { values[id] = value; }
 
-        public void SetTimeStamp(string id, _FILETIME value) { values[id] = value; }
+        public void SetTimeStamp(int id, _FILETIME value) { values[id] = value; }
 
-        public void SetBoolean(string id, bool value) { values[id] = value; }
+        public void SetBoolean(int id, bool value) { values[id] = value; }
     }
 
     public class NMCFMediaObjectMetaDataClass : INMCFMediaObjectMetaData
@@ -230,7 +225,7 @@ namespace NMCoFoundationLib
             return streams[index];
         }
 
-        internal IEnumerable<NMCFPropertyContainerClass> AllContainers()
+        internal IEnumerable<INMCFPropertyContainer> AllContainers()
         {
             yield return general;
             foreach (var stream in streams)

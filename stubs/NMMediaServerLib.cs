@@ -11,6 +11,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using Ellemex.Framework.SmmContracts;
 using NMCoFoundationLib;
 using NMUPnPServicesLib;
 
@@ -325,7 +326,7 @@ namespace NMMediaServerLib
         /// <summary>
         /// Makes the DIDL-Lite item for the data provider's object at the URI: its title and class,
         /// and per resource one res on each IPv4 address of the local interfaces that are not down, at the
-        /// "WebServerPort" setting. The mime type, duration and resolution come from metadata ids with those words.
+        /// "WebServerPort" setting, with the mime type, duration and resolution of the resource's metadata.
         /// </summary>
         public void BindMediaToServer(string uri, INMMSClientDeviceCustomizer customizer, out INMUPnPDidlObject didlObject)
         {
@@ -352,20 +353,20 @@ namespace NMMediaServerLib
             for (int index = 0; index < info.ResourceCount; index++)
             {
                 var metadata = info.get_MediaObjectMetaData(index) as NMCFMediaObjectMetaDataClass;
-                string mimeType = FindValue(metadata, "mime") as string ?? "*";
+                string mimeType = FindValue(metadata, PredefinedPropertyKey.MimeType) as string ?? "*";
                 string flags = info.get_IsTranscoded(index) ? "DLNA.ORG_CI=1" : "*";
                 foreach (var address in addresses)
                 {
                     var resource = new NMUPnPDidlObjectResourceClass(string.Format(
                         CultureInfo.InvariantCulture, "http://{0}:{1}/MediaServer/{2}/{3}", address, port, index, Uri.EscapeDataString(uri)));
                     resource.SetAttribute("res@protocolInfo", "http-get:*:" + mimeType + ":" + flags);
-                    if (FindValue(metadata, "duration") is double seconds)
+                    if (FindValue(metadata, PredefinedPropertyKey.Duration) is double seconds)
                     {
                         var duration = TimeSpan.FromSeconds(seconds);
                         resource.SetAttribute("res@duration", string.Format(
                             CultureInfo.InvariantCulture, "{0}:{1:00}:{2:00}.{3:000}", (int)duration.TotalHours, duration.Minutes, duration.Seconds, duration.Milliseconds));
                     }
-                    if (FindValue(metadata, "resolution") is string resolution)
+                    if (FindValue(metadata, PredefinedPropertyKey.Resolution) is string resolution)
                     {
                         resource.SetAttribute("res@resolution", resolution);
                     }
@@ -398,14 +399,12 @@ namespace NMMediaServerLib
             subscribers.Post(context => new NMCFNamedEventClass(ClientDeviceListChangedEventName, context));
         }
 
-        /// <summary>The first value, general before stream metadata, whose id contains the word.</summary>
-        private static object FindValue(NMCFMediaObjectMetaDataClass metadata, string word)
+        /// <summary>The first value under the key's id, general before stream metadata.</summary>
+        private static object FindValue(NMCFMediaObjectMetaDataClass metadata, PredefinedPropertyKey key)
         {
             return metadata?.AllContainers()
-                .SelectMany(c => c.Values)
-                .Where(v => v.Key.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0)
-                .Select(v => v.Value)
-                .FirstOrDefault();
+                .Select(c => c.GetValue((int)key))
+                .FirstOrDefault(v => v != null);
         }
     }
 
