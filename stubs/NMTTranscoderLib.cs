@@ -1,6 +1,6 @@
 // Stand-in for the media server engine's transcoder COM library (NMTTranscoderLib): profiles that keep
-// what is set on them, and a real-time session that hands back its source's bytes (for a timeline, the
-// timeline's XML) instead of transcoding.
+// what is set on them, and a real-time session that hands back its source's bytes (a file's bytes; for a
+// timeline, the timeline's XML) instead of transcoding.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -186,7 +186,7 @@ namespace NMTTranscoderLib
         public void SetTTSMode(bool ttsMode) { TTSMode = ttsMode; }
     }
 
-    /// <summary>The source of a session: a timeline and the profile it is made with.</summary>
+    /// <summary>The source of a session (a timeline, or a file's Uri) and the profile it is made with.</summary>
     public class NMRTTTimelineObjectInfoClass : INMRTTTimelineObjectInfo
     {
         public NMRTTTimelineObjectInfoClass(object timeline, object profile)
@@ -231,8 +231,16 @@ namespace NMTTranscoderLib
 
         public void StartTranscoderRealtime(int startTime, double speed, out ISequentialStream outputStream, out INMRTTTranscoderSessionStats stats, out INMRTTTranscoderSessionRealtime session)
         {
-            var timeline = (info as NMRTTTimelineObjectInfoClass)?.Timeline as NeTimeline;
-            byte[] source = timeline == null ? new byte[0] : Encoding.UTF8.GetBytes(new NeTLParser().Timeline2XMLString(timeline));
+            object timeline = (info as NMRTTTimelineObjectInfoClass)?.Timeline;
+            byte[] source = new byte[0];
+            if (timeline is NeTimeline neTimeline)
+            {
+                source = Encoding.UTF8.GetBytes(new NeTLParser().Timeline2XMLString(neTimeline));
+            }
+            else if (timeline is Uri uri && uri.IsFile)
+            {
+                source = File.ReadAllBytes(uri.LocalPath);
+            }
             outputStream = new ComStream(new MemoryStream(source));
             stats = new NMRTTTranscoderSessionStatsClass();
             session = new NMRTTTranscoderSessionRealtimeClass();
