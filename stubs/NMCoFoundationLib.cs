@@ -69,7 +69,7 @@ namespace NMCoFoundationLib
 
     public interface INMCFPropertyContainer
     {
-        /// <summary>The value stored under the id, or null.</summary>
+        /// <summary>The value stored under the property id, or null.</summary>
         object GetValue(int id);
     }
 
@@ -176,11 +176,6 @@ namespace NMCoFoundationLib
     {
         private readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        internal IEnumerable<KeyValuePair<int, object>> Values
-        {
-            get { return values; }
-        }
-
         public object GetValue(int id)
         {
             values.TryGetValue(id, out object value);
@@ -230,7 +225,7 @@ namespace NMCoFoundationLib
             return streams[index];
         }
 
-        internal IEnumerable<NMCFPropertyContainerClass> AllContainers()
+        internal IEnumerable<INMCFPropertyContainer> AllContainers()
         {
             yield return general;
             foreach (var stream in streams)

@@ -11,10 +11,9 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using Ellemex.Framework.SmmContracts;
 using NMCoFoundationLib;
 using NMUPnPServicesLib;
-
-using Ellemex.Framework.SmmContracts;
 
 namespace NMMediaServerLib
 {
@@ -326,7 +325,8 @@ namespace NMMediaServerLib
 
         /// <summary>
         /// Makes the DIDL-Lite item for the data provider's object at the URI: its title and class,
-        /// and per resource one res on each local IPv4 address at the "WebServerPort" setting.
+        /// and per resource one res on each IPv4 address of the local interfaces that are not down, at the
+        /// "WebServerPort" setting, with the mime type, duration and resolution of the resource's metadata.
         /// </summary>
         public void BindMediaToServer(string uri, INMMSClientDeviceCustomizer customizer, out INMUPnPDidlObject didlObject)
         {
@@ -345,7 +345,7 @@ namespace NMMediaServerLib
 
             object port = settings.GetSetting("WebServerPort");
             var addresses = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up)
+                .Where(n => n.OperationalStatus != OperationalStatus.Down)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Select(a => a.Address)
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
@@ -399,14 +399,12 @@ namespace NMMediaServerLib
             subscribers.Post(context => new NMCFNamedEventClass(ClientDeviceListChangedEventName, context));
         }
 
-        /// <summary>The first value, general before stream metadata, stored under the key's id.</summary>
+        /// <summary>The first value under the key's id, general before stream metadata.</summary>
         private static object FindValue(NMCFMediaObjectMetaDataClass metadata, PredefinedPropertyKey key)
         {
             return metadata?.AllContainers()
-                .SelectMany(c => c.Values)
-                .Where(v => v.Key == (int)key)
-                .Select(v => v.Value)
-                .FirstOrDefault();
+                .Select(c => c.GetValue((int)key))
+                .FirstOrDefault(v => v != null);
         }
     }
 

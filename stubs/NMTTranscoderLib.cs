@@ -1,6 +1,6 @@
 // Stand-in for the media server engine's transcoder COM library (NMTTranscoderLib): profiles that keep
-// what is set on them, and a real-time session that hands back its source's bytes (for a timeline, the
-// timeline's XML) instead of transcoding.
+// what is set on them, and a real-time session that hands back its source's bytes (a file's bytes; for a
+// timeline, the timeline's XML) instead of transcoding.
 using System;
 using System.Collections.Generic;
 using System.IO;
