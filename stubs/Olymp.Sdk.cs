@@ -207,6 +207,18 @@ namespace Olymp.Sdk.Dialogs
     /// <summary>The host's message box: the message goes to the trace output; no window is shown.</summary>
     public static class UXMessageBox
     {
+        public static void Show(string message)
+        {
+            Trace.TraceInformation(message);
+        }
+
+        /// <summary>No one answers, so the default result is returned.</summary>
+        public static MessageBoxResult Show(Window owner, string message, string caption, MessageBoxButton buttons, System.Windows.Media.Imaging.BitmapFrame icon, MessageBoxResult defaultResult)
+        {
+            Show(message, caption);
+            return defaultResult;
+        }
+
         public static void Show(string message, string caption)
         {
             Trace.TraceInformation("{0}: {1}", caption, message);

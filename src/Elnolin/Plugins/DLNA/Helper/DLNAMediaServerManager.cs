@@ -631,7 +631,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                 // The match is case-sensitive against the stored MIME type. Every other type only
                 // needs any protocol entry whose MIME contains it.
-                if (image_type.Contains("image/jpg"))
+                if (image_type.Contains("image/jpeg") || image_type.Contains("image/jpg"))
                 {
                     IPropertyContainer streamMetada = originalMetadata.GetStreamMetadata(0);
                     IPropertyKey dimensionKey = PropertyKeyFactory.Create(PredefinedPropertyKey.Dimension);

@@ -24,6 +24,7 @@ namespace Elnolin.Plugins.DLNA.OptionTabs
         public DLNAOptionTab()
         {
             InitializeComponent();
+            DataContext = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValue<ViewModelBase>(DLNAOptionViewModel.ContractName);
 
             Unloaded += self_Unloaded;
         }

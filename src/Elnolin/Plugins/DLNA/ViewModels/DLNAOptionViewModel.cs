@@ -17,7 +17,6 @@ namespace Elnolin.Plugins.DLNA.ViewModels
     using System.Windows.Data;
     using System.Windows.Input;
     using System.Windows.Threading;
-    using Ellemex.Framework.Toolkit;
     using Elnolin.Plugins.DLNA.Helper;
     using Olymp.Sdk;
     using Olymp.Sdk.Attributes;

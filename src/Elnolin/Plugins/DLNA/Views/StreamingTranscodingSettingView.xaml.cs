@@ -18,6 +18,7 @@ namespace Elnolin.Plugins.DLNA.Views
         public StreamingTranscodingSettingView()
         {
             InitializeComponent();
+            this.DataContext = Olymp.Sdk.CompositionHelper.Default.Container.GetExportedValue<Olymp.Sdk.ViewModels.ViewModelBase>(StreamingTranscodingSettingViewModel.ContractName);
             this.Loaded += StreamingTranscodingSettingView_Loaded;
         }
 
