@@ -1,11 +1,17 @@
 // Stand-in for the host's timeline engine library (NEE): timelines with their groups and output
-// formats, their XML form, and the contract of the host's timeline provider.
+// formats, their XML form, the contract of the host's timeline provider, and the host's provider
+// itself (a MEF export), which makes a timeline of the asked size and frame rate that lasts as long
+// as the slideshow or the file.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Ellemex.Framework.MediaLibrary;
+using Ellemex.Framework.SmmBasics;
+using Ellemex.Framework.SmmContracts;
+using Ellemex.MediaLibrary.SmmComponents;
 
 namespace NEE
 {
@@ -67,6 +73,42 @@ namespace NEE
         INeTimeline CreateTimelineForSlideshowEntity(Uri slideshowUri, int width, int height, double framerate);
 
         INeTimeline CreateTimelineForSlideshowEntity(Slideshow slideshow, int width, int height, double framerate);
+    }
+
+    /// <summary>The host's timeline provider: one visual group of the asked size and frame rate and
+    /// one 48 kHz audio group.</summary>
+    [Export(typeof(INeTimelineProvider))]
+    public class NeTimelineProvider : INeTimelineProvider
+    {
+        /// <summary>A timeline as long as the media file (its duration in the metadata).</summary>
+        public INeTimeline CreateTimelineForSlideshowEntity(Uri slideshowUri, int width, int height, double framerate)
+        {
+            var durationKey = PropertyKeyFactory.Create(PredefinedPropertyKey.Duration);
+            IObjectMetadata metadata = GlobalMetadataProvider.GetMetadata(new MediaPath(slideshowUri, false), new[] { durationKey }, DateTime.MinValue);
+            double seconds = metadata != null && metadata.GeneralMetadata.HasProperty(durationKey) ? metadata.GeneralMetadata.GetDouble(durationKey) : 0;
+            return Create(TimeSpan.FromSeconds(seconds).Ticks, width, height, framerate);
+        }
+
+        /// <summary>A timeline as long as the slideshow (its SlideDuration, in ticks).</summary>
+        public INeTimeline CreateTimelineForSlideshowEntity(Slideshow slideshow, int width, int height, double framerate)
+        {
+            return Create(slideshow.SlideDuration ?? 0, width, height, framerate);
+        }
+
+        private static NeTimeline Create(long duration, int width, int height, double framerate)
+        {
+            var video = new TLOutputFormat();
+            video.VideoFormat.Width = width;
+            video.VideoFormat.Height = height;
+            video.VideoFormat.FrameDuration = (long)(10000000.0 / framerate);
+            video.VideoFormat.AspectRatio = width * 3 == height * 4 ? TLAspectRatio.TLAR_4_3 : TLAspectRatio.TLAR_16_9;
+            var audio = new TLOutputFormat();
+            audio.AudioFormat.SamplesPerSecond = 48000;
+            var timeline = new NeTimeline { Duration = duration };
+            timeline.Groups.Add(new NeTimelineGroup(TLGroupType.TL_GROUP_TYPE_VISUAL) { OutputFormat = video });
+            timeline.Groups.Add(new NeTimelineGroup(TLGroupType.TL_GROUP_TYPE_AUDIO) { OutputFormat = audio });
+            return timeline;
+        }
     }
 
     public class NeTimelineGroup : INeTimelineGroup

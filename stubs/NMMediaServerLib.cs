@@ -558,7 +558,7 @@ namespace NMMediaServerLib
     }
 
     /// <summary>
-    /// The HLS segmenter: on Start it writes the source stream's bytes as one segment, "segment0.ts",
+    /// The HLS segmenter: on Start it writes the source stream's bytes as one segment, "segmentFile0.ts",
     /// and an index, "index.m3u8", into the folder. Status: -1 not ready, 0 ready, 6 out of space.
     /// </summary>
     public class CStreamSegment : IDisposable
@@ -566,7 +566,7 @@ namespace NMMediaServerLib
         private const int NotReady = -1;
         private const int Ready = 0;
         private const int OutOfSpace = 6;
-        private const string SegmentFileName = "segment0.ts";
+        private const string SegmentFileName = "segmentFile0.ts";
         private const string IndexFileName = "index.m3u8";
 
         private string folder;
