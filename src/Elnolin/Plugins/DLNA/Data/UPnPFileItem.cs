@@ -91,8 +91,6 @@ namespace Elnolin.Plugins.DLNA.Data
 
         private const int photoResourceCount = 5;
 
-        private const int SegmentNotEnoughSpace = 6;
-
         private static UPnPFileItem lastPlayed = null;
 
         private static DispatcherTimer unregistDeviceTimer = null;
@@ -392,35 +390,14 @@ namespace Elnolin.Plugins.DLNA.Data
                 System.IO.Stream stream = this.libraryAdapter.GlobalThumbnailProvider.GetThumbnailStream(query);
                 if (stream == null)
                 {
-                    StreamResourceInfo streamResInfo = null;
-
-                    switch (this.mediaKind)
-                    {
-                        case NMediaLibrary.MediaKind.Audio:
-                            streamResInfo = Application.GetResourceStream(ImageProvider.DefaultMusicThumbnailUri);
-                            break;
-                        case NMediaLibrary.MediaKind.Video:
-                            streamResInfo = Application.GetResourceStream(ImageProvider.DefaultVideoThumbnailUri);
-                            break;
-                        case NMediaLibrary.MediaKind.Image:
-                            streamResInfo = Application.GetResourceStream(ImageProvider.DefaultPhotoThumbnailUri);
-                            break;
-                        default:
-                            streamResInfo = Application.GetResourceStream(ImageProvider.DefaultThumbnailUri);
-                            break;
-                    }
-
-                    if (null == streamResInfo)
+                    stream = this.OpenDefaultThumbnail();
+                    if (null == stream)
                     {
                         return null;
                     }
+                }
 
-                    iStream = new StreamAdapter(streamResInfo.Stream);
-                }
-                else
-                {
-                    iStream = new StreamAdapter(stream);
-                }
+                iStream = new StreamAdapter(stream);
 
                 IStream finalStream = null;
 
@@ -440,6 +417,34 @@ namespace Elnolin.Plugins.DLNA.Data
                 MHStackTrace.Instance.Trace(e);
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The default thumbnail of the item's media kind, from the application's resources. It
+        /// names WPF types, so it stands apart from OpenThumbnailAsStream, which then also runs
+        /// where WPF is missing.
+        /// </summary>
+        private System.IO.Stream OpenDefaultThumbnail()
+        {
+            StreamResourceInfo streamResInfo = null;
+
+            switch (this.mediaKind)
+            {
+                case NMediaLibrary.MediaKind.Audio:
+                    streamResInfo = Application.GetResourceStream(ImageProvider.DefaultMusicThumbnailUri);
+                    break;
+                case NMediaLibrary.MediaKind.Video:
+                    streamResInfo = Application.GetResourceStream(ImageProvider.DefaultVideoThumbnailUri);
+                    break;
+                case NMediaLibrary.MediaKind.Image:
+                    streamResInfo = Application.GetResourceStream(ImageProvider.DefaultPhotoThumbnailUri);
+                    break;
+                default:
+                    streamResInfo = Application.GetResourceStream(ImageProvider.DefaultThumbnailUri);
+                    break;
+            }
+
+            return null == streamResInfo ? null : streamResInfo.Stream;
         }
 
         public int ResourceCount
@@ -528,119 +533,6 @@ namespace Elnolin.Plugins.DLNA.Data
             }
 
             return NMediaLibrary.MediaKind.None;
-        }
-
-        // Open Transcode HLS Stream
-        private IStream OpenTranscodeHLSStream(string fileName)
-        {
-            IStream stream = null;
-            string streamPath = string.Empty;
-            int retVal = -1;
-            if (!fileName.IsNullOrEmpty() && fileName.Contains(".m3u8"))
-            {
-                int count = 0;
-                do
-                {
-                    if (DLNAStreamHelper.StreamSegment == null)
-                    {
-                        return null;
-                    }
-
-                    retVal = DLNAStreamHelper.StreamSegment.GetFullIndexFile(out streamPath);
-                    if (retVal == -1)
-                    {
-                        Thread.Sleep(500); // Index file is not available yet
-                    }
-                    else if (retVal == SegmentNotEnoughSpace)
-                    {
-                        if (!DLNAStreamHelper.IsError)
-                        {
-                            var currentApp = Application.Current;
-                            if (null != currentApp)
-                            {
-                                currentApp.Dispatcher.BeginInvoke(new Action(
-                                () =>
-                                {
-                                    UXMessageBox.Show(Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
-                                }));
-                            }
-
-                            DLNAStreamHelper.IsError = true;
-                        }
-
-                        return null;
-                    }
-                    else
-                    {
-                        break; // Index file is accessible
-                    }
-
-                    count++;
-                }
-                while (count < 10);
-
-                if (count >= 10)
-                {
-                    Trace.TraceInformation("Open Transcode HLSStream failed, not get index file");
-                    return null;
-                }
-
-                stream = DLNAStreamHelper.OpenFileAsMemoryStream(streamPath);
-            }
-            else
-            {
-                int count = 0;
-                do
-                {
-                    if (DLNAStreamHelper.StreamSegment == null)
-                    {
-                        return null;
-                    }
-
-                    retVal = DLNAStreamHelper.StreamSegment.CheckSegmentFile(fileName);
-                    if (DLNAStreamHelper.StreamSegment.GetSegmenterStatus() == SegmentNotEnoughSpace)
-                    {
-                        if (!DLNAStreamHelper.IsError)
-                        {
-                            var currentApp = Application.Current;
-                            if (null != currentApp)
-                            {
-                                currentApp.Dispatcher.BeginInvoke(new Action(
-                                () =>
-                                {
-                                    UXMessageBox.Show(Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
-                                }));
-                            }
-
-                            DLNAStreamHelper.IsError = true;
-                        }
-
-                        return null;
-                    }
-
-                    if (retVal == -1)
-                    {
-                        Thread.Sleep(500); // Checked file is not available now
-                    }
-                    else
-                    {
-                        break; // Checked file is accessible
-                    }
-
-                    count++;
-                }
-                while (count < 10);
-
-                if (count >= 10)
-                {
-                    Trace.TraceInformation("Open Transcode HLSStream failed,timeout count>10");
-                    return null;
-                }
-
-                stream = DLNAStreamHelper.OpenOriginalAsStream(DLNAStreamHelper.StreamingTempFolder + "\\" + fileName);
-            }
-
-            return stream;
         }
 
         [SuppressMessage("Microsoft.Maintainability", "CA1505:AvoidUnmaintainableCode")]
@@ -748,7 +640,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                             if (DLNAStreamHelper.IsHLSTranscoding && string.Compare(fileInfo.FilePath, DLNAStreamHelper.StreamFilePath, true) == 0)
                                             {
                                                 string m3u8FileName = fileInfo.FilePath + ".m3u8";
-                                                stream = this.OpenTranscodeHLSStream(m3u8FileName);
+                                                stream = DLNAStreamHelper.OpenTranscodeHLSStream(m3u8FileName);
                                             }
                                             else
                                             {
@@ -790,7 +682,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                                 {
                                                     DLNAStreamHelper.StartHLSTranscode(new Uri(fullName), DLNAStreamHelper.DLNATranscodeResolution, false, fileInfo.Duration, index, rotation);
                                                     string m3u8FileName = fileInfo.FilePath + ".m3u8";
-                                                    stream = this.OpenTranscodeHLSStream(m3u8FileName);
+                                                    stream = DLNAStreamHelper.OpenTranscodeHLSStream(m3u8FileName);
                                                     DLNAStreamHelper.StreamFilePath = fileInfo.FilePath;
                                                 }
                                                 else
@@ -837,7 +729,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                             if (DLNAStreamHelper.IsHLSTranscoding && string.Compare(fileInfo.FilePath, DLNAStreamHelper.StreamFilePath, true) == 0)
                                             {
                                                 string m3u8FileName = fileInfo.FilePath + ".m3u8";
-                                                stream = this.OpenTranscodeHLSStream(m3u8FileName);
+                                                stream = DLNAStreamHelper.OpenTranscodeHLSStream(m3u8FileName);
                                             }
                                             else
                                             {
@@ -879,7 +771,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                                 {
                                                     DLNAStreamHelper.StartHLSTranscode(new Uri(fullName), DLNAStreamHelper.DLNATranscodeResolution, true, fileInfo.Duration, index, rotation);
                                                     string m3u8FileName = fileInfo.FilePath + ".m3u8";
-                                                    stream = this.OpenTranscodeHLSStream(m3u8FileName);
+                                                    stream = DLNAStreamHelper.OpenTranscodeHLSStream(m3u8FileName);
                                                     DLNAStreamHelper.StreamFilePath = fileInfo.FilePath;
                                                 }
                                                 else
@@ -925,7 +817,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     }
                     else
                     {
-                        stream = this.OpenTranscodeHLSStream(fileName);
+                        stream = DLNAStreamHelper.OpenTranscodeHLSStream(fileName);
                     }
 
                     return stream;
@@ -1062,7 +954,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
                                     DLNAStreamHelper.StartHLSTranscode(new Uri(fullName2), resolutionType, isMusic == true ? false : true, TimeSpan.FromSeconds((long)duration), resolution, rotation);
                                     string m3u8FileName = this.Uri.LocalPath + ".m3u8";
-                                    stream = this.OpenTranscodeHLSStream(m3u8FileName);
+                                    stream = DLNAStreamHelper.OpenTranscodeHLSStream(m3u8FileName);
                                     DLNAStreamHelper.StreamFilePath = this.Uri.LocalPath;
                                 }
                                 else
@@ -1075,7 +967,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     }
                     else
                     {
-                        stream = this.OpenTranscodeHLSStream(fileName);
+                        stream = DLNAStreamHelper.OpenTranscodeHLSStream(fileName);
                     }
 
                     break;
@@ -1390,7 +1282,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         case NMediaLibrary.MediaKind.Audio:
                             if (DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, true, DLNAStreamHelper.IsDLNATranscoding, false, false))
                             {
-                                stream = this.OpenTranscodeHLSStream(fileName);
+                                stream = DLNAStreamHelper.OpenTranscodeHLSStream(fileName);
                                 break;
                             }
 
@@ -1422,7 +1314,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         case NMediaLibrary.MediaKind.Video:
                             if (DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, false, false, true, DLNAStreamHelper.IsDLNATranscoding) || fileName.Contains("segmentFile"))
                             {
-                                stream = this.OpenTranscodeHLSStream(fileName);
+                                stream = DLNAStreamHelper.OpenTranscodeHLSStream(fileName);
                                 break;
                             }
 

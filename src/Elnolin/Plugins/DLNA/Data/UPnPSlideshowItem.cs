@@ -612,22 +612,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                         Thread.Sleep(500);
                                     else if (flag_m3u8 == 6)
                                     {
-                                        // IsError makes the disk-space message appear only once
-                                        // until something resets the flag. The message box is
-                                        // posted to the UI dispatcher because this code runs on a
-                                        // streaming thread.
-                                        if (!DLNAStreamHelper.IsError)
-                                        {
-                                            Application current = Application.Current;
-                                            if (current != null)
-                                            {
-                                                current.Dispatcher.BeginInvoke(new Action(delegate
-                                                {
-                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
-                                                }));
-                                            }
-                                            DLNAStreamHelper.IsError = true;
-                                        }
+                                        DLNAStreamHelper.ShowSegmentNotEnoughSpaceMessageBox();
                                         return null;
                                     }
                                     else
@@ -664,18 +649,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                     // once instead of after 5 s.
                                     if(DLNAStreamHelper.StreamSegment.GetSegmenterStatus() == 6)
                                     {
-                                        if (!DLNAStreamHelper.IsError)
-                                        {
-                                            Application current = Application.Current;
-                                            if (current != null)
-                                            {
-                                                current.Dispatcher.BeginInvoke(new Action(delegate
-                                                {
-                                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE);
-                                                }));
-                                            }
-                                            DLNAStreamHelper.IsError = true;
-                                        }
+                                        DLNAStreamHelper.ShowSegmentNotEnoughSpaceMessageBox();
                                         return null;
                                     }
 
@@ -722,14 +696,14 @@ namespace Elnolin.Plugins.DLNA.Data
 
         /// <summary>
         /// Returns the combined path only when it resolves inside folder, otherwise null.
-        /// Path.GetFullPath collapses ".." parts. The trailing backslash on the base path keeps a
+        /// Path.GetFullPath collapses ".." parts. The trailing separator on the base path keeps a
         /// sibling such as "Temp2" from passing as inside "Temp". The returned path is the
         /// unnormalised combination.
         /// </summary>
         private static string GetPathInsideFolder(string folder, string fileName)
         {
-            var path = folder + "\\" + fileName;
-            var basePath = Path.GetFullPath(folder + "\\");
+            var path = folder + Path.DirectorySeparatorChar + fileName;
+            var basePath = Path.GetFullPath(folder + Path.DirectorySeparatorChar);
             var fullPath = Path.GetFullPath(path);
             if (!fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                 return null;

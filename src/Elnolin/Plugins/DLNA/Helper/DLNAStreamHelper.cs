@@ -461,16 +461,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                     }
                     else if (status == 6)
                     {
-                        // IsError limits the out-of-space message to one showing until the flag is
-                        // reset. BeginInvoke keeps this streaming thread from waiting on the UI.
-                        if (!IsError)
-                        {
-                            Application app = Application.Current;
-                            if (app != null) 
-                                app.Dispatcher.BeginInvoke(new Action(() => 
-                                    UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
-                            IsError = true;
-                        }
+                        ShowSegmentNotEnoughSpaceMessageBox();
                         return null;
                     }
                     else
@@ -490,7 +481,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                 // The segment name comes from the requesting client, so the joined path is checked
                 // against the streaming folder before it is opened. A name such as "..\x" is
                 // refused here.
-                string segmentFilePath = StreamingTempFolder + "\\" + fileName;
+                string segmentFilePath = StreamingTempFolder + Path.DirectorySeparatorChar + fileName;
                 if (!IsPathInFolder(StreamingTempFolder, segmentFilePath))
                 {
                     Trace.TraceInformation("Open Transcode HLSStream failed, segment outside streaming folder");
@@ -511,12 +502,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                     if (StreamSegment.GetSegmenterStatus() == 6)
                     {
-                        if (!IsError)
-                        {
-                            Application app = Application.Current;
-                            if (app != null) app.Dispatcher.BeginInvoke(new Action(() => UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
-                            IsError = true;
-                        }
+                        ShowSegmentNotEnoughSpaceMessageBox();
                         return null;
                     }
                     else if (status == -1)
@@ -542,11 +528,11 @@ namespace Elnolin.Plugins.DLNA.Helper
         {
             try
             {
-                // The trailing backslash keeps a sibling folder from passing as inside. Without
+                // The trailing separator keeps a sibling folder from passing as inside. Without
                 // it, a base of "C:\Temp\Streaming\abc" would also match
                 // "C:\Temp\Streaming\abcd\x.ts". Both sides go through GetFullPath, so ".." parts
                 // are resolved before the prefix test.
-                string baseFull = Path.GetFullPath((folder ?? string.Empty).TrimEnd('\\') + "\\");
+                string baseFull = Path.GetFullPath((folder ?? string.Empty).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
                 string full = Path.GetFullPath(path);
                 return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
             }
@@ -572,7 +558,15 @@ namespace Elnolin.Plugins.DLNA.Helper
                 BinaryReader binaryReader = new BinaryReader(fileStream);
                 byte[] data = binaryReader.ReadBytes((Int32)size);
                 binaryReader.Close();
-                retVal = NativeMethods.SHCreateMemStream(data, (UInt32)size);
+                try
+                {
+                    retVal = NativeMethods.SHCreateMemStream(data, (UInt32)size);
+                }
+                catch (DllNotFoundException)
+                {
+                    // No Windows shell library (Mono off Windows): the same stream over the bytes.
+                    retVal = new StreamAdapter(new MemoryStream(data));
+                }
             }
             catch (Exception ex)
             {
@@ -720,7 +714,18 @@ namespace Elnolin.Plugins.DLNA.Helper
             IStream retVal = null;
             try
             {
-                int oRet = NativeMethods.SHCreateStreamOnFileEx(fileName, 32, 0x08000000u, false, null, out retVal);
+                int oRet;
+                try
+                {
+                    oRet = NativeMethods.SHCreateStreamOnFileEx(fileName, 32, 0x08000000u, false, null, out retVal);
+                }
+                catch (DllNotFoundException)
+                {
+                    // No Windows shell library (Mono off Windows): the same read-only stream that
+                    // lets others only read, over a FileStream.
+                    retVal = new StreamAdapter(new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan));
+                    oRet = 0;
+                }
                 if (oRet < 0)
                 {
                     return null;
@@ -793,6 +798,23 @@ namespace Elnolin.Plugins.DLNA.Helper
             }
         }
 
+        /// <summary>
+        /// Tells the user that the streaming folder's drive is full. IsError limits the message to
+        /// one showing until the flag is reset. BeginInvoke keeps the streaming thread from
+        /// waiting on the UI.
+        /// </summary>
+        public static void ShowSegmentNotEnoughSpaceMessageBox()
+        {
+            if (!IsError)
+            {
+                Application app = Application.Current;
+                if (app != null)
+                    app.Dispatcher.BeginInvoke(new Action(() =>
+                        UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_SEGMENT_NOT_ENOUGH_SPACE, Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
+                IsError = true;
+            }
+        }
+
         [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public static bool ResetStreamingTempFolder(String fileName, TimeSpan duration)
         {
@@ -815,10 +837,10 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                     try
                     {
-                        tempFolder = tempFolder.TrimEnd('\\');
+                        tempFolder = tempFolder.TrimEnd(Path.DirectorySeparatorChar);
                         // Each stream gets its own subfolder under "Streaming", named by fileName.
                         // fileName therefore has to be a valid folder name.
-                        streamingTempFolder = tempFolder + "\\Streaming" + "\\" + fileName;
+                        streamingTempFolder = tempFolder + Path.DirectorySeparatorChar + "Streaming" + Path.DirectorySeparatorChar + fileName;
                         Directory.CreateDirectory(streamingTempFolder);
                         // The space check runs only after the folder exists, so a failure to
                         // create it is reported separately from lack of space.
@@ -905,18 +927,27 @@ namespace Elnolin.Plugins.DLNA.Helper
 
             if (!isEnoughSpace)
             {
-                Application app = Application.Current;
-                if (app != null)
-                {
-                    // Invoke is synchronous, so the caller blocks until the user dismisses the
-                    // message. The drive letter and the MiB figure are filled into the
-                    // placeholders of the resource string.
-                    app.Dispatcher.Invoke(new Action(() => UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_NOT_ENOUGH_SPACE.Replace("[DRIVER_NAME]", GetDriveLetter(strTempFolder)).Replace("[NUMBER]", additionalSize.ToString(CultureInfo.CurrentCulture)), Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
-                }
+                ShowNotEnoughSpaceMessageBox(GetDriveLetter(strTempFolder), additionalSize);
                 IsError = true;
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Names WPF types, so it stands apart from IsEnoughSpace, which then also runs where WPF is
+        /// missing.
+        /// </summary>
+        private static void ShowNotEnoughSpaceMessageBox(string driveName, long additionalSize)
+        {
+            Application app = Application.Current;
+            if (app != null)
+            {
+                // Invoke is synchronous, so the caller blocks until the user dismisses the
+                // message. The drive letter and the MiB figure are filled into the
+                // placeholders of the resource string.
+                app.Dispatcher.Invoke(new Action(() => UXMessageBox.Show(Strings.IDS_PLUGIN_DLNA_NOT_ENOUGH_SPACE.Replace("[DRIVER_NAME]", driveName).Replace("[NUMBER]", additionalSize.ToString(CultureInfo.CurrentCulture)), Olymp.Sdk.Resources.Strings.IDS_APP_TITLE)));
+            }
         }
 
        
@@ -950,8 +981,8 @@ namespace Elnolin.Plugins.DLNA.Helper
                 {
                     try
                     {
-                        tempFolder = tempFolder.TrimEnd('\\');
-                        string _tempFolder = tempFolder + "\\Streaming";
+                        tempFolder = tempFolder.TrimEnd(Path.DirectorySeparatorChar);
+                        string _tempFolder = tempFolder + Path.DirectorySeparatorChar + "Streaming";
 
                         if (System.IO.Directory.Exists(_tempFolder))
                             CleanUp(new DirectoryInfo(_tempFolder));
