@@ -801,7 +801,8 @@ namespace Elnolin.Plugins.DLNA.Helper
         /// <summary>
         /// Tells the user that the streaming folder's drive is full. IsError limits the message to
         /// one showing until the flag is reset. BeginInvoke keeps the streaming thread from
-        /// waiting on the UI.
+        /// waiting on the UI. It names WPF types, so it stands apart from the streaming code that
+        /// calls it, which then also runs where WPF is missing.
         /// </summary>
         public static void ShowSegmentNotEnoughSpaceMessageBox()
         {
