@@ -1,6 +1,6 @@
 // Stand-in for the media server engine's COM library (NMMediaServerLib): start-up, the server (name,
 // settings, start/stop, client devices that a test or the example adds, access control, events,
-// binding media to DIDL-Lite objects) and the HLS segmenter. No network service is run.
+// binding media to DIDL-Lite objects, a client's browse) and the HLS segmenter. No network service is run.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -335,10 +335,37 @@ namespace NMMediaServerLib
             {
                 throw new COMException("No object for " + uri, unchecked((int)0x80004005));
             }
+            didlObject = DidlObjectOf(uri, "-1", info);
+        }
 
+        /// <summary>
+        /// A client's Browse of the container at the URI (the data provider's root when null): the
+        /// provider is asked for the container, then for the page of its children from start, at most
+        /// count of them (0: all), with no type filter; each child is read into a DIDL-Lite object as
+        /// in BindMediaToServer, its parent being the container.
+        /// </summary>
+        public INMUPnPDidlObjectList Browse(string deviceId, string userAgent, string uri, uint start, uint count, out uint total, out bool containerChanged)
+        {
+            uri = uri ?? DataProvider.GetRootUri();
+            if (DataProvider.GetObjectByUri(uri) == null)
+            {
+                throw new COMException("No object for " + uri, unchecked((int)0x80004005));
+            }
+            INMCFStringVariantDictionaryEnumerator children = DataProvider.GetSearchDirectoryEnumeratorByFolderUri(
+                deviceId, uri, userAgent, 0, "*", string.Empty, start, count, out uint returned, out total, out containerChanged);
+            var list = new NMUPnPDidlObjectListClass();
+            while (children.MoveNext())
+            {
+                list.PushBack(DidlObjectOf(children.GetKey(), uri, (INMMSObjectInfo)children.GetValue()));
+            }
+            return list;
+        }
+
+        private INMUPnPDidlObject DidlObjectOf(string uri, string parentId, INMMSObjectInfo info)
+        {
             var item = new NMUPnPDidlObjectClass();
             item.SetProperty("@id", uri);
-            item.SetProperty("@parentID", "-1");
+            item.SetProperty("@parentID", parentId);
             item.SetProperty("@restricted", "1");
             item.SetProperty("dc:title", info.DisplayName);
             item.SetProperty("upnp:class", info.UPnPMediaClass);
@@ -373,7 +400,7 @@ namespace NMMediaServerLib
                     item.AddResource(resource);
                 }
             }
-            didlObject = item;
+            return item;
         }
 
         public void AddClientDevice(NMMSClientDeviceClass device)

@@ -202,8 +202,16 @@ namespace Elnolin.Plugins.DLNA.Data
             // change and triggers a check.
             MediaSupport = MediaSupportType.None;
             // A timer built with only a callback has an infinite due time, so it does not fire
-            // until it is changed.
-            timerCheckForUpdates = new Timer((o) => { CheckForFolderUpdates(UPnPUris.Root, null, DateTime.UtcNow, new HashSet<Uri>()); });
+            // until it is changed. The folders the check finds changed are reported.
+            timerCheckForUpdates = new Timer((o) =>
+            {
+                var updatedUris = new HashSet<Uri>();
+                CheckForFolderUpdates(UPnPUris.Root, null, DateTime.UtcNow, updatedUris);
+                if (updatedUris.Count > 0)
+                {
+                    ContainerChangedEventHandler?.Invoke(this, new ContainerChangedEventArgs { ChangedUris = updatedUris });
+                }
+            });
             AddLibraryChangedEvents();
             InitializeSearchFolders();
             Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsLoaded += new SettingsLoadedEventHandler(MediaServerSettingsLoaded);
@@ -253,7 +261,12 @@ namespace Elnolin.Plugins.DLNA.Data
         /// </summary>
         private void AddLibraryChangedEvents()
         {
-            LibraryAdapter.LibraryChanged += (sender, e) => TriggerCheckForUpdates();
+            LibraryAdapter.LibraryChanged += LibraryChanged;
+        }
+
+        private void LibraryChanged(object sender, EventArgs e)
+        {
+            TriggerCheckForUpdates();
         }
 
         private void MediaServerSettingsLoaded(object sender, SettingsLoadedEventArgs e)
@@ -282,8 +295,8 @@ namespace Elnolin.Plugins.DLNA.Data
         }
 
         /// <summary>
-        /// Stops a running check at its next step, stops the timer and the settings events. Later
-        /// browses get empty lists.
+        /// Stops a running check at its next step, stops the timer, the settings and library events.
+        /// Later browses get empty lists.
         /// </summary>
         public void Dispose()
         {
@@ -299,6 +312,7 @@ namespace Elnolin.Plugins.DLNA.Data
             }
             Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsLoaded -= new SettingsLoadedEventHandler(MediaServerSettingsLoaded);
             Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsSaving -= new SettingsSavingEventHandler(MediaServerSettingsChanged);
+            LibraryAdapter.LibraryChanged -= LibraryChanged;
         }
 
         #endregion
