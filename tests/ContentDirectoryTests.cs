@@ -84,6 +84,10 @@ namespace DLNA.Tests
             Assert.Equal(new[] { "Nosferatu" }, Titles(Open(Folder + "MOVIES", Folder + "WATCHLIST", "To watch")));
             Assert.Equal(new[] { "Season 1", "Season 2" }, Titles(Open(Folder + "TVSHOWS", Folder + "ALLTVSHOWS", "Space Show")));
             Assert.Equal(new[] { "Space Show S1E1", "Space Show S1E2" }, Titles(Open(Folder + "TVSHOWS", Folder + "ALLTVSHOWS", "Space Show", "Season 1")));
+            // The recently added shows keep their own show folders: the list of all keeps season 2.
+            string show = Id(Open(Folder + "TVSHOWS", Folder + "ALLTVSHOWS"), "Space Show");
+            Assert.Equal(new[] { "Season 1" }, Titles(Open(Folder + "TVSHOWS", Folder + "RECENTLYADDED", "Space Show")));
+            Assert.Equal(new[] { "Season 1", "Season 2" }, Titles(Browse(show, out uint total)));
         }
 
         [Fact]

@@ -55,13 +55,15 @@ namespace DLNA.Tests
                 Add(entities.MovieAndTVShowFile, new MovieAndTVShowFile { FKMovieAndTVShow = 9002, FKFile = 9402 });
                 Add(entities.Playlist, new Playlist { PKPlaylist = 9002, Name = "To watch", TypeAsNumber = 8 });
                 Add(entities.PlaylistFile, new PlaylistFile { FKPlaylist = 9002, FKFile = 9402 });
-                // A TV show: two episodes of season 1, one of season 2.
+                // A TV show: two episodes of season 1, one of season 2 added two months ago.
                 Add(entities.MovieAndTVShow, new MovieAndTVShow { PKMovieAndTVShow = 9003, Name = "Space Show" });
                 Add(entities.TVShowSeason, new TVShowSeason { FKMovieAndTVShow = 9003, Season = "1", Name = "Season 1" });
                 Add(entities.TVShowSeason, new TVShowSeason { FKMovieAndTVShow = 9003, Season = "2", Name = "Season 2" });
                 foreach (var episode in new[] { Tuple.Create(9501L, "1", "1"), Tuple.Create(9502L, "1", "2"), Tuple.Create(9503L, "2", "1") })
                 {
-                    Add(entities.File, NewFile(episode.Item1, 9007, "Space Show S" + episode.Item2 + "E" + episode.Item3, MediaKind.Video, new DateTime(2018, 1, 1)));
+                    var file = NewFile(episode.Item1, 9007, "Space Show S" + episode.Item2 + "E" + episode.Item3, MediaKind.Video, new DateTime(2018, 1, 1));
+                    file.RecordAddedTime = episode.Item2 == "2" ? Now.AddDays(-60) : file.RecordAddedTime;
+                    Add(entities.File, file);
                     Add(entities.MovieAndTVShowFile, new MovieAndTVShowFile { FKMovieAndTVShow = 9003, FKFile = episode.Item1, Season = episode.Item2, Episode = episode.Item3 });
                 }
             });

@@ -66,8 +66,9 @@ namespace Elnolin.Plugins.DLNA.Data
                     var m_val = item.Name;
                     // The key is appended so shows with the same name get distinct URIs, e.g.
                     // "Lost" with key 12 gives "Lost12/". The trailing slash lets season URIs
-                    // resolve beneath it.
-                    var virtualUri = new Uri(UPnPUris.TVShows_AllTVShows, Uri.EscapeUriString(m_val + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
+                    // resolve beneath it. Each list has its own URIs, so its show and season
+                    // folders keep its own files.
+                    var virtualUri = new Uri(bMarked ? UPnPUris.TVShows_Marked : UPnPUris.TVShows_AllTVShows, Uri.EscapeUriString(m_val + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
                     var folder = new UPnPVirtualFolderItem(virtualUri, m_val) { MovieAndTVShow = item.PKMovieAndTVShow, ContainerType = DLNAStreamHelper.TVShowType.TVShows, };
                     upnpData.Add(new UPnPData(folder, virtualUri));
 
@@ -114,7 +115,8 @@ namespace Elnolin.Plugins.DLNA.Data
                 foreach (var item in mxtvshow.ToList())
                 {
                     var m_val = item.Name;
-                    var virtualUri = new Uri(UPnPUris.TVShows_AllTVShows, Uri.EscapeUriString(m_val + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
+                    var parentUri = recentlyType switch { RecentlyType.Added => UPnPUris.TVShows_RecentlyAdded, RecentlyType.Played => UPnPUris.TVShows_RecentlyViewed, _ => UPnPUris.TVShows_LatelyReleased };
+                    var virtualUri = new Uri(parentUri, Uri.EscapeUriString(m_val + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
                     var folder = new UPnPVirtualFolderItem(virtualUri, m_val) { MovieAndTVShow = item.PKMovieAndTVShow, ContainerType = DLNAStreamHelper.TVShowType.TVShows, };
                     upnpData.Add(new UPnPData(folder, virtualUri));
 

@@ -58,7 +58,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 foreach (var item in directories)
                 {
                     var name = item.Name;
-                    var virtualUri = new Uri(UPnPUris.TVShows_AllTVShows,
+                    var virtualUri = new Uri(UPnPUris.TVShows_Watchlist,
                         Uri.EscapeUriString(name + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
                     var virtualFolderItem = new UPnPVirtualFolderItem(virtualUri, name, null)
                     {
