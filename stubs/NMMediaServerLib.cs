@@ -382,6 +382,7 @@ namespace NMMediaServerLib
             {
                 devices.Add(device);
             }
+            device.ListChanged = PostClientDeviceListChanged;
             PostClientDeviceListChanged();
         }
 
@@ -423,7 +424,25 @@ namespace NMMediaServerLib
         public string IpAddress { get; set; }
         public string MacAddress { get; set; } = string.Empty;
         public string ModelDescription { get; set; } = string.Empty;
-        public bool IsOnline { get; set; } = true;
+
+        /// <summary>Going on- or offline is told to the server's subscribers as a change of the device list.</summary>
+        public bool IsOnline
+        {
+            get { return isOnline; }
+            set
+            {
+                if (isOnline != value)
+                {
+                    isOnline = value;
+                    ListChanged?.Invoke();
+                }
+            }
+        }
+
+        private bool isOnline = true;
+
+        internal Action ListChanged { get; set; }
+
         public int AccessFlags { get; set; } = (int)NMMS_AccessFlags.NMMS_ACCESSFLAGS_ALLOWED;
         public NMMS_ClientDeviceType Type { get; set; } = NMMS_ClientDeviceType.NMMS_DEVICE_CLIENT;
 

@@ -1,7 +1,7 @@
 // Stand-in for the media server engine's UPnP services COM library (NMUPnPServicesLib): a DLNA
 // renderer (media controller, AVTransport, RenderingControl, playlist editor) that keeps what the calls
-// set as a device would and sends LastChange events, the LastChange parser, service configurations,
-// and DIDL-Lite objects with their XML.
+// set as a device would (refusing media of a MIME type its sink protocolInfo does not list) and sends
+// LastChange events, the LastChange parser, service configurations, and DIDL-Lite objects with their XML.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -194,12 +194,19 @@ namespace NMUPnPServicesLib
             return PlayListEditor;
         }
 
-        /// <summary>0x8: the second entry becomes the next track; otherwise the first entry the current one and the second the next.</summary>
+        /// <summary>
+        /// 0x8: the second entry becomes the next track; otherwise the first entry the current one and the second the next.
+        /// An entry whose MIME type the sink protocolInfo does not list is refused, as UPnP error 714 (Illegal MIME-type).
+        /// </summary>
         public void ApplyPlayList(uint flags)
         {
             var items = PlayListEditor.Items;
             var first = items.ElementAtOrDefault(0);
             var second = items.ElementAtOrDefault(1);
+            foreach (var item in new[] { first, second }.Where(i => i != null && !Accepts(i)))
+            {
+                throw new COMException("Illegal MIME-type: " + item.Uri, unchecked((int)0x800402CA));
+            }
             if ((flags & 0x8) != 0)
             {
                 AVTransport.SetNext(second ?? first);
@@ -208,6 +215,21 @@ namespace NMUPnPServicesLib
             {
                 AVTransport.SetCurrent(first, second);
             }
+        }
+
+        /// <summary>Whether a sink protocolInfo entry has the MIME type of the entry's first res (or "*"); an entry naming none is taken.</summary>
+        private bool Accepts(NMUPnPMediaControlPlayListItemClass item)
+        {
+            string mimeType = MimeType(NMUPnPAVTransportClass.ResourceAttribute(item, "protocolInfo"));
+            return mimeType == null || mimeType == "*" || (SinkProtocolInfo ?? string.Empty).Split(',')
+                .Select(MimeType)
+                .Any(sink => sink == "*" || string.Equals(sink, mimeType, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static string MimeType(string protocolInfo)
+        {
+            var fields = (protocolInfo ?? string.Empty).Split(':');
+            return fields.Length >= 3 ? fields[2].Trim() : null;
         }
     }
 
@@ -393,12 +415,15 @@ namespace NMUPnPServicesLib
             Change(() => MoveTo(TimeSpan.Zero));
         }
 
-        /// <summary>Time units move the position; the byte units have no position to move here.</summary>
+        /// <summary>
+        /// Time units move the position; the byte units have no position to move here. The time is read as
+        /// H+:MM:SS with an optional fraction, which may be empty ("0:00:10.").
+        /// </summary>
         public void Seek(string unit, string target)
         {
             Change(() =>
             {
-                if ((unit == "ABS_TIME" || unit == "REL_TIME") && TimeSpan.TryParse(target, CultureInfo.InvariantCulture, out TimeSpan position))
+                if ((unit == "ABS_TIME" || unit == "REL_TIME") && TimeSpan.TryParse((target ?? string.Empty).TrimEnd('.'), CultureInfo.InvariantCulture, out TimeSpan position))
                 {
                     MoveTo(position);
                 }
@@ -620,25 +645,32 @@ namespace NMUPnPServicesLib
         /// <summary>The duration attribute of the first res in the track's DIDL-Lite that has one.</summary>
         private static TimeSpan? DurationOf(NMUPnPMediaControlPlayListItemClass track)
         {
+            string text = ResourceAttribute(track, "duration");
+            if (text != null && TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan duration))
+            {
+                return duration;
+            }
+            return null;
+        }
+
+        /// <summary>The attribute of the first res in the track's DIDL-Lite that has it; null when none has or there is no DIDL-Lite.</summary>
+        internal static string ResourceAttribute(NMUPnPMediaControlPlayListItemClass track, string name)
+        {
             if (string.IsNullOrEmpty(track?.MetaData))
             {
                 return null;
             }
             try
             {
-                var text = XDocument.Parse(track.MetaData).Descendants()
+                return XDocument.Parse(track.MetaData).Descendants()
                     .Where(e => e.Name.LocalName == "res")
-                    .Select(e => (string)e.Attribute("duration"))
+                    .Select(e => (string)e.Attribute(name))
                     .FirstOrDefault(d => !string.IsNullOrEmpty(d));
-                if (text != null && TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan duration))
-                {
-                    return duration;
-                }
             }
             catch (System.Xml.XmlException)
             {
+                return null;
             }
-            return null;
         }
 
         internal static string FormatTime(TimeSpan time)

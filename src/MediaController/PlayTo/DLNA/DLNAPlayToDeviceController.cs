@@ -154,7 +154,6 @@ namespace MediaController.PlayTo.DLNA
         private bool m_isStopSupported = false;
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
         private bool m_isNextSupported = false;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
         private bool m_isPreviousSupported = false;
         private bool m_isSeekSupported = false;
         private IEnumerable<string> m_supportedSpeedStrings = new List<string>();
@@ -1100,7 +1099,7 @@ namespace MediaController.PlayTo.DLNA
             CanStop = m_isStopSupported && actions.Contains(ActionStringStop);
             CanPause = m_isPauseSupported && actions.Contains(ActionStringPause);
             CanNext = m_isNextSupported && actions.Contains(ActionStringNext) && !isSlideshow;
-            CanPrevious = m_isNextSupported && actions.Contains(ActionStringPrevious) && !isSlideshow;
+            CanPrevious = m_isPreviousSupported && actions.Contains(ActionStringPrevious) && !isSlideshow;
             CanSeek = m_isSeekSupported && actions.Contains(ActionStringSeek) && (actions.Contains(ActionStringSeekTime) || actions.Contains(ActionStringSeekByte));
             if (actions.Contains(ActionStringSeekTime)) isSupportTimeSeek = true;
             else isSupportTimeSeek = false;
@@ -2553,11 +2552,18 @@ namespace MediaController.PlayTo.DLNA
 			{
 				if (dlnaOptions == null)
 				{
-					InvokeInUIThread(new Action(() =>
+					try
 					{
-						dlnaOptions = CompositionHelper.Default.Container.GetExportedValue<IDLNAOptions>();
-					})
-					);
+						InvokeInUIThread(new Action(() =>
+						{
+							dlnaOptions = CompositionHelper.Default.Container.GetExportedValue<IDLNAOptions>();
+						})
+						);
+					}
+					catch (FileNotFoundException)
+					{
+						// No WPF in this runtime (Mono): no application to ask, as when Application.Current is null.
+					}
 				}
 				return dlnaOptions;
 			}

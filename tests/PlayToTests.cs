@@ -1,0 +1,399 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Threading;
+using Ellemex.Framework.MediaLibrary;
+using Ellemex.Framework.SmmBasics;
+using Ellemex.Framework.SmmContracts.MediaLibrary;
+using Ellemex.MediaLibrary;
+using Elnolin.Plugins.DLNA.Helper;
+using Elnolin.Plugins.DLNA.ViewModels;
+using MediaController.PlayTo;
+using NMMediaServerLib;
+using NMUPnPServicesLib;
+using Olymp.Sdk;
+using Olymp.Sdk.Properties;
+using Xunit;
+using Settings = Elnolin.Plugins.DLNA.Properties.Settings;
+
+namespace DLNA.Tests
+{
+    /// <summary>
+    /// The host's side of play-to: the plug-in composed as the host composes it, its media server
+    /// started, three media files in the library, and renderers that the engine discovers.
+    /// </summary>
+    internal sealed class PlayToRig : IDisposable
+    {
+        public const string Speaker = "http-get:*:audio/mpeg:DLNA.ORG_PN=MP3,http-get:*:image/jpeg:*";
+
+        public static readonly Uri[] Files = AddFiles();
+
+        private readonly CompositionContainer container;
+        private readonly TranscodeType transcodeType = Settings.Default.TranscodeType;
+        private readonly List<string> deviceIds = new List<string>();
+        private readonly List<IPlayToDeviceController> controllers = new List<IPlayToDeviceController>();
+        private readonly DLNAMediaServerManager manager;
+
+        public PlayToRig(TranscodeType transcode)
+        {
+            var assemblies = new[] { typeof(DLNAMediaServerManager).Assembly, typeof(CompositionHelper).Assembly };
+            container = new CompositionContainer(new TypeCatalog(assemblies.SelectMany(ExportedTypes)));
+            CompositionHelper.Default.Container = container;
+            container.GetExportedValues<object>("Core.MainViewModel.Observer").ToList();
+            Settings.Default.TranscodeType = transcode;
+            manager = container.GetExportedValue<DLNAMediaServerManager>();
+            manager.StartServer();
+            Assert.True(WaitFor(() => Engine.IsMediaServerRunning));
+        }
+
+        public static NMMediaServerClass Engine => NMMediaServerClass.Default;
+
+        /// <summary>An IPv4 address of this computer on an interface that is up: renderers sit in its subnet.</summary>
+        public static IPAddress LocalAddress { get; } = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+            .Select(a => a.Address)
+            .First(a => a.AddressFamily == AddressFamily.InterNetwork);
+
+        public NMMSClientDeviceClass AddRenderer(string id, string name, string sinkProtocolInfo = null, Action<NMUPnPMediaControllerClass> setUp = null)
+        {
+            var device = new NMMSClientDeviceClass(id, name, LocalAddress.ToString());
+            var renderer = (NMUPnPMediaControllerClass)device.MediaController;
+            renderer.SinkProtocolInfo = sinkProtocolInfo ?? renderer.SinkProtocolInfo;
+            setUp?.Invoke(renderer);
+            deviceIds.Add(id);
+            Engine.AddClientDevice(device);
+            return device;
+        }
+
+        public static PlayToDeviceItem Item(string deviceId)
+        {
+            Assert.True(WaitFor(() => PlayToModel.Instance.Items.Any(i => i.DeviceId == deviceId)), deviceId + " is not listed");
+            return PlayToModel.Instance.Items.First(i => i.DeviceId == deviceId);
+        }
+
+        public IPlayToDeviceController Controller(string deviceId)
+        {
+            var controller = Item(deviceId).Device.GetPlayToController();
+            controllers.Add(controller);
+            return controller;
+        }
+
+        public static NMUPNP_AVTRANSPORT_STATE State(NMMSClientDeviceClass device)
+        {
+            Renderer(device).AVTransport.GetTransportInfo(out NMUPNP_AVTRANSPORT_STATE state, out NMUPNP_AVTRANSPORT_STATUS status);
+            return state;
+        }
+
+        /// <summary>What the renderer was told to play: the current and next URI and the current one's DIDL-Lite.</summary>
+        public static string[] Media(NMMSClientDeviceClass device)
+        {
+            Renderer(device).AVTransport.GetMediaInfo(out uint tracks, out string duration, out string current, out string currentMetaData,
+                out string next, out string nextMetaData, out string medium, out string writeStatus);
+            return new[] { current, next, currentMetaData };
+        }
+
+        public static NMUPnPMediaControllerClass Renderer(NMMSClientDeviceClass device) => (NMUPnPMediaControllerClass)device.MediaController;
+
+        public static bool WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(seconds))
+            {
+                Thread.Sleep(50);
+            }
+            return condition();
+        }
+
+        public void Dispose()
+        {
+            controllers.ForEach(c => c.Exit());
+            deviceIds.ForEach(Engine.RemoveClientDevice);
+            global::DLNA.Plugin.EntryPoint.OnAppShutdown();
+            WaitFor(() => !Engine.IsMediaServerRunning);
+            Settings.Default.TranscodeType = transcodeType;
+            container.Dispose();
+        }
+
+        private static IEnumerable<Type> ExportedTypes(Assembly assembly)
+        {
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                types = ex.Types.Where(t => t != null).ToArray();
+            }
+            return types.Where(t => Attribute.IsDefined(t, typeof(ExportAttribute), true));
+        }
+
+        /// <summary>one.mp3 and two.mp3 of 30 s and clip.mp4, put into the library as the host's indexer would.</summary>
+        private static Uri[] AddFiles()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "dlna-playto-tests");
+            Directory.CreateDirectory(folder);
+            var paths = new[] { "one.mp3", "two.mp3", "clip.mp4" }.Select(n => Path.Combine(folder, n)).ToArray();
+            MediaLibraries.LocalLibrary.Invoke(library =>
+            {
+                library.Entities.Folder.Add(new Folder { PKFolder = 6000, FolderName = folder });
+                long key = 6000;
+                foreach (var path in paths)
+                {
+                    System.IO.File.WriteAllBytes(path, new byte[1000]);
+                    library.Entities.File.Add(new Ellemex.Framework.MediaLibrary.File
+                    {
+                        PKFile = ++key, FKFolder = 6000, Uri = new Uri(path), FileName = Path.GetFileNameWithoutExtension(path),
+                        Extension = Path.GetExtension(path), Title = Path.GetFileNameWithoutExtension(path),
+                        MediaKind = FileExtensions.GuessMediaKindByExtension(path), FileSize = 1000, Duration = TimeSpan.FromSeconds(30).Ticks,
+                        FileCreationTime = DateTime.UtcNow, FileModificationTime = DateTime.UtcNow, RecordAddedTime = DateTime.UtcNow,
+                    });
+                }
+                return 0;
+            }, DispatcherPriority.Normal);
+            return paths.Select(p => new Uri(p)).ToArray();
+        }
+    }
+
+    public class PlayToTests
+    {
+        private sealed class Track : IUIMediaItem
+        {
+            public Track(Uri uri) { Uri = uri; }
+            public Uri Uri { get; }
+            public string DisplayName => Path.GetFileNameWithoutExtension(Uri.LocalPath);
+            public string Artist => "Band, The";
+            public string Album => "LP";
+            public string MimeType => "audio/mpeg";
+            public MediaKind MediaKind => MediaKind.Audio;
+            public TimeSpan Duration => TimeSpan.FromSeconds(30);
+            public float AspectRatio => 0;
+            public int Width => 0;
+            public int Height => 0;
+        }
+
+        private static string Title(string didl) => System.Xml.Linq.XDocument.Parse(didl).Descendants().First(e => e.Name.LocalName == "title").Value;
+
+        [Fact]
+        public void RenderersAreListedAsTheEngineFindsThemAndGoOffline()
+        {
+            int itemsChanged = 0;
+            System.ComponentModel.PropertyChangedEventHandler onChanged = (s, e) => { if (e.PropertyName == "Items") Interlocked.Increment(ref itemsChanged); };
+            PlayToModel.Instance.PropertyChanged += onChanged;
+            try
+            {
+                using (var rig = new PlayToRig(TranscodeType.Off))
+                {
+                    rig.AddRenderer("uuid:speaker", "Speaker", PlayToRig.Speaker);
+                    rig.AddRenderer("uuid:tv", "TV");
+                    var old = rig.AddRenderer("uuid:old", "Old TV");
+
+                    Assert.True(PlayToRig.WaitFor(() => PlayToModel.Instance.Items.Count() == 3));
+                    Assert.Equal(new[] { "Speaker", "TV", "Old TV" }.Select(n => n + " (" + PlayToRig.LocalAddress + ")"), PlayToModel.Instance.Items.Select(i => i.Name));
+                    Assert.All(PlayToModel.Instance.Items, i => Assert.True(i.IsAvailable));
+
+                    old.IsOnline = false;
+                    Assert.True(PlayToRig.WaitFor(() => !PlayToRig.Item("uuid:old").IsAvailable));
+                    Assert.True(PlayToRig.Item("uuid:tv").IsAvailable);
+
+                    PlayToRig.Engine.RemoveClientDevice("uuid:old");
+                    Assert.True(PlayToRig.WaitFor(() => PlayToModel.Instance.Items.Count() == 2));
+                }
+                Assert.Empty(PlayToModel.Instance.Items);
+                Assert.Empty(MediaController.PlayTo.DLNA.PlayToPluginRegistry.GetInstance().EnumPlugins());
+                Assert.True(itemsChanged >= 4);
+            }
+            finally
+            {
+                PlayToModel.Instance.PropertyChanged -= onChanged;
+            }
+        }
+
+        [Fact]
+        public void PlaylistOfTwoFilesIsPlayedPausedAdvancedAndStoppedOnTheRenderer()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                var tv = rig.AddRenderer("uuid:tv", "TV");
+                var controller = rig.Controller("uuid:tv");
+                DLNACurrentUriChangedEventArgs uriChanged = null;
+                controller.CurrentUriChanged += (s, e) => uriChanged = e;
+
+                Assert.True(controller.SetPlaylist(PlayToRig.Files.Take(2), 1));
+                controller.Play();
+                Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_PLAYING, PlayToRig.State(tv));
+                var media = PlayToRig.Media(tv);
+                Assert.StartsWith("http://" + PlayToRig.LocalAddress + ":", media[0]);
+                Assert.Equal("one", Title(media[2]));
+                Assert.NotEqual(media[0], media[1]);
+                Assert.True(PlayToRig.WaitFor(() => controller.IsPlaying && controller.CanPause));
+
+                controller.Pause();
+                Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_PAUSED_PLAYBACK, PlayToRig.State(tv));
+                Assert.True(PlayToRig.WaitFor(() => controller.IsPaused));
+
+                controller.Play();
+                Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_PLAYING, PlayToRig.State(tv));
+                Assert.Equal(media[0], PlayToRig.Media(tv)[0]);
+                Assert.True(PlayToRig.WaitFor(() => controller.IsPlaying && controller.CanNext));
+
+                controller.Next();
+                Assert.Equal(media[1], PlayToRig.Media(tv)[0]);
+                Assert.Equal("two", Title(PlayToRig.Media(tv)[2]));
+                Assert.True(PlayToRig.WaitFor(() => uriChanged != null));
+                Assert.Equal(PlayToRig.Files[0], uriChanged.PreviousFileUri);
+                Assert.Equal(PlayToRig.Files[1], uriChanged.CurrentFileUri);
+
+                controller.Stop();
+                Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_STOPPED, PlayToRig.State(tv));
+                Assert.False(controller.IsPlaying);
+            }
+        }
+
+        [Fact]
+        public void M3u8PlaylistListsEachFileBesideTheServersResource()
+        {
+            var settings = CommonSettings.Instance;
+            var deviceType = settings.DLNACurrentDeviceType;
+            settings.DLNACurrentDeviceType = DLNADeviceType.Mobile_Android;
+            settings.IsM3UPlaylist = true;
+            try
+            {
+                using (var rig = new PlayToRig(TranscodeType.Off))
+                {
+                    rig.AddRenderer("uuid:phone", "Phone");
+                    rig.Controller("uuid:phone").CreatePlaylistFile(PlayToRig.Files.Take(2).Select(f => new Track(f)).ToList(), 1);
+
+                    string server = "http://" + PlayToRig.LocalAddress + ":" + PlayToRig.Engine.GetServerSettingsAccessor().GetSetting("WebServerPort") + "/MediaServer/0/";
+                    var lines = System.IO.File.ReadAllLines(DLNAPlaylistFile.PlaylistFilePath);
+                    Assert.Equal(7, lines.Length);
+                    Assert.Equal("#EXTM3U", lines[0]);
+                    Assert.StartsWith("#EXT-X-MHR-INF:MIMETYPE=audio/mpeg,ALBUM=LP", lines[1]);
+                    Assert.DoesNotContain("FirstItem", lines[1]);
+                    Assert.Equal(new[] { "#EXTINF:30,one - Band\\, The", server + "Playlist_0.mp3" }, lines.Skip(2).Take(2));
+                    Assert.EndsWith(",FirstItem=Yes", lines[4]);
+                    Assert.Equal(new[] { "#EXTINF:30,two - Band\\, The", server + "Playlist_1.mp3" }, lines.Skip(5).Take(2));
+                    Assert.Equal(PlayToRig.Files[1].LocalPath, DLNAPlaylistFile.PlaylistIndexToFiles["Playlist_1"].FilePath);
+                    Assert.Equal(1, DLNAPlaylistFile.StartIndex);
+                }
+            }
+            finally
+            {
+                settings.DLNACurrentDeviceType = deviceType;
+                settings.IsM3UPlaylist = false;
+            }
+        }
+
+        [Fact]
+        public void CanPlayToFollowsTheSinkProtocolInfo()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                rig.AddRenderer("uuid:speaker", "Speaker", PlayToRig.Speaker);
+                rig.AddRenderer("uuid:tv", "TV", "http-get:*:video/x-mkv:*,http-get:*:audio/mp3:*");
+                rig.AddRenderer("uuid:old", "Old TV").IsOnline = false;
+
+                var speaker = PlayToRig.Item("uuid:speaker").Device;
+                Assert.Equal(new[] { false, true, true }, new[] { MediaKind.VideoFile, MediaKind.AudioFile, MediaKind.ImageFile }.Select(speaker.CanPlayTo));
+                Assert.True(speaker.SupportMP3);
+                Assert.False(speaker.SupportMKV);
+
+                var tv = PlayToRig.Item("uuid:tv").Device;
+                Assert.Equal(new[] { true, true, false }, new[] { MediaKind.VideoFile, MediaKind.AudioFile, MediaKind.ImageFile }.Select(tv.CanPlayTo));
+                Assert.True(tv.SupportMKV);
+                Assert.True(tv.SupportMP3);
+
+                Assert.True(PlayToRig.WaitFor(() => !PlayToRig.Item("uuid:old").IsAvailable));
+                Assert.False(PlayToRig.Item("uuid:old").Device.CanPlayTo(MediaKind.VideoFile));
+            }
+        }
+
+        [Fact]
+        public void CapabilitiesAndVolumeFollowTheRenderersServices()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                var device = rig.AddRenderer("uuid:tv", "TV", null, renderer =>
+                {
+                    renderer.AVTransport.Configuration.SupportedActions.Remove("Next");
+                    renderer.RenderingControl.WritableStateVariables.Remove("Mute");
+                    renderer.RenderingControl.Configuration.SetParameterRange("SetVolume", "DesiredVolume", 20u, 120u);
+                    renderer.RenderingControl.set_Mute("Master", true);
+                });
+                var controller = rig.Controller("uuid:tv");
+                Assert.True(controller.SetPlaylist(PlayToRig.Files.Take(2), 1));
+                controller.Play();
+                Assert.True(PlayToRig.WaitFor(() => controller.IsPlaying && controller.CanPause && controller.IsMuted));
+
+                Assert.True(controller.CanPrevious);
+                Assert.False(controller.CanNext);
+                Assert.False(controller.CanPlay);
+                Assert.True(controller.CanStop && controller.CanSeek);
+                Assert.True(controller.HasIsPlaying && controller.HasVolume && controller.CanSetVolume && controller.HasIsMuted);
+                Assert.False(controller.CanMute);
+
+                Assert.Equal(0.3, controller.Volume, 3);
+                var renderingControl = PlayToRig.Renderer(device).RenderingControl;
+                controller.SetVolume(0.5);
+                Assert.Equal(70u, renderingControl.get_Volume("Master"));
+                controller.SetVolume(1.0);
+                Assert.Equal(120u, renderingControl.get_Volume("Master"));
+            }
+        }
+
+        [Fact]
+        public void RendererRefusingTheMediaReachesErrorHappened()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                var speaker = rig.AddRenderer("uuid:speaker", "Speaker", PlayToRig.Speaker);
+                var controller = rig.Controller("uuid:speaker");
+                DLNAPlayToErrorEventArgs error = null;
+                controller.ErrorHappened += (s, e) => error = e;
+
+                Assert.True(controller.SetFileUri(PlayToRig.Files[2], 1));
+                controller.Play();
+
+                Assert.True(PlayToRig.WaitFor(() => error != null, 15));
+                Assert.Equal(unchecked((int)0x800402CA), Assert.IsType<COMException>(error.Exception).ErrorCode);
+                Assert.Equal(DLNAControllerActionType.PlayPlaylistVirtualItem, error.Action.Type);
+                Assert.Equal(PlayToRig.Files[2], Assert.Single(error.Uris));
+                Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_NO_MEDIA_PRESENT, PlayToRig.State(speaker));
+            }
+        }
+
+        [Fact]
+        public void LicenceRefusesTranscodedPlaybackAndSlideshowsAndTheRendererGetsNothing()
+        {
+            using (var rig = new PlayToRig(TranscodeType.On))
+            {
+                var tv = rig.AddRenderer("uuid:tv", "TV");
+                var controller = rig.Controller("uuid:tv");
+                bool stateChanged = false;
+                controller.PlaybackStateChanged += (s, e) => stateChanged = true;
+
+                Assert.True(controller.SetPlaylist(PlayToRig.Files.Take(2), 1));
+                controller.Play();
+                Assert.True(controller.IsLimited);
+                Assert.True(controller.IsStopped);
+                Assert.True(PlayToRig.WaitFor(() => stateChanged));
+
+                Assert.False(controller.SetTimeline(new Slideshow { Name = "Holiday" }, "Holiday"));
+
+                Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_NO_MEDIA_PRESENT, PlayToRig.State(tv));
+                Assert.Equal(string.Empty, PlayToRig.Media(tv)[0]);
+            }
+        }
+    }
+}
