@@ -82,9 +82,12 @@ namespace DLNA.Tests
             return PlayToModel.Instance.Items.First(i => i.DeviceId == deviceId);
         }
 
+        /// <summary>The renderer's controller, the renderer chosen in the list as the user chooses it.</summary>
         public IPlayToDeviceController Controller(string deviceId)
         {
-            var controller = Item(deviceId).Device.GetPlayToController();
+            var item = Item(deviceId);
+            PlayToModel.Instance.SelectedIndex = PlayToModel.Instance.Items.ToList().FindIndex(i => i.DeviceId == deviceId);
+            var controller = item.Device.GetPlayToController();
             controllers.Add(controller);
             return controller;
         }
@@ -119,6 +122,7 @@ namespace DLNA.Tests
         {
             controllers.ForEach(c => c.Exit());
             deviceIds.ForEach(Engine.RemoveClientDevice);
+            PlayToModel.Instance.SelectedIndex = -1;
             global::DLNA.Plugin.EntryPoint.OnAppShutdown();
             WaitFor(() => !Engine.IsMediaServerRunning);
             Settings.Default.TranscodeType = transcodeType;
