@@ -71,7 +71,24 @@ namespace Example
             {
                 types = ex.Types.Where(type => type != null).ToArray();
             }
-            return types.Where(type => Attribute.IsDefined(type, typeof(ExportAttribute), true));
+            return types.Where(type => Attribute.IsDefined(type, typeof(ExportAttribute), true) && FieldsLoad(type));
+        }
+
+        /// <summary>Whether the types of the type's fields load: under Mono, a WPF type (a CollectionViewGroup) doesn't.</summary>
+        private static bool FieldsLoad(Type type)
+        {
+            try
+            {
+                for (Type current = type; current != null; current = current.BaseType)
+                {
+                    current.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Select(field => field.FieldType).ToList();
+                }
+                return true;
+            }
+            catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException)
+            {
+                return false;
+            }
         }
 
         private static int AddFiles(MediaLibrary library, string folderPath)

@@ -1,5 +1,6 @@
 // Stand-in for the host base library's extension methods (Ellemex.Library.Extensions): a collection view
-// of an enum's values, moving a view's current item, and finding an element's ancestor.
+// of an enum's values, moving a view's current item, finding an element's ancestor, and whether a
+// sequence is empty.
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -27,6 +28,12 @@ namespace Ellemex.Library.Extensions
             {
                 view.MoveCurrentToFirst();
             }
+        }
+
+        /// <summary>True when the sequence is null or holds nothing.</summary>
+        public static bool IsNullOrEmpty(this IEnumerable source)
+        {
+            return source == null || !source.GetEnumerator().MoveNext();
         }
 
         /// <summary>The nearest visual ancestor of the type, or null.</summary>

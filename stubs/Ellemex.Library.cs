@@ -1,7 +1,9 @@
-// Stand-in for the host's base library (Ellemex.Library): file checks and a COM IStream over a .NET
-// stream.
+// Stand-in for the host's base library (Ellemex.Library): file checks, a COM IStream over a .NET
+// stream, the shell's names of folders, and a binding that follows a property path.
 using System;
+using System.ComponentModel;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
@@ -130,6 +132,108 @@ namespace Ellemex.Library
         public void Clone(out IStream ppstm)
         {
             throw new NotSupportedException();
+        }
+    }
+}
+
+namespace Ellemex.Library
+{
+    public static class ShellHelper
+    {
+        /// <summary>The folder's path as the shell shows it: the folders here have no localized names, so the path itself.</summary>
+        public static string GetLocalizedFolderName(string path)
+        {
+            return path;
+        }
+    }
+
+    public class PropertyChangedEventArgs<T> : EventArgs
+    {
+        public PropertyChangedEventArgs(T oldValue, T newValue)
+        {
+            OldValue = oldValue;
+            NewValue = newValue;
+        }
+
+        public T OldValue { get; }
+
+        public T NewValue { get; }
+    }
+
+    /// <summary>
+    /// Follows the value at the end of a dotted property path from the source: each object on the
+    /// path that reports its changes is watched. ValueChanged is raised when the value changed, the
+    /// sender being the object whose property changed.
+    /// </summary>
+    public sealed class PropertyBinding<T> : IDisposable
+    {
+        private readonly string[] names;
+        private readonly object[] sources;
+        private T value;
+
+        public PropertyBinding(object source, string path)
+        {
+            names = path.Split('.');
+            sources = new object[names.Length];
+            Attach(0, source);
+            value = Read();
+        }
+
+        public event EventHandler<PropertyChangedEventArgs<T>> ValueChanged;
+
+        public T Value => value;
+
+        public void Dispose()
+        {
+            Attach(0, null);
+        }
+
+        private void Attach(int level, object source)
+        {
+            for (int i = level; i < names.Length; i++)
+            {
+                if (sources[i] is INotifyPropertyChanged old)
+                {
+                    old.PropertyChanged -= Source_PropertyChanged;
+                }
+                sources[i] = source;
+                if (source is INotifyPropertyChanged watched)
+                {
+                    watched.PropertyChanged += Source_PropertyChanged;
+                }
+                source = i + 1 < names.Length ? GetValue(source, names[i]) : null;
+            }
+        }
+
+        private T Read()
+        {
+            object last = GetValue(sources[names.Length - 1], names[names.Length - 1]);
+            return last is T typed ? typed : default(T);
+        }
+
+        private void Source_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            int level = Array.IndexOf(sources, sender);
+            if (level < 0 || (!string.IsNullOrEmpty(e.PropertyName) && e.PropertyName != names[level]))
+            {
+                return;
+            }
+            if (level + 1 < names.Length)
+            {
+                Attach(level + 1, GetValue(sender, names[level]));
+            }
+            T oldValue = value;
+            value = Read();
+            if (!Equals(oldValue, value))
+            {
+                ValueChanged?.Invoke(sender, new PropertyChangedEventArgs<T>(oldValue, value));
+            }
+        }
+
+        private static object GetValue(object source, string name)
+        {
+            PropertyInfo property = source?.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public);
+            return property?.GetValue(source);
         }
     }
 }

@@ -1,8 +1,11 @@
 // Stand-in for the host's media library layer (Ellemex.MediaLibrary): a media item as the host's
-// screens show it, the libraries the host keeps, and the metadata components (the metadata of a file,
-// read from its library entry or from the file itself; ids of media paths).
+// screens show it (and the view model of a library file that is one), the libraries the host keeps,
+// the groupings and display modes of browsed items, and the metadata components (the metadata of a
+// file, read from its library entry or from the file itself; ids of media paths).
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Windows.Threading;
 using Ellemex.Framework.MediaLibrary;
@@ -24,6 +27,91 @@ namespace Ellemex.MediaLibrary
         float AspectRatio { get; }
         int Width { get; }
         int Height { get; }
+    }
+
+    /// <summary>A media item as the library keeps it.</summary>
+    public interface IMediaItem
+    {
+        MediaKind MediaKind { get; }
+        bool IsHidden { get; }
+        bool IsDeleted { get; }
+        bool IsFileRemoved { get; }
+    }
+
+    /// <summary>A file of a library, as the browsing pages show it.</summary>
+    public class LibraryItemViewModel : IUIMediaItem, IMediaItem, INotifyPropertyChanged
+    {
+        private readonly global::Ellemex.Framework.MediaLibrary.File file;
+
+        public LibraryItemViewModel(global::Ellemex.Framework.MediaLibrary.File file)
+        {
+            this.file = file ?? throw new ArgumentNullException(nameof(file));
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        internal long Key => file.PKFile;
+
+        public Uri Uri => file.Uri;
+        public string DisplayName => string.IsNullOrEmpty(file.Title) ? file.FileName : file.Title;
+        public string Artist => file.Artist;
+        public string Album => file.Album;
+        public string MimeType => FileExtensions.GuessMimeType(RawFileName);
+        public MediaKind MediaKind => file.MediaKind;
+        public TimeSpan Duration => TimeSpan.FromTicks(file.Duration ?? 0);
+        public float AspectRatio => file.AspectRatio;
+        public int Width => file.Width ?? 0;
+        public int Height => file.Height ?? 0;
+
+        /// <summary>The name of the file, with its extension.</summary>
+        public string RawFileName => file.FileName + file.Extension;
+
+        /// <summary>The event the item belongs to: the library keeps no events, so none.</summary>
+        public string EventName => string.Empty;
+
+        public bool IsHidden => file.IsHidden == true;
+
+        /// <summary>Set when the file left the library.</summary>
+        public bool IsDeleted { get; internal set; }
+
+        public bool IsFileRemoved => Uri != null && Uri.IsFile && !System.IO.File.Exists(Uri.LocalPath);
+
+        /// <summary>The thumbnail sized to the view: a picture is its own.</summary>
+        public Uri AutoSizeThumbnail => MediaKind == MediaKind.Image ? Uri : null;
+
+        /// <summary>The view's thumbnail size changed: the thumbnail is read again.</summary>
+        public void RefreshAutoSizeThumbnails()
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AutoSizeThumbnail)));
+        }
+    }
+
+    public enum MediaItemGroupingMode
+    {
+        None = 0,
+        Directory = 1,
+        ByDirectory = Directory,
+    }
+
+    public enum MediaItemDisplayMode
+    {
+        Thumbnails = 0,
+        Details = 1,
+    }
+
+    public enum ImageEditMode
+    {
+        Normal = 0,
+    }
+
+    /// <summary>Groups media items by the folder of their file.</summary>
+    public class FolderGroupDescription : GroupDescription
+    {
+        public override object GroupNameFromItem(object item, int level, CultureInfo culture)
+        {
+            var mediaItem = item as IUIMediaItem;
+            return mediaItem?.Uri == null ? string.Empty : Path.GetDirectoryName(mediaItem.Uri.LocalPath);
+        }
     }
 
     public static class MediaLibraries

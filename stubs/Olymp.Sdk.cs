@@ -1,10 +1,11 @@
 // Stand-in for the host application's SDK (Olymp.Sdk): the composition container the host sets up,
-// the common settings, the string loader (it returns the id it is given) and the host's strings,
+// the host's core settings, the common settings, the string loader (it returns the id it is given) and the host's strings,
 // message boxes, default thumbnails, and the helpers for licence, transcoding limits, ads and
 // analytics. The licence, transcoding-limit, ad and analytics helpers are plain stand-ins: a
 // feature is never allowed, transcoding is always limited, no ad is shown and nothing is collected.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
@@ -23,6 +24,38 @@ namespace Olymp.Sdk
         public void SatisfyImports(object part)
         {
             Container.SatisfyImportsOnce(part);
+        }
+    }
+
+    /// <summary>The host's own settings, as plug-ins read them.</summary>
+    public interface ICoreSettings : INotifyPropertyChanged
+    {
+        /// <summary>Whether files that are not reachable are left out of the views.</summary>
+        bool HideOfflineFiles { get; }
+    }
+
+    /// <summary>The host's own settings; the host's options set them.</summary>
+    [Export(typeof(ICoreSettings))]
+    public sealed class CoreSettings : ICoreSettings
+    {
+        private bool hideOfflineFiles;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public bool HideOfflineFiles
+        {
+            get
+            {
+                return hideOfflineFiles;
+            }
+            set
+            {
+                if (hideOfflineFiles != value)
+                {
+                    hideOfflineFiles = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HideOfflineFiles)));
+                }
+            }
         }
     }
 }
@@ -217,6 +250,13 @@ namespace Olymp.Sdk.Dialogs
         {
             Show(message, caption);
             return defaultResult;
+        }
+
+        /// <summary>No one answers the question, so there is no result.</summary>
+        public static MessageBoxResult Show(string message, string caption, MessageBoxButton buttons, System.Windows.Media.Imaging.BitmapFrame icon)
+        {
+            Show(message, caption);
+            return MessageBoxResult.None;
         }
 
         public static void Show(string message, string caption)

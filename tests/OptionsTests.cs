@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -321,7 +322,24 @@ namespace DLNA.Tests
             {
                 types = ex.Types.Where(type => type != null).ToArray();
             }
-            return types.Where(type => Attribute.IsDefined(type, typeof(ExportAttribute), true));
+            return types.Where(type => Attribute.IsDefined(type, typeof(ExportAttribute), true) && FieldsLoad(type));
+        }
+
+        /// <summary>Whether the types of the type's fields load: under Mono, a WPF type (a CollectionViewGroup) doesn't.</summary>
+        private static bool FieldsLoad(Type type)
+        {
+            try
+            {
+                for (Type current = type; current != null; current = current.BaseType)
+                {
+                    current.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Select(field => field.FieldType).ToList();
+                }
+                return true;
+            }
+            catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException)
+            {
+                return false;
+            }
         }
 
         /// <summary>The licence keeps UPnPManagerViewModel from starting the server, so it is started at the manager.</summary>

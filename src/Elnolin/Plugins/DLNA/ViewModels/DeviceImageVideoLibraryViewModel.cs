@@ -12,11 +12,8 @@ using Olymp.Sdk.ViewModels;
 using Olymp.Sdk.Attributes;
 using Ellemex.MediaLibrary;
 using Ellemex.Library;
-using Ellemex.Framework.MediaFramework;
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.MediaLibraries;
 
-using Elnolin.Plugins.DLNA.Maps;
 using Elnolin.Plugins.DLNA.Views;
 
 

@@ -8,9 +8,7 @@ using Olymp.Sdk.Attributes;
 using Ellemex.MediaLibrary;
 using Ellemex.Library;
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.MediaLibraries;
 
-using Elnolin.Plugins.DLNA.Maps;
 using Elnolin.Plugins.DLNA.Views;
 
 

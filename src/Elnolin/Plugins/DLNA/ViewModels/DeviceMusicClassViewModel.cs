@@ -18,10 +18,8 @@ using Ellemex.MediaLibrary;
 using Ellemex.Library;
 using Ellemex.Library.Extensions;
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.MediaLibraries;
 using Ellemex.Framework.SmmContracts.MediaLibrary;
 
-using Elnolin.Plugins.DLNA.Maps;
 using Elnolin.Plugins.DLNA.Views;
 using Elnolin.Plugins.DLNA.Resources;
 

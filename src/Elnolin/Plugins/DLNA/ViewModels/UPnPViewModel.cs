@@ -1,5 +1,6 @@
 using System.ComponentModel.Composition;
 using System.Diagnostics.CodeAnalysis;
+using Elnolin.Plugins.DLNA.Helper;
 using Elnolin.Plugins.DLNA.Resources;
 using Olymp.Sdk;
 using Olymp.Sdk.Attributes;

@@ -7,7 +7,6 @@ using Ellemex.Library.Diagnostics;
 using Ellemex.Library.Extensions;
 using Ellemex.MediaLibrary;
 using Olymp.Sdk.List;
-using Olymp.Sdk.Services;
 using Olymp.Sdk.ViewModels;
 
 namespace Elnolin.Plugins.DLNA.Views
