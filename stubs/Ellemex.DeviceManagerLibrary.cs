@@ -65,14 +65,16 @@ namespace Ellemex.DeviceManagerLibrary
             }
         }
 
-        /// <summary>A device was connected (the host's device monitor found it).</summary>
+        /// <summary>A device was connected (the host's device monitor found it), or a connected one changed.</summary>
         public void AddDevice(DeviceItem device)
         {
+            bool known;
             lock (devices)
             {
+                known = devices.ContainsKey(device.DeviceUri.AbsoluteUri);
                 devices[device.DeviceUri.AbsoluteUri] = device;
             }
-            DeviceChanged?.Invoke(this, new DeviceChangedEventArgs(device.DeviceUri, NMDevS_EVENT_TYPE.NMDevS_DEVICE_ADDED));
+            DeviceChanged?.Invoke(this, new DeviceChangedEventArgs(device.DeviceUri, known ? NMDevS_EVENT_TYPE.NMDevS_EVENT_MODIFY : NMDevS_EVENT_TYPE.NMDevS_DEVICE_ADDED));
         }
 
         /// <summary>The device at the URI went away.</summary>

@@ -239,7 +239,7 @@ namespace Olymp.Sdk.ViewModels
         void Remove(IProgressInfo progressInfo);
     }
 
-    /// <summary>The host's list of running jobs: each job at most once, in the order added.</summary>
+    /// <summary>The host's list of running jobs: each job (the same object) at most once, in the order added.</summary>
     [Export(typeof(IProgressInfoViewModel))]
     public class ProgressInfoViewModel : IProgressInfoViewModel
     {
@@ -247,7 +247,7 @@ namespace Olymp.Sdk.ViewModels
 
         public void Add(IProgressInfo progressInfo)
         {
-            if (!Items.Contains(progressInfo))
+            if (IndexOf(progressInfo) < 0)
             {
                 Items.Add(progressInfo);
             }
@@ -255,7 +255,23 @@ namespace Olymp.Sdk.ViewModels
 
         public void Remove(IProgressInfo progressInfo)
         {
-            Items.Remove(progressInfo);
+            int index = IndexOf(progressInfo);
+            if (index >= 0)
+            {
+                Items.RemoveAt(index);
+            }
+        }
+
+        private int IndexOf(IProgressInfo progressInfo)
+        {
+            for (int i = 0; i < Items.Count; i++)
+            {
+                if (ReferenceEquals(Items[i], progressInfo))
+                {
+                    return i;
+                }
+            }
+            return -1;
         }
     }
 
