@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
@@ -22,6 +23,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
     /// </summary>
     [SuppressMessage("Microsoft.Naming", "CA1709:IdentifiersShouldBeCasedCorrectly", MessageId = "Pn")]
     [SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "Pn")]
+    [Export(ContractName, typeof(SidebarCategory))]
     public class DeviceListSidebarCategory : SidebarCategory
     {
         /// <summary>
@@ -251,7 +253,8 @@ namespace Elnolin.Plugins.DLNA.ViewModels
             Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate()
                {
                    DeviceItem deviceItem = DeviceManager.Instance.GetConnectedDevice(e.DeviceUri);
-                   if (deviceItem == null || deviceItem.DeviceType != DeviceType.MediaRenderer)
+                   if (e.DeviceState != DeviceConnectorLib.NMDevS_EVENT_TYPE.NMDevS_DEVICE_REMOVED &&
+                       (deviceItem == null || deviceItem.DeviceType != DeviceType.MediaRenderer))
                        return;
 
                    switch (e.DeviceState)
