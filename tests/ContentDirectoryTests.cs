@@ -15,6 +15,8 @@ using Olymp.Sdk.Properties;
 using Xunit;
 using Settings = Elnolin.Plugins.DLNA.Properties.Settings;
 
+using static DLNA.Tests.Host;
+
 namespace DLNA.Tests
 {
     /// <summary>
@@ -211,16 +213,6 @@ namespace DLNA.Tests
         private static string Month(int month)
         {
             return new DateTime(1, month, 1).ToString("MMMM", System.Globalization.CultureInfo.CurrentUICulture);
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(20))
-            {
-                Thread.Sleep(50);
-            }
-            return condition();
         }
     }
 }

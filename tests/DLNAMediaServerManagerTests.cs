@@ -6,20 +6,12 @@ using Elnolin.Plugins.DLNA.ViewModels;
 using NMMediaServerLib;
 using Xunit;
 
+using static DLNA.Tests.Host;
+
 namespace DLNA.Tests
 {
     public class DLNAMediaServerManagerTests
     {
-        private static bool WaitFor(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
-            {
-                Thread.Sleep(20);
-            }
-            return condition();
-        }
-
         [Fact]
         public void StartsTheEngineUnderItsNameStopsItAndStartsItAgain()
         {

@@ -20,6 +20,8 @@ using Olymp.Sdk.ViewModels;
 using Xunit;
 using LibraryFile = Ellemex.Framework.MediaLibrary.File;
 
+using static DLNA.Tests.Host;
+
 namespace DLNA.Tests
 {
     /// <summary>
@@ -33,7 +35,7 @@ namespace DLNA.Tests
         [Fact]
         public void TheDevicesSectionIsTheSidebarUPnPCategoryAndLeavesOtherDevicesOut()
         {
-            using (var host = Compose())
+            using (var host = new Host())
             {
                 var section = host.GetExportedValue<SidebarCategory>(DeviceListSidebarCategory.ContractName);
                 Assert.IsType<DeviceListSidebarCategory>(section);
@@ -52,7 +54,7 @@ namespace DLNA.Tests
         [Fact]
         public void ADeviceScanShowsInTheProgressListUntilItIsCancelled()
         {
-            using (var host = Compose())
+            using (var host = new Host())
             {
                 var progress = (ProgressInfoViewModel)host.GetExportedValue<IProgressInfoViewModel>();
                 // As the Devices section makes it for a device it adds.
@@ -78,7 +80,7 @@ namespace DLNA.Tests
         {
             var phone = Device("phone", DeviceType.Unknown);
             var camera = Device("camera", DeviceType.Unknown);
-            using (var host = Compose())
+            using (var host = new Host())
             {
                 DeviceManager.Instance.AddDevice(phone);
                 using (var item = new DeviceItemViewModel(phone))
@@ -120,7 +122,7 @@ namespace DLNA.Tests
         [Fact]
         public void TheBrowseEntriesOfTheDevicePagesOpenTheirClassViews()
         {
-            using (var host = Compose())
+            using (var host = new Host())
             {
                 var imageVideo = Assert.Single(host.Container.GetExports<IViewModeSelector, IDictionary<string, object>>(UPnPViewModes.UPnPDeviceImageVideoLibrary));
                 var music = Assert.Single(host.Container.GetExports<IViewModeSelector, IDictionary<string, object>>(UPnPViewModes.UPnPDeviceMusicBrowsing));
@@ -171,7 +173,7 @@ namespace DLNA.Tests
         [Fact]
         public void TheDevicePageShowsTheDeviceInfoViewWhichFollowsHideOfflineFiles()
         {
-            using (var host = Compose())
+            using (var host = new Host())
             {
                 var page = (MainViewModelBase)host.GetExportedValue<ViewModelBase>(UPnPViewModes.UPnPDeviceItem);
                 var info = Assert.IsType<UPnPViewModel>(page.ContentViewModel);
@@ -197,67 +199,6 @@ namespace DLNA.Tests
             var frame = new DispatcherFrame();
             Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(() => frame.Continue = false));
             Dispatcher.PushFrame(frame);
-        }
-
-        private static Host Compose()
-        {
-            // Under Mono a view model gets a dispatcher only once its thread has one.
-            Assert.NotNull(Dispatcher.CurrentDispatcher);
-            var types = new[] { typeof(DeviceListSidebarCategory).Assembly, typeof(CompositionHelper).Assembly }.SelectMany(LoadableTypes);
-            return new Host(new CompositionContainer(new TypeCatalog(types)));
-        }
-
-        private sealed class Host : IDisposable
-        {
-            public Host(CompositionContainer container)
-            {
-                Container = container;
-                CompositionHelper.Default.Container = container;
-            }
-
-            public CompositionContainer Container { get; }
-
-            public T GetExportedValue<T>(string contractName = null)
-            {
-                return contractName == null ? Container.GetExportedValue<T>() : Container.GetExportedValue<T>(contractName);
-            }
-
-            public void Dispose()
-            {
-                Container.Dispose();
-                CompositionHelper.Default.Container = null;
-            }
-        }
-
-        /// <summary>The exported types that load under Mono, and whose fields' types load.</summary>
-        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
-        {
-            Type[] types;
-            try
-            {
-                types = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                types = ex.Types.Where(type => type != null).ToArray();
-            }
-            return types.Where(type => Attribute.IsDefined(type, typeof(ExportAttribute), true) && FieldsLoad(type));
-        }
-
-        private static bool FieldsLoad(Type type)
-        {
-            try
-            {
-                for (Type current = type; current != null; current = current.BaseType)
-                {
-                    current.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Select(field => field.FieldType).ToList();
-                }
-                return true;
-            }
-            catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException)
-            {
-                return false;
-            }
         }
     }
 }

@@ -21,6 +21,8 @@ using Xunit;
 using DLNASettings = Elnolin.Plugins.DLNA.Properties.Settings;
 using PluginSettings = Elnolin.Plugins.DLNA.Plugin.Properties.Settings;
 
+using static DLNA.Tests.Host;
+
 namespace DLNA.Tests
 {
     /// <summary>
@@ -37,7 +39,7 @@ namespace DLNA.Tests
         {
             var tv = new NMMSClientDeviceClass("uuid:tv-1", "Living room TV", "192.0.2.10") { MacAddress = "00:11:22:33:44:55" };
             var tablet = new NMMSClientDeviceClass("uuid:tablet-1", "Tablet", "192.0.2.11") { MacAddress = "66:77:88:99:AA:BB" };
-            using (var container = Compose())
+            using (var container = new Host())
             {
                 Engine.AddClientDevice(tv);
                 Engine.AddClientDevice(tablet);
@@ -83,7 +85,7 @@ namespace DLNA.Tests
         {
             var settings = PluginSettings.Default;
             bool enableServer = settings.EnableServer;
-            using (var container = Compose())
+            using (var container = new Host())
             {
                 container.GetExportedValue<IUPnPManager>();
                 StartBehindTheLicence(container);
@@ -112,7 +114,7 @@ namespace DLNA.Tests
             var settings = DLNASettings.Default;
             TranscodeType type = settings.TranscodeType;
             TranscodeResolution resolution = settings.TranscodeResolution;
-            using (var container = Compose())
+            using (var container = new Host())
             {
                 try
                 {
@@ -144,7 +146,7 @@ namespace DLNA.Tests
         {
             var settings = DLNASettings.Default;
             TranscodeResolution resolution = settings.TranscodeResolution;
-            using (var container = Compose())
+            using (var container = new Host())
             {
                 try
                 {
@@ -173,7 +175,7 @@ namespace DLNA.Tests
             bool enableServer = plugin.EnableServer;
             TranscodeType type = settings.TranscodeType;
             string serverName = settings.ServerName;
-            using (var container = Compose())
+            using (var container = new Host())
             {
                 container.GetExportedValue<IUPnPManager>();
                 StartBehindTheLicence(container);
@@ -206,7 +208,7 @@ namespace DLNA.Tests
             var tv = Device("uuid:tv-2", "http-get:*:audio/mpeg:DLNA.ORG_PN=MP3,http-get:*:video/mp4:*,http-get:*:image/jpeg:DLNA.ORG_PN=JPEG_SM");
             tv.ModelDescription = "Smart TV";
             var box = Device("uuid:box-2", "http-get:*:video/x-matroska:*");
-            using (var container = Compose())
+            using (var container = new Host())
             {
                 var upnp = container.GetExportedValue<IUPnPManager>();
                 StartBehindTheLicence(container);
@@ -246,7 +248,7 @@ namespace DLNA.Tests
             var large = Device("uuid:tv-3", "http-get:*:image/jpeg:DLNA.ORG_PN=JPEG_LRG");
             var offline = Device("uuid:gone-3", "http-get:*:image/jpeg:*");
             offline.IsOnline = false;
-            using (var container = Compose())
+            using (var container = new Host())
             {
                 var upnp = container.GetExportedValue<IUPnPManager>();
                 StartBehindTheLicence(container);
@@ -278,70 +280,6 @@ namespace DLNA.Tests
             }
         }
 
-        /// <summary>
-        /// The plug-in's and the stand-ins' parts, composed as the host does (example/Program.cs); on
-        /// disposal the host tells the plug-in that it shuts down, then disposes the container.
-        /// </summary>
-        private static Host Compose()
-        {
-            var types = new[] { typeof(UPnPManagerViewModel).Assembly, typeof(CompositionHelper).Assembly }.SelectMany(LoadableTypes);
-            return new Host(new CompositionContainer(new TypeCatalog(types)));
-        }
-
-        private sealed class Host : IDisposable
-        {
-            private readonly CompositionContainer container;
-
-            public Host(CompositionContainer container)
-            {
-                this.container = container;
-                CompositionHelper.Default.Container = container;
-            }
-
-            public T GetExportedValue<T>(string contractName = null)
-            {
-                return contractName == null ? container.GetExportedValue<T>() : container.GetExportedValue<T>(contractName);
-            }
-
-            public void Dispose()
-            {
-                global::DLNA.Plugin.EntryPoint.OnAppShutdown();
-                container.Dispose();
-                CompositionHelper.Default.Container = null;
-            }
-        }
-
-        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
-        {
-            Type[] types;
-            try
-            {
-                types = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                types = ex.Types.Where(type => type != null).ToArray();
-            }
-            return types.Where(type => Attribute.IsDefined(type, typeof(ExportAttribute), true) && FieldsLoad(type));
-        }
-
-        /// <summary>Whether the types of the type's fields load: under Mono, a WPF type (a CollectionViewGroup) doesn't.</summary>
-        private static bool FieldsLoad(Type type)
-        {
-            try
-            {
-                for (Type current = type; current != null; current = current.BaseType)
-                {
-                    current.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Select(field => field.FieldType).ToList();
-                }
-                return true;
-            }
-            catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException)
-            {
-                return false;
-            }
-        }
-
         /// <summary>The licence keeps UPnPManagerViewModel from starting the server, so it is started at the manager.</summary>
         private static void StartBehindTheLicence(Host container)
         {
@@ -368,16 +306,6 @@ namespace DLNA.Tests
             }
             metadata.AppendStream(stream);
             return metadata;
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(10))
-            {
-                Thread.Sleep(20);
-            }
-            return condition();
         }
     }
 }

@@ -26,6 +26,8 @@ using Olymp.Sdk.Properties;
 using Xunit;
 using Settings = Elnolin.Plugins.DLNA.Properties.Settings;
 
+using static DLNA.Tests.Host;
+
 namespace DLNA.Tests
 {
     /// <summary>
@@ -46,9 +48,7 @@ namespace DLNA.Tests
 
         public PlayToRig(TranscodeType transcode)
         {
-            var assemblies = new[] { typeof(DLNAMediaServerManager).Assembly, typeof(CompositionHelper).Assembly };
-            container = new CompositionContainer(new TypeCatalog(assemblies.SelectMany(ExportedTypes)));
-            CompositionHelper.Default.Container = container;
+            container = new Host().Container;
             container.GetExportedValues<object>("Core.MainViewModel.Observer").ToList();
             Settings.Default.TranscodeType = transcode;
             manager = container.GetExportedValue<DLNAMediaServerManager>();
@@ -108,16 +108,6 @@ namespace DLNA.Tests
 
         public static NMUPnPMediaControllerClass Renderer(NMMSClientDeviceClass device) => (NMUPnPMediaControllerClass)device.MediaController;
 
-        public static bool WaitFor(Func<bool> condition, int seconds = 10)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(seconds))
-            {
-                Thread.Sleep(50);
-            }
-            return condition();
-        }
-
         public void Dispose()
         {
             controllers.ForEach(c => c.Exit());
@@ -127,20 +117,6 @@ namespace DLNA.Tests
             WaitFor(() => !Engine.IsMediaServerRunning);
             Settings.Default.TranscodeType = transcodeType;
             container.Dispose();
-        }
-
-        private static IEnumerable<Type> ExportedTypes(Assembly assembly)
-        {
-            Type[] types;
-            try
-            {
-                types = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                types = ex.Types.Where(t => t != null).ToArray();
-            }
-            return types.Where(t => Attribute.IsDefined(t, typeof(ExportAttribute), true));
         }
 
         /// <summary>one.mp3 and two.mp3 of 30 s and clip.mp4, put into the library as the host's indexer would.</summary>
@@ -203,16 +179,16 @@ namespace DLNA.Tests
                     rig.AddRenderer("uuid:tv", "TV");
                     var old = rig.AddRenderer("uuid:old", "Old TV");
 
-                    Assert.True(PlayToRig.WaitFor(() => PlayToModel.Instance.Items.Count() == 3));
+                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 3));
                     Assert.Equal(new[] { "Speaker", "TV", "Old TV" }.Select(n => n + " (" + PlayToRig.LocalAddress + ")"), PlayToModel.Instance.Items.Select(i => i.Name));
                     Assert.All(PlayToModel.Instance.Items, i => Assert.True(i.IsAvailable));
 
                     old.IsOnline = false;
-                    Assert.True(PlayToRig.WaitFor(() => !PlayToRig.Item("uuid:old").IsAvailable));
+                    Assert.True(Host.WaitFor(() => !PlayToRig.Item("uuid:old").IsAvailable));
                     Assert.True(PlayToRig.Item("uuid:tv").IsAvailable);
 
                     PlayToRig.Engine.RemoveClientDevice("uuid:old");
-                    Assert.True(PlayToRig.WaitFor(() => PlayToModel.Instance.Items.Count() == 2));
+                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 2));
                 }
                 Assert.Empty(PlayToModel.Instance.Items);
                 Assert.Empty(MediaController.PlayTo.DLNA.PlayToPluginRegistry.GetInstance().EnumPlugins());
@@ -241,21 +217,21 @@ namespace DLNA.Tests
                 Assert.StartsWith("http://" + PlayToRig.LocalAddress + ":", media[0]);
                 Assert.Equal("one", Title(media[2]));
                 Assert.NotEqual(media[0], media[1]);
-                Assert.True(PlayToRig.WaitFor(() => controller.IsPlaying && controller.CanPause));
+                Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.CanPause));
 
                 controller.Pause();
                 Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_PAUSED_PLAYBACK, PlayToRig.State(tv));
-                Assert.True(PlayToRig.WaitFor(() => controller.IsPaused));
+                Assert.True(Host.WaitFor(() => controller.IsPaused));
 
                 controller.Play();
                 Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_PLAYING, PlayToRig.State(tv));
                 Assert.Equal(media[0], PlayToRig.Media(tv)[0]);
-                Assert.True(PlayToRig.WaitFor(() => controller.IsPlaying && controller.CanNext));
+                Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.CanNext));
 
                 controller.Next();
                 Assert.Equal(media[1], PlayToRig.Media(tv)[0]);
                 Assert.Equal("two", Title(PlayToRig.Media(tv)[2]));
-                Assert.True(PlayToRig.WaitFor(() => uriChanged != null));
+                Assert.True(Host.WaitFor(() => uriChanged != null));
                 Assert.Equal(PlayToRig.Files[0], uriChanged.PreviousFileUri);
                 Assert.Equal(PlayToRig.Files[1], uriChanged.CurrentFileUri);
 
@@ -318,7 +294,7 @@ namespace DLNA.Tests
                 Assert.True(tv.SupportMKV);
                 Assert.True(tv.SupportMP3);
 
-                Assert.True(PlayToRig.WaitFor(() => !PlayToRig.Item("uuid:old").IsAvailable));
+                Assert.True(Host.WaitFor(() => !PlayToRig.Item("uuid:old").IsAvailable));
                 Assert.False(PlayToRig.Item("uuid:old").Device.CanPlayTo(MediaKind.VideoFile));
             }
         }
@@ -338,7 +314,7 @@ namespace DLNA.Tests
                 var controller = rig.Controller("uuid:tv");
                 Assert.True(controller.SetPlaylist(PlayToRig.Files.Take(2), 1));
                 controller.Play();
-                Assert.True(PlayToRig.WaitFor(() => controller.IsPlaying && controller.CanPause && controller.IsMuted));
+                Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.CanPause && controller.IsMuted));
 
                 Assert.True(controller.CanPrevious);
                 Assert.False(controller.CanNext);
@@ -369,7 +345,7 @@ namespace DLNA.Tests
                 Assert.True(controller.SetFileUri(PlayToRig.Files[2], 1));
                 controller.Play();
 
-                Assert.True(PlayToRig.WaitFor(() => error != null, 15));
+                Assert.True(Host.WaitFor(() => error != null, 15));
                 Assert.Equal(unchecked((int)0x800402CA), Assert.IsType<COMException>(error.Exception).ErrorCode);
                 Assert.Equal(DLNAControllerActionType.PlayPlaylistVirtualItem, error.Action.Type);
                 Assert.Equal(PlayToRig.Files[2], Assert.Single(error.Uris));
@@ -391,7 +367,7 @@ namespace DLNA.Tests
                 controller.Play();
                 Assert.True(controller.IsLimited);
                 Assert.True(controller.IsStopped);
-                Assert.True(PlayToRig.WaitFor(() => stateChanged));
+                Assert.True(Host.WaitFor(() => stateChanged));
 
                 Assert.False(controller.SetTimeline(new Slideshow { Name = "Holiday" }, "Holiday"));
 

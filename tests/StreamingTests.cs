@@ -110,23 +110,6 @@ namespace DLNA.Tests
             return new UPnPData(new UPnPSlideshowItem(slideshow, slideshow.Name, MediaLibraries.LocalLibrary), null);
         }
 
-        /// <summary>The host's container of the exported parts that load here (as the example makes it).</summary>
-        private static void ComposeAsTheHost()
-        {
-            var types = new[] { typeof(EntryPoint).Assembly, typeof(CompositionHelper).Assembly }.SelectMany(assembly =>
-            {
-                try
-                {
-                    return assembly.GetTypes();
-                }
-                catch (ReflectionTypeLoadException ex)
-                {
-                    return ex.Types.Where(type => type != null).ToArray();
-                }
-            }).Where(type => Attribute.IsDefined(type, typeof(ExportAttribute), true));
-            CompositionHelper.Default.Container = new CompositionContainer(new TypeCatalog(types));
-        }
-
         private static byte[] Open(UPnPData item, int index, string fileName, out int flag)
         {
             return ReadAll(item.OpenResourceAsStream(index, fileName, out flag));
@@ -263,7 +246,7 @@ namespace DLNA.Tests
         public void SlideshowStreamsTheHostsTimelineThroughTheTranscoder()
         {
             AddFile("photo.jpg", MediaKind.Image, Photo);
-            ComposeAsTheHost();
+            new Host();
             var item = SlideshowItem();
 
             Assert.Equal("Holiday", item.DisplayName);
@@ -277,7 +260,7 @@ namespace DLNA.Tests
         [Fact]
         public void SlideshowIsHeldBackByTheLicence()
         {
-            ComposeAsTheHost();
+            new Host();
             CommonSettings.Instance.DLNACurrentDeviceType = DLNADeviceType.Mobile_iOS;
             CommonSettings.Instance.IsHLS = true;
 
@@ -329,7 +312,7 @@ namespace DLNA.Tests
         [InlineData(DLNADeviceType.PrivateTV, TranscodeResolution.Performance, 6, "1920x1080", "video/vnd.dlna.mpeg-tts")]
         public void DeviceAndResolutionChooseTheSlideshowsProfiles(DLNADeviceType device, TranscodeResolution resolution, int count, string first, string mimeType)
         {
-            ComposeAsTheHost();
+            new Host();
             CommonSettings.Instance.DLNACurrentDeviceType = device;
             Settings.Default.TranscodeResolution = resolution;
             var item = SlideshowItem();
