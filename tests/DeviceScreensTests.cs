@@ -35,7 +35,7 @@ namespace DLNA.Tests
         [Fact]
         public void TheDevicesSectionIsTheSidebarUPnPCategoryAndLeavesOtherDevicesOut()
         {
-            using (var host = new Host())
+            using (var host = Compose())
             {
                 var section = host.GetExportedValue<SidebarCategory>(DeviceListSidebarCategory.ContractName);
                 Assert.IsType<DeviceListSidebarCategory>(section);
@@ -54,7 +54,7 @@ namespace DLNA.Tests
         [Fact]
         public void ADeviceScanShowsInTheProgressListUntilItIsCancelled()
         {
-            using (var host = new Host())
+            using (var host = Compose())
             {
                 var progress = (ProgressInfoViewModel)host.GetExportedValue<IProgressInfoViewModel>();
                 // As the Devices section makes it for a device it adds.
@@ -80,7 +80,7 @@ namespace DLNA.Tests
         {
             var phone = Device("phone", DeviceType.Unknown);
             var camera = Device("camera", DeviceType.Unknown);
-            using (var host = new Host())
+            using (var host = Compose())
             {
                 DeviceManager.Instance.AddDevice(phone);
                 using (var item = new DeviceItemViewModel(phone))
@@ -122,7 +122,7 @@ namespace DLNA.Tests
         [Fact]
         public void TheBrowseEntriesOfTheDevicePagesOpenTheirClassViews()
         {
-            using (var host = new Host())
+            using (var host = Compose())
             {
                 var imageVideo = Assert.Single(host.Container.GetExports<IViewModeSelector, IDictionary<string, object>>(UPnPViewModes.UPnPDeviceImageVideoLibrary));
                 var music = Assert.Single(host.Container.GetExports<IViewModeSelector, IDictionary<string, object>>(UPnPViewModes.UPnPDeviceMusicBrowsing));
@@ -173,7 +173,7 @@ namespace DLNA.Tests
         [Fact]
         public void TheDevicePageShowsTheDeviceInfoViewWhichFollowsHideOfflineFiles()
         {
-            using (var host = new Host())
+            using (var host = Compose())
             {
                 var page = (MainViewModelBase)host.GetExportedValue<ViewModelBase>(UPnPViewModes.UPnPDeviceItem);
                 var info = Assert.IsType<UPnPViewModel>(page.ContentViewModel);
@@ -194,6 +194,13 @@ namespace DLNA.Tests
         }
 
         /// <summary>Runs what waits on this thread's dispatcher.</summary>
+        private static Host Compose()
+        {
+            // Under Mono a view model gets a dispatcher only once its thread has one.
+            Assert.NotNull(Dispatcher.CurrentDispatcher);
+            return new Host();
+        }
+
         private static void Pump()
         {
             var frame = new DispatcherFrame();
