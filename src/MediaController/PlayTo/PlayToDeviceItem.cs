@@ -10,33 +10,33 @@ namespace MediaController.PlayTo
     }
 
     /// <summary>
-    /// A device as the play-to list shows it.
+    /// A device as the play-to list shows it; with no device, it stands for this computer.
     /// </summary>
     public class PlayToDeviceItem : IPlayToDeviceItem
     {
         public PlayToDeviceItem(IPlayToDevice device)
         {
             Device = device;
-            IsAvailable = device.IsOnline;
+            IsAvailable = device != null && device.IsOnline;
         }
 
         public IPlayToDevice Device { get; private set; }
 
         public string Name
         {
-            get { return Device.DeviceName; }
+            get { return Device == null ? string.Empty : Device.DeviceName; }
         }
 
         public string DeviceId
         {
-            get { return Device.DeviceId; }
+            get { return Device == null ? string.Empty : Device.DeviceId; }
         }
 
         public bool IsAvailable { get; set; }
 
         public bool SupportMKV
         {
-            get { return Device.SupportMKV; }
+            get { return Device != null && Device.SupportMKV; }
         }
     }
 }

@@ -13,6 +13,11 @@ namespace MediaController.PlayTo
     {
         private static readonly PlayToModel instance = new PlayToModel();
 
+        /// <summary>
+        /// The selection while no renderer is chosen: the media plays on this computer.
+        /// </summary>
+        private static readonly PlayToDeviceItem thisComputer = new PlayToDeviceItem(null);
+
         private readonly object guard = new object();
         private IPlayToPluginRegistry registry;
         private List<PlayToDeviceItem> items = new List<PlayToDeviceItem>();
@@ -50,7 +55,7 @@ namespace MediaController.PlayTo
             {
                 lock (guard)
                 {
-                    return SelectedIndex >= 0 && SelectedIndex < items.Count ? items[SelectedIndex] : null;
+                    return SelectedIndex >= 0 && SelectedIndex < items.Count ? items[SelectedIndex] : thisComputer;
                 }
             }
         }
