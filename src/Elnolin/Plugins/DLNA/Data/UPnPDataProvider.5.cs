@@ -41,26 +41,7 @@ namespace Elnolin.Plugins.DLNA.Data
             Dictionary<string, IList<int>> smartAlbumNames = new Dictionary<string, IList<int>>();
 
             // Add Smart Album result in to smartAlbumNames dictionary
-            SmartAlbumMediaKindType smartAlbumType = SmartAlbumMediaKindType.Picture;
-            // Any support type not listed falls back to picture albums, the same as Photo.
-            switch (supportType)
-            {
-                case MediaSupportType.Photo:
-                    smartAlbumType = SmartAlbumMediaKindType.Picture;
-                    break;
-                case MediaSupportType.Video:
-                    smartAlbumType = SmartAlbumMediaKindType.Video;
-                    break;
-                case MediaSupportType.Movies:
-                    smartAlbumType = SmartAlbumMediaKindType.Movie;
-                    break;
-                case MediaSupportType.TVShows:
-                    smartAlbumType = SmartAlbumMediaKindType.TVShow;
-                    break;
-                default:
-                    smartAlbumType = SmartAlbumMediaKindType.Picture;
-                    break;
-            }
+            SmartAlbumMediaKindType smartAlbumType = GetSmartAlbumMediaKindType(supportType);
 
             // Distinct works on (Name, TagType) pairs, so each tag type is added at most once per
             // album name. A name tagged Person twice still counts as a single-type album. Albums
@@ -215,29 +196,29 @@ namespace Elnolin.Plugins.DLNA.Data
             return FilterByMediaSupportType(source, supportType).Where(f => mediaLibrary.Entities.FileTag.Any(ft => ft.FKFile == f.PKFile && mediaLibrary.Entities.Tag.Any(t => t.PKTag == ft.FKTag && !t.IsAITag && tagNames.Contains(t.Name))));
         }
 
+        private static SmartAlbumMediaKindType GetSmartAlbumMediaKindType(MediaSupportType supportType)
+        {
+            // Any support type not listed falls back to picture albums, the same as Photo.
+            switch (supportType)
+            {
+                case MediaSupportType.Video:
+                    return SmartAlbumMediaKindType.Video;
+                case MediaSupportType.Movies:
+                    return SmartAlbumMediaKindType.Movie;
+                case MediaSupportType.TVShows:
+                    return SmartAlbumMediaKindType.TVShow;
+                default:
+                    return SmartAlbumMediaKindType.Picture;
+            }
+        }
+
         /// <summary>
         /// The values of the tags of one type that the smart album of this name and media type
         /// carries, found as GetSmartAlbumFolders finds the album.
         /// </summary>
         private IQueryable<string> GetSmartAlbumTagValues(MediaLibrary mediaLibrary, string albumName, SmartAlbumTagType tagType, MediaSupportType supportType)
         {
-            SmartAlbumMediaKindType smartAlbumType;
-            switch (supportType)
-            {
-                case MediaSupportType.Video:
-                    smartAlbumType = SmartAlbumMediaKindType.Video;
-                    break;
-                case MediaSupportType.Movies:
-                    smartAlbumType = SmartAlbumMediaKindType.Movie;
-                    break;
-                case MediaSupportType.TVShows:
-                    smartAlbumType = SmartAlbumMediaKindType.TVShow;
-                    break;
-                default:
-                    smartAlbumType = SmartAlbumMediaKindType.Picture;
-                    break;
-            }
-            int nMediaKindType = (int)smartAlbumType;
+            int nMediaKindType = (int)GetSmartAlbumMediaKindType(supportType);
             int nTagType = (int)tagType;
 
             return from sa in mediaLibrary.Entities.SmartAlbum
