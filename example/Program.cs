@@ -22,7 +22,7 @@ namespace Example
     /// into the library, it composes the plug-in's parts, creates its main-view observers and tells
     /// it when the application has started and when it shuts down.
     /// </summary>
-    internal static class Program
+    public static class Program
     {
         private static int Main(string[] args)
         {
@@ -35,8 +35,7 @@ namespace Example
             int fileCount = MediaLibraries.LocalLibrary.Invoke(library => AddFiles(library, args[0]), DispatcherPriority.Normal);
             Console.WriteLine("Library: {0} media files from {1}", fileCount, args[0]);
 
-            var catalog = new TypeCatalog(LoadableTypes(typeof(EntryPoint).Assembly).Concat(LoadableTypes(typeof(CompositionHelper).Assembly)));
-            using (var container = new CompositionContainer(catalog))
+            using (var container = new CompositionContainer(PluginCatalog()))
             {
                 CompositionHelper.Default.Container = container;
                 var observers = container.GetExportedValues<object>("Core.MainViewModel.Observer").ToList();
@@ -54,6 +53,14 @@ namespace Example
                 Console.WriteLine("Shut down.");
             }
             return 0;
+        }
+
+        /// <summary>
+        /// The plug-in's and the host's exported parts that load here.
+        /// </summary>
+        public static TypeCatalog PluginCatalog()
+        {
+            return new TypeCatalog(LoadableTypes(typeof(EntryPoint).Assembly).Concat(LoadableTypes(typeof(CompositionHelper).Assembly)));
         }
 
         /// <summary>
