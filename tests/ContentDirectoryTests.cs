@@ -70,6 +70,11 @@ namespace DLNA.Tests
             Assert.Equal(march, beach.GetPropertyById("@parentID"));
             Assert.Contains(":image/jpeg:", beach.GetResource(0).GetAttributeById("res@protocolInfo"));
             Assert.Equal("beach", Engine.DataProvider.GetObjectByUri(beach.GetPropertyById("@id")).DisplayName);
+            // A hidden photo is not given by its address either.
+            var hidden = TestLibrary.NewFile(9104, 9001, "hidden", Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind.Picture, new DateTime(2021, 3, 6));
+            hidden.IsHidden = true;
+            TestLibrary.Invoke(entities => library.Add(entities.File, hidden));
+            Assert.Null(Engine.DataProvider.GetObjectByUri(march + "9104"));
         }
 
         [Fact]
@@ -90,6 +95,9 @@ namespace DLNA.Tests
             string show = Id(Open(Folder + "TVSHOWS", Folder + "ALLTVSHOWS"), "Space Show");
             Assert.Equal(new[] { "Season 1" }, Titles(Open(Folder + "TVSHOWS", Folder + "RECENTLYADDED", "Space Show")));
             Assert.Equal(new[] { "Season 1", "Season 2" }, Titles(Browse(show, out uint total)));
+            // An episode on a watchlist: that watchlist, its show and season.
+            TestLibrary.Invoke(entities => library.Add(entities.PlaylistFile, new PlaylistFile { FKPlaylist = 9002, FKFile = 9502 }));
+            Assert.Equal(new[] { "Space Show S1E2" }, Titles(Open(Folder + "TVSHOWS", Folder + "WATCHLIST", "To watch", "Space Show", "Season 1")));
         }
 
         [Fact]
@@ -113,8 +121,9 @@ namespace DLNA.Tests
                 Settings.Default.IsMusicSelected = false;
                 Settings.Default.Save();
                 Assert.Equal(new[] { Folder + "VIDEOS", Folder + "MOVIES", Folder + "TVSHOWS" }, Titles(Browse(null, out uint total)));
-                // A photo folder asked for by its address has no photos either.
+                // A photo folder or a photo asked for by its address has no photos either.
                 Assert.Empty(Browse("nmh:///Photos/Folder/", out total));
+                Assert.Null(Engine.DataProvider.GetObjectByUri("nmh:///Photos/Marked/9101"));
             }
             finally
             {

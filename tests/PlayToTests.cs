@@ -138,6 +138,7 @@ namespace DLNA.Tests
                         Extension = Path.GetExtension(path), Title = Path.GetFileNameWithoutExtension(path),
                         MediaKind = FileExtensions.GuessMediaKindByExtension(path), FileSize = 1000, Duration = TimeSpan.FromSeconds(30).Ticks,
                         FileCreationTime = DateTime.UtcNow, FileModificationTime = DateTime.UtcNow, RecordAddedTime = DateTime.UtcNow,
+                        IsHidden = false, StateInternal = 0,
                     });
                 }
                 return 0;

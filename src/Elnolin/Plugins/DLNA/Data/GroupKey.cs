@@ -13,11 +13,6 @@ namespace Elnolin.Plugins.DLNA.Data
         {
         }
 
-        public GroupKey(string key)
-        {
-            Key = key;
-        }
-
         public object SuperKey { get; set; }
 
         public string Key { get; set; }

@@ -59,7 +59,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
 			this.SetSubFolderQuery(UPnPUris.TVShows_Watchlist, (mediaLibrary, source) =>
 			{
-				return GetTVShowsFoldersByWatchlist(mediaLibrary, source, UPnPUris.GetDisplayNameForUri(UPnPUris.TVShows_Watchlist));
+				return GetTVShowWatchlistFolders(mediaLibrary, source);
 			});
 
 			this.SetSubFolderQuery(UPnPUris.TVShows_Folder, (mediaLibrary, source) =>

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Ellemex.Framework.MediaLibrary;
 using Elnolin.Plugins.DLNA.Helper;
 using MediaController.PlayTo.DLNA;
@@ -218,6 +219,39 @@ namespace Elnolin.Plugins.DLNA.Data
         }
 
         /// <summary>
+        /// One check of the browsed folders from the root, which reports the folders it finds
+        /// changed. One check runs at a time: a check asked for while another runs returns at once.
+        /// </summary>
+        private void CheckForFolderUpdates()
+        {
+            // lockInt guards isCheckingForUpdates; a caller that finds it taken leaves the check to
+            // the one that holds it.
+            if (Interlocked.CompareExchange(ref lockInt, 1, 0) != 0) { return; }
+            try
+            {
+                if (isCheckingForUpdates) { return; }
+                isCheckingForUpdates = true;
+            }
+            finally
+            {
+                Interlocked.Exchange(ref lockInt, 0);
+            }
+            try
+            {
+                var updatedUris = new HashSet<Uri>();
+                CheckForFolderUpdates(UPnPUris.Root, null, DateTime.UtcNow, updatedUris);
+                if (updatedUris.Count > 0)
+                {
+                    ContainerChangedEventHandler?.Invoke(this, new ContainerChangedEventArgs { ChangedUris = updatedUris });
+                }
+            }
+            finally
+            {
+                isCheckingForUpdates = false;
+            }
+        }
+
+        /// <summary>
         /// Background change check for one virtual folder, called recursively for its subfolders.
         /// With groupedObjects null the folder runs its own library query. Otherwise the parent
         /// passes the group it already fetched, and timeOfGroupedObjectsQuery is that query's start
@@ -418,9 +452,11 @@ namespace Elnolin.Plugins.DLNA.Data
             if (UPnPUris.Movies.IsBaseOf(uri)) { videoType = DLNAStreamHelper.VideoType.Movies; }
             else if (UPnPUris.TVShows.IsBaseOf(uri)) { videoType = DLNAStreamHelper.VideoType.TVShows; }
 
+            // The file passes the same filters as a browse of its folder: no hidden file, and none
+            // of a kind that is not shared.
             return LibraryAdapter.Invoke(mediaLibrary =>
             {
-                return mediaLibrary.Entities.File.Where(f => f.PKFile == itemId).AsEnumerable().Select(f => new UPnPData(new UPnPFileItem(f, LibraryAdapter, videoType), uri)).FirstOrDefault();
+                return FilterFilesDefault(mediaLibrary.Entities.File).Where(f => f.PKFile == itemId).AsEnumerable().Select(f => new UPnPData(new UPnPFileItem(f, LibraryAdapter, videoType), uri)).FirstOrDefault();
             }, System.Windows.Threading.DispatcherPriority.Normal);
         }
 

@@ -58,7 +58,9 @@ namespace Elnolin.Plugins.DLNA.Data
                 foreach (var item in directories)
                 {
                     var name = item.Name;
-                    var virtualUri = new Uri(UPnPUris.TVShows_Watchlist,
+                    // Under the watchlist's own folder, so a show on two watchlists lists the
+                    // episodes of each in its folder.
+                    var virtualUri = new Uri(new Uri(UPnPUris.TVShows_Watchlist, Uri.EscapeDataString(watchlist) + "/"),
                         Uri.EscapeUriString(name + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
                     var virtualFolderItem = new UPnPVirtualFolderItem(virtualUri, name, null)
                     {
@@ -74,6 +76,23 @@ namespace Elnolin.Plugins.DLNA.Data
             }
 
             return virtualData;
+        }
+
+        /// <summary>
+        /// One folder for each watchlist that holds a TV show episode, in alphabetical order. Each
+        /// lists the shows of its episodes.
+        /// </summary>
+        private List<UPnPData> GetTVShowWatchlistFolders(MediaLibrary mediaLibrary, IQueryable<File> source1)
+        {
+            var watchlists = GroupFilesByWatchlist(mediaLibrary, GetTVShows(mediaLibrary, source1)).Select(g => g.Key.Key).OrderBy(name => name).ToList();
+            var folders = new List<UPnPData>();
+            foreach (var watchlist in watchlists)
+            {
+                var uri = new Uri(UPnPUris.TVShows_Watchlist, Uri.EscapeDataString(watchlist) + "/");
+                folders.Add(new UPnPData(new UPnPVirtualFolderItem(uri, watchlist, UPnPUris.GetUPnPMediaClassForUri(UPnPUris.TVShows_Watchlist)), uri));
+                SetSubFolderQuery(uri, (mediaLibrary1, source2) => GetTVShowsFoldersByWatchlist(mediaLibrary1, source2, watchlist));
+            }
+            return folders;
         }
 
         /// <summary>
@@ -93,8 +112,13 @@ namespace Elnolin.Plugins.DLNA.Data
 
         private IEnumerable<IGrouping<GroupKey, long>> GroupMovieFilesByWatchlist(MediaLibrary mediaLibrary, IQueryable<File> source1)
         {
-            // A movie on several watchlists is in the group of each.
-            return GetMovies(mediaLibrary, source1)
+            return GroupFilesByWatchlist(mediaLibrary, GetMovies(mediaLibrary, source1));
+        }
+
+        private IEnumerable<IGrouping<GroupKey, long>> GroupFilesByWatchlist(MediaLibrary mediaLibrary, IQueryable<File> files)
+        {
+            // A file on several watchlists is in the group of each.
+            return files
                 .SelectMany(f => mediaLibrary.Entities.PlaylistFile, (f, plfile) => new { f.PKFile, plfile.FKFile, plfile.FKPlaylist })
                 .Where(h => h.PKFile == h.FKFile)
                 .SelectMany(h => mediaLibrary.Entities.Playlist, (h, pl) => new { h.PKFile, h.FKPlaylist, pl.PKPlaylist, pl.TypeAsNumber, pl.Name })

@@ -202,16 +202,8 @@ namespace Elnolin.Plugins.DLNA.Data
             // change and triggers a check.
             MediaSupport = MediaSupportType.None;
             // A timer built with only a callback has an infinite due time, so it does not fire
-            // until it is changed. The folders the check finds changed are reported.
-            timerCheckForUpdates = new Timer((o) =>
-            {
-                var updatedUris = new HashSet<Uri>();
-                CheckForFolderUpdates(UPnPUris.Root, null, DateTime.UtcNow, updatedUris);
-                if (updatedUris.Count > 0)
-                {
-                    ContainerChangedEventHandler?.Invoke(this, new ContainerChangedEventArgs { ChangedUris = updatedUris });
-                }
-            });
+            // until it is changed.
+            timerCheckForUpdates = new Timer((o) => { CheckForFolderUpdates(); });
             AddLibraryChangedEvents();
             InitializeSearchFolders();
             Elnolin.Plugins.DLNA.Properties.Settings.Default.SettingsLoaded += new SettingsLoadedEventHandler(MediaServerSettingsLoaded);

@@ -248,7 +248,7 @@ namespace Elnolin.Plugins.DLNA.Data
         /// <summary>
         /// Each library file (key, absolute file URI) gets the virtual URI of that file in the All
         /// Files folder, which GetObjectByUri reads back by the key alone, so it serves every file
-        /// of the library. The result is keyed by the absolute file URI.
+        /// of the library that a browse lists. The result is keyed by the absolute file URI.
         /// </summary>
         public Dictionary<string, VirtualUri> FindVirtualUrisForFileIds(IEnumerable<Tuple<long, string>> fileIds)
         {
