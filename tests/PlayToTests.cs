@@ -38,7 +38,7 @@ namespace DLNA.Tests
     {
         public const string Speaker = "http-get:*:audio/mpeg:DLNA.ORG_PN=MP3,http-get:*:image/jpeg:*";
 
-        public static readonly Uri[] Files = AddFiles();
+        public static readonly Uri[] Files = new[] { "one.mp3", "two.mp3", "clip.mp4" }.Select(n => new Uri(Path.Combine(Path.GetTempPath(), "dlna-playto-tests", n))).ToArray();
 
         private readonly CompositionContainer container;
         private readonly TranscodeType transcodeType = Settings.Default.TranscodeType;
@@ -51,6 +51,7 @@ namespace DLNA.Tests
             container = new Host().Container;
             container.GetExportedValues<object>("Core.MainViewModel.Observer").ToList();
             Settings.Default.TranscodeType = transcode;
+            AddFiles();
             manager = container.GetExportedValue<DLNAMediaServerManager>();
             manager.StartServer();
             Assert.True(WaitFor(() => Engine.IsMediaServerRunning));
@@ -112,24 +113,32 @@ namespace DLNA.Tests
         {
             controllers.ForEach(c => c.Exit());
             deviceIds.ForEach(Engine.RemoveClientDevice);
-            PlayToModel.Instance.SelectedIndex = -1;
+            PlayToModel.Instance.SelectedIndex = 0;
             global::DLNA.Plugin.EntryPoint.OnAppShutdown();
             WaitFor(() => !Engine.IsMediaServerRunning);
             Settings.Default.TranscodeType = transcodeType;
             container.Dispose();
+            MediaLibraries.LocalLibrary.Invoke(library =>
+            {
+                library.Entities.File.Where(file => file.FKFolder == 6000).ToList().ForEach(file => library.Entities.File.Remove(file));
+                library.Entities.Folder.Remove(library.Entities.Folder.Single(folder => folder.PKFolder == 6000));
+                return 0;
+            }, DispatcherPriority.Normal);
         }
 
-        /// <summary>one.mp3 and two.mp3 of 30 s and clip.mp4, put into the library as the host's indexer would.</summary>
-        private static Uri[] AddFiles()
+        /// <summary>
+        /// one.mp3 and two.mp3 of 30 s and clip.mp4, put into the library as the host's indexer would;
+        /// they leave it again with the rig.
+        /// </summary>
+        private static void AddFiles()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "dlna-playto-tests");
+            string folder = Path.GetDirectoryName(Files[0].LocalPath);
             Directory.CreateDirectory(folder);
-            var paths = new[] { "one.mp3", "two.mp3", "clip.mp4" }.Select(n => Path.Combine(folder, n)).ToArray();
             MediaLibraries.LocalLibrary.Invoke(library =>
             {
                 library.Entities.Folder.Add(new Folder { PKFolder = 6000, FolderName = folder });
                 long key = 6000;
-                foreach (var path in paths)
+                foreach (var path in Files.Select(f => f.LocalPath))
                 {
                     System.IO.File.WriteAllBytes(path, new byte[1000]);
                     library.Entities.File.Add(new Ellemex.Framework.MediaLibrary.File
@@ -143,7 +152,6 @@ namespace DLNA.Tests
                 }
                 return 0;
             }, DispatcherPriority.Normal);
-            return paths.Select(p => new Uri(p)).ToArray();
         }
     }
 
@@ -180,24 +188,61 @@ namespace DLNA.Tests
                     rig.AddRenderer("uuid:tv", "TV");
                     var old = rig.AddRenderer("uuid:old", "Old TV");
 
-                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 3));
-                    Assert.Equal(new[] { "Speaker", "TV", "Old TV" }.Select(n => n + " (" + PlayToRig.LocalAddress + ")"), PlayToModel.Instance.Items.Select(i => i.Name));
-                    Assert.All(PlayToModel.Instance.Items, i => Assert.True(i.IsAvailable));
+                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 4));
+                    Assert.Equal(new[] { "Speaker", "TV", "Old TV" }.Select(n => n + " (" + PlayToRig.LocalAddress + ")"), PlayToModel.Instance.Items.Skip(1).Select(i => i.Name));
+                    Assert.All(PlayToModel.Instance.Items.Skip(1), i => Assert.True(i.IsAvailable));
 
                     old.IsOnline = false;
                     Assert.True(Host.WaitFor(() => !PlayToRig.Item("uuid:old").IsAvailable));
                     Assert.True(PlayToRig.Item("uuid:tv").IsAvailable);
 
                     PlayToRig.Engine.RemoveClientDevice("uuid:old");
-                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 2));
+                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 3));
                 }
-                Assert.Empty(PlayToModel.Instance.Items);
+                Assert.Null(Assert.Single(PlayToModel.Instance.Items).Device);
                 Assert.Empty(MediaController.PlayTo.DLNA.PlayToPluginRegistry.GetInstance().EnumPlugins());
                 Assert.True(itemsChanged >= 4);
             }
             finally
             {
                 PlayToModel.Instance.PropertyChanged -= onChanged;
+            }
+        }
+
+        [Fact]
+        public void ChosenRendererStaysChosenWhileListedAndAnEndedPlaylistKeepsThisComputer()
+        {
+            var settings = CommonSettings.Instance;
+            var deviceType = settings.DLNACurrentDeviceType;
+            try
+            {
+                using (var rig = new PlayToRig(TranscodeType.Off))
+                {
+                    rig.AddRenderer("uuid:bedroom", "Bedroom TV");
+                    rig.AddRenderer("uuid:lounge", "Lounge Amp");
+                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 3));
+                    PlayToModel.Instance.SelectedIndex = PlayToModel.Instance.Items.ToList().FindIndex(i => i.DeviceId == "uuid:lounge");
+
+                    PlayToRig.Engine.RemoveClientDevice("uuid:bedroom");
+                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 2));
+                    Assert.Equal("uuid:lounge", PlayToModel.Instance.SelectedItem.DeviceId);
+                    PlayToRig.Engine.RemoveClientDevice("uuid:lounge");
+                    Assert.True(Host.WaitFor(() => PlayToModel.Instance.Items.Count() == 1));
+                    Assert.Null(((PlayToDeviceItem)PlayToModel.Instance.SelectedItem).Device);
+
+                    // A mobile receiver ends its playlist while no renderer is chosen.
+                    rig.AddRenderer("uuid:bedroom", "Bedroom TV");
+                    PlayToRig.Item("uuid:bedroom");
+                    settings.DLNACurrentDeviceType = DLNADeviceType.Mobile_Android;
+                    settings.IsM3UPlaylist = true;
+                    PlayToRig.Engine.DataProvider.GetObjectByUri("nmh:///All%20Files/6001").OpenResourceAsStream(0, "Endplaylist.mp3", out int flag);
+                    Assert.Null(((PlayToDeviceItem)PlayToModel.Instance.SelectedItem).Device);
+                }
+            }
+            finally
+            {
+                settings.DLNACurrentDeviceType = deviceType;
+                settings.IsM3UPlaylist = false;
             }
         }
 

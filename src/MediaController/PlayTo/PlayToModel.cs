@@ -6,25 +6,25 @@ using System.Linq;
 namespace MediaController.PlayTo
 {
     /// <summary>
-    /// The devices of all registered play-to plug-ins, kept in step with the registry, and the one
-    /// the user plays to.
+    /// This computer (entry 0) and the devices of all registered play-to plug-ins, kept in step with
+    /// the registry, and the one the user plays to.
     /// </summary>
     public sealed class PlayToModel : INotifyPropertyChanged
     {
-        private static readonly PlayToModel instance = new PlayToModel();
-
         /// <summary>
-        /// The selection while no renderer is chosen: the media plays on this computer.
+        /// Entry 0, chosen while no renderer is: the media plays on this computer.
         /// </summary>
         private static readonly PlayToDeviceItem thisComputer = new PlayToDeviceItem(null);
 
+        private static readonly PlayToModel instance = new PlayToModel();
+
         private readonly object guard = new object();
         private IPlayToPluginRegistry registry;
-        private List<PlayToDeviceItem> items = new List<PlayToDeviceItem>();
+        private List<PlayToDeviceItem> items = new List<PlayToDeviceItem> { thisComputer };
 
         private PlayToModel()
         {
-            SelectedIndex = -1;
+            SelectedIndex = 0;
             UnavailableDeviceId = string.Empty;
             CurrentPlayingDeviceId = string.Empty;
         }
@@ -87,7 +87,8 @@ namespace MediaController.PlayTo
                 registry.PluginsChanged -= RegistryChanged;
                 registry.DevicesChanged -= RegistryChanged;
                 registry = null;
-                items = new List<PlayToDeviceItem>();
+                items = new List<PlayToDeviceItem> { thisComputer };
+                SelectedIndex = 0;
             }
             OnPropertyChanged("Items");
         }
@@ -100,7 +101,11 @@ namespace MediaController.PlayTo
                 {
                     return;
                 }
-                items = registry.EnumPlugins().SelectMany(plugin => plugin.EnumDevices()).Select(device => new PlayToDeviceItem(device)).ToList();
+                // The chosen device stays chosen, found again by its id; when it is gone, this
+                // computer is chosen.
+                string selectedDeviceId = SelectedItem.DeviceId;
+                items = new[] { thisComputer }.Concat(registry.EnumPlugins().SelectMany(plugin => plugin.EnumDevices()).Select(device => new PlayToDeviceItem(device))).ToList();
+                SelectedIndex = Math.Max(0, items.FindIndex(item => item.DeviceId == selectedDeviceId));
             }
             OnPropertyChanged("Items");
         }

@@ -131,7 +131,7 @@ namespace MediaController.PlayTo.DLNA
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         private void ProcessPendingEvents()
         {
-            System.Threading.Thread.CurrentThread.Name = "DLNAPlayToControllerPlugin.ProcessPendingEvents";
+            if (System.Threading.Thread.CurrentThread.Name == null) System.Threading.Thread.CurrentThread.Name = "DLNAPlayToControllerPlugin.ProcessPendingEvents";
             bool deviceListChanged = false;
             try
             {

@@ -619,7 +619,7 @@ namespace MediaController.PlayTo.DLNA
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
 		private void ProcessStateEvents()
 		{
-			Thread.CurrentThread.Name = "DLNAPlayToDeviceController " + DebugHelper.DebugString(DisplayName) + ".ProcessPendingEvents";
+			if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "DLNAPlayToDeviceController " + DebugHelper.DebugString(DisplayName) + ".ProcessPendingEvents";
 
 			// Process pending UPnP events
 			try
@@ -726,7 +726,7 @@ namespace MediaController.PlayTo.DLNA
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
 		private void ProcessPositionEvents()
 		{
-			Thread.CurrentThread.Name = "DLNAPlayToDeviceController " + DebugHelper.DebugString(DisplayName) + ".ProcessPositionEvents";
+			if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "DLNAPlayToDeviceController " + DebugHelper.DebugString(DisplayName) + ".ProcessPositionEvents";
 
 			if (!updatePlaybackPositionEvent.WaitOne(0))
 			{
