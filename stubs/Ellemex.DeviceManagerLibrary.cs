@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Threading;
 using DeviceConnectorLib;
 using Ellemex.DeviceMonitorLib;
 
@@ -77,17 +78,27 @@ namespace Ellemex.DeviceManagerLibrary
             DeviceChanged?.Invoke(this, new DeviceChangedEventArgs(device.DeviceUri, known ? NMDevS_EVENT_TYPE.NMDevS_EVENT_MODIFY : NMDevS_EVENT_TYPE.NMDevS_DEVICE_ADDED));
         }
 
-        /// <summary>The device at the URI went away.</summary>
+        /// <summary>
+        /// The device at the URI went away. The removal is reported while the device is still
+        /// connected; it is forgotten once the work queued on this thread's dispatcher has run, where
+        /// the screens look the removed device up.
+        /// </summary>
         public void RemoveDevice(Uri deviceUri)
         {
-            bool removed;
-            lock (devices)
-            {
-                removed = devices.Remove(deviceUri.AbsoluteUri);
-            }
-            if (removed)
+            DeviceItem removed = GetConnectedDevice(deviceUri);
+            if (removed != null)
             {
                 DeviceChanged?.Invoke(this, new DeviceChangedEventArgs(deviceUri, NMDevS_EVENT_TYPE.NMDevS_DEVICE_REMOVED));
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(() =>
+                {
+                    lock (devices)
+                    {
+                        if (devices.TryGetValue(deviceUri.AbsoluteUri, out DeviceItem device) && device == removed)
+                        {
+                            devices.Remove(deviceUri.AbsoluteUri);
+                        }
+                    }
+                }));
             }
         }
 

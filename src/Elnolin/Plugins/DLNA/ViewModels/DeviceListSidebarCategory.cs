@@ -253,8 +253,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
             Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate()
                {
                    DeviceItem deviceItem = DeviceManager.Instance.GetConnectedDevice(e.DeviceUri);
-                   if (e.DeviceState != DeviceConnectorLib.NMDevS_EVENT_TYPE.NMDevS_DEVICE_REMOVED &&
-                       (deviceItem == null || deviceItem.DeviceType != DeviceType.MediaRenderer))
+                   if (deviceItem == null || deviceItem.DeviceType != DeviceType.MediaRenderer)
                        return;
 
                    switch (e.DeviceState)

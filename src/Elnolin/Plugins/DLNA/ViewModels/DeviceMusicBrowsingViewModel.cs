@@ -109,10 +109,15 @@ namespace Elnolin.Plugins.DLNA.ViewModels
     }
 
     /// <summary>
-    /// Left empty so the base handling of item context changes does not run for this view model.
+    /// Hands a device context on to the music class view model, which queries that device; the
+    /// base handling of item context changes does not run for this view model.
     /// </summary>
     protected override void OnItemContextChanged(Object oldValue, Object newValue)
     {
+      if (this.ItemContext is DeviceContentItemContext)
+      {
+        this.ContentViewModel.ItemContext = newValue;
+      }
     }
 
     /// <summary>
