@@ -89,6 +89,14 @@ namespace DLNA.Tests
             Assert.Equal(new[] { "wedding", "party" }, Titles(Open(Folder + "VIDEOS", Folder + "TIMELINE", "2020").SelectMany(month => Browse(month.GetPropertyById("@id"), out uint total))));
             Assert.Equal(new[] { "Metropolis", "Nosferatu" }, Titles(Open(Folder + "MOVIES", Folder + "ALLMOVIES")));
             Assert.Equal(new[] { "Nosferatu" }, Titles(Open(Folder + "MOVIES", Folder + "WATCHLIST", "To watch")));
+            // Lately released: a movie released a year ago is within the window.
+            TestLibrary.Invoke(entities =>
+            {
+                library.Add(entities.File, TestLibrary.NewFile(9403, 9006, "Sunrise", Ellemex.Framework.SmmContracts.MediaLibrary.MediaKind.Video, new DateTime(2019, 3, 1)));
+                library.Add(entities.MovieAndTVShow, new MovieAndTVShow { PKMovieAndTVShow = 9004, Name = "Sunrise", DateReleased = TestLibrary.Now.AddDays(-365).ToString("yyyy-MM-dd") });
+                library.Add(entities.MovieAndTVShowFile, new MovieAndTVShowFile { FKMovieAndTVShow = 9004, FKFile = 9403 });
+            });
+            Assert.Equal(new[] { "Sunrise" }, Titles(Open(Folder + "MOVIES", Folder + "LATELYRELEASED")));
             Assert.Equal(new[] { "Season 1", "Season 2" }, Titles(Open(Folder + "TVSHOWS", Folder + "ALLTVSHOWS", "Space Show")));
             Assert.Equal(new[] { "Space Show S1E1", "Space Show S1E2" }, Titles(Open(Folder + "TVSHOWS", Folder + "ALLTVSHOWS", "Space Show", "Season 1")));
             // The recently added shows keep their own show folders: the list of all keeps season 2.
@@ -98,6 +106,22 @@ namespace DLNA.Tests
             // An episode on a watchlist: that watchlist, its show and season.
             TestLibrary.Invoke(entities => library.Add(entities.PlaylistFile, new PlaylistFile { FKPlaylist = 9002, FKFile = 9502 }));
             Assert.Equal(new[] { "Space Show S1E2" }, Titles(Open(Folder + "TVSHOWS", Folder + "WATCHLIST", "To watch", "Space Show", "Season 1")));
+        }
+
+        [Fact]
+        public void NamesTheMonthsInAUICultureWhoseCalendarCannotShowYearOne()
+        {
+            var culture = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("ar-SA");
+                typeof(Elnolin.Plugins.DLNA.Data.UPnPDataProvider).TypeInitializer.Invoke(null, null);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = culture;
+                typeof(Elnolin.Plugins.DLNA.Data.UPnPDataProvider).TypeInitializer.Invoke(null, null);
+            }
         }
 
         [Fact]

@@ -48,6 +48,11 @@ namespace DLNA.Tests
                 DeviceManager.Instance.RemoveDevice(server.DeviceUri);
                 Pump();
                 Assert.Empty(section.CustomItems);
+
+                // An item outside any category can be selected.
+                var loose = new SidebarItem(null, MainViewMode.Undefined, null);
+                ((DeviceListSidebarCategory)section).SelectedItem = loose;
+                Assert.Same(loose, ((DeviceListSidebarCategory)section).SelectedItem);
             }
         }
 

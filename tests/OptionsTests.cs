@@ -260,6 +260,8 @@ namespace DLNA.Tests
                     // No device has answered yet: everything is converted.
                     Assert.True(upnp.AutoDetectTranscoding(Metadata("image/jpeg", 640, 480), MediaKind.Picture));
                     Assert.False(upnp.GetDeviceProtocolInfo("uuid:gone-3"));
+                    // Asked again, the device that did not answer is asked again.
+                    Assert.False(upnp.GetDeviceProtocolInfo("uuid:gone-3"));
 
                     Assert.True(upnp.GetDeviceProtocolInfo("uuid:frame-3"));
                     Assert.False(upnp.AutoDetectTranscoding(Metadata("image/jpeg", 640, 480), MediaKind.Picture));

@@ -159,6 +159,25 @@ namespace DLNA.Tests
             Assert.Equal("audio/mpeg", Value(item, 0, PredefinedPropertyKey.MimeType));
             Assert.Equal(Song, Open(item, 0, "song.mp3", out int flag));
             Assert.Equal(-1, flag);
+
+            // A file outside the library, as play-to hands it to the server.
+            string outside = Path.Combine(folder, "outside.mp3");
+            System.IO.File.WriteAllBytes(outside, Song);
+            Assert.Equal(Song, Open(new UPnPData(new UPnPFileItem(new Uri(outside)), null), 0, "outside.mp3", out flag));
+        }
+
+        [Fact]
+        public void ItemsMadeWhileBrowsingAreNotKeptByThePlaybackStoppedEvent()
+        {
+            var song = AddFile("song.mp3", MediaKind.Audio, Song);
+            Func<int> handlers = () => ((Delegate)typeof(MediaController.PlayTo.DLNA.DLNAPlayToDeviceController).GetField("playbackStopped", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))?.GetInvocationList().Length ?? 0;
+            Item(song);
+            int before = handlers();
+
+            Item(song);
+            Item(song);
+
+            Assert.Equal(before, handlers());
         }
 
         [Fact]
@@ -215,6 +234,10 @@ namespace DLNA.Tests
             CommonSettings.Instance.IsHLS = true;
             var item = Item(clip);
 
+            // A file gone from the disk starts no segmenter.
+            DLNAStreamHelper.StartHLSTranscode(new Uri(Path.Combine(folder, "gone.mp4")), TranscodeResolution.Middle, true, TimeSpan.FromSeconds(30), 5, 0);
+            Assert.Null(DLNAStreamHelper.StreamSegment);
+
             // What UPnPFileItem does for a mobile player's "nmh.m3u8" once the licence lets it.
             Assert.True(DLNAStreamHelper.ResetStreamingTempFolder("clip", TimeSpan.FromSeconds(30)));
             DLNAStreamHelper.StartHLSTranscode(clip.Uri, TranscodeResolution.Middle, true, TimeSpan.FromSeconds(30), 5, 0);
@@ -255,6 +278,19 @@ namespace DLNA.Tests
             Assert.Contains("Duration=\"120000000\"", timeline);
             Assert.Contains("Width=\"1280\" Height=\"720\"", timeline);
             Assert.Equal(Photo, ReadAll(item.OpenThumbnailAsStream(160, 120)));
+        }
+
+        [Fact]
+        public void ARotatedVideoStreamsToAMobilePlayerInEachOfItsTranscodedResources()
+        {
+            var clip = AddFile("clip.mp4", MediaKind.Video, Clip, 1920, 1080);
+            new Host();
+            CommonSettings.Instance.DLNACurrentDeviceType = DLNADeviceType.AndroidPlayer;
+
+            for (int index = 1; index <= 6; index++)
+            {
+                Assert.NotNull(UPnPFileItem.GetTimelineStream(index, clip.Uri));
+            }
         }
 
         [Fact]

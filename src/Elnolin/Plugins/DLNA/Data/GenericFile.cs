@@ -600,8 +600,8 @@ namespace Elnolin.Plugins.DLNA.Data
 
                 INMDSGetObjectMetaData getObjectMetaData = mediaMetaData as INMDSGetObjectMetaData;
 
-                // The factory is released as soon as the accessor is obtained. Only the accessor
-                // is kept.
+                // The factory is released as soon as the accessor is obtained, and the accessor
+                // once it has answered.
                 Marshal.ReleaseComObject(mediaObjectFactory);
                 mediaObjectFactory = null;
 
@@ -610,6 +610,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 {
                     // The flag 8u is passed through unchanged.
                     this.mediaMetadata = getObjectMetaData.GetObjectMetaData(8u);
+                    if (Marshal.IsComObject(getObjectMetaData)) Marshal.ReleaseComObject(getObjectMetaData);
                 }
             }
 

@@ -166,7 +166,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 // relative one.
                 if ((null != this.folderUri) && (this.folderUri.Segments.Length > 0))
                 {
-                    string folderName = this.folderUri.Segments[this.folderUri.Segments.Length - 1];
+                    string folderName = this.folderUri.Segments[this.folderUri.Segments.Length - 1].TrimEnd('/');
                     // Escapes are decoded, so "My%20Songs" becomes "My Songs".
                     folderName = System.Uri.UnescapeDataString(folderName);
                     return folderName;

@@ -25,10 +25,8 @@ namespace Elnolin.Plugins.DLNA.Data
             dictStringToMonth = new Dictionary<string, int>();
             for (int i = 1; i <= 12; i++)
             {
-                // Year 1 only carries the month, and day 1 is valid in every month, so this never
-                // throws for i in 1 to 12.
-                DateTime dti = new DateTime( 1, i, 1 );
-                string M = dti.ToString("MMMM", CultureInfo.CurrentUICulture);
+                // The month's name in the UI culture's own calendar, which need not hold year 1.
+                string M = CultureInfo.CurrentUICulture.DateTimeFormat.GetMonthName(i);
                 dictMonthToString.Add(i, M);
                 // Add throws if two months share a name in the UI culture, and a throw here fails
                 // the whole type initializer.

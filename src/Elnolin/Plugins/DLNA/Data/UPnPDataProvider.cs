@@ -20,7 +20,7 @@ namespace Elnolin.Plugins.DLNA.Data
         /// </summary>
         private const int DefaultRecentlyDays = 28;
         /// <summary>
-        /// 730 days is about two years. It is not passed to any call in this part of the class.
+        /// 730 days is about two years: the window of the Lately Released folders.
         /// </summary>
         private const int DefaultRecentlyReleaseDays = 730;
         private const int DefaultRecentlyCount = 500;
@@ -215,9 +215,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
             SetFilesFilterQuery(UPnPUris.Movies_RecentlyAdded, (mediaLibrary1, source1) => FilterFilesByRecently(mediaLibrary1, source1, MediaSupportType.Movies, RecentlyType.Added, DefaultRecentlyDays, DefaultRecentlyCount));
             SetFilesFilterQuery(UPnPUris.Movies_RecentlyViewed, (mediaLibrary1, source1) => FilterFilesByRecently(mediaLibrary1, source1, MediaSupportType.Movies, RecentlyType.Played, DefaultRecentlyDays, DefaultRecentlyCount));
-            // LatelyReleased is passed DefaultRecentlyDays and DefaultRecentlyCount like the other
-            // recent folders, not DefaultRecentlyReleaseDays.
-            SetFilesFilterQuery(UPnPUris.Movies_LatelyReleased, (mediaLibrary1, source1) => FilterFilesByLatelyReleased(mediaLibrary1, source1, MediaSupportType.Movies, RecentlyType.LatelyReleased, DefaultRecentlyDays, DefaultRecentlyCount));
+            SetFilesFilterQuery(UPnPUris.Movies_LatelyReleased, (mediaLibrary1, source1) => FilterFilesByLatelyReleased(mediaLibrary1, source1, MediaSupportType.Movies, RecentlyType.LatelyReleased, DefaultRecentlyReleaseDays, DefaultRecentlyCount));
 
             SetSubFolderQuery(UPnPUris.Movies_Watchlist, (mediaLibrary1, source1) => GetMovieWatchlistFolders(mediaLibrary1, source1, UPnPUris.Movies_Watchlist));
             SetGroupingQuery(UPnPUris.Movies_Watchlist, (Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary1, IQueryable<Ellemex.Framework.MediaLibrary.File> source1) => GroupMovieFilesByWatchlist(mediaLibrary1, source1));

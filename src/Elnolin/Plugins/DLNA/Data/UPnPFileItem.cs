@@ -147,9 +147,8 @@ namespace Elnolin.Plugins.DLNA.Data
             {
                 unregistDeviceTimer = new DispatcherTimer(DispatcherPriority.Background) { IsEnabled = false };
                 unregistDeviceTimer.Tick += unregistDeviceTimer_Tick;
+                DLNAPlayToDeviceController.playbackStopped += DLNAPlayToDeviceController_playbackStopped;
             }
-
-            DLNAPlayToDeviceController.playbackStopped += DLNAPlayToDeviceController_playbackStopped;
         }
 
         public UPnPFileItem(Uri localFileUri)
@@ -193,9 +192,8 @@ namespace Elnolin.Plugins.DLNA.Data
             {
                 unregistDeviceTimer = new DispatcherTimer(DispatcherPriority.Background) { IsEnabled = false };
                 unregistDeviceTimer.Tick += unregistDeviceTimer_Tick;
+                DLNAPlayToDeviceController.playbackStopped += DLNAPlayToDeviceController_playbackStopped;
             }
-
-            DLNAPlayToDeviceController.playbackStopped += DLNAPlayToDeviceController_playbackStopped;
         }
 
         private void unregistDeviceTimer_Tick(object sender, EventArgs e)
@@ -228,7 +226,7 @@ namespace Elnolin.Plugins.DLNA.Data
             }
         }
 
-        private void DLNAPlayToDeviceController_playbackStopped(object sender, EventArgs e)
+        private static void DLNAPlayToDeviceController_playbackStopped(object sender, EventArgs e)
         {
             if (DLNAStreamHelper.IsUPnPShutdown)
             {
@@ -858,7 +856,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
             if (fileName.Contains("Endplaylist"))
             {
-                if (fileName.Replace("Endplaylist", "nmh").Contains(strNSPFileName))
+                if (strNSPFileName != null && fileName.Replace("Endplaylist", "nmh").Contains(strNSPFileName))
                 {
                     DLNAStreamHelper.StopHLSTranscode();
                     return null;
@@ -995,9 +993,9 @@ namespace Elnolin.Plugins.DLNA.Data
                 }
 
                 // analyze HD video
-                if (this.file.MediaKind == NMediaLibrary.MediaKind.Video)
+                if (this.mediaKind == NMediaLibrary.MediaKind.Video)
                 {
-                    if (this.file.Width > 1920 && this.file.Height > 1080)
+                    if (this.file == null || this.file.Width > 1920 && this.file.Height > 1080)
                     {
                         bool isLimited = false;
                         try
@@ -1029,7 +1027,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     {
                         lastPlayed = this;
 
-                        switch (this.file.MediaKind)
+                        switch (this.mediaKind)
                         {
                             case NMediaLibrary.MediaKind.Audio:
                                 GAnalyticsHelper.TrackEvent("Streaming", "General", "Streaming Overall", "Streaming Music", "Streaming music file");
@@ -1108,7 +1106,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                         GAnalyticsHelper.TrackEvent("Streaming", "General", "Streaming Overall", "Streaming movies");
                                     }
 
-                                    if (this.file.Width > 4096 && this.file.Height > 2160)
+                                    if (this.file != null && this.file.Width > 4096 && this.file.Height > 2160)
                                     {
                                         // 8K video
                                         GAnalyticsHelper.TrackLevelTwoEvent("Streaming", "Streaming Overall", "Streaming 8K video");
@@ -1683,6 +1681,8 @@ namespace Elnolin.Plugins.DLNA.Data
                     break;
                 case DLNADeviceType.XboxOne:
                 case DLNADeviceType.Xbox360:
+                case DLNADeviceType.iOSPlayer:
+                case DLNADeviceType.AndroidPlayer:
                     encodingProperties.Add(MPEG2_TTS_PROFILE_PERFORMANCE);
                     encodingProperties.Add(MPEG2_TTS_PROFILE_MIDDLE);
                     encodingProperties.Add(MPEG2_TTS_PROFILE_QUALITY);
@@ -2748,7 +2748,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
             IPropertyContainer audio = new PropertyContainer();
             audio.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.StreamType), "AUDIO");
-            audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSecond);
+            audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedAudioBitsPerSecond);
             audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.SamplingRate), sampleRate);
             audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.AudioSampleSize), 16);
             audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.AudioChannels), channels);

@@ -115,10 +115,16 @@ namespace Elnolin.Plugins.DLNA.Helper
         internal void SaveToServer(INMMediaServer server)
         {
             var accessor = server.GetServerSettingsAccessor();
-            SaveSettingsToSettingsAccessor(accessor);
-            SaveDeviceSettingsToServer(server);
-            server.ApplySettings();
-            if (Marshal.IsComObject(accessor)) Marshal.ReleaseComObject(accessor);
+            try
+            {
+                SaveSettingsToSettingsAccessor(accessor);
+                SaveDeviceSettingsToServer(server);
+                server.ApplySettings();
+            }
+            finally
+            {
+                if (Marshal.IsComObject(accessor)) Marshal.ReleaseComObject(accessor);
+            }
         }
 
         #endregion Internal Methods
@@ -185,11 +191,16 @@ namespace Elnolin.Plugins.DLNA.Helper
                 {
                     var deviceList = accessControl.Devices;
 
-                    var settings = CreateDeviceSettings(deviceList, accessControl.AccessControlId);
-                    settingsList.AddRange(settings);
-
-                    if (deviceList != null)
-                        if (Marshal.IsComObject(deviceList)) Marshal.ReleaseComObject(deviceList);
+                    try
+                    {
+                        var settings = CreateDeviceSettings(deviceList, accessControl.AccessControlId);
+                        settingsList.AddRange(settings);
+                    }
+                    finally
+                    {
+                        if (deviceList != null)
+                            if (Marshal.IsComObject(deviceList)) Marshal.ReleaseComObject(deviceList);
+                    }
                 }
             }
             finally
@@ -273,7 +284,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                             }
                             finally
                             {
-                                if (Marshal.IsComObject(accessControlList)) Marshal.ReleaseComObject(accessControlList);
+                                if (accessControlList != null && Marshal.IsComObject(accessControlList)) Marshal.ReleaseComObject(accessControlList);
                                 accessControlList = null;
                             }
                         }

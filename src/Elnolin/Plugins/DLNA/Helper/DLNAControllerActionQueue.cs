@@ -198,7 +198,8 @@ namespace Elnolin.Plugins.DLNA.Helper
 		private string DebugString(string s, IDLNAControllerAction action)
 		{
 			// The last field is tenths of a second, for example 437 ms gives 4.
-			return ToString() + " " + s + " " + DateTime.Now.ToString("T") + "." + (DateTime.Now.Millisecond / 100).DebugString() + " " + action.DebugString();
+			DateTime now = DateTime.Now;
+			return ToString() + " " + s + " " + now.ToString("T") + "." + (now.Millisecond / 100).DebugString() + " " + action.DebugString();
 		}
 
 

@@ -470,15 +470,12 @@ namespace Elnolin.Plugins.DLNA.Helper
             if (String.IsNullOrEmpty(deviceId))
                 return false;
 
-            // A repeated id, compared case-insensitively, returns true without asking the device
-            // again and keeps the current m_protocolInfos. The device lookup below compares ids
-            // with ==, which is case-sensitive.
+            // The id of the device that last answered, compared case-insensitively, returns true
+            // without asking the device again and keeps the current m_protocolInfos. The device
+            // lookup below compares ids with ==, which is case-sensitive.
             if (String.Compare(m_curDeviceId, deviceId, StringComparison.OrdinalIgnoreCase) == 0 ) {
                 return true;
             }
-
-            // Recorded before the device is queried.
-            m_curDeviceId = deviceId;
 
             string deviceProtocolInfoStr = "";
 
@@ -507,6 +504,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                                 // True only when the device answered with a protocol string. On
                                 // any other outcome m_protocolInfos keeps its previous value.
                                 result = true;
+                                m_curDeviceId = deviceId;
 
                                 // [attribute]:[attribute]:**mime/type**:[additional info],...  Parse the protocolInfo
                                 string[] deviceProtocolInfoStrArray = deviceProtocolInfoStr.Split(',');

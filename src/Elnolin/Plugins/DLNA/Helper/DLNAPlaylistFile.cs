@@ -519,18 +519,16 @@ namespace Elnolin.Plugins.DLNA.Helper
 				switch (DLNAStreamHelper.DLNATranscodeResolution)
 				{
 					case TranscodeResolution.Performance:
-						maxWidth = 1280;
-						maxHeight = 720;
+						maxWidth = 320;
+						maxHeight = 240;
 						break;
 					case TranscodeResolution.Middle:
-						// Here Middle and Quality give smaller caps than Performance, unlike the
-						// image caps.
 						maxWidth = 640;
 						maxHeight = 480;
 						break;
 					case TranscodeResolution.Quality:
-						maxWidth = 320;
-						maxHeight = 240;
+						maxWidth = 1280;
+						maxHeight = 720;
 						break;
 					default:
 						maxWidth = 640;

@@ -348,6 +348,11 @@ namespace Elnolin.Plugins.DLNA.Helper
             // below only affect this copy as passed to the transcoder.
             IObjectMetadata metadata =
                 GlobalMetadataProvider.GetMetadata(mediapath, GetMetadataPropertiesToExtract(), System.IO.File.GetLastWriteTimeUtc(sourceUri.LocalPath), GmdsUpdate.DoNotUpdate);
+            if (metadata == null)
+            {
+                Trace.TraceInformation("StartHLSTranscode5");
+                return;
+            }
 
             if (IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType))
             {
@@ -1274,8 +1279,8 @@ namespace Elnolin.Plugins.DLNA.Helper
                 if (DLNAoriginalMetadata != null && DLNAfileUri != null && string.Compare(DLNAfileUri.LocalPath, sourceUri.LocalPath, StringComparison.Ordinal) == 0)
                     return DLNAoriginalMetadata;
 
-                // The URI is recorded before extraction. If extraction throws, the old metadata
-                // stays cached but under the new path.
+                // The URI is recorded before extraction. If extraction throws, nothing stays
+                // cached.
                 DLNAfileUri = sourceUri;
 
                 MediaPath mediapath = null;
@@ -1288,6 +1293,7 @@ namespace Elnolin.Plugins.DLNA.Helper
             catch (Exception ex)
             {
                 MHStackTrace.Instance.Trace(ex);
+                DLNAoriginalMetadata = null;
                 return null;
             }
             return DLNAoriginalMetadata;

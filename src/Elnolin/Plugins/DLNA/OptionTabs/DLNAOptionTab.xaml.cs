@@ -137,7 +137,7 @@ namespace Elnolin.Plugins.DLNA.OptionTabs
             {
                 System.Windows.Input.Key.Tab, System.Windows.Input.Key.Delete,
                 System.Windows.Input.Key.Back, System.Windows.Input.Key.Left, System.Windows.Input.Key.Right,
-                System.Windows.Input.Key.End, System.Windows.Input.Key.Pa1
+                System.Windows.Input.Key.End, System.Windows.Input.Key.Home
             }.Contains(e.Key);
 
             // Enter passes only when validation succeeds. An invalid port opens the warning and

@@ -1648,10 +1648,11 @@ namespace Elnolin.Plugins.DLNA.ViewModels
             public ComposedDeviceViewModel(IGrouping<string, DeviceViewModel> group)
             {
                 // The group holds one or more devices sharing one access control identifier. The
-                // composite counts as hidden if any member is hidden.
+                // composite counts as hidden if any member is hidden, and as allowed only if every
+                // member is allowed.
+                this.isAllowed = true;
                 foreach (var k in group)
                 {
-                    this.isAllowed = true;
                     this.Devices.Add(k);
                     if (k.IsHidden)
                     {

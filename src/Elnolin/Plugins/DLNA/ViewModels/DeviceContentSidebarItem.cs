@@ -25,7 +25,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
             this.SidebarTitle = sidebarTitle;
             // The view model is looked up by view-mode contract. If nothing is exported for it, or
             // it is not a MainViewModelBase, ItemsCount stays at its default of 0.
-            var vm = CompositionHelper.Default.Container.GetExportedValue<ViewModelBase>(viewMode) as MainViewModelBase;
+            var vm = CompositionHelper.Default.Container.GetExportedValueOrDefault<ViewModelBase>(viewMode) as MainViewModelBase;
             if (vm != null)
             {
                  // ItemsCount follows the content view model's count through this binding.

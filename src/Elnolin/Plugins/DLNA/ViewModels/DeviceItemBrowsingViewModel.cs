@@ -84,7 +84,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                 return new GenericCommand
                 {
                     CanExecuteCallback = (a) => { return true; },
-                    ExecuteCallback = (a) => { TextShow = CurrentDeviceItemViewModel.Device.Name + " - " + "Music"; }
+                    ExecuteCallback = (a) => { TextShow = DeviceName + " - " + "Music"; }
                 };
             }
         }

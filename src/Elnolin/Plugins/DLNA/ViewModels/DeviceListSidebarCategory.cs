@@ -161,10 +161,10 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                     }
 
 
-                    if (!previousSelectedCategorySubItem.Any(item => item.Key == this.selectedItem.Parent))
+                    if (category != null && !previousSelectedCategorySubItem.Any(item => item.Key == this.selectedItem.Parent))
                         previousSelectedCategorySubItem.Add(
                             new KeyValuePair<SidebarCategory, SidebarItem>(this.selectedItem.Parent, this.selectedItem));
-                    else
+                    else if (category != null)
                         previousSelectedCategorySubItem[this.selectedItem.Parent] = this.selectedItem;
                 }
             }
