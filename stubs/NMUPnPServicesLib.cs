@@ -310,7 +310,7 @@ namespace NMUPnPServicesLib
     /// <summary>
     /// A renderer's AVTransport (instance 0). It keeps the state, the current and next URI with their
     /// metadata, the speed, the play mode and the position, which runs on while playing. At the end of a
-    /// track whose DIDL-Lite gives a duration it moves to the next track, or stops. Each change is sent
+    /// track whose DIDL-Lite (or the media, MediaDuration) gives a duration it moves to the next track, or stops. Each change is sent
     /// to the subscribers as LastChange.
     /// </summary>
     public class NMUPnPAVTransportClass : INMUPnPAVTransport
@@ -642,15 +642,18 @@ namespace NMUPnPServicesLib
             return 1.0;
         }
 
-        /// <summary>The duration attribute of the first res in the track's DIDL-Lite that has one.</summary>
-        private static TimeSpan? DurationOf(NMUPnPMediaControlPlayListItemClass track)
+        /// <summary>The duration the renderer finds in the media itself, for a track whose DIDL-Lite gives none (null: it finds none).</summary>
+        public TimeSpan? MediaDuration { get; set; }
+
+        /// <summary>The duration attribute of the first res in the track's DIDL-Lite that has one, else MediaDuration.</summary>
+        private TimeSpan? DurationOf(NMUPnPMediaControlPlayListItemClass track)
         {
             string text = ResourceAttribute(track, "duration");
             if (text != null && TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan duration))
             {
                 return duration;
             }
-            return null;
+            return track == null ? null : MediaDuration;
         }
 
         /// <summary>The attribute of the first res in the track's DIDL-Lite that has it; null when none has or there is no DIDL-Lite.</summary>

@@ -421,5 +421,71 @@ namespace DLNA.Tests
                 Assert.Equal(string.Empty, PlayToRig.Media(tv)[0]);
             }
         }
+
+        /// <summary>Files outside the library (the server knows no duration for them), gone with the test.</summary>
+        private static Uri[] LooseFiles(params string[] names)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "dlna-playto-loose");
+            Directory.CreateDirectory(folder);
+            return names.Select(n => Path.Combine(folder, n)).Select(path => { System.IO.File.WriteAllBytes(path, new byte[1000]); return new Uri(path); }).ToArray();
+        }
+
+        [Fact]
+        public void ARendererAlreadyPlayingWhenChosenGivesItsDuration()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                // Another control point had the renderer play a track of 42 s.
+                rig.AddRenderer("uuid:tv", "TV", null, renderer =>
+                {
+                    renderer.PlayListEditor.Append("http://192.0.2.9/song.mp3", "<DIDL-Lite xmlns=\"urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/\"><item><res protocolInfo=\"http-get:*:audio/mpeg:*\" duration=\"0:00:42\">http://192.0.2.9/song.mp3</res></item></DIDL-Lite>", null);
+                    renderer.ApplyPlayList(1);
+                    renderer.AVTransport.Play("1");
+                });
+                var controller = rig.Controller("uuid:tv");
+                DLNAPlayToErrorEventArgs error = null;
+                controller.ErrorHappened += (s, e) => error = e;
+                Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42)));
+
+                // Its events (read every 3 s) report the duration too.
+                controller.Play();
+                Assert.False(Host.WaitFor(() => error != null, 6));
+                Assert.True(controller.IsPlaying && controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42));
+            }
+        }
+
+        [Fact]
+        public void DurationTheRendererFindsInTheMediaIsTakenWhenTheServerGivesNone()
+        {
+            var loose = LooseFiles("loose.mp3");
+            try
+            {
+                using (var rig = new PlayToRig(TranscodeType.Off))
+                {
+                    // Known before playing: reported in the renderer's events too.
+                    rig.AddRenderer("uuid:tv", "TV", null, renderer => renderer.AVTransport.MediaDuration = TimeSpan.FromSeconds(42));
+                    var controller = rig.Controller("uuid:tv");
+                    DLNAPlayToErrorEventArgs error = null;
+                    controller.ErrorHappened += (s, e) => error = e;
+                    Assert.True(controller.SetPlaylist(loose, 1));
+                    controller.Play();
+                    Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42)));
+                    Assert.Null(error);
+
+                    // Found while playing: only polled.
+                    var speaker = rig.AddRenderer("uuid:speaker", "Speaker");
+                    controller = rig.Controller("uuid:speaker");
+                    Assert.True(controller.SetPlaylist(loose, 1));
+                    controller.Play();
+                    Assert.True(Host.WaitFor(() => controller.IsPlaying));
+                    PlayToRig.Renderer(speaker).AVTransport.MediaDuration = TimeSpan.FromSeconds(42);
+                    Assert.True(Host.WaitFor(() => controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42)));
+                }
+            }
+            finally
+            {
+                Array.ForEach(loose, f => System.IO.File.Delete(f.LocalPath));
+            }
+        }
     }
 }

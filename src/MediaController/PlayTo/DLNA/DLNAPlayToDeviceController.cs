@@ -1266,7 +1266,7 @@ namespace MediaController.PlayTo.DLNA
                     if (TryParseTime(ref duration, trackDurationByDevice))
                     {
                         // In M3U mode on a mobile receiver the device cannot detect the file duration out of the TS file
-                        if (duration == TimeSpan.Zero || (Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec && (!DLNAStreamHelper.IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType) || !CommonSettings.Instance.IsM3UPlaylist)))
+                        if (duration == TimeSpan.Zero || (didlDuration != TimeSpan.MinValue && didlDuration != TimeSpan.Zero && Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec && (!DLNAStreamHelper.IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType) || !CommonSettings.Instance.IsM3UPlaylist)))
                         {
                             this.HasDuration = false;
                         }
@@ -1462,7 +1462,7 @@ namespace MediaController.PlayTo.DLNA
 
             var duration = defaultDuration;
             this.HasDuration = TryParseTime(ref duration, mediaDuration);
-            if (duration == TimeSpan.Zero || Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec)
+            if (duration == TimeSpan.Zero || (didlDuration != TimeSpan.MinValue && didlDuration != TimeSpan.Zero && Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec))
             {
                 this.HasDuration = false;
             }
