@@ -487,5 +487,31 @@ namespace DLNA.Tests
                 Array.ForEach(loose, f => System.IO.File.Delete(f.LocalPath));
             }
         }
+
+        [Fact]
+        public void AFollowerThatLeftTheLibraryIsNotSentAndTheRendererMovesOn()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                var tv = rig.AddRenderer("uuid:tv", "TV");
+                var controller = rig.Controller("uuid:tv");
+                DLNACurrentUriChangedEventArgs uriChanged = null;
+                controller.CurrentUriChanged += (s, e) => uriChanged = e;
+                DLNAPlayToErrorEventArgs error = null;
+                controller.ErrorHappened += (s, e) => error = e;
+
+                Assert.True(controller.SetPlaylist(PlayToRig.Files, 1));
+                controller.Play();
+                Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.CanNext));
+                MediaLibraries.LocalLibrary.Invoke(library => library.Entities.File.Remove(library.Entities.File.Single(f => f.PKFile == 6003)), DispatcherPriority.Normal);
+
+                controller.Next();
+                Assert.True(Host.WaitFor(() => uriChanged != null));
+                Assert.Equal(PlayToRig.Files[1], uriChanged.CurrentFileUri);
+                Assert.Equal("two", Title(PlayToRig.Media(tv)[2]));
+                Assert.Equal(string.Empty, PlayToRig.Media(tv)[1]);
+                Assert.Null(error);
+            }
+        }
     }
 }

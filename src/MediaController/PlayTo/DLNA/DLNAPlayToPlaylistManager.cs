@@ -366,7 +366,7 @@ namespace MediaController.PlayTo.DLNA {
                         // playlist there is no follower.
                         if(!shallOnlySetFirst && this.fileUrisVirtualUris.TryGetFollowing(item.VirtualUri, out VirtualUri follViriU)) { 
 
-                            appendedFollowingSong = this.TryGetResourceUrisByVirtualUri(follViriU, out IEnumerable<ResourceUri> follRsUris);
+                            appendedFollowingSong = this.TryGetResourceUrisByVirtualUri(follViriU, out IEnumerable<ResourceUri> follRsUris) && follRsUris.Any();
                             if(appendedFollowingSong) {
                                 playlistEditor.Append(follRsUris.First().OriginalString, follRsUris.First().Metadata, null);
                             }
