@@ -513,5 +513,33 @@ namespace DLNA.Tests
                 Assert.Null(error);
             }
         }
+
+        [Fact]
+        public void WithTranscodingAPhotoResourceWithoutResolutionRanksBelowOneWithIt()
+        {
+            bool transcoding = DLNAStreamHelper.IsDLNATranscoding;
+            DLNAStreamHelper.IsDLNATranscoding = true;
+            try
+            {
+                var photo = new NMUPnPDidlObjectClass();
+                photo.SetProperty("upnp:class", "object.item.imageItem.photo");
+                foreach (var resolution in new[] { null, "640x480" })
+                {
+                    var resource = new NMUPnPDidlObjectResourceClass("http://" + PlayToRig.LocalAddress + ":8099/MediaServer/0/photo" + resolution);
+                    resource.SetAttribute("res@protocolInfo", "http-get:*:image/jpeg:*");
+                    if (resolution != null)
+                    {
+                        resource.SetAttribute("res@resolution", resolution);
+                    }
+                    photo.AddResource(resource);
+                }
+                var tv = new NMMSClientDeviceClass("uuid:tv", "TV", PlayToRig.LocalAddress.ToString());
+                Assert.Equal("640x480", MediaController.PlayTo.DLNA.DidlHelper.FindBestDidlObjectResourceForDevice(photo, tv, null).GetAttributeById("res@resolution"));
+            }
+            finally
+            {
+                DLNAStreamHelper.IsDLNATranscoding = transcoding;
+            }
+        }
     }
 }

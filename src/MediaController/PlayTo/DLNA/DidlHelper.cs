@@ -250,10 +250,21 @@ namespace MediaController.PlayTo.DLNA
 
     internal static int GetSize(INMUPnPDidlObjectResource resource)
     {
-        var resolution = resource.GetAttributeById(DidlHelper.resolutionKey);
+        string resolution = null;
+        try
+        {
+            resolution = resource.GetAttributeById(DidlHelper.resolutionKey);
+        }
+        catch (COMException)
+        {
+        }
 
         // Keeps only the width: "1920x1080" gives 1920. A string without x is parsed whole, and
-        // anything unparseable gives 0.
+        // anything unparseable, or no resolution at all, gives 0.
+        if (resolution == null)
+        {
+            return 0;
+        }
         var pos = resolution.IndexOf("x", StringComparison.OrdinalIgnoreCase);
         if (pos != -1)
         {
