@@ -541,5 +541,15 @@ namespace DLNA.Tests
                 DLNAStreamHelper.IsDLNATranscoding = transcoding;
             }
         }
+
+        [Fact]
+        public void FewerResourceUrisAfterAChoiceOfALaterOneGiveTheFirst()
+        {
+            var item = new MediaController.PlayTo.DLNA.CombinedUri(new MediaController.PlayTo.DLNA.VirtualUri("nmh:///All%20Files/6001"), new MediaController.PlayTo.DLNA.FileUri(PlayToRig.Files[0]),
+                new[] { "http://192.0.2.2/0", "http://192.0.2.2/1" }.Select(u => new MediaController.PlayTo.DLNA.ResourceUri(u)));
+            item.SelectResourceUri(1);
+            item.SetResourceUris(new[] { new MediaController.PlayTo.DLNA.ResourceUri("http://192.0.2.2/2") });
+            Assert.Equal("http://192.0.2.2/2", item.ResourceUri.OriginalString);
+        }
     }
 }

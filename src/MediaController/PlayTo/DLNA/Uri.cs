@@ -143,9 +143,10 @@ namespace MediaController.PlayTo.DLNA
             rus = rus.Except(new ResourceUri[] { null });
 
             // Except is a set operation, so duplicate URIs also collapse to one. It is evaluated
-            // by AddRange, after Clear.
+            // by AddRange, after Clear. The first of the new URIs is the selected one.
             this.ResourceUris.Clear();
             this.ResourceUris.AddRange(rus);
+            this.selectedResourceUriIndex = this.SelectedResourceUriIndex = 0;
         }
 
         public bool HasResourceUri
