@@ -164,7 +164,7 @@ namespace DLNA.Tests
             public string DisplayName => Path.GetFileNameWithoutExtension(Uri.LocalPath);
             public string Artist => "Band, The";
             public string Album => "LP";
-            public string MimeType => "audio/mpeg";
+            public string MimeType { get; set; } = "audio/mpeg";
             public MediaKind MediaKind => MediaKind.Audio;
             public TimeSpan Duration => TimeSpan.FromSeconds(30);
             public float AspectRatio => 0;
@@ -550,6 +550,44 @@ namespace DLNA.Tests
             item.SelectResourceUri(1);
             item.SetResourceUris(new[] { new MediaController.PlayTo.DLNA.ResourceUri("http://192.0.2.2/2") });
             Assert.Equal("http://192.0.2.2/2", item.ResourceUri.OriginalString);
+        }
+
+        [Fact]
+        public void AMobileReceiverGoingOnToAnEntryWithoutExtensionIsFollowed()
+        {
+            var settings = CommonSettings.Instance;
+            var deviceType = settings.DLNACurrentDeviceType;
+            settings.DLNACurrentDeviceType = DLNADeviceType.Mobile_Android;
+            settings.IsM3UPlaylist = true;
+            try
+            {
+                using (var rig = new PlayToRig(TranscodeType.Off))
+                {
+                    var phone = rig.AddRenderer("uuid:phone", "Phone");
+                    var controller = rig.Controller("uuid:phone");
+                    DLNACurrentUriChangedEventArgs uriChanged = null;
+                    controller.CurrentUriChanged += (s, e) => uriChanged = e;
+                    controller.CreatePlaylistFile(new List<IUIMediaItem> { new Track(PlayToRig.Files[0]), new Track(PlayToRig.Files[1]) { MimeType = "application/ogg" } }, 0);
+                    controller.Play();
+                    Assert.True(Host.WaitFor(() => controller.IsPlaying));
+
+                    // The receiver goes on to the playlist's second entry, which has no extension (its kind is not known).
+                    string entry = System.IO.File.ReadAllLines(DLNAPlaylistFile.PlaylistFilePath).Last();
+                    Assert.EndsWith("/Playlist_1", entry);
+                    var renderer = PlayToRig.Renderer(phone);
+                    renderer.PlayListEditor.Clear();
+                    renderer.PlayListEditor.Append(entry, string.Empty, null);
+                    renderer.ApplyPlayList(1);
+                    renderer.AVTransport.Play("1");
+                    Assert.True(Host.WaitFor(() => uriChanged != null));
+                    Assert.Equal(PlayToRig.Files[1].LocalPath, uriChanged.CurrentFileUri.LocalPath);
+                }
+            }
+            finally
+            {
+                settings.DLNACurrentDeviceType = deviceType;
+                settings.IsM3UPlaylist = false;
+            }
         }
     }
 }

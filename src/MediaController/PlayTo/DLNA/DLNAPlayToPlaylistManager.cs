@@ -143,10 +143,9 @@ namespace MediaController.PlayTo.DLNA {
                     && Olymp.Sdk.Properties.CommonSettings.Instance.IsM3UPlaylist) {
 					int index = currentTrackFromMediaServer.LastIndexOf("/", StringComparison.OrdinalIgnoreCase);
 					string temp = currentTrackFromMediaServer.Substring(index + 1, currentTrackFromMediaServer.Length - index - 1);
-					// If the segment has no '.', removeIndex is -1 and Substring throws
-					// ArgumentOutOfRangeException.
+					// A segment with no '.' is the key as it stands.
 					int removeIndex = temp.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
-					string key = temp.Substring(0, removeIndex);
+					string key = removeIndex < 0 ? temp : temp.Substring(0, removeIndex);
 				
 					Elnolin.Plugins.DLNA.Helper.DLNAPlaylistFileInfo value;
 					Elnolin.Plugins.DLNA.Helper.DLNAPlaylistFile.PlaylistIndexToFiles.TryGetValue(key, out value);
