@@ -409,8 +409,16 @@ namespace MediaController.PlayTo
     [SuppressMessage("Microsoft.Globalization", "CA1305:SpecifyIFormatProvider", Justification = "Mock-up code only")]
     public override void Play()
     {
-      // Each Play creates a fresh timer and window and drops the old references without disposing
-      // them; Dispose only reaches the latest timer.
+      // Each Play creates a fresh timer and window; the old timer is disposed and the old window
+      // closed first, so only the latest timer ticks and Dispose reaches it.
+      if (timer != null)
+      {
+        timer.Dispose();
+      }
+      if (window != null)
+      {
+        window.Close();
+      }
       timer = new Timer();
       timer.Interval = 1000.0;
       timer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
@@ -446,7 +454,7 @@ namespace MediaController.PlayTo
         }
         if (window != null)
         {
-            window.Hide();
+            window.Close();
         }
       // Cleared so that a late tick already queued on the dispatcher skips the text update.
       window = null;            

@@ -195,7 +195,7 @@ namespace MediaController.PlayTo.DLNA
             // Name, IP and id are cut to 20, 7 and 7 characters for a short trace line. The cached
             // kinds are read without the lock and without a refresh.
             string deviceName = m_clientDevice.DisplayName.Length > 20 ? m_clientDevice.DisplayName.Substring(0, 20) : m_clientDevice.DisplayName;
-            string deviceIP = m_clientDevice.IpAddress.Length > 7 ? m_clientDevice.IpAddress.Substring(0, 7) : m_clientDevice.IpAddress;
+            string deviceIP = m_clientDevice.IpAddress != null && m_clientDevice.IpAddress.Length > 7 ? m_clientDevice.IpAddress.Substring(0, 7) : m_clientDevice.IpAddress;
             string deviceIdentifier = DeviceId.Length > 7 ? DeviceId.Substring(0, 7) : DeviceId;
             return "{ Name:'" + deviceName + "' Ip:'" + deviceIP + "' Id:'" + deviceIdentifier + "' Online:" + DebugHelper.DebugString(this.IsOnline) + " MediaKinds:" + DebugHelper.DebugString(m_playableMediaKinds) + "}";
         }

@@ -857,7 +857,7 @@ namespace MediaController.PlayTo.DLNA
 			}
 			else if (speedString.Contains('.'))
 			{
-				if (!Double.TryParse(speedString.Trim(), out speed))
+				if (!Double.TryParse(speedString.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
 				{
 					speed = 1.0;
 				}
@@ -2181,6 +2181,7 @@ namespace MediaController.PlayTo.DLNA
 							{
 								var endindex = localpath.Length;
 								endindex = localpath.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
+								if (endindex <= beginindex) endindex = localpath.Length;
 								currentfilename = localpath.Substring(beginindex + 1, endindex - beginindex - 1);
 								if (!currentfilename.IsNullOrEmpty())
 								{
@@ -2891,7 +2892,7 @@ namespace MediaController.PlayTo.DLNA
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public void Exit()
         {
-            if (m_actionQueue.IsDead || m_actionQueue.IsDead) 
+            if (m_actionQueue.IsExited || m_actionQueue.IsDead) 
                 return;
             var action = StartAction(new DLNAControllerAction(DLNAControllerActionType.Exit));
             try

@@ -224,17 +224,19 @@ namespace MediaController.PlayTo.DLNA {
         }
         
         /// <summary>
-        /// Resolves only the first playlist entry, outside the lock.
+        /// Resolves only the first playlist entry.
         /// </summary>
         public string GetResourceUri() {
-            if(this.fileUrisVirtualUris != null && !this.fileUrisVirtualUris.AllFileUris.IsNullOrEmpty()) {
-                this.fileUrisVirtualUris.TryGetValue(this.fileUrisVirtualUris.AllFileUris[0], out VirtualUri vu);
-                var ruri = this.GetResourceUri(vu);
-                if((Uri)ruri != (Uri)null) { 
-                    return ruri.OriginalString;
+            lock(guard) {
+                if(this.fileUrisVirtualUris != null && !this.fileUrisVirtualUris.AllFileUris.IsNullOrEmpty()) {
+                    this.fileUrisVirtualUris.TryGetValue(this.fileUrisVirtualUris.AllFileUris[0], out VirtualUri vu);
+                    var ruri = this.GetResourceUri(vu);
+                    if((Uri)ruri != (Uri)null) { 
+                        return ruri.OriginalString;
+                    }
                 }
+                return null;
             }
-            return null;
         }
 
         internal bool AreSameUrisAsLastTime(IEnumerable<Uri> uris) { 
