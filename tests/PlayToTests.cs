@@ -164,7 +164,7 @@ namespace DLNA.Tests
             public string DisplayName => Path.GetFileNameWithoutExtension(Uri.LocalPath);
             public string Artist => "Band, The";
             public string Album => "LP";
-            public string MimeType => "audio/mpeg";
+            public string MimeType { get; set; } = "audio/mpeg";
             public MediaKind MediaKind => MediaKind.Audio;
             public TimeSpan Duration => TimeSpan.FromSeconds(30);
             public float AspectRatio => 0;
@@ -419,6 +419,174 @@ namespace DLNA.Tests
 
                 Assert.Equal(NMUPNP_AVTRANSPORT_STATE.NMUPNPAVTS_NO_MEDIA_PRESENT, PlayToRig.State(tv));
                 Assert.Equal(string.Empty, PlayToRig.Media(tv)[0]);
+            }
+        }
+
+        /// <summary>Files outside the library (the server knows no duration for them), gone with the test.</summary>
+        private static Uri[] LooseFiles(params string[] names)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "dlna-playto-loose");
+            Directory.CreateDirectory(folder);
+            return names.Select(n => Path.Combine(folder, n)).Select(path => { System.IO.File.WriteAllBytes(path, new byte[1000]); return new Uri(path); }).ToArray();
+        }
+
+        [Fact]
+        public void ARendererAlreadyPlayingWhenChosenGivesItsDuration()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                // Another control point had the renderer play a track of 42 s.
+                rig.AddRenderer("uuid:tv", "TV", null, renderer =>
+                {
+                    renderer.PlayListEditor.Append("http://192.0.2.9/song.mp3", "<DIDL-Lite xmlns=\"urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/\"><item><res protocolInfo=\"http-get:*:audio/mpeg:*\" duration=\"0:00:42\">http://192.0.2.9/song.mp3</res></item></DIDL-Lite>", null);
+                    renderer.ApplyPlayList(1);
+                    renderer.AVTransport.Play("1");
+                });
+                var controller = rig.Controller("uuid:tv");
+                DLNAPlayToErrorEventArgs error = null;
+                controller.ErrorHappened += (s, e) => error = e;
+                Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42)));
+
+                // Its events (read every 3 s) report the duration too.
+                controller.Play();
+                Assert.False(Host.WaitFor(() => error != null, 6));
+                Assert.True(controller.IsPlaying && controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42));
+            }
+        }
+
+        [Fact]
+        public void DurationTheRendererFindsInTheMediaIsTakenWhenTheServerGivesNone()
+        {
+            var loose = LooseFiles("loose.mp3");
+            try
+            {
+                using (var rig = new PlayToRig(TranscodeType.Off))
+                {
+                    // Known before playing: reported in the renderer's events too.
+                    rig.AddRenderer("uuid:tv", "TV", null, renderer => renderer.AVTransport.MediaDuration = TimeSpan.FromSeconds(42));
+                    var controller = rig.Controller("uuid:tv");
+                    DLNAPlayToErrorEventArgs error = null;
+                    controller.ErrorHappened += (s, e) => error = e;
+                    Assert.True(controller.SetPlaylist(loose, 1));
+                    controller.Play();
+                    Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42)));
+                    Assert.Null(error);
+
+                    // Found while playing: only polled.
+                    var speaker = rig.AddRenderer("uuid:speaker", "Speaker");
+                    controller = rig.Controller("uuid:speaker");
+                    Assert.True(controller.SetPlaylist(loose, 1));
+                    controller.Play();
+                    Assert.True(Host.WaitFor(() => controller.IsPlaying));
+                    PlayToRig.Renderer(speaker).AVTransport.MediaDuration = TimeSpan.FromSeconds(42);
+                    Assert.True(Host.WaitFor(() => controller.HasDuration && controller.Duration == TimeSpan.FromSeconds(42)));
+                }
+            }
+            finally
+            {
+                Array.ForEach(loose, f => System.IO.File.Delete(f.LocalPath));
+            }
+        }
+
+        [Fact]
+        public void AFollowerThatLeftTheLibraryIsNotSentAndTheRendererMovesOn()
+        {
+            using (var rig = new PlayToRig(TranscodeType.Off))
+            {
+                var tv = rig.AddRenderer("uuid:tv", "TV");
+                var controller = rig.Controller("uuid:tv");
+                DLNACurrentUriChangedEventArgs uriChanged = null;
+                controller.CurrentUriChanged += (s, e) => uriChanged = e;
+                DLNAPlayToErrorEventArgs error = null;
+                controller.ErrorHappened += (s, e) => error = e;
+
+                Assert.True(controller.SetPlaylist(PlayToRig.Files, 1));
+                controller.Play();
+                Assert.True(Host.WaitFor(() => controller.IsPlaying && controller.CanNext));
+                MediaLibraries.LocalLibrary.Invoke(library => library.Entities.File.Remove(library.Entities.File.Single(f => f.PKFile == 6003)), DispatcherPriority.Normal);
+
+                controller.Next();
+                Assert.True(Host.WaitFor(() => uriChanged != null));
+                Assert.Equal(PlayToRig.Files[1], uriChanged.CurrentFileUri);
+                Assert.Equal("two", Title(PlayToRig.Media(tv)[2]));
+                Assert.Equal(string.Empty, PlayToRig.Media(tv)[1]);
+                Assert.Null(error);
+            }
+        }
+
+        [Fact]
+        public void WithTranscodingAPhotoResourceWithoutResolutionRanksBelowOneWithIt()
+        {
+            bool transcoding = DLNAStreamHelper.IsDLNATranscoding;
+            DLNAStreamHelper.IsDLNATranscoding = true;
+            try
+            {
+                var photo = new NMUPnPDidlObjectClass();
+                photo.SetProperty("upnp:class", "object.item.imageItem.photo");
+                foreach (var resolution in new[] { null, "640x480" })
+                {
+                    var resource = new NMUPnPDidlObjectResourceClass("http://" + PlayToRig.LocalAddress + ":8099/MediaServer/0/photo" + resolution);
+                    resource.SetAttribute("res@protocolInfo", "http-get:*:image/jpeg:*");
+                    if (resolution != null)
+                    {
+                        resource.SetAttribute("res@resolution", resolution);
+                    }
+                    photo.AddResource(resource);
+                }
+                var tv = new NMMSClientDeviceClass("uuid:tv", "TV", PlayToRig.LocalAddress.ToString());
+                Assert.Equal("640x480", MediaController.PlayTo.DLNA.DidlHelper.FindBestDidlObjectResourceForDevice(photo, tv, null).GetAttributeById("res@resolution"));
+            }
+            finally
+            {
+                DLNAStreamHelper.IsDLNATranscoding = transcoding;
+            }
+        }
+
+        [Fact]
+        public void FewerResourceUrisAfterAChoiceOfALaterOneGiveTheFirst()
+        {
+            var item = new MediaController.PlayTo.DLNA.CombinedUri(new MediaController.PlayTo.DLNA.VirtualUri("nmh:///All%20Files/6001"), new MediaController.PlayTo.DLNA.FileUri(PlayToRig.Files[0]),
+                new[] { "http://192.0.2.2/0", "http://192.0.2.2/1" }.Select(u => new MediaController.PlayTo.DLNA.ResourceUri(u)));
+            item.SelectResourceUri(1);
+            item.SetResourceUris(new[] { new MediaController.PlayTo.DLNA.ResourceUri("http://192.0.2.2/2") });
+            Assert.Equal("http://192.0.2.2/2", item.ResourceUri.OriginalString);
+        }
+
+        [Fact]
+        public void AMobileReceiverGoingOnToAnEntryWithoutExtensionIsFollowed()
+        {
+            var settings = CommonSettings.Instance;
+            var deviceType = settings.DLNACurrentDeviceType;
+            settings.DLNACurrentDeviceType = DLNADeviceType.Mobile_Android;
+            settings.IsM3UPlaylist = true;
+            try
+            {
+                using (var rig = new PlayToRig(TranscodeType.Off))
+                {
+                    var phone = rig.AddRenderer("uuid:phone", "Phone");
+                    var controller = rig.Controller("uuid:phone");
+                    DLNACurrentUriChangedEventArgs uriChanged = null;
+                    controller.CurrentUriChanged += (s, e) => uriChanged = e;
+                    controller.CreatePlaylistFile(new List<IUIMediaItem> { new Track(PlayToRig.Files[0]), new Track(PlayToRig.Files[1]) { MimeType = "application/ogg" } }, 0);
+                    controller.Play();
+                    Assert.True(Host.WaitFor(() => controller.IsPlaying));
+
+                    // The receiver goes on to the playlist's second entry, which has no extension (its kind is not known).
+                    string entry = System.IO.File.ReadAllLines(DLNAPlaylistFile.PlaylistFilePath).Last();
+                    Assert.EndsWith("/Playlist_1", entry);
+                    var renderer = PlayToRig.Renderer(phone);
+                    renderer.PlayListEditor.Clear();
+                    renderer.PlayListEditor.Append(entry, string.Empty, null);
+                    renderer.ApplyPlayList(1);
+                    renderer.AVTransport.Play("1");
+                    Assert.True(Host.WaitFor(() => uriChanged != null));
+                    Assert.Equal(PlayToRig.Files[1].LocalPath, uriChanged.CurrentFileUri.LocalPath);
+                }
+            }
+            finally
+            {
+                settings.DLNACurrentDeviceType = deviceType;
+                settings.IsM3UPlaylist = false;
             }
         }
     }

@@ -857,7 +857,7 @@ namespace MediaController.PlayTo.DLNA
 			}
 			else if (speedString.Contains('.'))
 			{
-				if (!Double.TryParse(speedString.Trim(), out speed))
+				if (!Double.TryParse(speedString.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
 				{
 					speed = 1.0;
 				}
@@ -1266,7 +1266,7 @@ namespace MediaController.PlayTo.DLNA
                     if (TryParseTime(ref duration, trackDurationByDevice))
                     {
                         // In M3U mode on a mobile receiver the device cannot detect the file duration out of the TS file
-                        if (duration == TimeSpan.Zero || (Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec && (!DLNAStreamHelper.IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType) || !CommonSettings.Instance.IsM3UPlaylist)))
+                        if (duration == TimeSpan.Zero || (didlDuration != TimeSpan.MinValue && didlDuration != TimeSpan.Zero && Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec && (!DLNAStreamHelper.IsMobileReceiver(CommonSettings.Instance.DLNACurrentDeviceType) || !CommonSettings.Instance.IsM3UPlaylist)))
                         {
                             this.HasDuration = false;
                         }
@@ -1462,7 +1462,7 @@ namespace MediaController.PlayTo.DLNA
 
             var duration = defaultDuration;
             this.HasDuration = TryParseTime(ref duration, mediaDuration);
-            if (duration == TimeSpan.Zero || Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec)
+            if (duration == TimeSpan.Zero || (didlDuration != TimeSpan.MinValue && didlDuration != TimeSpan.Zero && Math.Abs((duration - didlDuration).TotalSeconds) > maxAllowedDurationDiffInSec))
             {
                 this.HasDuration = false;
             }
@@ -2181,6 +2181,7 @@ namespace MediaController.PlayTo.DLNA
 							{
 								var endindex = localpath.Length;
 								endindex = localpath.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
+								if (endindex <= beginindex) endindex = localpath.Length;
 								currentfilename = localpath.Substring(beginindex + 1, endindex - beginindex - 1);
 								if (!currentfilename.IsNullOrEmpty())
 								{
@@ -2891,7 +2892,7 @@ namespace MediaController.PlayTo.DLNA
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public void Exit()
         {
-            if (m_actionQueue.IsDead || m_actionQueue.IsDead) 
+            if (m_actionQueue.IsExited || m_actionQueue.IsDead) 
                 return;
             var action = StartAction(new DLNAControllerAction(DLNAControllerActionType.Exit));
             try

@@ -143,10 +143,9 @@ namespace MediaController.PlayTo.DLNA {
                     && Olymp.Sdk.Properties.CommonSettings.Instance.IsM3UPlaylist) {
 					int index = currentTrackFromMediaServer.LastIndexOf("/", StringComparison.OrdinalIgnoreCase);
 					string temp = currentTrackFromMediaServer.Substring(index + 1, currentTrackFromMediaServer.Length - index - 1);
-					// If the segment has no '.', removeIndex is -1 and Substring throws
-					// ArgumentOutOfRangeException.
+					// A segment with no '.' is the key as it stands.
 					int removeIndex = temp.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
-					string key = temp.Substring(0, removeIndex);
+					string key = removeIndex < 0 ? temp : temp.Substring(0, removeIndex);
 				
 					Elnolin.Plugins.DLNA.Helper.DLNAPlaylistFileInfo value;
 					Elnolin.Plugins.DLNA.Helper.DLNAPlaylistFile.PlaylistIndexToFiles.TryGetValue(key, out value);
@@ -225,17 +224,19 @@ namespace MediaController.PlayTo.DLNA {
         }
         
         /// <summary>
-        /// Resolves only the first playlist entry, outside the lock.
+        /// Resolves only the first playlist entry.
         /// </summary>
         public string GetResourceUri() {
-            if(this.fileUrisVirtualUris != null && !this.fileUrisVirtualUris.AllFileUris.IsNullOrEmpty()) {
-                this.fileUrisVirtualUris.TryGetValue(this.fileUrisVirtualUris.AllFileUris[0], out VirtualUri vu);
-                var ruri = this.GetResourceUri(vu);
-                if((Uri)ruri != (Uri)null) { 
-                    return ruri.OriginalString;
+            lock(guard) {
+                if(this.fileUrisVirtualUris != null && !this.fileUrisVirtualUris.AllFileUris.IsNullOrEmpty()) {
+                    this.fileUrisVirtualUris.TryGetValue(this.fileUrisVirtualUris.AllFileUris[0], out VirtualUri vu);
+                    var ruri = this.GetResourceUri(vu);
+                    if((Uri)ruri != (Uri)null) { 
+                        return ruri.OriginalString;
+                    }
                 }
+                return null;
             }
-            return null;
         }
 
         internal bool AreSameUrisAsLastTime(IEnumerable<Uri> uris) { 
@@ -366,7 +367,7 @@ namespace MediaController.PlayTo.DLNA {
                         // playlist there is no follower.
                         if(!shallOnlySetFirst && this.fileUrisVirtualUris.TryGetFollowing(item.VirtualUri, out VirtualUri follViriU)) { 
 
-                            appendedFollowingSong = this.TryGetResourceUrisByVirtualUri(follViriU, out IEnumerable<ResourceUri> follRsUris);
+                            appendedFollowingSong = this.TryGetResourceUrisByVirtualUri(follViriU, out IEnumerable<ResourceUri> follRsUris) && follRsUris.Any();
                             if(appendedFollowingSong) {
                                 playlistEditor.Append(follRsUris.First().OriginalString, follRsUris.First().Metadata, null);
                             }
