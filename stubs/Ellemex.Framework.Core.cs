@@ -7,8 +7,8 @@ using System.Threading;
 
 namespace Ellemex.Framework.Core
 {
-    /// <summary>A value type, so that a field nobody assigns is ready to use.</summary>
-    public struct LifetimeSurveyor<T> where T : class
+    /// <summary>Weak references to the objects of a type that were created, for tracing how many live.</summary>
+    public class LifetimeSurveyor<T> where T : class
     {
         private List<WeakReference> created;
 

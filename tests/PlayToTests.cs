@@ -165,11 +165,11 @@ namespace DLNA.Tests
             public string Artist => "Band, The";
             public string Album => "LP";
             public string MimeType { get; set; } = "audio/mpeg";
-            public MediaKind MediaKind => MediaKind.Audio;
+            public MediaKind MediaKind { get; set; } = MediaKind.Audio;
             public TimeSpan Duration => TimeSpan.FromSeconds(30);
             public float AspectRatio => 0;
-            public int Width => 0;
-            public int Height => 0;
+            public int Width { get; set; }
+            public int Height { get; set; }
         }
 
         private static string Title(string didl) => System.Xml.Linq.XDocument.Parse(didl).Descendants().First(e => e.Name.LocalName == "title").Value;
@@ -292,6 +292,7 @@ namespace DLNA.Tests
         {
             var settings = CommonSettings.Instance;
             var deviceType = settings.DLNACurrentDeviceType;
+            var resolution = Settings.Default.TranscodeResolution;
             settings.DLNACurrentDeviceType = DLNADeviceType.Mobile_Android;
             settings.IsM3UPlaylist = true;
             try
@@ -312,10 +313,17 @@ namespace DLNA.Tests
                     Assert.Equal(new[] { "#EXTINF:30,two - Band\\, The", server + "Playlist_1.mp3" }, lines.Skip(5).Take(2));
                     Assert.Equal(PlayToRig.Files[1].LocalPath, DLNAPlaylistFile.PlaylistIndexToFiles["Playlist_1"].FilePath);
                     Assert.Equal(1, DLNAPlaylistFile.StartIndex);
+
+                    // A video transcoded at the best quality is listed at the largest size.
+                    Settings.Default.TranscodeType = TranscodeType.On;
+                    Settings.Default.TranscodeResolution = TranscodeResolution.Quality;
+                    rig.Controller("uuid:phone").CreatePlaylistFile(new[] { new Track(PlayToRig.Files[2]) { MediaKind = MediaKind.Video, MimeType = "video/mp4", Width = 1920, Height = 1080 } }, 0);
+                    Assert.Contains(",WIDTH=1280,HEIGHT=720,", System.IO.File.ReadAllLines(DLNAPlaylistFile.PlaylistFilePath)[1]);
                 }
             }
             finally
             {
+                Settings.Default.TranscodeResolution = resolution;
                 settings.DLNACurrentDeviceType = deviceType;
                 settings.IsM3UPlaylist = false;
             }

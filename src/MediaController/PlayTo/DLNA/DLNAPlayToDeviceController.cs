@@ -106,7 +106,7 @@ namespace MediaController.PlayTo.DLNA
 
 		private object m_lockTimer = new object();
 
-        private static LifetimeSurveyor<DLNAPlayToDeviceController> surveyor;
+        private static LifetimeSurveyor<DLNAPlayToDeviceController> surveyor = new LifetimeSurveyor<DLNAPlayToDeviceController>();
         private bool isDisposeCalled;
         private BackgroundThreadWithDispatcher patentActivationThread;
         private int UpdateCurrentPositionErrorTimes;

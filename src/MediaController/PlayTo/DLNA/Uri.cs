@@ -146,7 +146,8 @@ namespace MediaController.PlayTo.DLNA
             // by AddRange, after Clear. The first of the new URIs is the selected one.
             this.ResourceUris.Clear();
             this.ResourceUris.AddRange(rus);
-            this.selectedResourceUriIndex = this.SelectedResourceUriIndex = 0;
+            this.selectedResourceUriIndex = 0;
+            this.SelectedResourceUriIndex = 0;
         }
 
         public bool HasResourceUri
