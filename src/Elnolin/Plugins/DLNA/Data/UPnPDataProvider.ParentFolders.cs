@@ -9,7 +9,7 @@ using Ellemex.Framework.MediaLibrary;
 
 namespace Elnolin.Plugins.DLNA.Data
 {
-	#region class UpnPDataProvider
+	#region class UPnPDataProvider
 
 	// Helpers to query the pictures, music, video, folders from media library
     public sealed partial class UPnPDataProvider : IDisposable
