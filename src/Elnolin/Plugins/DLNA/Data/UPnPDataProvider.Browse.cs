@@ -174,9 +174,9 @@ namespace Elnolin.Plugins.DLNA.Data
                 }
                 else
                 {
-                    FuncSearch funcStatic;
+                    FuncSearch searchQuery;
                     RememberedFolderUris rememberedFolderUris;
-                    if (folderUriFuncSearchDic.TryGetValue(uri, out funcStatic))
+                    if (folderUriFuncSearchDic.TryGetValue(uri, out searchQuery))
                     {
                         bool changed = false;
                         queryList = LibraryAdapter.Invoke(mediaLibrary => {
@@ -190,8 +190,8 @@ namespace Elnolin.Plugins.DLNA.Data
                                 // The URIs are taken from the query before FilterByDlnaDataType,
                                 // matching the unfiltered snapshot used by the background check.
                                 // The ToList stops the two Except calls from re-running
-                                // funcStatic.
-                                var newRememberedFolderUris = funcStatic(mediaLibrary, filesQuery).Select(item => item.VirtualUri);
+                                // searchQuery.
+                                var newRememberedFolderUris = searchQuery(mediaLibrary, filesQuery).Select(item => item.VirtualUri);
                                 newRememberedFolderUris = newRememberedFolderUris.ToList();
                                 if (dictRememberedFolderUris.TryGetValue(uri, out rememberedFolderUris) && rememberedFolderUris.FolderUris.Except(newRememberedFolderUris).Union(newRememberedFolderUris.Except(rememberedFolderUris.FolderUris)).Any()) { changed = true; }
                                 var newRememberedFolderUrisItem = new RememberedFolderUris { AddedTime = DateTime.UtcNow, FolderUris = newRememberedFolderUris.ToList() };
@@ -199,9 +199,9 @@ namespace Elnolin.Plugins.DLNA.Data
                             }
 
                             filesQuery = FilterByDlnaDataType(filesQuery, dlnaDataType);
-                            // funcStatic runs a second time, now with the type-filtered query, to
+                            // searchQuery runs a second time, now with the type-filtered query, to
                             // build the returned items.
-                            return funcStatic(mediaLibrary, filesQuery);
+                            return searchQuery(mediaLibrary, filesQuery);
                         }, System.Windows.Threading.DispatcherPriority.Normal);
                         containerChanged = changed;
                     }
@@ -264,7 +264,7 @@ namespace Elnolin.Plugins.DLNA.Data
             // recursion at the next call.
             if (stopCheckForUpdates.Wait(TimeSpan.FromMilliseconds(0))) { return; }
             FuncFilesFilterQuery folderQuery = null;
-            FuncSearch funcStatic = null;
+            FuncSearch searchQuery = null;
             GroupFilesForSubfolder funcGrouping = null;
             if (GetIsFolderByUri(baseUri))
             {
@@ -326,8 +326,8 @@ namespace Elnolin.Plugins.DLNA.Data
 
                             // Subfolders that no longer have files are rechecked with no group, so
                             // they run their own query and drop their stale snapshot.
-                            var folderUrissWithoutFilesAnymore = rememberedFolderUris.FolderUris.Except(groupedRememberedFolderUris);
-                            foreach (var folderUri in folderUrissWithoutFilesAnymore) { CheckForFolderUpdates(folderUri, null, groupingQueryTime, updatedUris); }
+                            var folderUrisWithoutFilesAnymore = rememberedFolderUris.FolderUris.Except(groupedRememberedFolderUris);
+                            foreach (var folderUri in folderUrisWithoutFilesAnymore) { CheckForFolderUpdates(folderUri, null, groupingQueryTime, updatedUris); }
                         }
                     }
                 }
@@ -360,7 +360,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         }
                     }
                 }
-                else if (folderUriFuncSearchDic.TryGetValue(baseUri, out funcStatic))
+                else if (folderUriFuncSearchDic.TryGetValue(baseUri, out searchQuery))
                 {
                     RememberedFolderUris rememberedFolderUris;
                     if (dictRememberedFolderUris.TryGetValue(baseUri, out rememberedFolderUris))
@@ -393,7 +393,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 {
                                     IQueryable<File> recursiveFileQuery = ExcludeMoviesAndTVShow(mediaLibrary);
                                     recursiveFileQuery = FilterFilesDefault(recursiveFileQuery);
-                                    var nextFolderUris = funcStatic(mediaLibrary, recursiveFileQuery);
+                                    var nextFolderUris = searchQuery(mediaLibrary, recursiveFileQuery);
                                     return nextFolderUris.Select(item => item.VirtualUri).ToList();
                                 }, System.Windows.Threading.DispatcherPriority.Background);
                                 if (rememberedFolderUris.FolderUris.Except(groupedRememberedFolderUris).Union(groupedRememberedFolderUris.Except(rememberedFolderUris.FolderUris)).Any())
