@@ -341,25 +341,23 @@ public sealed partial class UPnPDataProvider : IDisposable
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "result")]
-    private IQueryable<File> FilterFilesByEposide(MediaLibrary mediaLibrary1, IQueryable<File> source1, long movieAndTVShow, string season)
+    private IQueryable<File> FilterFilesByEpisode(MediaLibrary mediaLibrary1, IQueryable<File> source1, long movieAndTVShow, string season)
     {
         // A null or empty season selects episodes stored with no season. Any other value must
         // match exactly. The SelectMany with the PKFile/FKFile test acts as an inner join, and
         // results are ordered by episode.
         if (season.IsNullOrEmpty())
         {
-            var q = source1.
+            return source1.
                     SelectMany(f => mediaLibrary1.Entities.MovieAndTVShowFile, (f, tvshows) => new { f, tvshows }).
                     Where(h => h.tvshows.FKMovieAndTVShow == movieAndTVShow && h.f.PKFile == h.tvshows.FKFile && (h.tvshows.Season == null || h.tvshows.Season == "")).
                     OrderBy(h => h.tvshows.Episode).
                     Select(h => h.f);
-            return q;
         }
-        var x = source1.
+        return source1.
                 SelectMany(f => mediaLibrary1.Entities.MovieAndTVShowFile, (f, tvshows) => new { f, tvshows }).
                 Where(h => h.tvshows.FKMovieAndTVShow == movieAndTVShow && h.tvshows.Season == season && h.f.PKFile == h.tvshows.FKFile).
                 OrderBy(h => h.tvshows.Episode).
                 Select(h => h.f);
-        return x;
     }
 }

@@ -200,7 +200,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 virtualData.Add(new UPnPData(virtualFolderItem, virtualUri));
                 SetFilesFilterQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
                 {
-                    return FilterFilesByEposide(mediaLibrary1, source1, movieAndTVShow, item.Season);
+                    return FilterFilesByEpisode(mediaLibrary1, source1, movieAndTVShow, item.Season);
                 });
             }
 
