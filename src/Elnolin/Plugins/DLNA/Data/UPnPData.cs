@@ -105,8 +105,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 }
                 if (m_metadata[lIndex] == null)
                 {
-                    var result = CopyMetaData(MediaItem.GetObjectMetadata(lIndex));
-                    m_metadata[lIndex] = result;
+                    m_metadata[lIndex] = CopyMetaData(MediaItem.GetObjectMetadata(lIndex));
                 }
                 return m_metadata[lIndex];
             }
@@ -248,8 +247,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 // True when any fixed container URI lies strictly below this item's virtual URI.
                 // The first filter excludes the item's own URI.
                 pbMayContainFixedContainerIds = UPnPUris.GetFixedContainerUris().Where(item => (this.VirtualUri != item)).Where(item => this.VirtualUri.IsBaseOf(item)).Any();
-                var result = UPnPUris.GetFixedContainerIdForUri(this.VirtualUri);
-                return result;
+                return UPnPUris.GetFixedContainerIdForUri(this.VirtualUri);
             }
             catch (Exception e)
             {

@@ -286,8 +286,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         {
                             IQueryable<File> recursiveFileQuery = ExcludeMoviesAndTVShow(mediaLibrary);
                             recursiveFileQuery = FilterFilesDefault(recursiveFileQuery);
-                            var groupedFilesPK = funcGrouping(mediaLibrary, recursiveFileQuery);
-                            return groupedFilesPK;
+                            return funcGrouping(mediaLibrary, recursiveFileQuery);
                         }, System.Windows.Threading.DispatcherPriority.Background);
                         // The grouping delegate may return one or two levels of grouping. If it
                         // returns neither, groupedRememberedFolderUris stays empty, and every
@@ -393,8 +392,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 {
                                     IQueryable<File> recursiveFileQuery = ExcludeMoviesAndTVShow(mediaLibrary);
                                     recursiveFileQuery = FilterFilesDefault(recursiveFileQuery);
-                                    var nextFolderUris = searchQuery(mediaLibrary, recursiveFileQuery);
-                                    return nextFolderUris.Select(item => item.VirtualUri).ToList();
+                                    return searchQuery(mediaLibrary, recursiveFileQuery).Select(item => item.VirtualUri).ToList();
                                 }, System.Windows.Threading.DispatcherPriority.Background);
                                 if (rememberedFolderUris.FolderUris.Except(groupedRememberedFolderUris).Union(groupedRememberedFolderUris.Except(rememberedFolderUris.FolderUris)).Any())
                                 {

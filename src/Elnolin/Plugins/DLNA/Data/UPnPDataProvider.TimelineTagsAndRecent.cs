@@ -66,10 +66,9 @@ public sealed partial class UPnPDataProvider : IDisposable
             // slash the year segment would be replaced.
             var virtualUri = new Uri(parentFolderUri, sYearName + "/");
             folderList.Add(new UPnPData(new UPnPVirtualFolderItem(virtualUri, sYearName, null), virtualUri));
-            var nYear = year;
             // The year query is registered now but runs when this folder is browsed. It uses this
             // iteration's year and URI.
-            SetSubFolderQuery(virtualUri, source1 => GetTimelineFoldersForYear(source1, nYear, mediaSupportType, virtualUri));
+            SetSubFolderQuery(virtualUri, source1 => GetTimelineFoldersForYear(source1, year, mediaSupportType, virtualUri));
         }
         return folderList;
     }
