@@ -26,11 +26,11 @@ namespace Elnolin.Plugins.DLNA.Data
             for (int i = 1; i <= 12; i++)
             {
                 // The month's name in the UI culture's own calendar, which need not hold year 1.
-                string M = CultureInfo.CurrentUICulture.DateTimeFormat.GetMonthName(i);
-                dictMonthToString.Add(i, M);
+                string monthName = CultureInfo.CurrentUICulture.DateTimeFormat.GetMonthName(i);
+                dictMonthToString.Add(i, monthName);
                 // Add throws if two months share a name in the UI culture, and a throw here fails
                 // the whole type initializer.
-                dictStringToMonth.Add(M, i);
+                dictStringToMonth.Add(monthName, i);
             }
         }
 

@@ -63,13 +63,13 @@ namespace Elnolin.Plugins.DLNA.Data
                 // folders come out sorted by name.
                 foreach (var item in mxtvshow.ToList())
                 {
-                    var m_val = item.Name;
+                    var showName = item.Name;
                     // The key is appended so shows with the same name get distinct URIs, e.g.
                     // "Lost" with key 12 gives "Lost12/". The trailing slash lets season URIs
                     // resolve beneath it. Each list has its own URIs, so its show and season
                     // folders keep its own files.
-                    var virtualUri = new Uri(bMarked ? UPnPUris.TVShows_Marked : UPnPUris.TVShows_AllTVShows, Uri.EscapeUriString(m_val + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
-                    var folder = new UPnPVirtualFolderItem(virtualUri, m_val) { MovieAndTVShow = item.PKMovieAndTVShow, ContainerType = DLNAStreamHelper.TVShowType.TVShows, };
+                    var virtualUri = new Uri(bMarked ? UPnPUris.TVShows_Marked : UPnPUris.TVShows_AllTVShows, Uri.EscapeUriString(showName + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
+                    var folder = new UPnPVirtualFolderItem(virtualUri, showName) { MovieAndTVShow = item.PKMovieAndTVShow, ContainerType = DLNAStreamHelper.TVShowType.TVShows, };
                     upnpData.Add(new UPnPData(folder, virtualUri));
 
                     // Each delegate captures this iteration's item, so a folder opens only its own
@@ -114,10 +114,10 @@ namespace Elnolin.Plugins.DLNA.Data
 
                 foreach (var item in mxtvshow.ToList())
                 {
-                    var m_val = item.Name;
+                    var showName = item.Name;
                     var parentUri = recentlyType switch { RecentlyType.Added => UPnPUris.TVShows_RecentlyAdded, RecentlyType.Played => UPnPUris.TVShows_RecentlyViewed, _ => UPnPUris.TVShows_LatelyReleased };
-                    var virtualUri = new Uri(parentUri, Uri.EscapeUriString(m_val + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
-                    var folder = new UPnPVirtualFolderItem(virtualUri, m_val) { MovieAndTVShow = item.PKMovieAndTVShow, ContainerType = DLNAStreamHelper.TVShowType.TVShows, };
+                    var virtualUri = new Uri(parentUri, Uri.EscapeUriString(showName + item.PKMovieAndTVShow.ToString(CultureInfo.InvariantCulture) + "/"));
+                    var folder = new UPnPVirtualFolderItem(virtualUri, showName) { MovieAndTVShow = item.PKMovieAndTVShow, ContainerType = DLNAStreamHelper.TVShowType.TVShows, };
                     upnpData.Add(new UPnPData(folder, virtualUri));
 
                     // As above, each folder's delegate is bound to its own show key.

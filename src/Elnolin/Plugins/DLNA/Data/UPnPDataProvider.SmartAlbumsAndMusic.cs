@@ -114,7 +114,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     parentFolderUri,
                     combineTagSmartAlbumNames,
                     UPnPUris.GetUPnPMediaClassForUri(parentFolderUri),
-                    (File1, Filter1, albumName1) => FilterSmartAlbumFilesByAlbumName(File1, Filter1, albumName1, smartAlbumNames[albumName1], supportType))
+                    (mediaLibrary1, source1, albumName1) => FilterSmartAlbumFilesByAlbumName(mediaLibrary1, source1, albumName1, smartAlbumNames[albumName1], supportType))
                 );
 
             folders.AddRange(
@@ -123,7 +123,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     parentFolderUri,
                     smartAlbumPerson,
                     UPnPUris.GetUPnPMediaClassForUri(parentFolderUri),
-                    (File1, Filter1, albumName1) => FilterSmartAlbumFilesByPersonTag(File1, Filter1, albumName1, supportType))
+                    (mediaLibrary1, source1, albumName1) => FilterSmartAlbumFilesByPersonTag(mediaLibrary1, source1, albumName1, supportType))
                 );
 
             folders.AddRange(
@@ -132,7 +132,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     parentFolderUri,
                     smartAlbumLocation,
                     UPnPUris.GetUPnPMediaClassForUri(parentFolderUri),
-                    (File1, Filter1, albumName1) => FilterSmartAlbumFilesByGeoTag(File1, Filter1, albumName1, supportType))
+                    (mediaLibrary1, source1, albumName1) => FilterSmartAlbumFilesByGeoTag(mediaLibrary1, source1, albumName1, supportType))
                 );
 
             folders.AddRange(
@@ -141,7 +141,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     parentFolderUri,
                     smartAlbumTag,
                     UPnPUris.GetUPnPMediaClassForUri(parentFolderUri),
-                    (File1, Filter1, albumName1) => FilterSmartAlbumFilesByNormalTag(File1, Filter1, albumName1, supportType))
+                    (mediaLibrary1, source1, albumName1) => FilterSmartAlbumFilesByNormalTag(mediaLibrary1, source1, albumName1, supportType))
                 );
 
             // Sort by display name

@@ -45,10 +45,10 @@ namespace Elnolin.Plugins.DLNA.Data
 
                 var selectedTVShows = files.Where(item => playlistfile.Any(file => file.FKFile == item.PKFile));
 
-                var doc = mediaLibrary.Entities.MovieAndTVShowFile.Select(
+                var movieAndTVShowFiles = mediaLibrary.Entities.MovieAndTVShowFile.Select(
                     item => item);
                 var selectedFile =
-                    doc.Where(item => playlistfile.Any(file => file.FKFile == item.FKFile));
+                    movieAndTVShowFiles.Where(item => playlistfile.Any(file => file.FKFile == item.FKFile));
 
                 var directories =
                     mediaLibrary.Entities.MovieAndTVShow.OrderBy(movieTv => movieTv.Name)
