@@ -181,8 +181,8 @@ namespace Elnolin.Plugins.DLNA.Data
 
             // Every key must be added only once, because Dictionary.Add throws on a duplicate. An
             // exception here would fail the static constructor, and the whole type would then be
-            // unusable for the rest of the process. Root, Photos_Face's siblings aside, Root,
-            // TemporaryItems and the other non-listed Uris get no display name, so
+            // unusable for the rest of the process. Root, TemporaryItems and the other Uris not
+            // listed here get no display name, so
             // GetDisplayNameForUri returns null for them.
             dictUriToDisplayName.Add(UPnPUris.Photos, Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SERVER_FOLDER_DMS_PHOTOS);
             dictUriToDisplayName.Add(UPnPUris.Videos, Elnolin.Plugins.DLNA.Resources.Strings.IDS_PLUGIN_DLNA_SERVER_FOLDER_DMS_VIDEOS);
