@@ -48,20 +48,20 @@ namespace Elnolin.Plugins.DLNA.Data
                 List<File> tvshows = alltvshows.ToList();
 
                 // Get folder titles
-                var mxfiles = mediaLibrary.Entities.MovieAndTVShowFile.Select(item => item);
+                var movieAndTVShowFiles = mediaLibrary.Entities.MovieAndTVShowFile.Select(item => item);
 
                 // Select only the tvshow react videofile
-                var selectedFile = mxfiles.ToList().Where(item => tvshows.Any(file => file.PKFile == item.FKFile)).ToList();
+                var selectedFile = movieAndTVShowFiles.ToList().Where(item => tvshows.Any(file => file.PKFile == item.FKFile)).ToList();
 
                 // Find the tvshow react file
-                var mxtvshow =
+                var selectedShows =
                     mediaLibrary.Entities.MovieAndTVShow.OrderBy(movieTv => movieTv.Name)
                         .ToList()
                         .Where(item => selectedFile.Any(file => file.FKMovieAndTVShow == item.PKMovieAndTVShow));
 
                 // The shows are ordered by name in the database. Where keeps that order, so the
                 // folders come out sorted by name.
-                foreach (var item in mxtvshow.ToList())
+                foreach (var item in selectedShows.ToList())
                 {
                     var showName = item.Name;
                     // The key is appended so shows with the same name get distinct URIs, e.g.
@@ -75,7 +75,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     // Each delegate captures this iteration's item, so a folder opens only its own
                     // show's seasons. The query is kept unmaterialized and runs when the folder is
                     // opened.
-                    SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
+                    SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> source)
                     {
                         return GetTVShowsSeasons(mediaLibrary1, alltvshows, virtualUri, item.PKMovieAndTVShow);
                     });
@@ -101,18 +101,18 @@ namespace Elnolin.Plugins.DLNA.Data
                 List<File> tvshows = alltvshows.ToList();
 
                 // Get folder titles
-                var mxfiles = mediaLibrary.Entities.MovieAndTVShowFile.Select(item => item);
+                var movieAndTVShowFiles = mediaLibrary.Entities.MovieAndTVShowFile.Select(item => item);
 
                 // Select only the tvshow react videofile
-                var selectedFile = mxfiles.ToList().Where(item => tvshows.Any(file => file.PKFile == item.FKFile)).ToList();
+                var selectedFile = movieAndTVShowFiles.ToList().Where(item => tvshows.Any(file => file.PKFile == item.FKFile)).ToList();
 
                 // Find the tvshow react file
-                var mxtvshow =
+                var selectedShows =
                     mediaLibrary.Entities.MovieAndTVShow.OrderBy(movieTv => movieTv.Name)
                         .ToList()
                         .Where(item => selectedFile.Any(file => file.FKMovieAndTVShow == item.PKMovieAndTVShow));
 
-                foreach (var item in mxtvshow.ToList())
+                foreach (var item in selectedShows.ToList())
                 {
                     var showName = item.Name;
                     var parentUri = recentlyType switch { RecentlyType.Added => UPnPUris.TVShows_RecentlyAdded, RecentlyType.Played => UPnPUris.TVShows_RecentlyViewed, _ => UPnPUris.TVShows_LatelyReleased };
@@ -121,7 +121,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     upnpData.Add(new UPnPData(folder, virtualUri));
 
                     // As above, each folder's delegate is bound to its own show key.
-                    SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
+                    SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> source)
                     {
                         return GetTVShowsSeasons(mediaLibrary1, alltvshows, virtualUri, item.PKMovieAndTVShow);
                     });

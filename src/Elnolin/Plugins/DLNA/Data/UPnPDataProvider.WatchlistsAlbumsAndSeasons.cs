@@ -68,7 +68,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         ContainerType = DLNAStreamHelper.TVShowType.TVShows
                     };
                     virtualData.Add(new UPnPData(virtualFolderItem, virtualUri));
-                    SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
+                    SetSubFolderQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> source)
                     {
                         return GetTVShowsSeasons(mediaLibrary1, selectedTVShows, virtualUri, item.PKMovieAndTVShow);
                     });
@@ -198,7 +198,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 virtualFolderItem.Season = item.Season;
                 virtualFolderItem.ContainerType = DLNAStreamHelper.TVShowType.Season;
                 virtualData.Add(new UPnPData(virtualFolderItem, virtualUri));
-                SetFilesFilterQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> tvshow)
+                SetFilesFilterQuery(virtualUri, delegate (MediaLibrary mediaLibrary1, IQueryable<File> source)
                 {
                     return FilterFilesByEpisode(mediaLibrary1, source1, movieAndTVShow, item.Season);
                 });
