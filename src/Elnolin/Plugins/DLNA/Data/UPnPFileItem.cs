@@ -575,8 +575,8 @@ namespace Elnolin.Plugins.DLNA.Data
                 else
                 {
                     string currentIndexname = fileName;
-                    int index1 = currentIndexname.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
-                    string indexName = currentIndexname.Substring(0, index1);
+                    int extensionPos = currentIndexname.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
+                    string indexName = currentIndexname.Substring(0, extensionPos);
 
                     DLNAPlaylistFileInfo fileInfo;
 
@@ -1848,17 +1848,17 @@ namespace Elnolin.Plugins.DLNA.Data
         {
             if (DLNAStreamHelper.IsMobilePlayer(CommonSettings.Instance.DLNACurrentDeviceType))
             {
-                bool flag = false;
+                bool isTranscoded = false;
                 if (index > 0)
                 {
-                    flag = true;
+                    isTranscoded = true;
                 }
                 else
                 {
-                    flag = false;
+                    isTranscoded = false;
                 }
 
-                return flag;
+                return isTranscoded;
             }
 
             if (DLNAStreamHelper.IsDLNATranscoding == false)
@@ -2079,10 +2079,10 @@ namespace Elnolin.Plugins.DLNA.Data
             }
             else
             {
-                var key1 = PropertyKeyFactory.Create(PredefinedPropertyKey.FormatDuration);
-                if (metadata.GeneralMetadata.HasProperty(key1))
+                var formatDurationKey = PropertyKeyFactory.Create(PredefinedPropertyKey.FormatDuration);
+                if (metadata.GeneralMetadata.HasProperty(formatDurationKey))
                 {
-                    duration = metadata.GeneralMetadata.GetDouble(key1);
+                    duration = metadata.GeneralMetadata.GetDouble(formatDurationKey);
                 }
             }
 
@@ -2105,10 +2105,10 @@ namespace Elnolin.Plugins.DLNA.Data
 
             if (string.IsNullOrEmpty(name))
             {
-                var key1 = PropertyKeyFactory.Create(PredefinedPropertyKey.FileName);
-                if (metadata.GeneralMetadata.HasProperty(key1))
+                var fileNameKey = PropertyKeyFactory.Create(PredefinedPropertyKey.FileName);
+                if (metadata.GeneralMetadata.HasProperty(fileNameKey))
                 {
-                    name = metadata.GeneralMetadata.GetString(key1).Trim();
+                    name = metadata.GeneralMetadata.GetString(fileNameKey).Trim();
                 }
 
                 if (string.IsNullOrEmpty(name))
@@ -2272,10 +2272,10 @@ namespace Elnolin.Plugins.DLNA.Data
             }
             else
             {
-                var key1 = PropertyKeyFactory.Create(PredefinedPropertyKey.FormatDuration);
-                if (originalMetadata.GeneralMetadata.HasProperty(key1))
+                var formatDurationKey = PropertyKeyFactory.Create(PredefinedPropertyKey.FormatDuration);
+                if (originalMetadata.GeneralMetadata.HasProperty(formatDurationKey))
                 {
-                    durationSeconds = originalMetadata.GeneralMetadata.GetDouble(key1);
+                    durationSeconds = originalMetadata.GeneralMetadata.GetDouble(formatDurationKey);
                 }
             }
 
@@ -2552,11 +2552,11 @@ namespace Elnolin.Plugins.DLNA.Data
             }
             else
             {
-                var key1 = PropertyKeyFactory.Create(PredefinedPropertyKey.FormatDuration);
+                var formatDurationKey = PropertyKeyFactory.Create(PredefinedPropertyKey.FormatDuration);
 
-                if (originalMetadata.GeneralMetadata.HasProperty(key1))
+                if (originalMetadata.GeneralMetadata.HasProperty(formatDurationKey))
                 {
-                    durationSeconds = originalMetadata.GeneralMetadata.GetDouble(key1);
+                    durationSeconds = originalMetadata.GeneralMetadata.GetDouble(formatDurationKey);
                 }
             }
 
