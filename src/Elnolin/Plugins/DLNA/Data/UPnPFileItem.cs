@@ -593,8 +593,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         {
                             if (DLNAStreamHelper.IsUPnPShutdown)
                             {
-                                TimeSpan temp = fileInfo.Duration;
-                                this.SetUnregistDeviceTimer(temp.TotalMilliseconds + TimeOut);
+                                this.SetUnregistDeviceTimer(fileInfo.Duration.TotalMilliseconds + TimeOut);
                             }
 
                             bool isTranscode = false;
