@@ -842,12 +842,12 @@ namespace Elnolin.Plugins.DLNA.Data
 
             IStream stream = null;
 
-            bool bNSPFile = false;
+            bool isNewPlaylist = false;
             if (fileName.Contains("nmh.m3u8"))
             {
                 if (!strNSPFileName.IsNullOrEmpty() && !fileName.Contains(strNSPFileName))
                 {
-                    bNSPFile = true;
+                    isNewPlaylist = true;
                 }
 
                 strNSPFileName = fileName;
@@ -893,7 +893,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         isMusic = true;
                     }
 
-                    if (string.Compare(this.Uri.LocalPath, DLNAStreamHelper.StreamFilePath, true) != 0 || DLNAStreamHelper.StreamSegment == null || bNSPFile)
+                    if (string.Compare(this.Uri.LocalPath, DLNAStreamHelper.StreamFilePath, true) != 0 || DLNAStreamHelper.StreamSegment == null || isNewPlaylist)
                     {
                         bool isLicenseLimited = false;
                         string profileType = DLNAVideoTranscodeStreamType.AVC.ToString();

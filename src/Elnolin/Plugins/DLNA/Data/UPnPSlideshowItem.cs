@@ -483,14 +483,14 @@ namespace Elnolin.Plugins.DLNA.Data
                     if ((DLNAStreamHelper.IsHLS(CommonSettings.Instance.DLNACurrentDeviceType, false, false, true, true)
                         && !fileName.IsNullOrEmpty()) || DLNAStreamHelper.IsMobilePlayer(CommonSettings.Instance.DLNACurrentDeviceType))
                     {
-                        bool isSameName = false;
-                        // isSameName is true when an earlier index name exists and the new one
-                        // does not contain it. Despite its name, this means a different playlist
-                        // was requested, so segmenting restarts even for the same slideshow.
+                        bool isNewPlaylist = false;
+                        // isNewPlaylist is true when an earlier index name exists and the new one
+                        // does not contain it. This means a different playlist was requested, so
+                        // segmenting restarts even for the same slideshow.
                         if(fileName.Contains("nmh.m3u8"))
                         {
                             if (!strNSPFileName.IsNullOrEmpty() && !fileName.Contains(strNSPFileName))
-                                isSameName = true;
+                                isNewPlaylist = true;
                             strNSPFileName = fileName;
                         }
 
@@ -521,7 +521,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                 // by display name) is being segmented, or when a new playlist name
                                 // was requested. Otherwise the running segmenter's index file is
                                 // reused.
-                                if ((DLNAStreamHelper.StreamSegment == null || strNMHSlideShow.IsNullOrEmpty() || string.Compare(strNMHSlideShow, m_name, StringComparison.CurrentCultureIgnoreCase) != 0) || isSameName)
+                                if ((DLNAStreamHelper.StreamSegment == null || strNMHSlideShow.IsNullOrEmpty() || string.Compare(strNMHSlideShow, m_name, StringComparison.CurrentCultureIgnoreCase) != 0) || isNewPlaylist)
                                 {
                                     LicenseLimitationId[] ids = { LicenseLimitationId.HideAdvertisingBanner, LicenseLimitationId.MediaSharingProtocolSendOut };
                                     bool isLimited = false;
