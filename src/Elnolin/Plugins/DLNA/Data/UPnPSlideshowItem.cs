@@ -239,27 +239,27 @@ namespace Elnolin.Plugins.DLNA.Data
 
                     if (timeline != null)
                     {
-                        INeTimelineGroup og = null;
-                        INeTimelineGroup ag = null;
+                        INeTimelineGroup videoGroup = null;
+                        INeTimelineGroup audioGroup = null;
 
                         // The loop stops as soon as both a visual group and an audio group are
                         // found, so the first group of each type is used.
-                        for (int i = 0; i < timeline.GroupsCount && (og == null || ag == null); i++)
+                        for (int i = 0; i < timeline.GroupsCount && (videoGroup == null || audioGroup == null); i++)
                         {
-                            INeTimelineGroup g = timeline.GetGroup(i);
+                            INeTimelineGroup group = timeline.GetGroup(i);
 
-                            if (g != null && og == null && g.Type == TLGroupType.TL_GROUP_TYPE_VISUAL)
-                                og = g;
-                            if (g != null && ag == null && g.Type == TLGroupType.TL_GROUP_TYPE_AUDIO)
-                                ag = g;
+                            if (group != null && videoGroup == null && group.Type == TLGroupType.TL_GROUP_TYPE_VISUAL)
+                                videoGroup = group;
+                            if (group != null && audioGroup == null && group.Type == TLGroupType.TL_GROUP_TYPE_AUDIO)
+                                audioGroup = group;
                         }
 
                         // A timeline without video or audio cannot be profiled. These exceptions
                         // are caught below and the profile stays null.
-                        if (og == null)
+                        if (videoGroup == null)
                             throw new ArgumentException("videoGroup");
 
-                        if (ag == null)
+                        if (audioGroup == null)
                             throw new ArgumentException("audioGroup");
 
                         INMTranscoderProfileFactory profileFact = new NMTranscoderProfileFactoryClass();
@@ -289,7 +289,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         {
                             // Heights up to 480 get NTSC, up to 576 get PAL, and larger heights
                             // get an empty format. For example, 720 and 1080 give "".
-                            profile.SetTvFormat(og.OutputFormat.VideoFormat.Height <= 480 ? "NTSC" : og.OutputFormat.VideoFormat.Height <= 576 ? "PAL" : "");
+                            profile.SetTvFormat(videoGroup.OutputFormat.VideoFormat.Height <= 480 ? "NTSC" : videoGroup.OutputFormat.VideoFormat.Height <= 576 ? "PAL" : "");
                             profile.SetUseConstantBitrate(true);
                         }
                         else
@@ -297,12 +297,12 @@ namespace Elnolin.Plugins.DLNA.Data
                             profile.SetUseConstantBitrate(false);
                         }
 
-                        profile.SetResolutionX(og.OutputFormat.VideoFormat.Width);
-                        profile.SetResolutionY(og.OutputFormat.VideoFormat.Height);
+                        profile.SetResolutionX(videoGroup.OutputFormat.VideoFormat.Width);
+                        profile.SetResolutionY(videoGroup.OutputFormat.VideoFormat.Height);
                         profile.SetVideoFrameRate(m_encodingProperties[index].Framerate);
                         profile.SetQuality(1.0);
                         profile.SetVideoBitrate(m_encodingProperties[index].VideoBitrate);
-                        profile.SetAudioSamplerate(ag.OutputFormat.AudioFormat.SamplesPerSecond);
+                        profile.SetAudioSamplerate(audioGroup.OutputFormat.AudioFormat.SamplesPerSecond);
                         // Audio is always stereo. WMV gets 384 kbit/s and the other formats 192
                         // kbit/s.
                         profile.SetAudioChannels(2);
@@ -853,22 +853,22 @@ namespace Elnolin.Plugins.DLNA.Data
         [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
         private void SetEncodingPropertiesToTimeline(EncodingProperties encProp, INeTimeline timeline)
         {
-            INeTimelineGroup vg = null;
+            INeTimelineGroup videoGroup = null;
 
-            for (int i = 0; i < timeline.GroupsCount && vg == null; i++)
+            for (int i = 0; i < timeline.GroupsCount && videoGroup == null; i++)
             {
-                INeTimelineGroup g = timeline.GetGroup(i);
+                INeTimelineGroup group = timeline.GetGroup(i);
 
-                if (g != null && g.Type == TLGroupType.TL_GROUP_TYPE_VISUAL)
+                if (group != null && group.Type == TLGroupType.TL_GROUP_TYPE_VISUAL)
                 {
-                    vg = g;
+                    videoGroup = group;
                     break;
                 }
             }
 
-            if (vg != null)
+            if (videoGroup != null)
             {
-                TLOutputFormat outFormat = vg.OutputFormat;
+                TLOutputFormat outFormat = videoGroup.OutputFormat;
 
                 outFormat.VideoFormat.Width = encProp.Width;
                 outFormat.VideoFormat.Height = encProp.Height;
@@ -884,7 +884,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
                 // The changed format is assigned back to the group, so the group gets the new
                 // values even when OutputFormat is returned by value.
-                vg.OutputFormat = outFormat;
+                videoGroup.OutputFormat = outFormat;
             }
         }
 
