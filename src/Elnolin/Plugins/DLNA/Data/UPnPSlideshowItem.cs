@@ -513,7 +513,7 @@ namespace Elnolin.Plugins.DLNA.Data
                         else if (fileName.Contains(".m3u8") || fileName.Contains("segmentFile"))
                         {
                             string path = string.Empty;
-                            int flag_m3u8 = -1;
+                            int status = -1;
                             if (fileName.Contains(".m3u8"))
                             {
                                 // Segmenting restarts when no segmenter exists, when no slideshow
@@ -606,11 +606,11 @@ namespace Elnolin.Plugins.DLNA.Data
                                 {
                                     if (DLNAStreamHelper.StreamSegment == null)
                                         return null;
-                                    flag_m3u8 = DLNAStreamHelper.StreamSegment.GetFullIndexFile(out path);
+                                    status = DLNAStreamHelper.StreamSegment.GetFullIndexFile(out path);
 
-                                    if (flag_m3u8 == -1)
+                                    if (status == -1)
                                         Thread.Sleep(500);
-                                    else if (flag_m3u8 == 6)
+                                    else if (status == 6)
                                     {
                                         DLNAStreamHelper.ShowSegmentNotEnoughSpaceMessageBox();
                                         return null;
@@ -642,7 +642,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                     if (DLNAStreamHelper.StreamSegment == null)
                                         return null;
 
-                                    flag_m3u8 = DLNAStreamHelper.StreamSegment.CheckSegmentFile(fileName);
+                                    status = DLNAStreamHelper.StreamSegment.CheckSegmentFile(fileName);
                           
                                     // The segmenter status is checked on every attempt, before the
                                     // segment result, so a disk-space failure ends the wait at
@@ -655,7 +655,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
                                     // Only a -1 result counts as an attempt here. Each attempt
                                     // waits 500 ms, with at most 10 attempts.
-                                    if (flag_m3u8 == -1)
+                                    if (status == -1)
                                     {
                                         Thread.Sleep(500);
                                         count++;
