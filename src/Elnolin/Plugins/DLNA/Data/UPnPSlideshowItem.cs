@@ -126,12 +126,12 @@ namespace Elnolin.Plugins.DLNA.Data
         /// </summary>
         private void InitEncodingProfiles()
         {
-            var p1 = new EncodingProperties { Width = 1920, Height = 1080, Framerate = 29.97, VideoBitrate = 15000000, StreamType = EStreamType.MPEG2_TTS };
-            var p2 = new EncodingProperties { Width = 1280, Height = 720, Framerate = 29.97, VideoBitrate = 10000000, StreamType = EStreamType.MPEG2_TTS };
-            var p3 = new EncodingProperties { Width = 640, Height = 480, Framerate = 29.97, VideoBitrate = 8000000, StreamType = EStreamType.MPEG2_TTS };
-            var p4 = new EncodingProperties { Width = 1280, Height = 720, Framerate = 30, VideoBitrate = 3000000, StreamType = EStreamType.AVCAAC_TTS };
-            var p5 = new EncodingProperties { Width = 640, Height = 480, Framerate = 30, VideoBitrate = 2000000, StreamType = EStreamType.AVCAAC_TTS };
-            var p6 = new EncodingProperties { Width = 320, Height = 240, Framerate = 30, VideoBitrate = 1000000, StreamType = EStreamType.AVCAAC_TTS };
+            var mpeg2Quality = new EncodingProperties { Width = 1920, Height = 1080, Framerate = 29.97, VideoBitrate = 15000000, StreamType = EStreamType.MPEG2_TTS };
+            var mpeg2Middle = new EncodingProperties { Width = 1280, Height = 720, Framerate = 29.97, VideoBitrate = 10000000, StreamType = EStreamType.MPEG2_TTS };
+            var mpeg2Performance = new EncodingProperties { Width = 640, Height = 480, Framerate = 29.97, VideoBitrate = 8000000, StreamType = EStreamType.MPEG2_TTS };
+            var avcQuality = new EncodingProperties { Width = 1280, Height = 720, Framerate = 30, VideoBitrate = 3000000, StreamType = EStreamType.AVCAAC_TTS };
+            var avcMiddle = new EncodingProperties { Width = 640, Height = 480, Framerate = 30, VideoBitrate = 2000000, StreamType = EStreamType.AVCAAC_TTS };
+            var avcPerformance = new EncodingProperties { Width = 320, Height = 240, Framerate = 30, VideoBitrate = 1000000, StreamType = EStreamType.AVCAAC_TTS };
 
             switch (CommonSettings.Instance.DLNACurrentDeviceType)
             {
@@ -140,42 +140,42 @@ namespace Elnolin.Plugins.DLNA.Data
                     switch (DLNAStreamHelper.DLNATranscodeResolution)
                     {
                         case TranscodeResolution.Quality:
-                            m_encodingProperties.Add(p4);
+                            m_encodingProperties.Add(avcQuality);
                             break;
                         case TranscodeResolution.Middle:
-                            m_encodingProperties.Add(p5);
+                            m_encodingProperties.Add(avcMiddle);
                             break;
                         case TranscodeResolution.Performance:
-                            m_encodingProperties.Add(p6);
+                            m_encodingProperties.Add(avcPerformance);
                             break;
                         default:
-                            m_encodingProperties.Add(p5);
+                            m_encodingProperties.Add(avcMiddle);
                             break;
                     }
                     break;
                 case DLNADeviceType.PrivatePs4:
                 case DLNADeviceType.PrivateTV:
-                    m_encodingProperties.Add(p1);
-                    m_encodingProperties.Add(p2);
-                    m_encodingProperties.Add(p3);
-                    m_encodingProperties.Add(p4);
-                    m_encodingProperties.Add(p5);
-                    m_encodingProperties.Add(p6);
+                    m_encodingProperties.Add(mpeg2Quality);
+                    m_encodingProperties.Add(mpeg2Middle);
+                    m_encodingProperties.Add(mpeg2Performance);
+                    m_encodingProperties.Add(avcQuality);
+                    m_encodingProperties.Add(avcMiddle);
+                    m_encodingProperties.Add(avcPerformance);
                     break;
                 default:
                     switch (DLNAStreamHelper.DLNATranscodeResolution)
                     {
                         case TranscodeResolution.Quality:
-                            m_encodingProperties.Add(p1);
+                            m_encodingProperties.Add(mpeg2Quality);
                             break;
                         case TranscodeResolution.Middle:
-                            m_encodingProperties.Add(p2);
+                            m_encodingProperties.Add(mpeg2Middle);
                             break;
                         case TranscodeResolution.Performance:
-                            m_encodingProperties.Add(p3);
+                            m_encodingProperties.Add(mpeg2Performance);
                             break;
                         default:
-                            m_encodingProperties.Add(p2);
+                            m_encodingProperties.Add(mpeg2Middle);
                             break;
                     }
                     break;
