@@ -577,7 +577,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                         // Timeline duration is in 100-nanosecond ticks, and
                                         // integer division truncates to whole seconds. For
                                         // example, 125,000,000 ticks gives 12 s.
-                                        duration = timeline.Duration / 10000000;
+                                        duration = timeline.Duration / TimeSpan.TicksPerSecond;
                                     }
 
                                     // A fresh GUID names the new temp folder. If the folder cannot
@@ -741,7 +741,7 @@ namespace Elnolin.Plugins.DLNA.Data
                     int audiorate = profile.GetAudioBitrate();
                     long size = 1000000;
                     // Runtime in seconds as a double, converted from 100-nanosecond ticks.
-                    double dRuntime = timeline.Duration / 10000000.0;
+                    double dRuntime = timeline.Duration / (double)TimeSpan.TicksPerSecond;
                     switch (m_encodingProperties[index].StreamType)
                     {
                         case EStreamType.MPEG2_PS:
@@ -874,7 +874,7 @@ namespace Elnolin.Plugins.DLNA.Data
                 outFormat.VideoFormat.Height = encProp.Height;
                 // Frame duration is in 100-nanosecond ticks. For example, 29.97 fps gives 333,667
                 // and 30 fps gives 333,333.
-                outFormat.VideoFormat.FrameDuration = (long)(10000000.0 / encProp.Framerate);
+                outFormat.VideoFormat.FrameDuration = (long)(TimeSpan.TicksPerSecond / encProp.Framerate);
 
                 // Only 640×480 and 320×240 get 4:3, and every other size is set to 16:9.
                 if ((encProp.Width == 640 && encProp.Height == 480) || (encProp.Width == 320 && encProp.Height == 240))
