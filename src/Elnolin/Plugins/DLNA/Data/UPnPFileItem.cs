@@ -674,8 +674,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                                     break;
                                                 }
 
-                                                bool result = DLNAStreamHelper.ResetStreamingTempFolder(name, fileInfo.Duration);
-                                                if (result)
+                                                if (DLNAStreamHelper.ResetStreamingTempFolder(name, fileInfo.Duration))
                                                 {
                                                     DLNAStreamHelper.StartHLSTranscode(new Uri(fullName), DLNAStreamHelper.DLNATranscodeResolution, false, fileInfo.Duration, index, rotation);
                                                     string m3u8FileName = fileInfo.FilePath + ".m3u8";
@@ -763,8 +762,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                                     break;
                                                 }
 
-                                                bool result = DLNAStreamHelper.ResetStreamingTempFolder(name, fileInfo.Duration);
-                                                if (result)
+                                                if (DLNAStreamHelper.ResetStreamingTempFolder(name, fileInfo.Duration))
                                                 {
                                                     DLNAStreamHelper.StartHLSTranscode(new Uri(fullName), DLNAStreamHelper.DLNATranscodeResolution, true, fileInfo.Duration, index, rotation);
                                                     string m3u8FileName = fileInfo.FilePath + ".m3u8";
@@ -930,9 +928,7 @@ namespace Elnolin.Plugins.DLNA.Data
                             string name = fullName2.Substring(pos1 + 1, extPos1 - pos1 - 1);
                             if (!name.IsNullOrEmpty())
                             {
-                                bool result = DLNAStreamHelper.ResetStreamingTempFolder(name, TimeSpan.FromSeconds((long)duration));
-
-                                if (result)
+                                if (DLNAStreamHelper.ResetStreamingTempFolder(name, TimeSpan.FromSeconds((long)duration)))
                                 {
                                     int resolution = Convert.ToInt32(fileName.Substring(0, 1), CultureInfo.InvariantCulture);
                                     TranscodeResolution resolutionType = TranscodeResolution.Middle;
