@@ -2279,34 +2279,34 @@ namespace Elnolin.Plugins.DLNA.Data
                 return null;
             }
 
-            int transcodedBitsPerSample = sampleRate * channels * 16;           // 1.411 mbps (LPCM)
-            long transcodedBytesPerSecond = Convert.ToInt64(sampleRate * durationSeconds) * channels * 2;
+            int transcodedBitsPerSecond = sampleRate * channels * 16;           // 1.411 mbps (LPCM)
+            long transcodedSize = Convert.ToInt64(sampleRate * durationSeconds) * channels * 2;
 
             switch (transcodeType)
             {
                 case DLNAAudioTranscodeStreamType.LCAACTTS_LOW:
                     sampleRate = 44100;
-                    transcodedBitsPerSample = 128000;                           // 128.0 kbps
-                    transcodedBytesPerSecond = (long)((long)(durationSeconds * 1000) * 1.01 * transcodedBitsPerSample / (8 * 1000));
+                    transcodedBitsPerSecond = 128000;                           // 128.0 kbps
+                    transcodedSize = (long)((long)(durationSeconds * 1000) * 1.01 * transcodedBitsPerSecond / (8 * 1000));
                     break;
                 case DLNAAudioTranscodeStreamType.LCAACTTS:
                     sampleRate = 44100;
-                    transcodedBitsPerSample = 128000;
-                    transcodedBytesPerSecond = (long)((long)(durationSeconds * 1000) * 1.01 * transcodedBitsPerSample / (8 * 1000) + (64 * 1024));
+                    transcodedBitsPerSecond = 128000;
+                    transcodedSize = (long)((long)(durationSeconds * 1000) * 1.01 * transcodedBitsPerSecond / (8 * 1000) + (64 * 1024));
                     break;
                 case DLNAAudioTranscodeStreamType.MP3:
                     sampleRate = 44100;
-                    transcodedBitsPerSample = 96000;                            // 96.0 kbps
-                    transcodedBytesPerSecond = (long)((long)(durationSeconds * 1000) * 1 * transcodedBitsPerSample / (8 * 1000));
+                    transcodedBitsPerSecond = 96000;                            // 96.0 kbps
+                    transcodedSize = (long)((long)(durationSeconds * 1000) * 1 * transcodedBitsPerSecond / (8 * 1000));
                     break;
                 case DLNAAudioTranscodeStreamType.LPCM:
                     sampleRate = 48000;
-                    transcodedBitsPerSample = sampleRate * channels * 16;       // 1.536 mbps (LPCM)
+                    transcodedBitsPerSecond = sampleRate * channels * 16;       // 1.536 mbps (LPCM)
                     break;
                 case DLNAAudioTranscodeStreamType.WMA:
                     sampleRate = 44100;
-                    transcodedBitsPerSample = 128000;
-                    transcodedBytesPerSecond = (long)((long)(durationSeconds * 1000) * 1.01 * transcodedBitsPerSample / (8 * 1000));
+                    transcodedBitsPerSecond = 128000;
+                    transcodedSize = (long)((long)(durationSeconds * 1000) * 1.01 * transcodedBitsPerSecond / (8 * 1000));
                     break;
                 default:
                     break;
@@ -2316,8 +2316,8 @@ namespace Elnolin.Plugins.DLNA.Data
             metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
 
             metadata.GeneralMetadata.SetDouble(PropertyKeyFactory.Create(PredefinedPropertyKey.Duration), durationSeconds);
-            metadata.GeneralMetadata.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSample); // Important: A conforming device *must* support the header signaled bitrate
-            metadata.GeneralMetadata.SetInt64(PropertyKeyFactory.Create(PredefinedPropertyKey.FormatSize), transcodedBytesPerSecond);  // We must have a close approximation of the bitrate *for all data (header+payload)* based on the container format and content. +/- 5% is fine.
+            metadata.GeneralMetadata.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSecond); // Important: A conforming device *must* support the header signaled bitrate
+            metadata.GeneralMetadata.SetInt64(PropertyKeyFactory.Create(PredefinedPropertyKey.FormatSize), transcodedSize);  // We must have a close approximation of the bitrate *for all data (header+payload)* based on the container format and content. +/- 5% is fine.
 
             metadata.GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.UpnpClass), this.UPnPMediaClass);
             metadata.GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.TitleSort), this.DisplayName);
@@ -2374,7 +2374,7 @@ namespace Elnolin.Plugins.DLNA.Data
 
             IPropertyContainer audio = new PropertyContainer();
             audio.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.StreamType), "AUDIO");
-            audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSample);
+            audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSecond);
             audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.SamplingRate), sampleRate);
             audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.AudioSampleSize), 16);
             audio.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.AudioChannels), channels);
@@ -2662,16 +2662,16 @@ namespace Elnolin.Plugins.DLNA.Data
                     break;
             }
 
-            long transcodedBytesPerSecond = (long)(durationSeconds * 1.10 * (transcodedVideoBitsPerSecond + transcodedAudioBitsPerSecond) / 8 + (128 * 1024)); // Bitrate estimation in number of bytes, with extra 128KB for safety
+            long transcodedSize = (long)(durationSeconds * 1.10 * (transcodedVideoBitsPerSecond + transcodedAudioBitsPerSecond) / 8 + (128 * 1024)); // Bitrate estimation in number of bytes, with extra 128KB for safety
 
             // Bitrate calculation according to the formula used for transcoding (limit to a max value), reverse calculation
-            int transcodedBitsPerSecond = (int)(transcodedBytesPerSecond * 8 / durationSeconds);
+            int transcodedBitsPerSecond = (int)(transcodedSize * 8 / durationSeconds);
 
             IObjectMetadata metadata = null;
             metadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataStore.CreateEmptyObjectMetadata();
             metadata.GeneralMetadata.SetDouble(PropertyKeyFactory.Create(PredefinedPropertyKey.Duration), durationSeconds);
             metadata.GeneralMetadata.SetInt32(PropertyKeyFactory.Create(PredefinedPropertyKey.Bitrate), transcodedBitsPerSecond); // Important: A conforming device *must* support the header signaled bitrate
-            metadata.GeneralMetadata.SetInt64(PropertyKeyFactory.Create(PredefinedPropertyKey.FormatSize), transcodedBytesPerSecond);  // We must have a close approximation of the bitrate *for all data (header+payload)* based on the container format and content. +/- 5% is fine.
+            metadata.GeneralMetadata.SetInt64(PropertyKeyFactory.Create(PredefinedPropertyKey.FormatSize), transcodedSize);  // We must have a close approximation of the bitrate *for all data (header+payload)* based on the container format and content. +/- 5% is fine.
 
             metadata.GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.UpnpClass), this.UPnPMediaClass);
             metadata.GeneralMetadata.SetString(PropertyKeyFactory.Create(PredefinedPropertyKey.TitleSort), this.DisplayName);
