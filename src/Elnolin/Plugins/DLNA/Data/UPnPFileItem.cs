@@ -919,13 +919,13 @@ namespace Elnolin.Plugins.DLNA.Data
                         }
 
                         DLNAStreamHelper.StopHLSTranscode();
-                        string fullName2 = this.Uri.LocalPath;
-                        int pos1 = fullName2.LastIndexOf("\\", StringComparison.OrdinalIgnoreCase);
-                        if (pos1 >= 0)
+                        string localPath = this.Uri.LocalPath;
+                        int separatorPos = localPath.LastIndexOf("\\", StringComparison.OrdinalIgnoreCase);
+                        if (separatorPos >= 0)
                         {
-                            int extPos1 = fullName2.Length;
-                            extPos1 = fullName2.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
-                            string name = fullName2.Substring(pos1 + 1, extPos1 - pos1 - 1);
+                            int extensionPos = localPath.Length;
+                            extensionPos = localPath.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
+                            string name = localPath.Substring(separatorPos + 1, extensionPos - separatorPos - 1);
                             if (!name.IsNullOrEmpty())
                             {
                                 if (DLNAStreamHelper.ResetStreamingTempFolder(name, TimeSpan.FromSeconds((long)duration)))
@@ -945,7 +945,7 @@ namespace Elnolin.Plugins.DLNA.Data
                                             break;
                                     }
 
-                                    DLNAStreamHelper.StartHLSTranscode(new Uri(fullName2), resolutionType, isMusic == true ? false : true, TimeSpan.FromSeconds((long)duration), resolution, rotation);
+                                    DLNAStreamHelper.StartHLSTranscode(new Uri(localPath), resolutionType, isMusic == true ? false : true, TimeSpan.FromSeconds((long)duration), resolution, rotation);
                                     string m3u8FileName = this.Uri.LocalPath + ".m3u8";
                                     stream = DLNAStreamHelper.OpenTranscodeHLSStream(m3u8FileName);
                                     DLNAStreamHelper.StreamFilePath = this.Uri.LocalPath;
