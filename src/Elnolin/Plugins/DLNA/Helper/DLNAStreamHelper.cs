@@ -722,7 +722,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                 int oRet;
                 try
                 {
-                    oRet = NativeMethods.SHCreateStreamOnFileEx(fileName, 32, 0x08000000u, false, null, out retVal);
+                    oRet = NativeMethods.SHCreateStreamOnFileEx(fileName, NativeMethods.STGM_READ | (uint)NativeMethods.STGM_SHARE_DENY_WRITE, NativeMethods.FILE_FLAG_SEQUENTIAL_SCAN, false, null, out retVal);
                 }
                 catch (DllNotFoundException)
                 {
