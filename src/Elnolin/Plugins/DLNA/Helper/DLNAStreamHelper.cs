@@ -988,10 +988,10 @@ namespace Elnolin.Plugins.DLNA.Helper
                     try
                     {
                         tempFolder = tempFolder.TrimEnd(Path.DirectorySeparatorChar);
-                        string _tempFolder = tempFolder + Path.DirectorySeparatorChar + "Streaming";
+                        string streamingFolder = tempFolder + Path.DirectorySeparatorChar + "Streaming";
 
-                        if (System.IO.Directory.Exists(_tempFolder))
-                            CleanUp(new DirectoryInfo(_tempFolder));
+                        if (System.IO.Directory.Exists(streamingFolder))
+                            CleanUp(new DirectoryInfo(streamingFolder));
 
                     }
                     catch (Exception ex)
