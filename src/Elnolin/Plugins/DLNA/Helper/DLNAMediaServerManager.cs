@@ -709,14 +709,14 @@ namespace Elnolin.Plugins.DLNA.Helper
 
             if (originalMetadata != null)
             {
-                string video_type = string.Empty;
-                object video_type_obj = originalMetadata.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.MimeType));
-                if (video_type_obj != null)
+                string music_type = string.Empty;
+                object music_type_obj = originalMetadata.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.MimeType));
+                if (music_type_obj != null)
                 {
-                    video_type = (string)video_type_obj;
+                    music_type = (string)music_type_obj;
                 }
 
-                needTranscode = !this.IsFoundProtocol(video_type,"");
+                needTranscode = !this.IsFoundProtocol(music_type,"");
             }
 
             return needTranscode;
