@@ -215,8 +215,8 @@ namespace Elnolin.Plugins.DLNA.Helper
 			// last playlist written is described.
 			playlistIndexToFiles.Clear();
 			StartIndex = currentIndex;
-            DLNAStreamHelper.DLNATranscodeResolution = (TranscodeResolution)Properties.Settings.Default.TranscodeResolution;
-            DLNAStreamHelper.DLNATranscodeType = (TranscodeType)Properties.Settings.Default.TranscodeType;
+            DLNAStreamHelper.DLNATranscodeResolution = Properties.Settings.Default.TranscodeResolution;
+            DLNAStreamHelper.DLNATranscodeType = Properties.Settings.Default.TranscodeType;
 
 			int mediaIndex = 0;
 			string filePath = Properties.Settings.Default.TempFolder;
