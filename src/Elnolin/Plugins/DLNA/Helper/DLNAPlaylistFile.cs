@@ -67,7 +67,6 @@ namespace Elnolin.Plugins.DLNA.Helper
 			get {
 				// This must build the same path that CreatePlaylistFile writes to; change both
 				// together.
-				string playistFile = string.Empty;
 				string filePath = Properties.Settings.Default.TempFolder;
 				// Falls back to the system temp folder when the configured folder is unset or does
 				// not exist.
@@ -77,8 +76,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 				}
 				filePath = filePath.TrimEnd('\\');
 				var playlistDir = filePath + "\\Streaming\\m3u8";
-				playistFile = playlistDir + "\\playlist.m3u8";
-				return playistFile; 
+				return playlistDir + "\\playlist.m3u8";
 			} 
 		}
 
@@ -133,8 +131,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
 			if (fileName == null)
 			{
-				extension = String.Empty;
-				return extension;
+				return String.Empty;
 			}
 
 			string fileExt = fileName;
