@@ -125,7 +125,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 		/// Returns only the extension the playlist entry should carry, not a file name; a null
 		/// input gives an empty string.
 		/// </summary>
-		public static string GetFileName(string fileName, IObjectMetadata metadata, MediaKind mediaKind)
+		public static string GetFileExtension(string fileName, IObjectMetadata metadata, MediaKind mediaKind)
 		{
 			string extension = string.Empty;
 
@@ -282,7 +282,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 								mediaPath = new MediaPath(item.Uri, false);
 								IObjectMetadata metadata = GlobalMetadataProvider.GetMetadata(mediaPath, DLNAStreamHelper.GetMetadataPropertiesToExtract(), System.IO.File.GetLastWriteTimeUtc(item.Uri.LocalPath));
 								
-								string itemExtension = GetFileName(item.Uri.LocalPath, metadata, mediaKind);
+								string itemExtension = GetFileExtension(item.Uri.LocalPath, metadata, mediaKind);
 								string playlistItem = itemName + itemExtension;
 
 							    // The cover art sits next to the item under the same base name
