@@ -82,11 +82,9 @@ namespace Elnolin.Plugins.DLNA.Helper
 
             try
             {
-                object webServerPort = accessor.GetSetting(SettingNames.WebServerPort);
-                WebServerPort = (int)webServerPort;
+                WebServerPort = (int)accessor.GetSetting(SettingNames.WebServerPort);
 
-                object allowUnknownMacAddresses = accessor.GetSetting(SettingNames.AllowUnknownMacAddresses);
-                AllowUnknownMacAddresses = (bool)allowUnknownMacAddresses;
+                AllowUnknownMacAddresses = (bool)accessor.GetSetting(SettingNames.AllowUnknownMacAddresses);
 
                 AreSettingsValid = true;
             }
@@ -193,8 +191,7 @@ namespace Elnolin.Plugins.DLNA.Helper
 
                     try
                     {
-                        var settings = CreateDeviceSettings(deviceList, accessControl.AccessControlId);
-                        settingsList.AddRange(settings);
+                        settingsList.AddRange(CreateDeviceSettings(deviceList, accessControl.AccessControlId));
                     }
                     finally
                     {
