@@ -184,8 +184,7 @@ namespace Elnolin.Plugins.DLNA.Helper
                 // The COM list is released in the finally block even when enumeration throws.
                 accessControlList = server.GetAccessControlList();
 
-                foreach (var accessControl in accessControlList.OfType<INMMSAccessControl>()
-                    .Select(ac => ac))
+                foreach (var accessControl in accessControlList.OfType<INMMSAccessControl>())
                 {
                     var deviceList = accessControl.Devices;
 
