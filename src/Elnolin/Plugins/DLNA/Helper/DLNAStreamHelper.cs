@@ -1318,7 +1318,7 @@ namespace Elnolin.Plugins.DLNA.Helper
         /// </summary>
         public static IPropertyKey[] GetMetadataPropertiesToExtract()
         {
-            IPropertyKey[] properties = {
+            return new IPropertyKey[] {
                               PropertyKeyFactory.Create(PredefinedPropertyKey.Property_FileName),
                               PropertyKeyFactory.Create(PredefinedPropertyKey.Property_FolderName),
                               PropertyKeyFactory.Create(PredefinedPropertyKey.Property_ContentType),
@@ -1355,8 +1355,6 @@ namespace Elnolin.Plugins.DLNA.Helper
                               PropertyKeyFactory.Create(PredefinedPropertyKey.Property_VirtualPath),
                               PropertyKeyFactory.Create(ExtendedPropertyKey.Property_Stream_aggregateKey)
                               };
-
-            return properties;
         }
     }
 }
