@@ -97,7 +97,7 @@ namespace Elnolin.Plugins.DLNA.OptionTabs
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(() =>
                 {
                     if (viewmodel != null)
-                        viewmodel.Port = 45678;
+                        viewmodel.Port = DLNAOptionViewModel.DefaultPort;
                 }));
             }
 
