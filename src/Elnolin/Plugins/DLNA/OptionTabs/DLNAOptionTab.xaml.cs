@@ -81,12 +81,11 @@ namespace Elnolin.Plugins.DLNA.OptionTabs
                 return true;
 
             var owner = this.FindParent<Window>();
-            var text1 = Strings.IDS_PLUGIN_DLNA_MESSAGE_INVALIDPORT_TEXT1;
-            var text2 = Strings.IDS_PLUGIN_DLNA_MESSAGE_INVALIDPORT_TEXT2;
-            var messageFormat = string.Format(CultureInfo.CurrentCulture, "{0}\n\n{1}", text1, text2);
+            var message = string.Format(CultureInfo.CurrentCulture, "{0}\n\n{1}",
+                Strings.IDS_PLUGIN_DLNA_MESSAGE_INVALIDPORT_TEXT1, Strings.IDS_PLUGIN_DLNA_MESSAGE_INVALIDPORT_TEXT2);
             var uri = new Uri("pack://application:,,,/MediaHub.Sdk;Component/Resources/Icons/icon_warning_24.png");
             var bitmapFrame = BitmapFrame.Create(uri, BitmapCreateOptions.None, BitmapCacheOption.Default);
-            var dialogResult = UXMessageBox.Show(owner, messageFormat,
+            var dialogResult = UXMessageBox.Show(owner, message,
                 Strings.IDS_PLUGIN_DLNA_MESSAGE_INVALIDPORT_TITLE,
                 MessageBoxButton.OKCancel, bitmapFrame, MessageBoxResult.Cancel);
 
