@@ -672,11 +672,11 @@ namespace Elnolin.Plugins.DLNA.ViewModels
 
             // Devices that share an access control identifier are shown as one composite entry.
             // The grouped list is rebuilt from scratch on every update.
-            var k = from d in devices group d by d.AccessControlId;
+            var deviceGroups = from d in devices group d by d.AccessControlId;
             groupedDevices.Clear();
-            foreach (var item in k)
+            foreach (var deviceGroup in deviceGroups)
             {
-                ComposedDeviceViewModel composedDeviceViewModel = new ComposedDeviceViewModel(item);
+                ComposedDeviceViewModel composedDeviceViewModel = new ComposedDeviceViewModel(deviceGroup);
                 this.groupedDevices.Add(composedDeviceViewModel);
                 string ipAddressAndHost;
                 bool isFound = this.macAddressToIpAddressAndHostName.TryGetValue(composedDeviceViewModel.AccessControlId, out ipAddressAndHost);
@@ -684,14 +684,14 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                 // with the fresh value.
                 if (ipAddressAndHost != null || !isFound)
                 {
-                    string newString = (composedDeviceViewModel.IpAddress + macAddressToIpAndHostSeparatorString + composedDeviceViewModel.HostName).Trim();
-                    if (newString != ipAddressAndHost)
+                    string newIpAddressAndHost = (composedDeviceViewModel.IpAddress + macAddressToIpAndHostSeparatorString + composedDeviceViewModel.HostName).Trim();
+                    if (newIpAddressAndHost != ipAddressAndHost)
                     {
                         // A bare ":" carries no information and is never stored, so a known value
                         // is not overwritten by an empty one.
-                        if (newString != macAddressToIpAndHostSeparatorString)
+                        if (newIpAddressAndHost != macAddressToIpAndHostSeparatorString)
                         {
-                            this.macAddressToIpAddressAndHostName[composedDeviceViewModel.AccessControlId] = newString;
+                            this.macAddressToIpAddressAndHostName[composedDeviceViewModel.AccessControlId] = newIpAddressAndHost;
                             this.isMacAddressToIpAddressAndHostNameChanged = true;
                         }
                         else if (ipAddressAndHost != null && ipAddressAndHost != macAddressToIpAndHostSeparatorString)
