@@ -1651,15 +1651,15 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                 // composite counts as hidden if any member is hidden, and as allowed only if every
                 // member is allowed.
                 this.isAllowed = true;
-                foreach (var k in group)
+                foreach (var device in group)
                 {
-                    this.Devices.Add(k);
-                    if (k.IsHidden)
+                    this.Devices.Add(device);
+                    if (device.IsHidden)
                     {
                         this.isHidden = true;
                     }
 
-                    if (!k.IsAllowed)
+                    if (!device.IsAllowed)
                     {
                         this.isAllowed = false;
                     }
@@ -1852,7 +1852,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                         groupItems = new SortedSet<string>();
                     }
 
-                    groupItems.UnionWith(from k in Devices.OfType<OneDeviceViewModel>() select k.RawName);
+                    groupItems.UnionWith(from device in Devices.OfType<OneDeviceViewModel>() select device.RawName);
                     return groupItems;
                 }
             }
@@ -1898,7 +1898,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                 {
                     // An empty group counts as offline, because zero offline devices equals a
                     // count of zero.
-                    return Devices.Where(k => k.IsOffline).Count() == Devices.Count();
+                    return Devices.Where(device => device.IsOffline).Count() == Devices.Count();
                 }
 
                 // Setting the offline flag is ignored, because it is always derived from the
