@@ -92,7 +92,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                                       StringComparison.Ordinal))
                     {
                         SidebarItem item =
-                            SidebarCategory.GetDescendants(category.Items).Where(item1 => item1.IsEnabled).FirstOrDefault();
+                            SidebarCategory.GetDescendants(category.Items).Where(descendant => descendant.IsEnabled).FirstOrDefault();
                         if (item != null)
                         {
                             this.MainView.TrySelectView(item.ViewMode, item);
@@ -106,7 +106,7 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                     // previously selected item has previous selected sub item in this category.
                     // try to activate and select it.
                     SidebarItem item = previousSelectedCategorySubItem.Where(
-                        item1 => item1.Key == category && item1.Value != null && item1.Value.IsEnabled).First().Value;
+                        entry => entry.Key == category && entry.Value != null && entry.Value.IsEnabled).First().Value;
                     if (item != null)
                         item.IsSelected = true;
                     this.SelectedItem = item;
