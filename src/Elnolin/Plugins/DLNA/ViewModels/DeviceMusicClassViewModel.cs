@@ -366,15 +366,15 @@ namespace Elnolin.Plugins.DLNA.ViewModels
         // Hidden, deleted and removed items are taken out of the detail list. The list is copied
         // with ToList first, so removing items does not change the collection while it is
         // enumerated.
-        IList list = (IList)this.CurrentDetailCollectionView.SourceCollection;
-        if (list != null)
+        IList detailItems = (IList)this.CurrentDetailCollectionView.SourceCollection;
+        if (detailItems != null)
         {
-          foreach (var deletedItem in list.OfType<IUIMediaItem>()
+          foreach (var deletedItem in detailItems.OfType<IUIMediaItem>()
                                           .Where(item => (((IMediaItem)item).IsHidden 
                                                        || ((IMediaItem)item).IsDeleted 
                                                        || ((IMediaItem)item).IsFileRemoved)).ToList())
           {
-            list.Remove(deletedItem);
+            detailItems.Remove(deletedItem);
           }
         }
       }
