@@ -356,8 +356,8 @@ namespace Elnolin.Plugins.DLNA.ViewModels
         {
             CanExecuteCallback = (a) =>
             {
-                var v = SupportedMediaItemViewModes.FirstOrDefault();
-                return v != null && MediaItemViewMode != v;
+                var overviewMode = SupportedMediaItemViewModes.FirstOrDefault();
+                return overviewMode != null && MediaItemViewMode != overviewMode;
             },
             ExecuteCallback = (a) => GoToOverview()
         };
