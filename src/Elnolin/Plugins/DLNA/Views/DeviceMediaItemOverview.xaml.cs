@@ -95,13 +95,13 @@ namespace Elnolin.Plugins.DLNA.Views
             // container so arrow keys continue from the selection rather than from the top.
             if (contentView == Keyboard.FocusedElement && contentView.Items.Count > 0 && contentView.SelectedItem != null)
             {
-                var item = contentView.ContainerFromItem(contentView.SelectedItem);
+                var container = contentView.ContainerFromItem(contentView.SelectedItem);
                 
                 // The container is null while the selected item is virtualized or not yet
                 // generated; focus then stays on the list.
-                if (item != null)
+                if (container != null)
                 {
-                    Keyboard.Focus(item);
+                    Keyboard.Focus(container);
                 }
             }
         }
