@@ -1601,27 +1601,27 @@ namespace MediaController.PlayTo.DLNA
         {
             get
             {
-                var cdv = m_clientDevice;
-                string dtmp = null;
-                if (cdv != null)
+                var clientDevice = m_clientDevice;
+                string displayName = null;
+                if (clientDevice != null)
                 {
                     try
                     {
-                        dtmp = cdv.DisplayName;
+                        displayName = clientDevice.DisplayName;
                     }
                     catch (System.Exception)
                     {
                     }
                 }
-                if (dtmp == null)
+                if (displayName == null)
                 {
-                    dtmp = this.lastDisplayName;
+                    displayName = this.lastDisplayName;
                 }
-                else if (dtmp != lastDisplayName)
+                else if (displayName != lastDisplayName)
                 {
-                    lastDisplayName = dtmp;
+                    lastDisplayName = displayName;
                 }
-                return dtmp;
+                return displayName;
             }
         }
 
@@ -1629,27 +1629,27 @@ namespace MediaController.PlayTo.DLNA
         {
             get
             {
-                var cdv = m_clientDevice;
-                string dtmp = null;
-                if (cdv != null)
+                var clientDevice = m_clientDevice;
+                string deviceId = null;
+                if (clientDevice != null)
                 {
                     try
                     {
-                        dtmp = cdv.DeviceId;
+                        deviceId = clientDevice.DeviceId;
                     }
                     catch (System.Exception)
                     {
                     }
                 }
-                if (dtmp == null)
+                if (deviceId == null)
                 {
-                    dtmp = this.lastDeviceId;
+                    deviceId = this.lastDeviceId;
                 }
-                else if (dtmp != lastDeviceId)
+                else if (deviceId != lastDeviceId)
                 {
-                    lastDeviceId = dtmp;
+                    lastDeviceId = deviceId;
                 }
-                return dtmp;
+                return deviceId;
             }
         }
 
