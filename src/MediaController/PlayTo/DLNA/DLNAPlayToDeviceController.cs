@@ -825,10 +825,10 @@ namespace MediaController.PlayTo.DLNA
 			{
 				int nominator = 1;
 				int denominator = 1;
-				string[] strArray = speedString.Split('/');
-				if (strArray.Count() == 2)
+				string[] parts = speedString.Split('/');
+				if (parts.Count() == 2)
 				{
-					if (!int.TryParse(strArray[0].Trim(), out nominator) || !int.TryParse(strArray[1].Trim(), out denominator))
+					if (!int.TryParse(parts[0].Trim(), out nominator) || !int.TryParse(parts[1].Trim(), out denominator))
 					{
 						nominator = 1;
 						denominator = 1;
@@ -843,13 +843,13 @@ namespace MediaController.PlayTo.DLNA
 			{
 				int nominator = 1;
 				int denominator = 1;
-				string[] strArray = speedString.Split('\\');
+				string[] parts = speedString.Split('\\');
 
-				if (strArray.Count() == 2)
+				if (parts.Count() == 2)
 				{
-					if (!int.TryParse(strArray[0].Trim(), out nominator))
+					if (!int.TryParse(parts[0].Trim(), out nominator))
 						nominator = 1;
-					if (!int.TryParse(strArray[1].Trim(), out denominator))
+					if (!int.TryParse(parts[1].Trim(), out denominator))
 						denominator = 1;
 					if (denominator != 0)
 						speed = (double)nominator / (double)denominator;
@@ -907,11 +907,11 @@ namespace MediaController.PlayTo.DLNA
                 // Speed Capabilities
                 try
                 {
-                    INMCFConstStringList list = configuration.GetParameterValues(ActionStringPlay, ActionStringParameterSpeed);
+                    INMCFConstStringList speedValues = configuration.GetParameterValues(ActionStringPlay, ActionStringParameterSpeed);
                     List<string> supportedSpeedStrings = new List<string>();
-                    for (Int32 index = 0; index < list.GetCount(); index++)
+                    for (Int32 index = 0; index < speedValues.GetCount(); index++)
                     {
-                        supportedSpeedStrings.Add(list.GetItem(index));
+                        supportedSpeedStrings.Add(speedValues.GetItem(index));
                     }
                     m_supportedSpeedStrings = supportedSpeedStrings;
                     SupportedSpeeds = m_supportedSpeedStrings.Select(speedString => ConvertSpeedStringToDouble(speedString)).Distinct().OrderBy(item => item);
@@ -929,11 +929,11 @@ namespace MediaController.PlayTo.DLNA
                 {
                     try
                     {
-                        INMCFConstStringList list = configuration.GetParameterValues(ActionStringSeek, ActionStringParameterUnit);
+                        INMCFConstStringList unitValues = configuration.GetParameterValues(ActionStringSeek, ActionStringParameterUnit);
                         HashSet<string> supportedUnitStrings = new HashSet<string>();
-                        for (Int32 index = 0; index < list.GetCount(); index++)
+                        for (Int32 index = 0; index < unitValues.GetCount(); index++)
                         {
-                            supportedUnitStrings.Add(list.GetItem(index));
+                            supportedUnitStrings.Add(unitValues.GetItem(index));
                         }
                         m_supportedUnitStrings = supportedUnitStrings;
 
