@@ -791,9 +791,9 @@ namespace MediaController.PlayTo.DLNA
 						propertyDictionary.Add(stateVariableName, parser.GetValue(instanceId, stateVariableName));
 					}
 				}
-				catch (Exception exx)
+				catch (Exception ex)
 				{
-					Trace.TraceError(exx.Message);
+					Trace.TraceError(ex.Message);
 				}
 			}
 			return propertyDictionary;
@@ -1813,11 +1813,11 @@ namespace MediaController.PlayTo.DLNA
 
 		private void UpdateStateVariables()
 		{
-			bool fl = (m_currentTransportStatus == NMUPNP_AVTRANSPORT_STATUS.NMUPNPAVTS_STATUS_OK);
+			bool isStatusOk = (m_currentTransportStatus == NMUPNP_AVTRANSPORT_STATUS.NMUPNPAVTS_STATUS_OK);
 
-			HasIsPlaying = fl;
-			HasIsStopped = fl;
-			HasIsPaused = fl;
+			HasIsPlaying = isStatusOk;
+			HasIsStopped = isStatusOk;
+			HasIsPaused = isStatusOk;
 
 			if (Array.IndexOf(s_ignoredStates, m_currentTransportState) < 0)
 			{
