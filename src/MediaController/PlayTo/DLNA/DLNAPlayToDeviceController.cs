@@ -1242,23 +1242,23 @@ namespace MediaController.PlayTo.DLNA
                 {
                     UInt32 trackByServer;
                     String trackDurationByDevice, metaData, trackUriByServer;
-                    String playTime, trackDuration;
+                    String playTime, absTime;
                     Int32 trackByDevice;
-                    m_avTransport.GetPositionInfo(out trackByServer, out trackDurationByDevice, out metaData, out trackUriByServer, out playTime, out trackDuration, out trackByDevice);
+                    m_avTransport.GetPositionInfo(out trackByServer, out trackDurationByDevice, out metaData, out trackUriByServer, out playTime, out absTime, out trackByDevice);
 
                     if (m_playlistManager != null)
                     {
                         m_playlistManager.ReportCurrentTrackFromMediaServer(trackUriByServer);
                     }
 
-                    TimeSpan temp = defaultPosition;
-                    HasCurrentPosition = TryParseTime(ref temp, trackDuration, playTime);
+                    TimeSpan position = defaultPosition;
+                    HasCurrentPosition = TryParseTime(ref position, absTime, playTime);
                     // Many devices in television mode support the GetPositionInfo service returning 00:00:00 all the time
                     if (HasCurrentPosition && !m_isSwitchingUri)
                     {
-                        if (temp != zeroTimeSpan || (!IsPaused && !isPauseCalled))
+                        if (position != zeroTimeSpan || (!IsPaused && !isPauseCalled))
                         {
-                            CurrentPosition = temp;
+                            CurrentPosition = position;
                         }
                     }
 
