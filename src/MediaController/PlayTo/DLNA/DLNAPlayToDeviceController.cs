@@ -2014,10 +2014,10 @@ namespace MediaController.PlayTo.DLNA
                 needSetItemToDevice = m_playlistManager.MoveTo(index);
 				
             	// Update timeline support
-            	TimeSpan d = m_playlistManager.CurrentItemDidlDuration;
-				if (d != TimeSpan.MinValue)
+            	TimeSpan itemDidlDuration = m_playlistManager.CurrentItemDidlDuration;
+				if (itemDidlDuration != TimeSpan.MinValue)
 				{
-                    this.didlDuration = d;
+                    this.didlDuration = itemDidlDuration;
                     if (didlDuration != TimeSpan.MinValue && didlDuration != TimeSpan.Zero)
                     {
                         this.Duration = didlDuration;
@@ -2080,7 +2080,7 @@ namespace MediaController.PlayTo.DLNA
                     }
                 }
 
-                double isDurationDeterminated = 0;
+                double durationDetermined = 0;
                 if (this.isVideo && m_playlistManager.CurrentItem != null && m_playlistManager.CurrentItem.FileUri != null)
                 {
                     DateTime lastUpdate = System.IO.File.GetLastWriteTimeUtc(m_playlistManager.CurrentItem.FileUri.LocalPath);
@@ -2106,7 +2106,7 @@ namespace MediaController.PlayTo.DLNA
                                     var durationDeterminedObject = videoStream.TryGetObject(PropertyKeyFactory.Create(ExtendedPropertyKey.Video_DurationDetermined));
                                     if (durationDeterminedObject != null)
                                     {
-                                        isDurationDeterminated = (double)durationDeterminedObject;
+                                        durationDetermined = (double)durationDeterminedObject;
                                     }
 
                                     Dimension? resolution = videoStream.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.Video_Resolution)) as Dimension?;
@@ -2195,7 +2195,7 @@ namespace MediaController.PlayTo.DLNA
 						if (canPlayback)
 						{
 							DLNAStreamHelper.StartHLSTranscode(m_playlistManager.CurrentItem.FileUri, DLNAStreamHelper.DLNATranscodeResolution, this.isVideo, Duration,
-								0, isDurationDeterminated);
+								0, durationDetermined);
 						}
 					}
 				}
