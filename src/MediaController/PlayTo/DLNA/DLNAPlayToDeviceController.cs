@@ -2634,7 +2634,7 @@ namespace MediaController.PlayTo.DLNA
                     }
                 }
                 var uri = m_dataProvider.AddTemporaryItem(slideShow);
-                if (((Uri)null == uri) || string.IsNullOrEmpty(uri.AbsoluteUri))
+                if ((null == uri) || string.IsNullOrEmpty(uri.AbsoluteUri))
                 {
                     return false;
                 }
