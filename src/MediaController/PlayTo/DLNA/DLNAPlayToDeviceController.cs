@@ -222,8 +222,8 @@ namespace MediaController.PlayTo.DLNA
                 m_eventSubscriptionRenderingControl = m_renderingControl.SubscribeForEvents(m_eventQueue, new RenderingControlEventContext());
             }
 
-            m_timerPeekStateEvents = new Timer(o => ProcessStateEvents(o), new WeakReference(this), TimeSpan.FromMilliseconds(-1), m_timerPeekStateEventsPeriodPlaying);
-            m_timerPeekPositionEvents = new Timer(o => ProcessPositionEvents(o), new WeakReference(this), TimeSpan.FromMilliseconds(-1), m_timerPeekPositionEventsPeriodPlaying);
+            m_timerPeekStateEvents = new Timer(o => ProcessStateEvents(o), new WeakReference(this), TimeSpan.FromMilliseconds(Timeout.Infinite), m_timerPeekStateEventsPeriodPlaying);
+            m_timerPeekPositionEvents = new Timer(o => ProcessPositionEvents(o), new WeakReference(this), TimeSpan.FromMilliseconds(Timeout.Infinite), m_timerPeekPositionEventsPeriodPlaying);
 
             UPnPFileItem.PlaybackStopped += new EventHandler<EventArgs>(UPnPFileItem_PlaybackStopped);
             UPnPFileItem.LicenseLimited += new EventHandler<DLNACheckLicenseEventArgs>(UPnPFileItem_LicenseLimited);
@@ -2764,11 +2764,11 @@ namespace MediaController.PlayTo.DLNA
         {
             TimeSpan dueStateEvents = TimeSpan.FromMilliseconds(0);
             TimeSpan dueStateEventsPeriodPlaying = m_timerPeekStateEventsPeriodPlaying;
-            TimeSpan dueStateEventsPeriodStopped = TimeSpan.FromMilliseconds(-1);
+            TimeSpan dueStateEventsPeriodStopped = TimeSpan.FromMilliseconds(Timeout.Infinite);
 
             TimeSpan duePositionEvents = TimeSpan.FromMilliseconds(0);
             TimeSpan duePositionEventsPeriodPlaying = m_timerPeekPositionEventsPeriodPlaying;
-            TimeSpan duePositionEventsPeriodStopped = TimeSpan.FromMilliseconds(-1);
+            TimeSpan duePositionEventsPeriodStopped = TimeSpan.FromMilliseconds(Timeout.Infinite);
 
             lock (m_lockTimer)
             {
