@@ -2034,9 +2034,7 @@ namespace MediaController.PlayTo.DLNA
 					};
                     try
                     {
-                        MediaPath mediaPath = null;
-						mediaPath = new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false);
-                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
+                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false), fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
                         if (file != null)
                         {
                             object o = file.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.General_DerivedKind));
@@ -2091,9 +2089,7 @@ namespace MediaController.PlayTo.DLNA
 					};
                     try
                     {
-                        MediaPath mediaPath = null;
-						mediaPath = new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false);
-                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
+                        IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(new Ellemex.Framework.SmmBasics.MediaPath(m_playlistManager.CurrentItem.FileUri, false), fileProperties, lastUpdate, GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
 
                         if (file != null)
                         {
@@ -3007,10 +3003,8 @@ namespace MediaController.PlayTo.DLNA
 							};
 								try
 								{
-									MediaPath mediaPath = null;
-									mediaPath = new MediaPath(fileUri, false);
 									IObjectMetadata file = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(
-										mediaPath,
+										new MediaPath(fileUri, false),
 											   fileProperties,
 											   lastUpdate,
 											   GmdsUpdate.GMDSU_UPDATE_IF_NEEDED);
