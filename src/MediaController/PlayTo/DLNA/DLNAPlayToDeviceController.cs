@@ -1165,8 +1165,7 @@ namespace MediaController.PlayTo.DLNA
                 object value = null;
                 if (stateVariablesDictionary.TryGetValue("TransportPlaySpeed", out value))
                 {
-                    string transportPlaySpeedString = value as string;
-                    CurrentSpeed = ConvertSpeedStringToDouble(transportPlaySpeedString);
+                    CurrentSpeed = ConvertSpeedStringToDouble(value as string);
                 }
                 else
                 {
@@ -2721,8 +2720,7 @@ namespace MediaController.PlayTo.DLNA
             bool result = false;
             if (coex != null)
             {
-                uint code = (uint)coex.ErrorCode;
-                if (disconnectErrors.Contains(code))
+                if (disconnectErrors.Contains((uint)coex.ErrorCode))
                 {
                     result = true;
                 }
@@ -2937,8 +2935,7 @@ namespace MediaController.PlayTo.DLNA
             try
             {
 				WL("SetSpeed 1.0 " + DebugHelper.DebugString(speed));
-                string speedString = GetSpeedString(speed);
-                m_avTransport.Play(speedString);
+                m_avTransport.Play(GetSpeedString(speed));
             }
             catch (Exception ex)
             {
