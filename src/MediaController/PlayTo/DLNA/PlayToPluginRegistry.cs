@@ -23,13 +23,13 @@ namespace MediaController.PlayTo.DLNA
             {
                 if (instance == null)
                 {
-                    instance = CreatePlayToPluginFactory();
+                    instance = CreatePlayToPluginRegistry();
                 }
                 return instance;
             }
         }
 
-        private static IPlayToPluginRegistry CreatePlayToPluginFactory()
+        private static IPlayToPluginRegistry CreatePlayToPluginRegistry()
         {
             return new PlayToPluginRegistry();
         }
