@@ -142,10 +142,10 @@ namespace MediaController.PlayTo.DLNA {
 				if (Elnolin.Plugins.DLNA.Helper.DLNAStreamHelper.IsMobileReceiver(Olymp.Sdk.Properties.CommonSettings.Instance.DLNACurrentDeviceType)
                     && Olymp.Sdk.Properties.CommonSettings.Instance.IsM3UPlaylist) {
 					int index = currentTrackFromMediaServer.LastIndexOf("/", StringComparison.OrdinalIgnoreCase);
-					string temp = currentTrackFromMediaServer.Substring(index + 1, currentTrackFromMediaServer.Length - index - 1);
+					string lastSegment = currentTrackFromMediaServer.Substring(index + 1, currentTrackFromMediaServer.Length - index - 1);
 					// A segment with no '.' is the key as it stands.
-					int removeIndex = temp.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
-					string key = removeIndex < 0 ? temp : temp.Substring(0, removeIndex);
+					int removeIndex = lastSegment.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
+					string key = removeIndex < 0 ? lastSegment : lastSegment.Substring(0, removeIndex);
 				
 					Elnolin.Plugins.DLNA.Helper.DLNAPlaylistFileInfo value;
 					Elnolin.Plugins.DLNA.Helper.DLNAPlaylistFile.PlaylistIndexToFiles.TryGetValue(key, out value);
@@ -365,11 +365,11 @@ namespace MediaController.PlayTo.DLNA {
                         var appendedFollowingSong = false;
                         // Skipped when only the first item is to be set. At the end of the
                         // playlist there is no follower.
-                        if(!shallOnlySetFirst && this.fileUrisVirtualUris.TryGetFollowing(item.VirtualUri, out VirtualUri follViriU)) { 
+                        if(!shallOnlySetFirst && this.fileUrisVirtualUris.TryGetFollowing(item.VirtualUri, out VirtualUri followingVu)) { 
 
-                            appendedFollowingSong = this.TryGetResourceUrisByVirtualUri(follViriU, out IEnumerable<ResourceUri> follRsUris) && follRsUris.Any();
+                            appendedFollowingSong = this.TryGetResourceUrisByVirtualUri(followingVu, out IEnumerable<ResourceUri> followingRus) && followingRus.Any();
                             if(appendedFollowingSong) {
-                                playlistEditor.Append(follRsUris.First().OriginalString, follRsUris.First().Metadata, null);
+                                playlistEditor.Append(followingRus.First().OriginalString, followingRus.First().Metadata, null);
                             }
                         }
                         // Flag 0x1 applies the whole list, and 0x8 applies only the next entry.
@@ -565,9 +565,9 @@ namespace MediaController.PlayTo.DLNA {
                     didlObj.AddResource(bestResource);
                     string newResourceUri = bestResource.GetResourceUri(); 
                     didlObjFactory = new NMUPnPDidlObjectFactoryClass();
-                    var list = didlObjFactory.CreateDidlObjectList();
-                    list.PushBack(didlObj);
-                    string metadata = didlObjFactory.SerializeDidlObjectsToXml(list.GetEnumerator(), "*");
+                    var didlObjects = didlObjFactory.CreateDidlObjectList();
+                    didlObjects.PushBack(didlObj);
+                    string metadata = didlObjFactory.SerializeDidlObjectsToXml(didlObjects.GetEnumerator(), "*");
                     System.Diagnostics.Trace.TraceInformation(@"Get resource URI virtualUri.AbsoluteUri {0} metadata {1}", virtualUri.AbsolutePath, metadata);
                     var duration = DidlHelper.GetDuration(didlObj);
                     ret = new ResourceUri(newResourceUri, metadata, duration);
