@@ -105,11 +105,9 @@ namespace MediaController.PlayTo.DLNA {
 		/// </summary>
 		internal IEnumerable<FileUri> CopyFileUris() {
 			lock(guard) {
-                var tmp = this.fileUrisVirtualUris.AllFileUris == null ? 
+                return this.fileUrisVirtualUris.AllFileUris == null ? 
                     new FileUri[0] as IEnumerable<FileUri> : 
                     this.fileUrisVirtualUris.AllFileUris.ToList();
-
-				return tmp;
 			}
 		}
 
@@ -174,8 +172,7 @@ namespace MediaController.PlayTo.DLNA {
 							this.SetItemToDevice(this.CurrentItem, /*shallOnlySetNext*/ true, /*shallOnlySetFirst*/ false);
 					}
 					if(this.UriChanged != null) { 
-                        var args = this.CreateCurrentUriChangedEventArgs();
-                        this.UriChanged(this, args);
+                        this.UriChanged(this, this.CreateCurrentUriChangedEventArgs());
                     }
                 }
             }
@@ -304,8 +301,7 @@ namespace MediaController.PlayTo.DLNA {
                         // stay false and only affect the HLS choice below.
                         try {
 
-                            MediaPath path = null;
-                            path = new MediaPath(item.FileUri, false);
+                            MediaPath path = new MediaPath(item.FileUri, false);
                             IObjectMetadata metadata = Ellemex.MediaLibrary.
                                     SmmComponents.GlobalMetadataProvider.
                                     GetMetadata(path, propertiesToReturn, lastModified,
@@ -487,9 +483,8 @@ namespace MediaController.PlayTo.DLNA {
         /// out. Unknown tracks give NullUri.
         /// </summary>
         CombinedUri CreateCombinedUriFromTrackFromMediaServer(string trackFromMediaServer) {
-            var resUri = new ResourceUri(trackFromMediaServer);
             CombinedUri cu;
-            if(this.virtualUrisByResourceUris.TryGetValue(resUri, out VirtualUri vu)) { 
+            if(this.virtualUrisByResourceUris.TryGetValue(new ResourceUri(trackFromMediaServer), out VirtualUri vu)) { 
                 cu = this.CreateCombinedUri(vu);                    
             }else {
                 cu = CombinedUri.NullUri;
@@ -569,8 +564,7 @@ namespace MediaController.PlayTo.DLNA {
                     didlObjects.PushBack(didlObj);
                     string metadata = didlObjFactory.SerializeDidlObjectsToXml(didlObjects.GetEnumerator(), "*");
                     System.Diagnostics.Trace.TraceInformation(@"Get resource URI virtualUri.AbsoluteUri {0} metadata {1}", virtualUri.AbsolutePath, metadata);
-                    var duration = DidlHelper.GetDuration(didlObj);
-                    ret = new ResourceUri(newResourceUri, metadata, duration);
+                    ret = new ResourceUri(newResourceUri, metadata, DidlHelper.GetDuration(didlObj));
                 }
             }catch(Exception ex) { 
                 System.Diagnostics.Trace.Fail("DLNAI:" + ex.ToString());
