@@ -194,7 +194,7 @@ namespace MediaController.PlayTo.DLNA {
 					else if (this.controller != null) {
 						isDlna = this.controller.HasClientDeviceCapability(ClientDeviceCapability.DLNA);
 					}
-					if (isDlna || (Uri)this.CurrentItem.FileUri != (Uri)this.fileUrisVirtualUris.AllFileUris[index]) {
+					if (isDlna || this.CurrentItem.FileUri != this.fileUrisVirtualUris.AllFileUris[index]) {
 						ret = true;
 						this.fileUrisVirtualUris.TryGetValue(this.fileUrisVirtualUris.AllFileUris[index], out VirtualUri vu);
 						this.CurrentItem = this.CreateCombinedUri(vu);
@@ -228,7 +228,7 @@ namespace MediaController.PlayTo.DLNA {
                 if(this.fileUrisVirtualUris != null && !this.fileUrisVirtualUris.AllFileUris.IsNullOrEmpty()) {
                     this.fileUrisVirtualUris.TryGetValue(this.fileUrisVirtualUris.AllFileUris[0], out VirtualUri vu);
                     var ruri = this.GetResourceUri(vu);
-                    if((Uri)ruri != (Uri)null) { 
+                    if(ruri != null) { 
                         return ruri.OriginalString;
                     }
                 }
@@ -458,7 +458,7 @@ namespace MediaController.PlayTo.DLNA {
         CombinedUri CreateCombinedUri(VirtualUri vu) { 
             CombinedUri result;
 
-            if ((Uri)vu == (Uri)VirtualUri.NullUri || (Uri)vu == (Uri)null) {
+            if (vu == VirtualUri.NullUri || vu == null) {
                 result = CombinedUri.NullUri;
             }
             else {
@@ -493,7 +493,7 @@ namespace MediaController.PlayTo.DLNA {
         }
 
         void SetResourceUrisOfCombinedUri(CombinedUri cu) {
-            if((Uri)cu.ResourceUri == (Uri)ResourceUri.NullUri && 
+            if(cu.ResourceUri == ResourceUri.NullUri && 
                 this.TryGetResourceUrisByVirtualUri(cu.VirtualUri, out IEnumerable<ResourceUri> resUris)) { 
 
                 cu.SetResourceUris(resUris);
@@ -515,8 +515,8 @@ namespace MediaController.PlayTo.DLNA {
 
             if(!retVal) { 
                 var resUri = this.GetResourceUri(vu);
-                rus = (Uri)resUri != (Uri)null ? new[] { resUri } as IEnumerable<ResourceUri> : 
-                    new ResourceUri[0] as IEnumerable<ResourceUri>;
+                rus = resUri != null ? new[] { resUri } : 
+                    new ResourceUri[0];
                 this.resourceUrisByVirtualUris[vu] = rus;
                 foreach(ResourceUri u in rus) { 
                     this.virtualUrisByResourceUris[u] = vu;
@@ -527,7 +527,7 @@ namespace MediaController.PlayTo.DLNA {
         }
 
         ResourceUri GetResourceUri(VirtualUri virtualUri) { 
-            if((Uri)virtualUri == (Uri)VirtualUri.NullUri) { 
+            if(virtualUri == VirtualUri.NullUri) { 
                 return null;
             }
 
@@ -748,7 +748,7 @@ namespace MediaController.PlayTo.DLNA {
 
                         // [String Key, VirtualUri Value]
                         virtualUris.TryGetValue(localFileUri.AbsoluteUri, out VirtualUri virtualUri);
-                        if((Uri)virtualUri == (Uri)null) {
+                        if(virtualUri == null) {
                             virtualUri = dataProvider.AddTemporaryItem(new Elnolin.Plugins.DLNA.Data.UPnPFileItem(localFileUri));
                         }
                         result.Add(new FileUri(localFileUri), virtualUri);
