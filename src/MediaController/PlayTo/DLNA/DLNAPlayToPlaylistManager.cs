@@ -728,11 +728,11 @@ namespace MediaController.PlayTo.DLNA {
                 var mediaLib = Ellemex.MediaLibrary.MediaLibraries.LocalLibrary;
 				var result = new Dictionary<FileUri, VirtualUri>();
 
-				Stopwatch sw1 = Stopwatch.StartNew();
-				Stopwatch sw2 = new Stopwatch();
+				Stopwatch batchStopwatch = Stopwatch.StartNew();
+				Stopwatch libraryStopwatch = new Stopwatch();
 
                 mediaLib.Invoke((mediaLibrary) => {
-                    sw2.Start();
+                    libraryStopwatch.Start();
                     // The name filter runs in the library query, and the case-insensitive
                     // absolute-URI match runs in memory on the reduced set.
                     var fileItems = mediaLibrary.Entities.File
@@ -753,10 +753,10 @@ namespace MediaController.PlayTo.DLNA {
                         }
                         result.Add(new FileUri(localFileUri), virtualUri);
                     }
-					sw2.Stop();
+					libraryStopwatch.Stop();
                 },DispatcherPriority.Normal );
 
-                sw1.Stop();
+                batchStopwatch.Stop();
 
 				return result;
 			}
