@@ -83,7 +83,7 @@ namespace MediaController.PlayTo.DLNA
     /// </summary>
     internal static List<INMUPnPDidlObjectResource> RemoveThumbnailResources(IEnumerable<INMUPnPDidlObjectResource> enumRes)
     {
-        var list = new List<INMUPnPDidlObjectResource>();
+        var keptResources = new List<INMUPnPDidlObjectResource>();
 
         foreach (var resourceObject in enumRes)
         {
@@ -104,11 +104,11 @@ namespace MediaController.PlayTo.DLNA
 
             if (!isThumbnailResource)
             {
-                list.Add(resourceObject);
+                keptResources.Add(resourceObject);
             }
         }
 
-        return list;
+        return keptResources;
     }
 
     /// <summary>
@@ -298,16 +298,16 @@ namespace MediaController.PlayTo.DLNA
             IPInterfaceProperties interfaceProperties = networkInterface.GetIPProperties();
             if (interfaceProperties != null)
             {
-              foreach (UnicastIPAddressInformation unicastIpAddresses in interfaceProperties.UnicastAddresses)
+              foreach (UnicastIPAddressInformation unicastIpAddress in interfaceProperties.UnicastAddresses)
               {
                 if (ipAddress != null)
                   break;
-                IPAddress candidate = FilterIpAddressBySubnetMask(unicastIpAddresses.Address, unicastIpAddresses);
-                IPAddress candidateRef = FilterIpAddressBySubnetMask(clientDeviceIpAddress, unicastIpAddresses);
+                IPAddress candidate = FilterIpAddressBySubnetMask(unicastIpAddress.Address, unicastIpAddress);
+                IPAddress candidateRef = FilterIpAddressBySubnetMask(clientDeviceIpAddress, unicastIpAddress);
 
                 if (candidate != null && candidateRef != null && candidate.Equals(candidateRef))
                 {
-                  ipAddress = unicastIpAddresses.Address;
+                  ipAddress = unicastIpAddress.Address;
                 }
               }
             }
