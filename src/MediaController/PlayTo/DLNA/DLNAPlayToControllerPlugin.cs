@@ -220,7 +220,7 @@ namespace MediaController.PlayTo.DLNA
                 // filter and CreateDevice run when the caller enumerates, outside it, and each
                 // enumeration builds new wrappers.
                 devices = m_mediaServer.GetDiscoveredClientDevices().OfType<INMMSClientDevice>().Where(
-                    d => (d.AccessFlags & 1) != 0).Select(
+                    d => (d.AccessFlags & unchecked((int)NMMS_AccessFlags.NMMS_ACCESSFLAGS_ALLOWED)) != 0).Select(
                     d => DLNAPlayToDevice.CreateDevice(m_dataProvider, m_mediaServer, d)).Where(
                     d => d != null);
             }
