@@ -161,11 +161,14 @@ namespace Elnolin.Plugins.DLNA.ViewModels
                     }
 
 
-                    if (category != null && !previousSelectedCategorySubItem.Any(item => item.Key == this.selectedItem.Parent))
-                        previousSelectedCategorySubItem.Add(
-                            new KeyValuePair<SidebarCategory, SidebarItem>(this.selectedItem.Parent, this.selectedItem));
-                    else if (category != null)
-                        previousSelectedCategorySubItem[this.selectedItem.Parent] = this.selectedItem;
+                    if (category != null)
+                    {
+                        if (!previousSelectedCategorySubItem.Any(item => item.Key == this.selectedItem.Parent))
+                            previousSelectedCategorySubItem.Add(
+                                new KeyValuePair<SidebarCategory, SidebarItem>(this.selectedItem.Parent, this.selectedItem));
+                        else
+                            previousSelectedCategorySubItem[this.selectedItem.Parent] = this.selectedItem;
+                    }
                 }
             }
             finally
